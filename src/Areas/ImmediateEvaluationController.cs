@@ -1,0 +1,48 @@
+/*
+ * Declares an authorized API controller routed at api/v1/ImmediateEvaluation that receives the EF
+ * Core context, an AutoMapper mapper, the signed-in ActiveUser and the immediate-evaluation
+ * repository through constructor injection and keeps them in fields. It defines no action methods,
+ * so it exposes no endpoints.
+ */
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using AutoMapper;
+using Microsoft.AspNetCore.Http;
+using WebApi.DataAccess.Data;
+using WebApi.DataAccess.Data.Repository;
+using WebApi.Models.DataModels;
+using WebApi.Models.DataModels.Logging;
+using WebApi.Helpers;
+using WebApi.Models.ViewModels;
+using WebApi.Models.DataModels.UserModels;
+using WebApi.Models.ViewModels.Common;
+using Coravel.Mailer.Mail.Interfaces;
+using Dapper;
+using Microsoft.Extensions.Configuration;
+using System.Linq.Expressions;
+
+namespace WebApi.Areas
+{
+    [Authorize]
+    [Route("api/v1/[controller]")]
+    [ApiController]
+    public class ImmediateEvaluationController : ControllerBase
+    {
+        private readonly IMapper _mapper;
+        private readonly ApplicationDbContext _context;
+        private ActiveUser _activeUser;
+        private IImmediateEvaluationRepository _evaluationRepository;
+        /// <summary>
+        /// The dependency injection container supplies all four dependencies for each request, and
+        /// the constructor only stores them without doing any other work.
+        /// </summary>
+        public ImmediateEvaluationController(ApplicationDbContext context, IMapper mapper, ActiveUser activeUser, IImmediateEvaluationRepository evaluationRepository)
+        {
+            _context = context;
+            _mapper = mapper;
+            _activeUser = activeUser;
+            _evaluationRepository = evaluationRepository;
+
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using Dapper;
+using System.Collections.Generic;
+
+namespace WebApi.DataAccess.Data.Repository
+{
+    public interface ISP_Call
+    {
+        T OneRecord<T>(string procedureName, DynamicParameters param = null);
+        IEnumerable<T> ReturnList<T>(string procedureName, DynamicParameters param = null, int storedProcedureOrText = 1);
+        void Execute(string procedureName, DynamicParameters param = null);
+        T Scaler<T>(string procedureName, DynamicParameters param = null);
+    }
+}

@@ -1,0 +1,13 @@
+namespace WebApi.Services
+{
+    public class ReportPayload
+    {
+        public string email { get; set; }
+        public string report_type { get; set; }
+        public string weekly_day { get; set; }
+        public string custom_days { get; set; }
+        public string report_time { get; set; }
+        public string report_format { get; set; }
+        public string filters { get; set; }
+    }
+}
