@@ -4,7 +4,6 @@ using Microsoft.EntityFrameworkCore;
 using WebApi.DataAccess.Data;
 using WebApi.DataAccess.Data.Repository;
 using WebApi.Models.ViewModels.ApprovalWorkFlow;
-using WebApi.Models.ViewModels.User;
 using WebApi.Models.DataModels;
 using System;
 using System.Collections.Generic;

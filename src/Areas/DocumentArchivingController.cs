@@ -12,11 +12,7 @@ using WebApi.DataAccess.Data;
 using WebApi.DataAccess.Data.Repository;
 using WebApi.Models;
 using WebApi.Models.DataModels.DocumentArchiving;
-using WebApi.Models.DataModels.LogModels;
-using WebApi.Models.DataModels.Positions;
-using WebApi.Models.DataModels.ProjectModels;
 using WebApi.Models.DataModels.UserModels;
-using WebApi.Models.Utilities;
 
 namespace WebApi.Areas
 {

@@ -19,7 +19,6 @@ using System.Threading.Tasks;
 using Coravel.Mailer.Mail.Interfaces;
 using System.Linq;
 using System.Collections.Generic;
-using WebApi.Models.ViewModels.DeclaredIncome;
 using System.Data;
 using Dapper;
 

@@ -15,7 +15,6 @@ using WebApi.Models.DataModels.Logging;
 using WebApi.Helpers;
 using WebApi.Models.ViewModels;
 using WebApi.Models.DataModels.UserModels;
-using WebApi.Models.ViewModels.Common;
 using Coravel.Mailer.Mail.Interfaces;
 using Dapper;
 using Microsoft.Extensions.Configuration;

@@ -17,7 +17,6 @@ using WebApi.Helpers.Helper;
 using WebApi.Models;
 using WebApi.Models.DataModels;
 using WebApi.Models.DataModels.UserModels;
-using WebApi.Models.Report;
 using WebApi.Models.ViewModels;
 using WebApi.Models.ViewModels.ApprovalWorkFlow;
 using WebApi.Models.ViewModels.TimeRequest;

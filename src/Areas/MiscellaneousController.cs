@@ -24,7 +24,6 @@ using NPOI.SS.UserModel;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.Util;
 using Nancy.Json;
-using WebApi.Jobs;
 using WebApi.Services;
 
 namespace WebApi.Areas

@@ -11,7 +11,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Options;
 using WebApi.DataAccess.Data;
 using WebApi.DataAccess.Data.Repository;
-using WebApi.Filters;
 using WebApi.Helpers;
 using WebApi.Models.DataModels.CompanyModels;
 using WebApi.Models.DataModels.UserModels;

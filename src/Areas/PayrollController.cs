@@ -17,7 +17,6 @@ using WebApi.Models.DataModels.UserModels;
 using WebApi.Models.ViewModels;
 using MimeTypes;
 using WebApi.Common;
-using Dapper.Contrib.Extensions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Coravel.Mailer.Mail.Interfaces;

@@ -12,7 +12,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using WebApi.DataAccess.Data.Repository.IRepository;
 
 namespace WebApi.Areas.Account.Controllers
 {
@@ -81,11 +80,11 @@ namespace WebApi.Areas.Account.Controllers
             
                 var location = locations.Where(l => l.location_id.ToString() == user.user_location).FirstOrDefault();
 
-                var role = _context.Roles.Where(r => r.id == user.role_id).Select(r => new GetRolePermission
+                var role = _context.Roles.Where(r => r.id == user.role_id).ToList().Select(r => new GetRolePermission
                 {
                     id = r.id,
                     role = r.name,
-                    Modules = _context.Modules.Select(m => new Module_View
+                    Modules = _context.Modules.ToList().Select(m => new Module_View
                     {
                         id = m.id,
                         name = m.name,

@@ -107,14 +107,14 @@ namespace WebApi.Areas.Account.Controllers
         public IActionResult GetRole([FromRoute] int roleId)
         {
             var roles = _context.Roles
-                .Where(r => r.id == roleId)
+                .Where(r => r.id == roleId).ToList()
                 .Select(r => new GetRolePermission
                 {
                     id = r.id,
                     role = r.name,
                     role_type = r.role_type,
                     is_managerial = r.is_managerial,
-                    Modules = _context.Modules
+                    Modules = _context.Modules.ToList()
                     .Select(m => new Module_View
                     {
                         id = m.id,

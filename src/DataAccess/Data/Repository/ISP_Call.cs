@@ -7,7 +7,7 @@ namespace WebApi.DataAccess.Data.Repository
     {
         T OneRecord<T>(string procedureName, DynamicParameters param = null);
         IEnumerable<T> ReturnList<T>(string procedureName, DynamicParameters param = null, int storedProcedureOrText = 1);
-        void Execute(string procedureName, DynamicParameters param = null);
-        T Scaler<T>(string procedureName, DynamicParameters param = null);
+        void ExecuteWithoutReturn(string procedureName, DynamicParameters param = null);
+        T ExecuteReturnScaler<T>(string procedureName, DynamicParameters param = null);
     }
 }

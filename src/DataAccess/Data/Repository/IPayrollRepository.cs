@@ -1,0 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using WebApi.Models.DataModels;
+using WebApi.Models.ViewModels;
+
+namespace WebApi.DataAccess.Data.Repository
+{
+    public interface IPayrollRepository
+    {
+        List<CalendarEvent_DTO> GetUserHolidays(int userId, DateTime startDate, DateTime endDate);
+        List<Get_Payroll_Listing_Temp> GetPayroll(int userId, string _location, string _departments, string _users, string payroll_period, string _payroll_types, string _user_status, string _date_from, string _date_to, string _user_type);
+        List<Get_Payroll_History> GetHistory(int userId, string _location, string _departments, string _users, string payroll_period, string _payroll_types, string _user_status, string _date_from, string _date_to, string _user_type);
+        List<User_PayRoll_Data> GetUserPayRollData(string _location, string _departments, string _users, string _user_status);
+    }
+}

@@ -1,0 +1,6 @@
+namespace WebApi.DataAccess.Data.Repository
+{
+    public class ImmediateEvaluationRepository : IImmediateEvaluationRepository
+    {
+    }
+}

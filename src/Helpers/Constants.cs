@@ -1,0 +1,52 @@
+namespace WebApi.Helpers
+{
+    public static class ApprovalStatus
+    {
+        public const string Pending = "Pending";
+        public const string Approved = "Approved";
+        public const string Rejected = "Rejected";
+    }
+
+    public static class ApprovalFlowType
+    {
+        public const string ChronologicalOrder = "ChronologicalOrder";
+        public const string AllAtOnce = "AllAtOnce";
+    }
+
+    public static class FlexTimeType
+    {
+        public const string LateStart = "LateStart";
+        public const string EarlyLeave = "EarlyLeave";
+        public const string ExtendedShift = "ExtendedShift";
+    }
+
+    public static class FlexTimeMakeupType
+    {
+        public const string After = "After";
+        public const string Before = "Before";
+        public const string LateStart = "LateStart";
+        public const string EarlyLeave = "EarlyLeave";
+    }
+
+    public enum Permissions
+    {
+        EDIT_TIME_REQUEST = 12,
+        TIME_OFF_REQUEST = 13,
+        FLEX_TIME_REQUEST = 14,
+        Time_Flex = FLEX_TIME_REQUEST,
+        OVER_TIME_REQUEST = 15,
+        ManageMyTimeOTRequests = OVER_TIME_REQUEST,
+        EVALUATIONS = 16,
+        Evaluation = EVALUATIONS
+    }
+
+    public class MessageResponse<T>
+    {
+        public T message { get; set; }
+
+        public MessageResponse(T message)
+        {
+            this.message = message;
+        }
+    }
+}

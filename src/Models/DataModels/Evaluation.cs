@@ -1,0 +1,44 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+
+namespace WebApi.Models.DataModels
+{
+    public class Evaluation_Requests
+    {
+        [Key]
+        public int id { get; set; }
+        public int user_id { get; set; }
+        public DateTime evaluation_date { get; set; }
+        public int evaluation_template_id { get; set; }
+        public string status { get; set; }
+        public string type { get; set; }
+        public bool is_probation { get; set; }
+        public int? pending_at { get; set; }
+        public string approval_flow_type { get; set; }
+        public int tenant_id { get; set; }
+        public int created_by { get; set; }
+        public string created_by_name { get; set; }
+        public DateTime created_date { get; set; }
+        public int? modified_by { get; set; }
+        public string modified_by_name { get; set; }
+        public DateTime? modified_date { get; set; }
+    }
+
+    public class Evaluation_Request_Approvals
+    {
+        [Key]
+        public int id { get; set; }
+        public int evaluation_request_id { get; set; }
+        public int user_id { get; set; }
+        public int role_id { get; set; }
+        public string status { get; set; }
+        public bool is_pending { get; set; }
+        public int tenant_id { get; set; }
+        public int created_by { get; set; }
+        public string created_by_name { get; set; }
+        public DateTime created_date { get; set; }
+        public int? modified_by { get; set; }
+        public string modified_by_name { get; set; }
+        public DateTime? modified_date { get; set; }
+    }
+}

@@ -1,0 +1,76 @@
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using MySqlConnector;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace WebApi.Tests
+{
+    // Starts the program as it is joined (Startup, real MariaDB) on a fresh test database.
+    public class ApiFixture : WebApplicationFactory<Startup>
+    {
+        public const string AdminEmail = "admin@example.com";
+        public const string AdminPassword = "Admin@123";
+        public static readonly string Database = Environment.GetEnvironmentVariable("TEST_DB") ?? "webapi_test";
+        public static readonly string ConnectionString = $"Server=127.0.0.1;Port=3306;Database={Database};User=webapi;Password=webapi;AllowUserVariables=True;TreatTinyAsBoolean=True";
+        public static readonly string SrcDir = FindSrc();
+
+        public ApiFixture()
+        {
+            Directory.SetCurrentDirectory(SrcDir);
+            using (var conn = new MySqlConnection(ConnectionString.Replace($"Database={Database};", "")))
+            {
+                conn.Open();
+                new MySqlCommand($"DROP DATABASE IF EXISTS `{Database}`", conn).ExecuteNonQuery();
+            }
+        }
+
+        protected override void ConfigureWebHost(IWebHostBuilder builder)
+        {
+            builder.UseContentRoot(SrcDir);
+            builder.UseSetting("ConnectionStrings:DefaultConnection", ConnectionString);
+        }
+
+        private static string FindSrc()
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "src", "WebApi.csproj")))
+            {
+                dir = dir.Parent;
+            }
+            return Path.Combine(dir.FullName, "src");
+        }
+
+        public async Task<HttpClient> SignIn(string username = AdminEmail, string password = AdminPassword)
+        {
+            var client = CreateClient();
+            var response = await client.PostAsJsonAsync("api/v1/AccountManagement/authenticate", new { username, password });
+            response.EnsureSuccessStatusCode();
+            var token = JObject.Parse(await response.Content.ReadAsStringAsync())["token"].ToString();
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            return client;
+        }
+
+        // Runs SQL on the test database to set up or read back rows; values go as parameters.
+        public async Task<object> Sql(string sql, params (string name, object value)[] parameters)
+        {
+            using (var conn = new MySqlConnection(ConnectionString))
+            {
+                await conn.OpenAsync();
+                var cmd = new MySqlCommand(sql, conn);
+                foreach (var (name, value) in parameters)
+                {
+                    cmd.Parameters.AddWithValue(name, value);
+                }
+                return await cmd.ExecuteScalarAsync();
+            }
+        }
+    }
+
+    [CollectionDefinition("api")]
+    public class ApiCollection : ICollectionFixture<ApiFixture>
+    {
+    }
+}
