@@ -20,6 +20,7 @@ namespace WebApi.Tests
         public ApiFixture()
         {
             Directory.SetCurrentDirectory(SrcDir);
+            Environment.SetEnvironmentVariable("ASPNETCORE_TEST_CONTENTROOT_WEBAPI", SrcDir);
             using (var conn = new MySqlConnection(ConnectionString.Replace($"Database={Database};", "")))
             {
                 conn.Open();

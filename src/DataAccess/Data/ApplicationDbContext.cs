@@ -85,6 +85,10 @@ namespace WebApi.DataAccess.Data
         public DbSet<Log_User_Monitoring_Settings_Update> Log_User_Monitoring_Settings_Update { get; set; }
         public DbSet<Log_User_Schedule_Settings_Update> Log_User_Schedule_Settings_Update { get; set; }
         public DbSet<UpdateUserProfile.Log_Update_User_Profile> Log_Update_User_Profile { get; set; }
+        public DbSet<Late_Time_Request> Late_Time_Requests { get; set; }
+        public DbSet<Edit_Time_Request> Edit_Time_Requests { get; set; }
+        public DbSet<Time_Off_Request> Time_Off_Requests { get; set; }
+        public DbSet<Edit_Time_Category> Edit_Time_Categories { get; set; }
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
