@@ -1,3 +1,4 @@
+using System.IdentityModel.Tokens.Jwt;
 using System.Net;
 using System.Net.Http.Json;
 using Newtonsoft.Json.Linq;
@@ -8,11 +9,27 @@ namespace WebApi.Tests
     [Collection("api")]
     public class AccountTests
     {
+        private const string AdminHash = "$2a$11$b.gmcC3O5VtpYzjbafqE/.knVNmFvswC.bmcgXX6QCXG7lXQBTAUu";
         private readonly ApiFixture _api;
 
         public AccountTests(ApiFixture api)
         {
             _api = api;
+        }
+
+        // A user of the given company and role whose password is Admin@123 (or the md5 hash given).
+        private async Task<int> AddUser(string name, int company = 1, int role = 2, string password = AdminHash, string algo = "bcrypt", bool locked = false)
+        {
+            await _api.Sql("INSERT INTO Users (user_name, user_email, user_password, current_password_algo, rand_id, status, company_key, role_id, user_location, is_locked) VALUES (@n, CONCAT(@n, '@example.com'), @p, @a, UUID(), 1, @c, @r, '1', @l)",
+                ("@n", name), ("@p", password), ("@a", algo), ("@c", company), ("@r", role), ("@l", locked));
+            return Convert.ToInt32(await _api.Sql("SELECT user_id FROM Users WHERE user_name = @n", ("@n", name)));
+        }
+
+        private static async Task<JToken> Json(HttpResponseMessage response)
+        {
+            Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+            string body = await response.Content.ReadAsStringAsync();
+            return body == "" ? null : JToken.Parse(body);
         }
 
         [Fact]
@@ -22,6 +39,158 @@ namespace WebApi.Tests
             var me = JObject.Parse(await client.GetStringAsync("api/v1/Me"));
             Assert.Equal("admin@example.com", (string)me["user_email"]);
             Assert.Equal("Administrator", (string)me["role"]["role"]);
+            Assert.Equal(8.0, (double)me["daily_limit"]);
+            Assert.Equal("Etc/UTC", (string)me["company_timezone"]);
+            Assert.Contains(me["role"]["modules"], m => m["permissions"].Any(p => (int)p["permission_id"] == 39 && (string)p["access_level"] == "All"));
+        }
+
+        [Fact]
+        public async Task Md5_user_signs_in_while_wrong_passwords_and_locked_users_are_refused()
+        {
+            await AddUser("md5user", password: "0192023a7bbd73250516f069df18b500", algo: "md5");
+            await _api.SignIn("md5user", "admin123");
+
+            var client = _api.CreateClient();
+            var wrong = await client.PostAsJsonAsync("api/v1/AccountManagement/authenticate", new { username = "md5user", password = "nope" });
+            Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
+            Assert.Equal("Failed", await _api.Sql("SELECT result FROM LoginLogs WHERE login_attempt_value = 'md5user@example.com' AND remarks = 'Incorrect Password'"));
+
+            await AddUser("lockeduser", locked: true);
+            var locked = await client.PostAsJsonAsync("api/v1/AccountManagement/authenticate", new { username = "lockeduser", password = "Admin@123" });
+            Assert.Equal(HttpStatusCode.BadRequest, locked.StatusCode);
+        }
+
+        [Fact]
+        public async Task Encryption_feature_puts_the_encrypted_master_key_in_the_token()
+        {
+            await AddUser("cryptuser", company: 5);
+            await _api.Sql("INSERT INTO Features (feature_name, feature_for, year, company_key) VALUES (1, 2, YEAR(NOW()), 5)");
+            var response = await _api.CreateClient().PostAsJsonAsync("api/v1/AccountManagement/authenticate", new { username = "cryptuser", password = "Admin@123" });
+            var token = new JwtSecurityTokenHandler().ReadJwtToken((string)(await Json(response))["token"]);
+            string key = token.Claims.First(c => c.Type == "EncryptionKey").Value;
+            Assert.True(Convert.FromBase64String(key).Length >= 32);
+            Assert.DoesNotContain("master", key);
+        }
+
+        [Fact]
+        public async Task Impersonate_signs_in_as_the_other_user()
+        {
+            int id = await AddUser("impersonated");
+            var client = await _api.SignIn();
+            var response = await client.PostAsJsonAsync("api/v1/AccountManagement/impersonate", new { impersonated_username = "impersonated", impersonated_password = "Admin@123", user_id = 1, user_email = ApiFixture.AdminEmail, companY_key = 1 });
+            Assert.Equal(id, (int)(await Json(response))["user_id"]);
+        }
+
+        [Fact]
+        public async Task Reset_password_mails_a_code_that_sets_a_new_password_once()
+        {
+            await AddUser("forgetful");
+            var client = _api.CreateClient();
+            await Json(await client.PostAsync("api/v1/AccountManagement/ResetPassword?email=forgetful@example.com", null));
+            string code = (string)await _api.Sql("SELECT code FROM Save_Codes WHERE email = 'forgetful@example.com'");
+            string log = File.ReadAllText(Path.Combine(ApiFixture.SrcDir, "data", "mail.log"));
+            Assert.Contains("To: forgetful@example.com", log);
+            Assert.Contains(code, log);
+
+            await Json(await client.PostAsync($"api/v1/AccountManagement/CreatePassword?code={code}&password=Fresh@123", null));
+            await _api.SignIn("forgetful", "Fresh@123");
+            var again = await client.PostAsync($"api/v1/AccountManagement/CreatePassword?code={code}&password=Other@123", null);
+            Assert.Equal(HttpStatusCode.BadRequest, again.StatusCode);
+
+            await _api.Sql("INSERT INTO Save_Codes (email, code, created_date) VALUES ('forgetful@example.com', 'STALECODE1', NOW() - INTERVAL 2 DAY)");
+            var stale = await client.PostAsync("api/v1/AccountManagement/CreatePassword?code=STALECODE1&password=Other@123", null);
+            Assert.Equal("Code is Expired", await stale.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
+        public async Task Users_are_listed_without_passwords()
+        {
+            var users = await Json(await (await _api.SignIn()).GetAsync("api/v1/AccountManagement"));
+            Assert.Contains(users, u => (string)u["user_email"] == ApiFixture.AdminEmail);
+            Assert.All(users, u => Assert.Equal(JTokenType.Null, u["user_password"].Type));
+        }
+
+        [Fact]
+        public async Task Roles_are_added_sorted_updated_and_deleted_within_the_tenant()
+        {
+            await _api.Sql("INSERT INTO Roles (name, precedence, tenant_id) VALUES ('T7 Owner', 1, 7)");
+            int owner = Convert.ToInt32(await _api.Sql("SELECT id FROM Roles WHERE name = 'T7 Owner'"));
+            await AddUser("t7owner", company: 7, role: owner);
+            var client = await _api.SignIn("t7owner", "Admin@123");
+
+            int added = (int)(await Json(await client.PostAsJsonAsync("api/v1/Role", new { name = "T7 Staff", precedence = 0 })))["id"];
+            var roles = await Json(await client.GetAsync("api/v1/Role"));
+            Assert.Equal(new[] { "T7 Owner", "T7 Staff" }, roles.Select(r => (string)r["name"]));
+            Assert.Equal(16L, await _api.Sql("SELECT COUNT(*) FROM Role_Permissions WHERE role_id = @r AND access_level = 'Self'", ("@r", added)));
+
+            await Json(await client.PutAsJsonAsync("api/v1/Role/Sort", new[] { new { id = added, precedence = 9 } }));
+            Assert.Equal("T7 Staff", (string)(await Json(await client.GetAsync("api/v1/Role")))[0]["name"]);
+
+            var role = (JObject)await Json(await client.GetAsync($"api/v1/Role/{added}"));
+            var departments = role["modules"].SelectMany(m => m["permissions"]).First(p => (int)p["permission_id"] == 6);
+            departments["access_level"] = "Custom";
+            departments["read"] = true;
+            departments["custom_department_ids"] = new JArray(1);
+            await Json(await client.PutAsync("api/v1/Role", new StringContent(role.ToString(), System.Text.Encoding.UTF8, "application/json")));
+            var custom = await Json(await client.GetAsync($"api/v1/Role/custom/{added}/6"));
+            Assert.Equal(1, (int)custom.Single()["entity_id"]);
+
+            int staff = await AddUser("t7staff", company: 7, role: added);
+            await Json(await client.PostAsync($"api/v1/Role/delete/{added}/{owner}", null));
+            Assert.Equal(owner, Convert.ToInt32(await _api.Sql("SELECT role_id FROM Users WHERE user_id = @u", ("@u", staff))));
+            Assert.Single(await Json(await client.GetAsync("api/v1/Role")));
+        }
+
+        // A 4x4 red PNG, as a client sends photos.
+        private const string Png = "iVBORw0KGgoAAAANSUhEUgAAAAQAAAAECAIAAAAmkwkpAAAAEElEQVR42mP4z8AARwzEcQCukw/xOF6MEQAAAABJRU5ErkJggg==";
+
+        [Fact]
+        public async Task Company_update_saves_photos_that_details_return_as_base64()
+        {
+            var client = await _api.SignIn();
+            var photo = new { content = Png, ext = "image/png" };
+            await Json(await client.PutAsJsonAsync("api/v1/Company/UpdateCompany", new { company_name = "Example Company", timezone_id = 1, date_time_format = "MM-DD-YYYY h:mm A", photos = new[] { photo }, video_thumbnail_path = photo }));
+            var details = await Json(await client.GetAsync("api/v1/Company/GetCompaniesDetails"));
+            Assert.StartsWith("image/png;base64,iVBOR", (string)details["imageadd"].Single());
+            Assert.StartsWith("image/png;base64,", (string)details["thumbnail"]);
+            Assert.Equal("Etc/UTC", (string)details["timezones"][0]["timezone_value"]);
+        }
+
+        [Fact]
+        public async Task Profile_is_read_updated_with_a_photo_and_the_password_changed()
+        {
+            await AddUser("profiled");
+            await _api.Sql("INSERT INTO User_Departments (uid, depid) SELECT user_id, 1 FROM Users WHERE user_name = 'profiled'");
+            var client = await _api.SignIn("profiled", "Admin@123");
+            var profile = await Json(await client.GetAsync("api/v1/UserProfile/GetUserProfileData"));
+            Assert.Equal("Administration", (string)profile["departments"]);
+            Assert.Equal("Head Office", (string)profile["location"]);
+
+            var updated = await client.PutAsJsonAsync("api/v1/UserProfile/UpdateUserProfileData", new { personal_full_name = "Pro Filed", Content = Png, ext = "png" });
+            Assert.Equal("INFORMATION UPDATED SUCCESSFULLY", await updated.Content.ReadAsStringAsync());
+            Assert.Equal("Pro Filed", await _api.Sql("SELECT new_personal_full_name FROM Log_Update_User_Profile WHERE created_by = (SELECT user_id FROM Users WHERE user_name = 'profiled')"));
+            string photo = (string)await _api.Sql("SELECT user_photo FROM Users WHERE user_name = 'profiled'");
+            Assert.Equal(Convert.FromBase64String(Png), await client.GetByteArrayAsync($"api/v1/UserProfile/GetUserImage/{photo}"));
+            var fallback = await client.GetByteArrayAsync("api/v1/UserProfile/GetUserImage/missing.png");
+            Assert.Equal(File.ReadAllBytes(Path.Combine(ApiFixture.SrcDir, "data/users/UserDefaultImage/default.png")), fallback);
+
+            var wrong = await client.PostAsync("api/v1/UserProfile/UpdateUserPassword?oldPassword=nope&newPassword=Next@123", null);
+            Assert.Equal(HttpStatusCode.BadRequest, wrong.StatusCode);
+            await Json(await client.PostAsync("api/v1/UserProfile/UpdateUserPassword?oldPassword=Admin@123&newPassword=Next@123", null));
+            await _api.SignIn("profiled", "Next@123");
+        }
+
+        [Fact]
+        public async Task Unhandled_error_answers_500_with_error_details_and_is_logged()
+        {
+            await AddUser("nocompany", company: 404);
+            var response = await (await _api.SignIn("nocompany", "Admin@123")).GetAsync("api/v1/Company/GetCompaniesDetails");
+            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+            var error = JObject.Parse(await response.Content.ReadAsStringAsync());
+            Assert.Equal("Internal Server Error.", (string)error["Message"]);
+            Assert.Contains("NullReferenceException", (string)error["Error"]);
+            string log = Path.Combine(ApiFixture.SrcDir, "wwwroot/ExceptionDetailsFile", "ErrorLog_" + DateTime.Today.ToString("dd-MM-yy") + ".txt");
+            Assert.Contains("GetCompaniesDetails", File.ReadAllText(log));
         }
     }
 }

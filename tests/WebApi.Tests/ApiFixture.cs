@@ -2,6 +2,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
 using MySqlConnector;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -26,12 +27,13 @@ namespace WebApi.Tests
                 conn.Open();
                 new MySqlCommand($"DROP DATABASE IF EXISTS `{Database}`", conn).ExecuteNonQuery();
             }
+            StartServer();
         }
 
         protected override void ConfigureWebHost(IWebHostBuilder builder)
         {
             builder.UseContentRoot(SrcDir);
-            builder.UseSetting("ConnectionStrings:DefaultConnection", ConnectionString);
+            builder.ConfigureAppConfiguration(config => config.AddInMemoryCollection(new Dictionary<string, string> { ["ConnectionStrings:DefaultConnection"] = ConnectionString }));
         }
 
         private static string FindSrc()
@@ -55,12 +57,13 @@ namespace WebApi.Tests
         }
 
         // Runs SQL on the test database to set up or read back rows; values go as parameters.
+        // Columns left out take their type's default, as in the seed.
         public async Task<object> Sql(string sql, params (string name, object value)[] parameters)
         {
             using (var conn = new MySqlConnection(ConnectionString))
             {
                 await conn.OpenAsync();
-                var cmd = new MySqlCommand(sql, conn);
+                var cmd = new MySqlCommand("SET SESSION sql_mode = 'NO_ENGINE_SUBSTITUTION'; " + sql, conn);
                 foreach (var (name, value) in parameters)
                 {
                     cmd.Parameters.AddWithValue(name, value);
