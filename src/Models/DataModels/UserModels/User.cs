@@ -53,5 +53,9 @@ namespace WebApi.Models.DataModels.UserModels
         public int? flex_time_request_workflow_id { get; set; }
         public int? over_time_request_workflow_id { get; set; }
         public int? evaluation_workflow_id { get; set; }
+        public int user_probation { get; set; }
+        public string recurrent_eve { get; set; }
+        public bool in_probation { get; set; }
+        public bool eva_after_probation { get; set; }
     }
 }
