@@ -77,7 +77,7 @@ namespace WebApi.Areas
                 return Ok(deps);
             }
 
-            if (action.ToString().ToLower() == "cutom")
+            if (action.ToString().ToLower() == "custom")
             {
                 var deps = _context.Departments.
                      Join(_context.Role_Custom_Permissions, etr => etr.department_id, ud => ud.entity_id, (etr, ud) => new { etr, ud })

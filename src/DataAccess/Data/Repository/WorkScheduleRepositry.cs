@@ -22,7 +22,7 @@ namespace WebApi.DataAccess.Data.Repository
 
         public object GetUserWorkScheduleData(string _location, string _departments, string _users, string _user_status)
         {
-            throw new NotImplementedException();
+            return UsersFilter.WorkScheduleData(_db, _activeUser.company_key, _location, _departments, _users, _user_status);
         }
     }
 }
