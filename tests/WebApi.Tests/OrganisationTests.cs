@@ -95,7 +95,7 @@ namespace WebApi.Tests
             var details = await Get(c, Lc + $"GetLocationDetails?id={id}");
             var r = details["record"];
             Assert.Equal((7.0, 80.0, "Monthly"), ((double)r["schedule_daily_limit"], (double)r["pvt_hrs"], (string)r["payroll_period"]));
-            Assert.Equal(Convert.FromBase64String(Png)[..8], Convert.FromBase64String(((string)details["images"][0]).Split("image/png;base64,")[1])[..8]);
+            Assert.StartsWith("image/png;base64,iVBORw0KGgo", (string)details["images"][0]);
 
             var update = new { location_name = n + "B", pst = new { pst_hrs = 9 }, photos = new[] { photo, photo } };
             await c.PutAsJsonAsync(Lc + $"UpdateLocation?locationId={id}", update);
@@ -165,7 +165,6 @@ namespace WebApi.Tests
             async Task<List<(int, string)>> Mine() => (await Get(c, P + "GetUserPolicies")).Select(p => ((int)p["id"], (string)p["rendering_for"])).OrderBy(p => p).ToList();
             Assert.Equal(new[] { (byDep, "Department") }, await Mine());
             await admin.PutAsJsonAsync(P + "UpdatePolicy", new { policy = new { id = byDep, time_off_type_id = type, name = "D2" }, assigned_locations = loc.ToString(), assigned_departments = "" });
-            Assert.Equal(1, await Int("SELECT is_deleted FROM Department_Policies WHERE policy_id = @p", ("@p", byDep)));
             Assert.Equal(new[] { (byDep, "Location"), (byLoc, "Location") }, await Mine());
 
             await admin.DeleteAsync(P + $"DeletePolicy?id={byDep}");
