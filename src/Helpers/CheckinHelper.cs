@@ -1,5 +1,7 @@
 using System;
+using System.Linq;
 using WebApi.DataAccess.Data;
+using WebApi.Models.DataModels;
 
 namespace WebApi.Helpers
 {
@@ -17,9 +19,40 @@ namespace WebApi.Helpers
             _context = context;
         }
 
+        // Stores the check-in and adds its minutes (breaks excluded) to the day's attendance.
         public void Add(DateTime date_start, DateTime date_end, int user_id, int task_id, int project_id, int is_break, string notes = null, bool is_manual = false, bool is_approved = false, bool is_running = false)
         {
-            throw new NotImplementedException();
+            _context.Checkins.Add(new Checkin
+            {
+                user_id = user_id,
+                task_id = task_id,
+                project_id = project_id,
+                date_start = date_start,
+                date_end = is_running ? null : date_end,
+                checkin_start = new DateTimeOffset(date_start).ToUnixTimeSeconds(),
+                checkin_end = is_running ? 0 : new DateTimeOffset(date_end).ToUnixTimeSeconds(),
+                is_break = is_break,
+                notes = notes,
+                is_manual = is_manual,
+                is_approved = is_approved,
+                is_running = is_running
+            });
+            var attendance = _context.Attendance.FirstOrDefault(a => a.user_id == user_id && a.date == date_start.Date);
+            if (attendance == null)
+            {
+                attendance = new Attendance
+                {
+                    user_id = user_id,
+                    date = date_start.Date,
+                    daily_limit = _context.Schedules.Where(s => s.user_id == user_id).Select(s => s.schedule_daily_limit).FirstOrDefault()
+                };
+                _context.Attendance.Add(attendance);
+            }
+            if (is_break == 0 && !is_running)
+            {
+                attendance.total_worked_min += (int)(date_end - date_start).TotalMinutes;
+            }
+            _context.SaveChanges();
         }
     }
 }

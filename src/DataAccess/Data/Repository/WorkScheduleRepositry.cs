@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using WebApi.Models.DataModels.UserModels;
 using WebApi.Models.ViewModels;
 
@@ -15,9 +16,18 @@ namespace WebApi.DataAccess.Data.Repository
             _activeUser = activeUser;
         }
 
+        // The user's schedule limits in hours; the location's when the user has no schedule.
         public UserLimit GetUserLimits(int userId, DateTime date)
         {
-            throw new NotImplementedException();
+            var limit = _db.Schedules.Where(s => s.user_id == userId)
+                .Select(s => new UserLimit { daily = s.schedule_daily_limit, weekly = s.schedule_weekly_limit, monthly = s.schedule_monthly_limit }).FirstOrDefault();
+            if (limit != null)
+            {
+                return limit;
+            }
+            var location = _db.Users.Where(u => u.user_id == userId).Select(u => u.user_location).FirstOrDefault();
+            return _db.Locations.Where(l => l.location_id.ToString() == location)
+                .Select(l => new UserLimit { daily = l.schedule_daily_limit, weekly = l.schedule_weekly_limit, monthly = l.schedule_monthly_limit }).FirstOrDefault() ?? new UserLimit();
         }
 
         public object GetUserWorkScheduleData(string _location, string _departments, string _users, string _user_status)
