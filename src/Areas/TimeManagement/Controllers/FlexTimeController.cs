@@ -413,7 +413,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
                     {
                         double target_time = _workScheduleRepository.GetUserLimits( FlexTimeRequests.user_id , FlexTimeRequests.date.Date).daily * 60;
                         if(attendance.total_worked_min > target_time){
-                            _flexTimeRepository.SubtractOverTimefromAttandance(FlexTimeRequests.date, FlexTimeRequests.date, FlexTimeRequests.user_id.ToString(), target_time);
+                            _flexTimeRepository.SubtractOverTimefromAttandance(FlexTimeRequests.date, FlexTimeRequests.date, FlexTimeRequests.user_id.ToString(), target_time / 60);
                         } else if (FlexTimeRequests.type == FlexTimeType.ExtendedShift)
                         {
                             if(attendance.total_worked_min < (target_time-1)){
@@ -596,7 +596,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
                                 {
                                     double target_time = _workScheduleRepository.GetUserLimits( FlexTimeRequests.user_id , FlexTimeRequests.date.Date).daily * 60;
                                     if(attendance.total_worked_min > target_time){
-                                        _flexTimeRepository.SubtractOverTimefromAttandance(FlexTimeRequests.date, FlexTimeRequests.date, FlexTimeRequests.user_id.ToString(), target_time);
+                                        _flexTimeRepository.SubtractOverTimefromAttandance(FlexTimeRequests.date, FlexTimeRequests.date, FlexTimeRequests.user_id.ToString(), target_time / 60);
                                     } else if (FlexTimeRequests.type == FlexTimeType.ExtendedShift)
                                     {
                                         if(attendance.total_worked_min < (target_time-1)){
@@ -737,11 +737,11 @@ namespace WebApi.Areas.TimeManagement.Controllers
             _context.Entry(flexTimeRequest).State = EntityState.Modified;
             _context.SaveChanges();
             double target_tiime = _workScheduleRepository.GetUserLimits(flexTimeRequest.user_id, flexTimeRequest.date.Date).daily * 60;
-            _flexTimeRepository.SubtractOverTimefromAttandance(flexTimeRequest.date,flexTimeRequest.date,flexTimeRequest.user_id.ToString(), target_tiime);
+            _flexTimeRepository.SubtractOverTimefromAttandance(flexTimeRequest.date,flexTimeRequest.date,flexTimeRequest.user_id.ToString(), target_tiime / 60);
             var makeups = _context.Flex_Time_Request_Makeup_Compensations.Where(x => x.flex_time_request_id == flexTimeRequest.id).ToList();
             foreach (var makeup in makeups){
                 target_tiime = _workScheduleRepository.GetUserLimits(flexTimeRequest.user_id,makeup.date.Date).daily * 60;
-                _flexTimeRepository.SubtractOverTimefromAttandance(makeup.date,makeup.date,flexTimeRequest.user_id.ToString(), target_tiime);
+                _flexTimeRepository.SubtractOverTimefromAttandance(makeup.date,makeup.date,flexTimeRequest.user_id.ToString(), target_tiime / 60);
             }
             return Ok();
         }
