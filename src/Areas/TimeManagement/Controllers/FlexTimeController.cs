@@ -377,7 +377,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
                 double? _shcedule_daily_limit = (from x in _context.Schedules where x.user_id == FlexTimeRequests.user_id select x.schedule_daily_limit).FirstOrDefault();
                 var _attencdance =  _context.Attendance.Where(x => x.is_deleted!=true && x.user_id == FlexTimeRequests.user_id && x.date.Date == FlexTimeRequests.date.Date).FirstOrDefault();
                 if(_attencdance != null){
-                    double total_minutes_conversion = _attencdance.total_worked_min/60;
+                    double total_minutes_conversion = Convert.ToDouble(_attencdance.total_worked_min) / 60;
                     if (total_minutes_conversion > _shcedule_daily_limit)
 					{
 						_flexTimeRepository.SubtractOverTimefromAttandance(FlexTimeRequests.date, FlexTimeRequests.date, FlexTimeRequests.user_id.ToString(), Convert.ToDouble(_shcedule_daily_limit));
@@ -559,7 +559,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
 							var _attencdance = _context.Attendance.Where(x => x.is_deleted != true && x.user_id == FlexTimeRequests.user_id && x.date.Date == FlexTimeRequests.date.Date).FirstOrDefault();
 							if (_attencdance != null)
 							{
-								double total_minutes_conversion = _attencdance.total_worked_min / 60;
+								double total_minutes_conversion = Convert.ToDouble(_attencdance.total_worked_min) / 60;
 								if (total_minutes_conversion > _shcedule_daily_limit)
 								{
 									_flexTimeRepository.SubtractOverTimefromAttandance(FlexTimeRequests.date, FlexTimeRequests.date, FlexTimeRequests.user_id.ToString(), Convert.ToDouble(_shcedule_daily_limit));
