@@ -200,7 +200,7 @@ namespace WebApi.Tests
             await Ok(Ot(_r, up, 2));
             await Ot(_r, down, 2);
             Assert.Contains("Already", await Text(Ot(_r, up, 1)));
-            var pending = (await Json(_l, "api/v1/OverTime/PendingAtManagement?pageSize=100"))["data"];
+            var pending = (await Json(_l, "api/v1/OverTime/PendingAtManagement?_departments=1&_location=1&_users=" + _req))["data"];
             Assert.Contains(pending, p => (DateTime)p["date"] == up && (int)p["minutes"] == 120 && (int)p["user_id"] == _req);
             await Decide(_l, "Over", _lead, up, "Approved");
             await Decide(_h, "Over", _head, up, "Approved");

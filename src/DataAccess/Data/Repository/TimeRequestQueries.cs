@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using WebApi.Models.DataModels.UserModels;
 
@@ -33,9 +34,9 @@ namespace WebApi.DataAccess.Data.Repository
             return users;
         }
 
-        private static int[] Ids(string list)
+        private static List<int> Ids(string list)
         {
-            return list.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(s => int.Parse(s.Trim())).ToArray();
+            return list.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(s => int.Parse(s.Trim())).ToList();
         }
 
         // Lowers each day's worked minutes in the range to the given minutes.
