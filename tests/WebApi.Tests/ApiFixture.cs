@@ -22,8 +22,6 @@ namespace WebApi.Tests
         {
             Directory.SetCurrentDirectory(SrcDir);
             Environment.SetEnvironmentVariable("ASPNETCORE_TEST_CONTENTROOT_WEBAPI", SrcDir);
-            // appsettings.json outranks UseSetting below; the environment outranks appsettings.json.
-            Environment.SetEnvironmentVariable("ConnectionStrings__DefaultConnection", ConnectionString);
             using (var conn = new MySqlConnection(ConnectionString.Replace($"Database={Database};", "")))
             {
                 conn.Open();
