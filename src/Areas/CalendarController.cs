@@ -62,7 +62,7 @@ namespace WebApi.Areas
         [HttpGet("LocationDepartments")]
         public async Task<IActionResult> GetLocationDepartments()
         {
-            var list = await _context.Locations
+            var list = (await _context.Locations.ToListAsync())
                     .Select(s => new
                     {
                         title = s.location_name,
@@ -75,7 +75,7 @@ namespace WebApi.Areas
                                     value = d.department_id,
                                     key = "c " + d.department_id.ToString()
                                 }).ToList()
-                    }).ToListAsync();
+                    }).ToList();
 
             return new JsonResult(list);
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using WebApi.Models.DataModels.UserModels;
 
@@ -18,12 +19,45 @@ namespace WebApi.DataAccess.Data.Repository
 
         public object GetUserNotifications(int pageNo, int pageSize, string readUnread, DateTime? _date_from, DateTime? _date_to)
         {
-            throw new NotImplementedException();
+            var mine = _db.User_Notifications.Where(n => n.user_id == _activeUser.UserId);
+            var query = mine;
+            if (string.Equals(readUnread, "read", StringComparison.OrdinalIgnoreCase))
+            {
+                query = query.Where(n => n.is_read);
+            }
+            else if (string.Equals(readUnread, "unread", StringComparison.OrdinalIgnoreCase))
+            {
+                query = query.Where(n => !n.is_read);
+            }
+            if (_date_from != null)
+            {
+                var from = _date_from.Value.Date;
+                query = query.Where(n => n.date >= from);
+            }
+            if (_date_to != null)
+            {
+                var to = _date_to.Value.Date.AddDays(1);
+                query = query.Where(n => n.date < to);
+            }
+            return new
+            {
+                total_records = query.Count(),
+                unread_count = mine.Count(n => !n.is_read),
+                notifications = query.OrderByDescending(n => n.date).ThenByDescending(n => n.id).Skip((pageNo - 1) * pageSize).Take(pageSize)
+                    .Select(n => new { n.id, n.type, n.subject, n.description, n.date, n.is_read, n.created_by, n.created_date }).ToList()
+            };
         }
 
+        // One row per matched user; with flag false the rows are left for the caller's SaveChanges.
         public bool AddUsersNotification(string locations, string departments, string users, string user_status, DateTime? date, string type, string subject, string description, bool flag)
         {
-            throw new NotImplementedException();
+            var userIds = RepositoryScope.Users(_db, _activeUser.company_key, locations, departments, users, user_status).Select(u => u.user_id).ToList();
+            _db.User_Notifications.AddRange(userIds.Select(id => new User_Notification { user_id = id, type = type, subject = subject, description = description, date = date }));
+            if (flag)
+            {
+                _db.SaveChanges();
+            }
+            return userIds.Count > 0;
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using WebApi.Models.DataModels;
 using WebApi.Models.ViewModels;
@@ -20,7 +21,7 @@ namespace WebApi.DataAccess.Data.Repository
 
         public List<CalendarEvent_DTO> GetUserHolidays(int userId, DateTime startDate, DateTime endDate)
         {
-            throw new NotImplementedException();
+            return RepositoryScope.Holidays(_db, new List<int> { userId }, startDate, endDate).GetValueOrDefault(userId, new List<Calendar_Event>()).Select(RepositoryScope.ToDto).ToList();
         }
 
         public List<Get_Payroll_Listing_Temp> GetPayroll(int userId, string _location, string _departments, string _users, string payroll_period, string _payroll_types, string _user_status, string _date_from, string _date_to, string _user_type)
