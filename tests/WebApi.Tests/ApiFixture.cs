@@ -2,6 +2,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
 using MySqlConnector;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -32,6 +33,7 @@ namespace WebApi.Tests
         {
             builder.UseContentRoot(SrcDir);
             builder.UseSetting("ConnectionStrings:DefaultConnection", ConnectionString);
+            builder.ConfigureAppConfiguration(c => c.AddInMemoryCollection(new Dictionary<string, string> { ["ConnectionStrings:DefaultConnection"] = ConnectionString }));
         }
 
         private static string FindSrc()
