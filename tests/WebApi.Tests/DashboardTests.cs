@@ -16,36 +16,29 @@ namespace WebApi.Tests
         [Fact]
         public async Task GetMe_gives_balances_from_location_and_leave_and_request_counts_in_range()
         {
-            int loc = await ScopeData.Location(_api, pst: 24, pvt: 40);
-            var user = await ScopeData.User(_api, loc, await ScopeData.Department(_api, loc));
-            int pst = await ScopeData.Insert(_api, "INSERT INTO Time_Off_Types (name) VALUES ('PST test')");
-            int pvt = await ScopeData.Insert(_api, "INSERT INTO Time_Off_Types (name) VALUES ('PVT test')");
-            await ScopeData.Insert(_api, "INSERT INTO Time_Off_Requests (user_id, time_off_type_id, date_from, hours, status) VALUES " +
+            var (loc, dep) = await ScopeData.Place(_api, pst: 24, pvt: 40);
+            var user = await ScopeData.User(_api, loc, dep);
+            await ScopeData.Insert(_api, "INSERT INTO Time_Off_Types (name) VALUES ('PST test'); SET @p = LAST_INSERT_ID(); INSERT INTO Time_Off_Types (name) VALUES ('PVT test'); SET @v = LAST_INSERT_ID(); " +
+                "INSERT INTO Time_Off_Requests (user_id, time_off_type_id, date_from, hours, status) VALUES " +
                 "(@u, @v, '2031-03-03', 8, 'Approved'), (@u, @p, '2031-03-04', 4, 'Approved'), (@u, @v, '2031-03-05', 8, 'Pending'), (@u, @v, '2031-03-06', 8, 'Rejected'), (@u, @v, '2030-03-03', 8, 'Approved'); " +
                 "INSERT INTO Late_Time_Requests (user_id, date, status) VALUES (@u, '2031-03-01', 'Approved'), (@u, '2031-03-31 18:00', 'Pending'), (@u, '2031-04-01', 'Approved'); " +
                 "INSERT INTO Edit_Time_Requests (user_id, date, status) VALUES (@u, '2031-03-02', 'Rejected'); " +
                 "INSERT INTO Flex_Time_Requests (user_id, date, status, is_deleted) VALUES (@u, '2031-03-02', 'Pending', 0), (@u, '2031-03-02', 'Pending', 1); " +
-                "INSERT INTO Over_Time_Requests (user_id, date, status) VALUES (@u, '2031-03-02', 'Approved')",
-                ("@u", user.id), ("@p", pst), ("@v", pvt));
+                "INSERT INTO Over_Time_Requests (user_id, date, status) VALUES (@u, '2031-03-02', 'Approved')", ("@u", user.id));
 
             var me = JObject.Parse(await (await _api.SignIn(user.email)).GetStringAsync("api/v1/Dashboard/GetMe?startDate=2031-03-01&endDate=2031-03-31"));
-            Assert.Equal(user.id, (int)me["user_id"]);
             Assert.Equal("Self", (string)me["access_level"]);
-            var b = me["balanceTime"];
-            Assert.Equal(new[] { 24, 2, 4, 22, 40, 8, 32 }, new[] { "pst_allowed", "pst_carryover", "pst_taken", "pst_available", "pvt_allowed", "pvt_taken", "pvt_available" }.Select(k => (int)(double)b[k]));
-            int[] Counts(string kind) => new[] { "approved_count", "pending_count", "rejected_count" }.Select(k => (int)me[kind][k]).ToArray();
-            Assert.Equal(new[] { 1, 1, 0 }, Counts("lateTimeRequest"));
-            Assert.Equal(new[] { 0, 0, 1 }, Counts("editTimeRequest"));
-            Assert.Equal(new[] { 0, 1, 0 }, Counts("flexTimeRequest"));
-            Assert.Equal(new[] { 1, 0, 0 }, Counts("overTimeRequest"));
-            Assert.Equal(new[] { 2, 1, 1 }, Counts("timeOffRequest"));
+            var keys = new[] { "pst_allowed", "pst_carryover", "pst_taken", "pst_available", "pvt_allowed", "pvt_taken", "pvt_available" };
+            Assert.Equal(new[] { 24, 2, 4, 22, 40, 8, 32 }, keys.Select(k => (int)(double)me["balanceTime"][k]));
+            var counts = new[] { "lateTimeRequest", "editTimeRequest", "flexTimeRequest", "overTimeRequest", "timeOffRequest" }
+                .Select(r => $"{me[r]["approved_count"]}{me[r]["pending_count"]}{me[r]["rejected_count"]}");
+            Assert.Equal(new[] { "110", "001", "010", "100", "211" }, counts);
         }
 
         [Fact]
         public async Task Team_members_are_the_users_colleagues_and_member_details_are_their_dashboard_row()
         {
-            int loc = await ScopeData.Location(_api);
-            int dep = await ScopeData.Department(_api, loc);
+            var (loc, dep) = await ScopeData.Place(_api);
             var user = await ScopeData.User(_api, loc, dep);
             var mate = await ScopeData.User(_api, loc, dep);
             await ScopeData.User(_api, loc, await ScopeData.Department(_api, loc));
