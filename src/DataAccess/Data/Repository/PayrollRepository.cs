@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using WebApi.Models.DataModels;
 using WebApi.Models.ViewModels;
@@ -25,17 +26,321 @@ namespace WebApi.DataAccess.Data.Repository
 
         public List<Get_Payroll_Listing_Temp> GetPayroll(int userId, string _location, string _departments, string _users, string payroll_period, string _payroll_types, string _user_status, string _date_from, string _date_to, string _user_type)
         {
-            throw new NotImplementedException();
+            DateTime from = DateTime.Parse(_date_from).Date, to = DateTime.Parse(_date_to).Date;
+            var periods = new List<(DateTime start, DateTime end)>();
+            for (var m = new DateTime(from.Year, from.Month, 1); m <= to; m = m.AddMonths(1))
+            {
+                var last = m.AddMonths(1).AddDays(-1);
+                if (payroll_period == "Twice A Month")
+                {
+                    periods.Add((m, m.AddDays(14)));
+                    periods.Add((m.AddDays(15), last));
+                }
+                else
+                {
+                    periods.Add((m, last));
+                }
+            }
+            periods = periods.Where(p => p.end >= from && p.start <= to).ToList();
+            var users = PayrollUsers(_location, _departments, _users, payroll_period, _payroll_types, _user_status, _user_type);
+            var result = new List<Get_Payroll_Listing_Temp>();
+            if (periods.Count == 0 || users.Count == 0)
+            {
+                return result;
+            }
+
+            var ids = users.Select(u => u.user.user_id).ToList();
+            DateTime rs = periods[0].start.AddMonths(-2), re = periods[^1].end;
+            var attendance = _db.Attendance.Where(a => ids.Contains(a.user_id) && a.date >= rs && a.date <= re).ToList();
+            var overTime = _db.Over_Time_Requests.Where(o => ids.Contains(o.user_id) && o.status == "Approved" && o.date >= rs && o.date <= re).ToList();
+            var timeOff = _db.Time_Off_Requests.Where(t => ids.Contains(t.user_id) && t.status == "Approved" && t.date_from <= re && t.date_to >= rs).ToList();
+            var offTypes = _db.Time_Off_Types.ToDictionary(t => t.id, t => (t.name ?? "").ToLower());
+            var events = _db.Calendar_Events.Where(e => e.start_date <= re && e.end_date >= rs).ToList()
+                .Where(e => (e.type ?? "").ToLower().Contains("holiday")).ToList();
+            var eventIds = events.Select(e => e.id).ToList();
+            var applies = _db.Calendar_Event_Apply.Where(a => eventIds.Contains(a.calendar_event_id)).ToList();
+            var byLocation = _db.Calendar_Event_ByLocation.Where(a => eventIds.Contains(a.calendar_event_id)).ToList();
+            var drafts = _db.Payroll_Draft.Where(d => ids.Contains(d.user_id) && d.start_date >= rs).ToList();
+            var reminders = _db.Payroll_Reminders.Where(r => ids.Contains(r.user_id) && r.date >= rs).ToList();
+            var locks = _db.Payroll_Lock.Where(l => ids.Contains(l.user_id) && !l.is_voided && l.date_to < re).ToList();
+            var pending = _db.Flex_Time_Requests.Where(r => r.status == "Pending" && ids.Contains(r.user_id)).Select(r => new { r.user_id, r.date }).ToList()
+                .Concat(_db.Over_Time_Requests.Where(r => r.status == "Pending" && ids.Contains(r.user_id)).Select(r => new { r.user_id, r.date }).ToList())
+                .Concat(_db.Time_Off_Requests.Where(r => r.status == "Pending" && ids.Contains(r.user_id)).Select(r => new { r.user_id, date = r.date_from }).ToList())
+                .Concat(_db.Edit_Time_Requests.Where(r => r.status == "Pending" && ids.Contains(r.user_id)).Select(r => new { r.user_id, r.date }).ToList())
+                .Concat(_db.Late_Time_Requests.Where(r => r.status == "Pending" && ids.Contains(r.user_id)).Select(r => new { r.user_id, r.date }).ToList()).ToList();
+
+            foreach (var pu in users)
+            {
+                var u = pu.user;
+                bool isFixed = pu.type == "Fixed Rate";
+                double daily = pu.schedule?.schedule_daily_limit > 0 ? pu.schedule.schedule_daily_limit : pu.location?.schedule_daily_limit ?? 0;
+                string week = pu.location?.payroll_weekly_schedule;
+                var worked = attendance.Where(a => a.user_id == u.user_id).GroupBy(a => a.date.Date).ToDictionary(g => g.Key, g => g.Sum(a => a.total_worked_min) / 60.0);
+                var myEvents = events.Where(e => Applies(e.id, u, pu.departmentIds, applies, byLocation)).ToList();
+                var myOff = timeOff.Where(t => t.user_id == u.user_id).ToList();
+                var myOT = overTime.Where(o => o.user_id == u.user_id).ToList();
+                bool IsHoliday(DateTime d) => myEvents.Any(e => e.start_date.Date <= d && e.end_date.Date >= d);
+                bool IsWorkday(DateTime d) => IsScheduledDay(d, week) && !IsHoliday(d);
+                double Regular(DateTime a, DateTime b, bool workdays) => Days(a, b).Where(d => !workdays || IsWorkday(d))
+                    .Sum(d => Math.Min(worked.GetValueOrDefault(d), daily));
+
+                foreach (var (ps, pe) in periods)
+                {
+                    var days = Days(ps, pe);
+                    var row = new Get_Payroll_Listing_Temp
+                    {
+                        user_id = u.user_id,
+                        user_name = u.user_name,
+                        user_position = u.user_position,
+                        user_category = u.user_category,
+                        user_type = u.user_type,
+                        department_names = pu.departments,
+                        periodStartDate = ps,
+                        periodEndDate = pe,
+                        payroll_period = payroll_period,
+                        payroll_type = pu.type,
+                        payroll_currency = pu.payroll?.payroll_currency ?? pu.location?.payroll_currency,
+                        regular_payrate = isFixed ? pu.payroll?.total_salary ?? 0 : pu.payroll?.payroll_rate ?? 0,
+                        monthly_salary = pu.payroll?.total_salary ?? 0,
+                        allowance = (pu.payroll?.payroll_allownce ?? 0) / (payroll_period == "Twice A Month" ? 2.0 : 1.0),
+                        payperiod_working_hours = days.Count(d => IsScheduledDay(d, week)) * daily,
+                        total_working_hours = Regular(ps, pe, isFixed),
+                        fixed_user_regular_overtime = isFixed ? Regular(ps, pe, false) - Regular(ps, pe, true) : 0,
+                        payperiod_overtime_hours = myOT.Where(o => o.date.Date >= ps && o.date.Date <= pe).Sum(o => o.minutes) / 60.0,
+                        last_week_overtime_hours = myOT.Where(o => o.date.Date >= ps.AddDays(-7) && o.date.Date < ps).Sum(o => o.minutes) / 60.0,
+                        holiday_hrs = days.Count(d => IsScheduledDay(d, week) && myEvents.Any(e => e.is_paid && e.start_date.Date <= d && e.end_date.Date >= d)) * daily,
+                        pending_requests_count = pending.Count(r => r.user_id == u.user_id && r.date.Date >= ps && r.date.Date <= pe),
+                        reminder_notes = string.Join("; ", reminders.Where(r => r.user_id == u.user_id && r.date.Date >= ps && r.date.Date <= pe).Select(r => r.notes))
+                    };
+                    row.overtime_payrate = row.regular_payrate * (pu.location?.overtime_payrate > 0 ? pu.location.overtime_payrate : 1);
+
+                    var myLocks = locks.Where(l => l.user_id == u.user_id && l.date_to.Date < ps).ToList();
+                    if (myLocks.Count > 0)
+                    {
+                        var lastLockTime = myLocks.Max(l => l.created_date);
+                        row.previous_payroll_overtime_hours = myOT.Where(o => o.date.Date < ps && (o.modified_date ?? o.created_date) > lastLockTime
+                            && myLocks.Any(l => o.date.Date >= l.date_from.Date && o.date.Date <= l.date_to.Date)).Sum(o => o.minutes) / 60.0;
+                        var previous = myLocks.FirstOrDefault(l => l.date_to.Date == ps.AddDays(-1));
+                        if (previous != null)
+                        {
+                            row.previous_payroll_standby_hours = Math.Max(0, Regular(previous.date_from.Date, previous.date_to.Date, previous.payroll_type == "Fixed Rate") - previous.regular_hours);
+                        }
+                    }
+
+                    var leaveDays = new HashSet<DateTime>();
+                    foreach (var t in myOff)
+                    {
+                        var span = Days(t.date_from.Date, t.date_to.Date);
+                        var inPeriod = span.Where(d => d >= ps && d <= pe).ToList();
+                        leaveDays.UnionWith(inPeriod);
+                        double hours = span.Count == 0 ? 0 : t.hours * inPeriod.Count / span.Count;
+                        string name = offTypes.GetValueOrDefault(t.time_off_type_id, "");
+                        if (name.Contains("unpaid")) row.unpaid_leaves_hrs += hours;
+                        else if (name.Contains("pvt") || name.Contains("vacation")) row.pvt_leaves_hrs += hours;
+                        else if (name.Contains("pst") || name.Contains("sick")) row.pst_leaves_hrs += hours;
+                        else if (name.Contains("maternity")) row.maternity_leaves_hrs += hours;
+                        else if (name.Contains("paternity")) row.paternity_leaves_hrs += hours;
+                        else if (name.Contains("marriage")) row.marriage_leaves_hrs += hours;
+                        else if (name.Contains("exempt")) row.exempt_leaves_hrs += hours;
+                    }
+
+                    foreach (var d in days.Where(d => d < DateTime.Today && IsWorkday(d) && !leaveDays.Contains(d)))
+                    {
+                        double hours = worked.GetValueOrDefault(d);
+                        if (hours == 0) row.absent_hrs += daily;
+                        else if (hours < daily) row.partial_hrs += daily - hours;
+                    }
+
+                    var draft = drafts.LastOrDefault(x => x.user_id == u.user_id && x.start_date.Date == ps && x.end_date.Date == pe);
+                    if (draft != null)
+                    {
+                        row.bonus_adj = draft.bonus_adjust;
+                        row.bonus_adj_notes = draft.adjust_note;
+                        row.reimbursements_amount = draft.reimbursement_amount;
+                        row.reimbursements_notes = draft.reimbursement_note;
+                    }
+                    result.Add(row);
+                }
+            }
+            return result.OrderBy(r => r.periodStartDate).ThenBy(r => r.user_name).ToList();
         }
 
         public List<Get_Payroll_History> GetHistory(int userId, string _location, string _departments, string _users, string payroll_period, string _payroll_types, string _user_status, string _date_from, string _date_to, string _user_type)
         {
-            throw new NotImplementedException();
+            DateTime from = DateTime.Parse(_date_from).Date, to = DateTime.Parse(_date_to).Date.AddDays(1);
+            var users = FilterUsers(_location, _departments, _users, _user_status, _user_type).ToDictionary(u => u.user.user_id);
+            var ids = users.Keys.ToList();
+            var types = Words(_payroll_types);
+            return _db.Payroll_Lock.Where(l => ids.Contains(l.user_id) && l.payroll_period == payroll_period && l.date_from < to && l.date_to >= from)
+                .OrderBy(l => l.date_from).ThenBy(l => l.id).ToList()
+                .Where(l => types.Count == 0 || types.Contains(l.payroll_type))
+                .Select(l => new Get_Payroll_History
+                {
+                    id = l.id,
+                    user_id = l.user_id,
+                    user_name = users[l.user_id].user.user_name,
+                    user_position = l.user_position,
+                    user_category = l.user_category,
+                    user_type = users[l.user_id].user.user_type,
+                    department_names = users[l.user_id].departments,
+                    periodStartDate = l.date_from,
+                    periodEndDate = l.date_to,
+                    payroll_period = l.payroll_period,
+                    payroll_type = l.payroll_type,
+                    payroll_currency = l.payroll_currency,
+                    regular_hours = l.regular_hours,
+                    last_week_overtime_hours = l.last_week_overtime_hours,
+                    fixed_user_regular_overtime = l.fixed_user_regular_overtime,
+                    overtime_hours = l.overtime_hours,
+                    timeoff_hours = l.timeoff_hours,
+                    previous_payroll_overtime_hours = l.previous_payroll_overtime_hours,
+                    previous_payroll_standby_hours = l.previous_payroll_standby_hours,
+                    holidays = l.holidays,
+                    pst_leaves = l.pst_leaves,
+                    pvt_leaves = l.pvt_leaves,
+                    maternity_leaves = l.maternity_leaves,
+                    paternity_leaves = l.paternity_leaves,
+                    marriage_leaves = l.marriage_leaves,
+                    exempt_leaves = l.exempt_leaves,
+                    regular_payrate = l.regular_payrate,
+                    overtime_payrate = l.overtime_payrate,
+                    monthly_salary = l.monthly_salary,
+                    hourly_payrate = l.hourly_payrate,
+                    regular_pay = l.regular_pay,
+                    overtime_pay = l.overtime_pay,
+                    previous_payroll_overtime_pay = l.previous_payroll_overtime_pay,
+                    previous_payroll_standby_pay = l.previous_payroll_standby_pay,
+                    time_off_pay = l.time_off_pay,
+                    allowance = l.allowance,
+                    bonus_adj = l.bonus_adj,
+                    bonus_adj_notes = l.bonus_adj_notes,
+                    reimbursements_amount = l.reimbursements_amount,
+                    reimbursements_notes = l.reimbursements_notes,
+                    partial_hrs = l.partial_hrs,
+                    absent_hrs = l.absent_hrs,
+                    unpaid_leaves_hrs = l.unpaid_leaves_hrs,
+                    total_payment = l.total_payment,
+                    payperiod_working_hours = l.payperiod_working_hours,
+                    is_voided = l.is_voided,
+                    void_reason = l.void_reason
+                }).ToList();
         }
 
         public List<User_PayRoll_Data> GetUserPayRollData(string _location, string _departments, string _users, string _user_status)
         {
-            throw new NotImplementedException();
+            var users = FilterUsers(_location, _departments, _users, _user_status, null);
+            var ids = users.Select(u => u.user.user_id).ToList();
+            var payrolls = _db.Payroll.Where(p => ids.Contains(p.user_id)).ToList();
+            return users.Select(pu =>
+            {
+                var p = payrolls.LastOrDefault(x => x.user_id == pu.user.user_id);
+                return new User_PayRoll_Data
+                {
+                    user_id = pu.user.user_id,
+                    user_name = pu.user.user_name,
+                    company_id = p?.company_id ?? pu.user.company_key,
+                    payroll_period = p?.payroll_period ?? pu.location?.payroll_period,
+                    payroll_type = p?.payroll_type ?? pu.location?.payroll_type,
+                    payroll_currency = p?.payroll_currency ?? pu.location?.payroll_currency,
+                    total_salary = Convert.ToString(p?.total_salary ?? 0),
+                    payroll_rate = p?.payroll_rate ?? 0,
+                    payroll_allownce = Convert.ToString(p?.payroll_allownce ?? 0),
+                    payroll_status = p?.payroll_status
+                };
+            }).ToList();
+        }
+
+        private class PayrollUser
+        {
+            public User user;
+            public Location location;
+            public Schedule schedule;
+            public Payroll payroll;
+            public List<int> departmentIds;
+            public string departments;
+            public string type;
+        }
+
+        private List<PayrollUser> PayrollUsers(string _location, string _departments, string _users, string payroll_period, string _payroll_types, string _user_status, string _user_type)
+        {
+            var users = FilterUsers(_location, _departments, _users, _user_status, _user_type);
+            var ids = users.Select(u => u.user.user_id).ToList();
+            var payrolls = _db.Payroll.Where(p => ids.Contains(p.user_id)).ToList();
+            var schedules = _db.Schedules.Where(s => ids.Contains(s.user_id)).ToList();
+            var types = Words(_payroll_types);
+            foreach (var pu in users)
+            {
+                pu.payroll = payrolls.LastOrDefault(p => p.user_id == pu.user.user_id);
+                pu.schedule = schedules.LastOrDefault(s => s.user_id == pu.user.user_id);
+                pu.type = pu.payroll?.payroll_type ?? pu.location?.payroll_type;
+            }
+            return users.Where(pu => (pu.payroll?.payroll_period ?? pu.location?.payroll_period) == payroll_period
+                && (types.Count == 0 || types.Contains(pu.type))).ToList();
+        }
+
+        private List<PayrollUser> FilterUsers(string _location, string _departments, string _users, string _user_status, string _user_type)
+        {
+            List<int> locations = Ids(_location), departments = Ids(_departments), userIds = Ids(_users), statuses = Ids(_user_status);
+            var userTypes = Words(_user_type);
+            var users = _db.Users.Where(u => u.company_key == _activeUser.company_key).ToList();
+            var links = _db.User_Departments.ToList();
+            var names = _db.Departments.ToDictionary(d => d.department_id, d => d.department_name);
+            var places = _db.Locations.ToDictionary(l => l.location_id);
+            return users.Select(u =>
+            {
+                var deps = links.Where(l => l.uid == u.user_id).Select(l => l.depid).Append(u.department_id).Where(names.ContainsKey).Distinct().ToList();
+                return new PayrollUser
+                {
+                    user = u,
+                    location = places.GetValueOrDefault(u.office_id),
+                    departmentIds = deps,
+                    departments = string.Join(", ", deps.Select(d => names[d]))
+                };
+            }).Where(pu => (locations.Count == 0 || locations.Contains(pu.user.office_id))
+                && (departments.Count == 0 || pu.departmentIds.Any(departments.Contains))
+                && (userIds.Count == 0 || userIds.Contains(pu.user.user_id))
+                && (statuses.Count == 0 || statuses.Contains(pu.user.status))
+                && (userTypes.Count == 0 || userTypes.Contains(pu.user.user_type))).OrderBy(pu => pu.user.user_name).ToList();
+        }
+
+        private static bool Applies(int eventId, User user, List<int> departmentIds, List<Calendar_Event_Apply> applies, List<Calendar_Event_ByLocation> byLocation)
+        {
+            var rules = applies.Where(a => a.calendar_event_id == eventId).ToList();
+            var places = byLocation.Where(a => a.calendar_event_id == eventId).ToList();
+            return (rules.Count == 0 && places.Count == 0)
+                || rules.Any(a => (a.dept_id == null || departmentIds.Contains(a.dept_id.Value)) && (a.loc_id == null || a.loc_id == user.office_id) && (a.dept_id != null || a.loc_id != null))
+                || places.Any(a => a.location_id == user.office_id);
+        }
+
+        private static bool IsScheduledDay(DateTime day, string week)
+        {
+            var rest = (week ?? "").ToLower() switch
+            {
+                "tue-sat" => new[] { DayOfWeek.Sunday, DayOfWeek.Monday },
+                "sun-thu" => new[] { DayOfWeek.Friday, DayOfWeek.Saturday },
+                _ => new[] { DayOfWeek.Saturday, DayOfWeek.Sunday }
+            };
+            return !rest.Contains(day.DayOfWeek);
+        }
+
+        private static List<DateTime> Days(DateTime from, DateTime to)
+        {
+            var days = new List<DateTime>();
+            for (var d = from.Date; d <= to.Date; d = d.AddDays(1))
+            {
+                days.Add(d);
+            }
+            return days;
+        }
+
+        private static List<int> Ids(string text)
+        {
+            return Words(text).Select(w => int.TryParse(w, out int id) ? id : (int?)null).Where(id => id != null).Select(id => id.Value).ToList();
+        }
+
+        private static List<string> Words(string text)
+        {
+            return (text ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
         }
     }
 }
