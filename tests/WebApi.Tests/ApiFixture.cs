@@ -2,6 +2,7 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
 using MySqlConnector;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -16,6 +17,7 @@ namespace WebApi.Tests
         public static readonly string Database = Environment.GetEnvironmentVariable("TEST_DB") ?? "webapi_test";
         public static readonly string ConnectionString = $"Server=127.0.0.1;Port=3306;Database={Database};User=webapi;Password=webapi;AllowUserVariables=True;TreatTinyAsBoolean=True";
         public static readonly string SrcDir = FindSrc();
+        public static readonly int SmtpPort = FreePort();
 
         public ApiFixture()
         {
@@ -32,6 +34,21 @@ namespace WebApi.Tests
         {
             builder.UseContentRoot(SrcDir);
             builder.UseSetting("ConnectionStrings:DefaultConnection", ConnectionString);
+            // Host settings yield to appsettings.json; these go over it.
+            builder.ConfigureAppConfiguration(config => config.AddInMemoryCollection(new Dictionary<string, string>
+            {
+                ["ConnectionStrings:DefaultConnection"] = ConnectionString,
+                ["Coravel:Mail:Port"] = SmtpPort.ToString()
+            }));
+        }
+
+        private static int FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         private static string FindSrc()

@@ -53,7 +53,8 @@ namespace WebApi.DataAccess.Data.Repository
             DateTime rs = periods[0].start.AddMonths(-2), re = periods[^1].end;
             var attendance = _db.Attendance.Where(a => ids.Contains(a.user_id) && a.date >= rs && a.date <= re).ToList();
             var overTime = _db.Over_Time_Requests.Where(o => ids.Contains(o.user_id) && o.status == "Approved" && o.date >= rs && o.date <= re).ToList();
-            var timeOff = _db.Time_Off_Requests.Where(t => ids.Contains(t.user_id) && t.status == "Approved" && t.date_from <= re && t.date_to >= rs).ToList();
+            var timeOff = _db.Time_Off_Requests.Where(t => ids.Contains(t.user_id) && t.status == "Approved" && t.date_from <= re && t.date_to >= rs)
+                .Select(t => new { t.user_id, t.time_off_type_id, t.date_from, t.date_to, t.hours }).ToList();
             var offTypes = _db.Time_Off_Types.ToDictionary(t => t.id, t => (t.name ?? "").ToLower());
             var events = _db.Calendar_Events.Where(e => e.start_date <= re && e.end_date >= rs).ToList()
                 .Where(e => (e.type ?? "").ToLower().Contains("holiday")).ToList();
