@@ -17,6 +17,7 @@ namespace WebApi.Tests
         public static readonly string Database = Environment.GetEnvironmentVariable("TEST_DB") ?? "webapi_test";
         public static readonly string ConnectionString = $"Server=127.0.0.1;Port=3306;Database={Database};User=webapi;Password=webapi;AllowUserVariables=True;TreatTinyAsBoolean=True";
         public static readonly string SrcDir = FindSrc();
+        public static readonly int SmtpPort = FreePort();
 
         public ApiFixture()
         {
@@ -33,7 +34,20 @@ namespace WebApi.Tests
         protected override void ConfigureWebHost(IWebHostBuilder builder)
         {
             builder.UseContentRoot(SrcDir);
-            builder.ConfigureAppConfiguration(config => config.AddInMemoryCollection(new Dictionary<string, string> { ["ConnectionStrings:DefaultConnection"] = ConnectionString }));
+            builder.ConfigureAppConfiguration(config => config.AddInMemoryCollection(new Dictionary<string, string>
+            {
+                ["ConnectionStrings:DefaultConnection"] = ConnectionString,
+                ["Coravel:Mail:Port"] = SmtpPort.ToString()
+            }));
+        }
+
+        private static int FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         private static string FindSrc()
