@@ -26,7 +26,7 @@ namespace WebApi.DataAccess.Data.Repository
         // Without filters the users of the given department; otherwise the users the filters match.
         private List<User> FilteredUsers(string _location, string _departments, string _users, string _user_status)
         {
-            return RepositoryScope.Users(_db, _activeUser.company_key, _location, _departments, _users, _user_status).OrderBy(u => u.user_name).ToList();
+            return _db.Users.Where(u => u.company_key == _activeUser.company_key).Filter(_db, _location, _departments, _users, _user_status).OrderBy(u => u.user_name).ToList();
         }
 
         private static string Departments(int departmentId, string _location, string _departments, string _users)
@@ -39,7 +39,7 @@ namespace WebApi.DataAccess.Data.Repository
             _departments = Departments(departmentId, _location, _departments, _users);
             var users = FilteredUsers(_location, _departments, _users, _user_status);
             var userIds = users.Select(u => u.user_id).ToList();
-            var deps = RepositoryScope.Ids(_departments);
+            var deps = UsersFilter.Ids(_departments);
             var links = _db.User_Departments.Where(d => userIds.Contains(d.uid) && (deps.Count == 0 || deps.Contains(d.depid))).ToList();
             var depIds = links.Select(d => d.depid).Distinct().ToList();
             return _db.Departments.Where(d => depIds.Contains(d.department_id) && d.company_key == _activeUser.company_key).OrderBy(d => d.department_name).ToList()

@@ -82,7 +82,7 @@ namespace WebApi.DataAccess.Data.Repository
 
         public Task<List<EvaluationReportRow>> GetReport(int company_key, int pageNo, int pageSize, string _location, string _departments, string _user_status, string _request_status, string _request_type, string _date_from, string _date_to, string _users)
         {
-            var users = Filter(_db.Users.Where(u => u.company_key == company_key), _location, _departments, _user_status, _users);
+            var users = _db.Users.Where(u => u.company_key == company_key).Filter(_db, _location, _departments, _users, _user_status);
             var q = _db.Evaluation_Requests.Where(r => users.Any(u => u.user_id == r.user_id));
             if (!string.IsNullOrEmpty(_request_status))
             {
@@ -106,7 +106,7 @@ namespace WebApi.DataAccess.Data.Repository
         // The users' requests, oldest first, so the caller's LastOrDefault is the latest.
         public Task<List<EvaluationReportRow>> GetEvaluationResult(int company_key, int activeUserId, string userIds)
         {
-            var ids = Ids(userIds);
+            var ids = UsersFilter.Ids(userIds);
             var q = _db.Evaluation_Requests.Where(r => ids.Contains(r.user_id) && _db.Users.Any(u => u.user_id == r.user_id && u.company_key == company_key));
             return Rows(q, false, 1, int.MaxValue);
         }
@@ -115,7 +115,7 @@ namespace WebApi.DataAccess.Data.Repository
         {
             var me = _db.Users.First(u => u.user_id == _activeUser.UserId);
             var perm = _db.Role_Permissions.FirstOrDefault(p => p.role_id == me.role_id && p.permission_id == permissionId);
-            var users = Filter(_db.Users.Where(u => u.company_key == me.company_key), _location, _departments, _user_status, _users);
+            var users = _db.Users.Where(u => u.company_key == me.company_key).Filter(_db, _location, _departments, _users, _user_status);
             var myDeps = _db.User_Departments.Where(d => d.uid == me.user_id).Select(d => d.depid).ToList();
             switch (perm != null && perm.read ? perm.access_level : null)
             {
@@ -239,33 +239,6 @@ namespace WebApi.DataAccess.Data.Repository
             }
             return rows;
         }
-
-        private IQueryable<User> Filter(IQueryable<User> q, string _location, string _departments, string _user_status, string _users)
-        {
-            var locations = Ids(_location).Select(i => i.ToString()).ToList();
-            var departments = Ids(_departments);
-            var ids = Ids(_users);
-            if (locations.Count > 0)
-            {
-                q = q.Where(u => locations.Contains(u.user_location));
-            }
-            if (departments.Count > 0)
-            {
-                q = q.Where(u => _db.User_Departments.Any(d => d.uid == u.user_id && departments.Contains(d.depid)));
-            }
-            if (ids.Count > 0)
-            {
-                q = q.Where(u => ids.Contains(u.user_id));
-            }
-            if (!string.IsNullOrEmpty(_user_status))
-            {
-                int status = int.TryParse(_user_status, out int s) ? s : _user_status.ToLower() == "active" ? 1 : 0;
-                q = q.Where(u => u.status == status);
-            }
-            return q;
-        }
-
-        private static List<int> Ids(string list) => (list ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(x => int.TryParse(x.Trim(), out int i) ? i : 0).Where(i => i > 0).ToList();
 
         private static IQueryable<T> Page<T>(IQueryable<T> q, int pageNo, int pageSize) => q.Skip((Math.Max(pageNo, 1) - 1) * pageSize).Take(pageSize);
     }

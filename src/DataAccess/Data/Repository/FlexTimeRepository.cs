@@ -62,7 +62,7 @@ namespace WebApi.DataAccess.Data.Repository
             var approvals = _db.Flex_Time_Request_Approvals.Where(a => a.user_id == userId && (pending ? a.is_pending && a.status == ApprovalStatus.Pending : a.status == status));
             var rows = from a in approvals
                        join r in requests on a.flex_time_request_id equals r.id
-                       join u in TimeRequestQueries.FilterUsers(_db, _location, _departments, _users, _user_status) on r.user_id equals u.user_id
+                       join u in _db.Users.Filter(_db, _location, _departments, _users, _user_status) on r.user_id equals u.user_id
                        select new
                        {
                            approval_id = a.id, approval_status = a.status, a.is_pending, approval_reason = a.reason,

@@ -51,7 +51,7 @@ namespace WebApi.DataAccess.Data.Repository
         // One row per matched user; with flag false the rows are left for the caller's SaveChanges.
         public bool AddUsersNotification(string locations, string departments, string users, string user_status, DateTime? date, string type, string subject, string description, bool flag)
         {
-            var userIds = RepositoryScope.Users(_db, _activeUser.company_key, locations, departments, users, user_status).Select(u => u.user_id).ToList();
+            var userIds = _db.Users.Where(u => u.company_key == _activeUser.company_key).Filter(_db, locations, departments, users, user_status).Select(u => u.user_id).ToList();
             _db.User_Notifications.AddRange(userIds.Select(id => new User_Notification { user_id = id, type = type, subject = subject, description = description, date = date }));
             if (flag)
             {

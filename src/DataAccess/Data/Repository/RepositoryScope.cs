@@ -2,44 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using WebApi.Models.DataModels;
-using WebApi.Models.DataModels.UserModels;
 
 namespace WebApi.DataAccess.Data.Repository
 {
     internal static class RepositoryScope
     {
-        public static List<int> Ids(string csv)
-        {
-            return string.IsNullOrWhiteSpace(csv) ? new List<int>()
-                : csv.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(s => int.Parse(s.Trim())).ToList();
-        }
-
-        public static IQueryable<User> Users(ApplicationDbContext db, int companyKey, string locations, string departments, string users, string status)
-        {
-            var query = db.Users.Where(u => u.company_key == companyKey);
-            var loc = Ids(locations).Select(i => i.ToString()).ToList();
-            var dep = Ids(departments);
-            var ids = Ids(users);
-            var st = Ids(status);
-            if (loc.Count > 0)
-            {
-                query = query.Where(u => loc.Contains(u.user_location));
-            }
-            if (dep.Count > 0)
-            {
-                query = query.Where(u => db.User_Departments.Any(d => d.uid == u.user_id && dep.Contains(d.depid)));
-            }
-            if (ids.Count > 0)
-            {
-                query = query.Where(u => ids.Contains(u.user_id));
-            }
-            if (st.Count > 0)
-            {
-                query = query.Where(u => st.Contains(u.status));
-            }
-            return query;
-        }
-
         public static List<Calendar_Event> Events(ApplicationDbContext db, DateTime start, DateTime end)
         {
             var endDay = end.Date.AddDays(1);

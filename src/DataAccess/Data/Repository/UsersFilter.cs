@@ -8,7 +8,8 @@ namespace WebApi.DataAccess.Data.Repository
 {
     public static class UsersFilter
     {
-        // Keeps the users of the comma-separated locations, departments and user ids and of the status; empty means no filter.
+        // Keeps the users of the comma-separated locations, departments, user ids and statuses (a number, or
+        // "active" / "inactive"); empty means no filter.
         public static IQueryable<User> Filter(this IQueryable<User> users, ApplicationDbContext db, string _location, string _departments, string _users, string _user_status)
         {
             var locations = Ids(_location).Select(i => i.ToString()).ToList();
@@ -26,17 +27,19 @@ namespace WebApi.DataAccess.Data.Repository
             {
                 users = users.Where(u => userIds.Contains(u.user_id));
             }
-            if (!string.IsNullOrWhiteSpace(_user_status))
+            var statuses = (_user_status ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                .Select(s => int.TryParse(s, out int status) ? status : s.ToLower() == "active" ? 1 : 0).ToList();
+            if (statuses.Count > 0)
             {
-                int status = int.TryParse(_user_status, out int s) ? s : _user_status.Trim().ToLower() == "active" ? 1 : 0;
-                users = users.Where(u => u.status == status);
+                users = users.Where(u => statuses.Contains(u.status));
             }
             return users;
         }
 
         public static List<int> Ids(string csv)
         {
-            return (csv ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(int.Parse).ToList();
+            return (csv ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                .Where(s => int.TryParse(s, out _)).Select(int.Parse).ToList();
         }
 
         public static List<WorkScheduleSettingsDTO> WorkScheduleData(ApplicationDbContext db, int company, string _location, string _departments, string _users, string _user_status)
