@@ -169,6 +169,7 @@ namespace WebApi.Areas
                 calendar.start_date = calendarEvent.start_date;
                 calendar.end_date = calendarEvent.end_date;
                 calendar.type = calendarEvent.type;
+                calendar.is_paid = calendarEvent.is_paid;
 
                 _context.Entry(calendar).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
 

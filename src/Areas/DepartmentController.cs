@@ -82,7 +82,7 @@ namespace WebApi.Areas
                 var deps = _context.Departments.
                      Join(_context.Role_Custom_Permissions, etr => etr.department_id, ud => ud.entity_id, (etr, ud) => new { etr, ud })
                     .Join(_context.Role_Permissions, etr => etr.ud.permission_id, rp => rp.permission_id, (etr, rp) => new { etr, rp })
-                    .Where(x => ((x.rp.role_id == UserRecord.role_id) && (x.etr.etr.is_deleted == false)))
+                    .Where(x => ((x.rp.role_id == UserRecord.role_id) && (x.etr.ud.role_id == UserRecord.role_id) && (x.etr.ud.permission_id == 6) && (x.etr.etr.is_deleted == false)))
                     .Select(
                      e => new
                      {

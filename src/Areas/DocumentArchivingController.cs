@@ -165,6 +165,10 @@ namespace WebApi.Areas
                 return NotFound();
             }
 
+            foreach (var item in _context.Document_Archiving_Files.Where(f => f.document_folder_id == id).ToList())
+            {
+                item.document_folder_id = alternativeFolderId;
+            }
             folderToBeDeleted.is_deleted = true;
             await _context.SaveChangesAsync();
             return Ok("FOLDER DELETED SUCCESSFULLY");

@@ -30,6 +30,7 @@ namespace WebApi.Middlewares
         {
             if (context.Request.Path.ToUriComponent().Contains("/api/v1"))
             {
+                dbContext.Database.OpenConnection();
                 dbContext.Database.ExecuteSqlRaw("set @@session.time_zone = '+0:00'");
             }
             await _next(context);

@@ -41,6 +41,7 @@ namespace WebApi.Tests
             Assert.Equal("Administrator", (string)me["role"]["role"]);
             Assert.Equal(8.0, (double)me["daily_limit"]);
             Assert.Equal("Etc/UTC", (string)me["company_timezone"]);
+            Assert.NotEqual(0L, await _api.Sql("SELECT COUNT(*) FROM LoginLogs WHERE login_attempt_value = 'admin@example.com' AND result = 'Success'"));
             Assert.Contains(me["role"]["modules"], m => m["permissions"].Any(p => (int)p["permission_id"] == 39 && (string)p["access_level"] == "All"));
         }
 

@@ -46,7 +46,7 @@ namespace WebApi.Tests
 
         private async Task<int> Post(HttpClient admin, string title, string day, int[] deps, int[] locs)
         {
-            var body = new { title, start_date = day, end_date = day, type = "holiday",
+            var body = new { title, start_date = day, end_date = day, type = "holiday", is_paid = true,
                 CalendarEventApply = deps.Select(d => new { dept_id = d }), CalendarEventByLocation = locs.Select(l => new { location_id = l }) };
             (await admin.PostAsJsonAsync("api/v1/Calendar", body)).EnsureSuccessStatusCode();
             return Convert.ToInt32(await _api.Sql("SELECT id FROM Calendar_Events WHERE title = @t", ("@t", title)));
@@ -74,6 +74,7 @@ namespace WebApi.Tests
             var put = new { title = "moved" + tag, start_date = "2031-05-06", end_date = "2031-05-06", CalendarEventByLocation = new[] { new { location_id = loc } } };
             (await admin.PutAsJsonAsync($"api/v1/Calendar?id={id}", put)).EnsureSuccessStatusCode();
             Assert.Contains("moved" + tag, await Titles(user, tag));
+            Assert.Equal(false, await _api.Sql("SELECT is_paid FROM Calendar_Events WHERE id = @i", ("@i", id)));
 
             (await admin.DeleteAsync($"api/v1/Calendar?id={id}")).EnsureSuccessStatusCode();
             Assert.Equal(3, (await Titles(user, tag)).Count);

@@ -119,6 +119,7 @@ namespace WebApi.Tests
             await admin.PostAsync($"api/v1/Evaluation/SaveCustomEvaluation?user_id={user.id}&evaluation_date=2030-02-01", null);
             int template = new Random().Next(100000, 900000);
             int requestId = Convert.ToInt32(await Sql("SELECT id FROM Evaluation_Requests WHERE user_id = @id", user.id));
+            await admin.PostAsync($"api/v1/Evaluation/SaveCustomEvaluation?user_id={user.id}&evaluation_date=2030-06-01", null);
             await _api.Sql("UPDATE Evaluation_Requests SET evaluation_template_id = @t WHERE id = @id", ("@t", template), ("@id", requestId));
             int question = await Scalar("INSERT INTO Evaluation_Templates_Questions (evaluation_template_id, question, type) VALUES (@t, 'Quality', 'options')", ("@t", template));
             await _api.Sql("INSERT INTO Evaluation_Templates_Options (evaluation_template_question_id, option_text, points) VALUES (@q, 'Good', 3), (@q, 'Great', 5)", ("@q", question));

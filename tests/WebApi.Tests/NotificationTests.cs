@@ -86,10 +86,25 @@ namespace WebApi.Tests
                 "INSERT INTO Evaluation_Request_Approvals (evaluation_request_id, user_id, status, is_pending) VALUES (LAST_INSERT_ID(), @a, 'Pending', 1)",
                 ("@m", mate.id), ("@s", stranger.id), ("@a", approver.id));
 
-            var reply = JToken.Parse(await (await _api.SignIn(approver.email)).GetStringAsync("api/v1/Miscellaneous/GetRequestNotification"));
+            // The request's session runs in UTC whatever the server's zone: a server zone a day off UTC moves CURDATE out of the window.
+            bool late = DateTime.UtcNow.Hour >= 11;
+            var today = await ScopeData.User(_api, loc, dep, dob: DateTime.UtcNow.Date.AddYears(-30).AddDays(late ? 0 : 7));
+            var client = await _api.SignIn(approver.email);
+            var zone = await _api.Sql("SELECT @@global.time_zone");
+            await _api.Sql($"SET GLOBAL time_zone = '{(late ? "+13:00" : "-12:00")}'");
+            JToken reply;
+            try
+            {
+                reply = JToken.Parse(await client.GetStringAsync("api/v1/Miscellaneous/GetRequestNotification"));
+            }
+            finally
+            {
+                await _api.Sql("SET GLOBAL time_zone = @z", ("@z", zone));
+            }
             Assert.Equal(new[] { 1, 1, 0, 1, 1, 1, 0 }, new[] { "edit_time", "flex_time", "over_time", "time_off", "evaluations", "late_time", "other" }.Select(k => (int)reply[k + "_count"]));
             var birthdays = JObject.Parse((string)reply["upcomingBirthDay"])["users"].Select(u => (int)u["user_id"]).ToList();
             Assert.Contains(mate.id, birthdays);
+            Assert.Contains(today.id, birthdays);
             Assert.DoesNotContain(stranger.id, birthdays);
         }
     }

@@ -68,7 +68,7 @@ namespace WebApi.Tests
             int own = await NewDep(admin, "O" + n), granted = await NewDep(admin, "G" + n);
             int role = await Int(Lax + "INSERT INTO Roles (name, tenant_id) VALUES (@n, 1); SELECT LAST_INSERT_ID()", ("@n", n));
             await Sql(Lax + @"INSERT INTO Role_Permissions (role_id, module_id, permission_id, `read`, access_level, tenant_id) SELECT @r, module_id, id, 1, 'Custom', 1 FROM Permissions;
-                INSERT INTO Role_Custom_Permissions (role_id, permission_id, entity_id) VALUES (@r, 6, @g), (@r, 2, @g);", ("@r", role), ("@g", granted));
+                INSERT INTO Role_Custom_Permissions (role_id, permission_id, entity_id) VALUES (@r, 6, @g), (@r, 2, @g), (1, 6, @o), (@r, 5, @o);", ("@r", role), ("@g", granted), ("@o", own));
             int self = await NewUser("z" + n, role, own), seen = await NewUser("g" + n, 2, granted), manager = await NewUser("h" + n, 1, own);
             var c = await _api.SignIn($"z{n}@example.com");
 
@@ -209,7 +209,7 @@ namespace WebApi.Tests
             }
             var types = (await Get(c, D + "GetTypes")).Where(t => ((string)t["type_name"]).EndsWith(n)).Select(t => (int)t["id"]).ToList();
 
-            await c.PostAsJsonAsync(D + "CreateFile", new { user_id = user, document_name = "Offer", document_type_id = types[1], document_folder_id = folders[0], folder = new { content = Png, ext = "png" } });
+            await c.PostAsJsonAsync(D + "CreateFile", new { user_id = user, document_name = "Offer", document_type_id = types[1], document_folder_id = folders[1], folder = new { content = Png, ext = "png" } });
             var file = (await Get(c, D + $"GetFiles?user_id={user}")).Single();
             Assert.Equal(Convert.FromBase64String(Png), await c.GetByteArrayAsync(D + $"GetFileByName/{user}/{file["file_name"]}"));
             await c.PutAsJsonAsync(D + $"UpdateFile?file_id={file["file_id"]}", new { document_name = "Offer2", document_type_id = types[1] });
@@ -222,6 +222,7 @@ namespace WebApi.Tests
             File.WriteAllText(Path.Combine(root, "D" + n, "note.txt"), "x");
             Assert.True((await c.DeleteAsync(D + $"DeleteFolder?id={folders[1]}&alternativeFolderId={folders[0]}")).IsSuccessStatusCode);
             Assert.True(File.Exists(Path.Combine(root, "K" + n, "note.txt")));
+            Assert.Equal(folders[0], (int)(await Get(c, D + $"GetFiles?user_id={user}")).Single()["document_folder_id"]);
             await c.DeleteAsync(D + $"DeleteFile?id={file["file_id"]}");
             Assert.Empty(await Get(c, D + $"GetFiles?user_id={user}"));
         }

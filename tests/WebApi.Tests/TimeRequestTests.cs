@@ -158,8 +158,8 @@ namespace WebApi.Tests
         public async Task FlexTime_refusals_put_and_delete()
         {
             await Ctx();
-            DateTime holiday = Day(), day = Day();
-            await Q("INSERT INTO Calendar_Events (title, start_date, end_date) VALUES ('Flex holiday', @d, @d)", ("@d", holiday));
+            DateTime first = Day(), holiday = Day(), last = Day(), day = Day();
+            await Q("INSERT INTO Calendar_Events (title, start_date, end_date) VALUES ('Flex holiday', @f, @l)", ("@f", first), ("@l", last));
             Assert.Contains("holiday", await Text(Flex(_r, "LateStart", 30, holiday, Day(), "After")));
             Assert.Contains("Not Equal", await Text(Flex(_r, "LateStart", 30, day, Day(), "After", 20)));
             await Flex(_r, "LateStart", 30, day, Day(), "After");
@@ -214,7 +214,7 @@ namespace WebApi.Tests
         public async Task OverTime_holidays_bulk_put_delete_force_reject()
         {
             await Ctx();
-            DateTime byDept = Day(), byLocation = Day(), bulk = Day(), forced = Day();
+            DateTime byDept = Day(), byLocation = Day(), bulk = Day(), rejected = Day(), forced = Day();
             await Q("INSERT INTO Calendar_Events (title, start_date, end_date) VALUES ('OT holiday', @d, @d); INSERT INTO Calendar_Event_Apply (calendar_event_id, dept_id) VALUES (LAST_INSERT_ID(), 1);"
                 + "INSERT INTO Calendar_Events (title, start_date, end_date) VALUES ('OT holiday', @l, @l); INSERT INTO Calendar_Event_ByLocation (calendar_event_id, location_id) VALUES (LAST_INSERT_ID(), 1)", ("@d", byDept), ("@l", byLocation));
             Assert.Equal(HttpStatusCode.BadRequest, (await Ot(_r, byDept, 1)).StatusCode);
@@ -225,6 +225,11 @@ namespace WebApi.Tests
             await Decide(_h, "Over", _head, bulk, "Approved", "BulkApproveOrReject?ids");
             Assert.Equal(120, await Worked(_req, bulk));
             Assert.Equal(HttpStatusCode.NoContent, (await _r.PutAsJsonAsync($"api/v1/OverTime?id={await Rid("Over", _req, bulk)}", new { date = bulk, hours = bulk })).StatusCode);
+            await Set(_req, rejected, 540);
+            await Ot(_r, rejected, 1);
+            await Decide(_l, "Over", _lead, rejected, "Rejected", "BulkApproveOrReject?ids");
+            Assert.Equal(480, await Worked(_req, rejected));
+            Assert.Equal("no", await Q("SELECT reject_reason FROM Over_Time_Requests WHERE user_id = @u AND date = @d", ("@u", _req), ("@d", rejected)));
 
             await Set(_req, forced, 540);
             await Ot(_r, forced, 1);

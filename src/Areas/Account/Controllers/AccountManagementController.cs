@@ -140,6 +140,7 @@ namespace WebApi.Areas.Account.Controllers
 
                 logs.result = "Success";
                 _context.LoginLogs.Add(logs);
+                _context.SaveChanges();
 
                 // Get encryption key
 

@@ -63,7 +63,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
                 var isApproved = false;
                 var TotalMakeUpCompensationsTime = 0;
                 var sameDateRequestCount = _context.Flex_Time_Requests.Count(x=>x.user_id==_activeUser.UserId && x.date == Convert.ToDateTime(model.date.ToShortDateString()) && x.status != "Rejected");
-                var holidayCount = _context.Calendar_Events.Count(x => x.start_date.Date >= model.date.Date && x.end_date.Date <= model.date.Date);
+                var holidayCount = _context.Calendar_Events.Count(x => x.start_date.Date <= model.date.Date && x.end_date.Date >= model.date.Date);
                 if (holidayCount > 0)
                     return new JsonResult(new MessageResponse<string>("Can't Placed request on holiday."));
                 if (sameDateRequestCount > 0)

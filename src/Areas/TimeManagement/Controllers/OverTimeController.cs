@@ -501,8 +501,15 @@ namespace WebApi.Areas.TimeManagement.Controllers
                             if (status == ApprovalStatus.Rejected)
                             {
                                 OverTimeRequests.status = ApprovalStatus.Rejected;
+                                if (reason != null)
+                                {
+                                    OverTimeRequests.reject_reason = reason;
+                                }
                                 OverTimeRequests.pending_at = null;
                                 _context.SaveChanges();
+
+                                double dmin = _workScheduleRepository.GetUserLimits(OverTimeRequests.user_id, OverTimeRequests.date.Date).daily;
+                                _overTimeRepository.SubtractOverTimefromAttandance(OverTimeRequests.date, OverTimeRequests.date, OverTimeRequests.user_id.ToString(), dmin * 60);
                             }
 
                             if (!sendNotification && status == ApprovalStatus.Approved)

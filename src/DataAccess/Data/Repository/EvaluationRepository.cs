@@ -103,12 +103,17 @@ namespace WebApi.DataAccess.Data.Repository
             return Rows(q, true, pageNo, pageSize);
         }
 
-        // The users' requests, oldest first, so the caller's LastOrDefault is the latest.
-        public Task<List<EvaluationReportRow>> GetEvaluationResult(int company_key, int activeUserId, string userIds)
+        // The users' requests that the active user has answered, in the order of the answers, so the caller's LastOrDefault is the one just answered.
+        public async Task<List<EvaluationReportRow>> GetEvaluationResult(int company_key, int activeUserId, string userIds)
         {
             var ids = UsersFilter.Ids(userIds);
-            var q = _db.Evaluation_Requests.Where(r => ids.Contains(r.user_id) && _db.Users.Any(u => u.user_id == r.user_id && u.company_key == company_key));
-            return Rows(q, false, 1, int.MaxValue);
+            var answers = from s in _db.Evaluation_Approval_Results_2
+                          join a in _db.Evaluation_Request_Approvals on s.evaluation_approval_id equals a.id
+                          where s.user_id == activeUserId
+                          select new { s.id, a.evaluation_request_id };
+            var q = _db.Evaluation_Requests.Where(r => ids.Contains(r.user_id) && answers.Any(x => x.evaluation_request_id == r.id) && _db.Users.Any(u => u.user_id == r.user_id && u.company_key == company_key));
+            var lastAnswer = await answers.GroupBy(x => x.evaluation_request_id).Select(g => new { g.Key, id = g.Max(x => x.id) }).ToDictionaryAsync(x => x.Key, x => x.id);
+            return (await Rows(q, false, 1, int.MaxValue)).OrderBy(r => lastAnswer[r.id]).ToList();
         }
 
         public object GetImmediateEvalUsers(int permissionId, string _user_status, int pageNo, int pageSize, string _location, string _departments, string _users)
