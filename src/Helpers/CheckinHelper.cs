@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using WebApi.DataAccess.Data;
+using WebApi.DataAccess.Data.Repository;
 using WebApi.Models.DataModels;
 
 namespace WebApi.Helpers
@@ -13,10 +14,12 @@ namespace WebApi.Helpers
     public class CheckinHelper : ICheckinHelper
     {
         private readonly ApplicationDbContext _context;
+        private readonly IWorkScheduleRepositry _workScheduleRepository;
 
-        public CheckinHelper(ApplicationDbContext context)
+        public CheckinHelper(ApplicationDbContext context, IWorkScheduleRepositry workScheduleRepository)
         {
             _context = context;
+            _workScheduleRepository = workScheduleRepository;
         }
 
         // Stores the check-in and adds its minutes (breaks excluded) to the day's attendance.
@@ -44,7 +47,7 @@ namespace WebApi.Helpers
                 {
                     user_id = user_id,
                     date = date_start.Date,
-                    daily_limit = _context.Schedules.Where(s => s.user_id == user_id).Select(s => s.schedule_daily_limit).FirstOrDefault()
+                    daily_limit = _workScheduleRepository.GetUserLimits(user_id, date_start.Date).daily
                 };
                 _context.Attendance.Add(attendance);
             }

@@ -69,7 +69,7 @@ namespace WebApi.Tests
             int id = await Post(admin, "other" + tag, "2031-05-05", new[] { otherDep }, new[] { other });
 
             Assert.Equal(4, (await Titles(admin, tag)).Count);
-            Assert.Equal(new[] { "dep" + tag, "loc" + tag, "both" + tag }, await Titles(user, tag));
+            Assert.Equal(new[] { "dep" + tag, "loc" + tag }, await Titles(user, tag));
 
             var put = new { title = "moved" + tag, start_date = "2031-05-06", end_date = "2031-05-06", CalendarEventByLocation = new[] { new { location_id = loc } } };
             (await admin.PutAsJsonAsync($"api/v1/Calendar?id={id}", put)).EnsureSuccessStatusCode();
@@ -77,7 +77,7 @@ namespace WebApi.Tests
             Assert.Equal(false, await _api.Sql("SELECT is_paid FROM Calendar_Events WHERE id = @i", ("@i", id)));
 
             (await admin.DeleteAsync($"api/v1/Calendar?id={id}")).EnsureSuccessStatusCode();
-            Assert.Equal(3, (await Titles(user, tag)).Count);
+            Assert.Equal(2, (await Titles(user, tag)).Count);
             Assert.Equal(true, await _api.Sql("SELECT is_deleted FROM Calendar_Events WHERE id = @i", ("@i", id)));
             Assert.Equal(HttpStatusCode.NotFound, (await admin.DeleteAsync($"api/v1/Calendar?id={id}")).StatusCode);
         }

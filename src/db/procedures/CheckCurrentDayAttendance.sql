@@ -8,8 +8,9 @@ BEGIN
     SELECT COALESCE(SUM(IF(c.checkin_end = 0, GREATEST(v_now - c.checkin_start, 0), c.checkin_end - c.checkin_start)), 0) DIV 60 INTO v_worked
         FROM Checkins c
         WHERE c.user_id = user_id AND c.is_break = 0 AND c.is_deleted = 0 AND c.date_start >= v_day AND c.date_start < v_day + INTERVAL 1 DAY;
-    SELECT COALESCE(MAX(s.schedule_daily_limit), 0) INTO v_limit
-        FROM Schedules s WHERE s.user_id = user_id AND (tenant_id = 0 OR s.company_id = tenant_id);
+    -- The pick of WorkScheduleRepositry.GetUserLimits: the newest schedule row, else the user's location.
+    SELECT COALESCE((SELECT s.schedule_daily_limit FROM Schedules s WHERE s.user_id = user_id ORDER BY s.schedule_id DESC LIMIT 1),
+                    (SELECT l.schedule_daily_limit FROM Users u JOIN Locations l ON l.location_id = u.user_location AND l.is_deleted = 0 WHERE u.user_id = user_id), 0) INTO v_limit;
     IF EXISTS (SELECT 1 FROM Attendance a WHERE a.user_id = user_id AND a.date = v_day AND a.is_deleted = 0) THEN
         UPDATE Attendance a SET a.total_worked_min = v_worked, a.daily_limit = v_limit
             WHERE a.user_id = user_id AND a.date = v_day AND a.is_deleted = 0;

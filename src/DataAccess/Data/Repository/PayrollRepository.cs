@@ -12,11 +12,13 @@ namespace WebApi.DataAccess.Data.Repository
     {
         private readonly ApplicationDbContext _db;
         private readonly ActiveUser _activeUser;
+        private readonly IWorkScheduleRepositry _workScheduleRepository;
 
-        public PayrollRepository(ApplicationDbContext db, ActiveUser activeUser)
+        public PayrollRepository(ApplicationDbContext db, ActiveUser activeUser, IWorkScheduleRepositry workScheduleRepository)
         {
             _db = db;
             _activeUser = activeUser;
+            _workScheduleRepository = workScheduleRepository;
         }
 
         public List<CalendarEvent_DTO> GetUserHolidays(int userId, DateTime startDate, DateTime endDate)
@@ -56,11 +58,7 @@ namespace WebApi.DataAccess.Data.Repository
             var timeOff = _db.Time_Off_Requests.Where(t => ids.Contains(t.user_id) && t.status == "Approved" && t.date_from <= re && t.date_to >= rs)
                 .Select(t => new { t.user_id, t.time_off_type_id, t.date_from, t.date_to, t.hours }).ToList();
             var offTypes = _db.Time_Off_Types.ToDictionary(t => t.id, t => (t.name ?? "").ToLower());
-            var events = _db.Calendar_Events.Where(e => e.start_date <= re && e.end_date >= rs).ToList()
-                .Where(e => (e.type ?? "").ToLower().Contains("holiday")).ToList();
-            var eventIds = events.Select(e => e.id).ToList();
-            var applies = _db.Calendar_Event_Apply.Where(a => eventIds.Contains(a.calendar_event_id)).ToList();
-            var byLocation = _db.Calendar_Event_ByLocation.Where(a => eventIds.Contains(a.calendar_event_id)).ToList();
+            var events = RepositoryScope.Holidays(_db, ids, rs, re);
             var drafts = _db.Payroll_Draft.Where(d => ids.Contains(d.user_id) && d.start_date >= rs).ToList();
             var reminders = _db.Payroll_Reminders.Where(r => ids.Contains(r.user_id) && r.date >= rs).ToList();
             var locks = _db.Payroll_Lock.Where(l => ids.Contains(l.user_id) && !l.is_voided && l.date_to < re).ToList();
@@ -74,10 +72,10 @@ namespace WebApi.DataAccess.Data.Repository
             {
                 var u = pu.user;
                 bool isFixed = pu.type == "Fixed Rate";
-                double daily = pu.schedule?.schedule_daily_limit > 0 ? pu.schedule.schedule_daily_limit : pu.location?.schedule_daily_limit ?? 0;
+                double daily = _workScheduleRepository.GetUserLimits(u.user_id, from).daily;
                 string week = pu.location?.payroll_weekly_schedule;
                 var worked = attendance.Where(a => a.user_id == u.user_id).GroupBy(a => a.date.Date).ToDictionary(g => g.Key, g => g.Sum(a => a.total_worked_min) / 60.0);
-                var myEvents = events.Where(e => Applies(e.id, u, pu.departmentIds, applies, byLocation)).ToList();
+                var myEvents = events[u.user_id].Where(e => (e.type ?? "").ToLower().Contains("holiday")).ToList();
                 var myOff = timeOff.Where(t => t.user_id == u.user_id).ToList();
                 var myOT = overTime.Where(o => o.user_id == u.user_id).ToList();
                 bool IsHoliday(DateTime d) => myEvents.Any(e => e.start_date.Date <= d && e.end_date.Date >= d);
@@ -255,9 +253,7 @@ namespace WebApi.DataAccess.Data.Repository
         {
             public User user;
             public Location location;
-            public Schedule schedule;
             public Payroll payroll;
-            public List<int> departmentIds;
             public string departments;
             public string type;
         }
@@ -267,12 +263,10 @@ namespace WebApi.DataAccess.Data.Repository
             var users = FilterUsers(_location, _departments, _users, _user_status, _user_type);
             var ids = users.Select(u => u.user.user_id).ToList();
             var payrolls = _db.Payroll.Where(p => ids.Contains(p.user_id)).ToList();
-            var schedules = _db.Schedules.Where(s => ids.Contains(s.user_id)).ToList();
             var types = Words(_payroll_types);
             foreach (var pu in users)
             {
                 pu.payroll = payrolls.LastOrDefault(p => p.user_id == pu.user.user_id);
-                pu.schedule = schedules.LastOrDefault(s => s.user_id == pu.user.user_id);
                 pu.type = pu.payroll?.payroll_type ?? pu.location?.payroll_type;
             }
             return users.Where(pu => (pu.payroll?.payroll_period ?? pu.location?.payroll_period) == payroll_period
@@ -281,9 +275,9 @@ namespace WebApi.DataAccess.Data.Repository
 
         private List<PayrollUser> FilterUsers(string _location, string _departments, string _users, string _user_status, string _user_type)
         {
-            List<int> locations = Ids(_location), departments = Ids(_departments), userIds = Ids(_users), statuses = Ids(_user_status);
             var userTypes = Words(_user_type);
-            var users = _db.Users.Where(u => u.company_key == _activeUser.company_key).ToList();
+            var users = _db.Users.Where(u => u.company_key == _activeUser.company_key).Filter(_db, _location, _departments, _users, _user_status)
+                .Where(u => userTypes.Count == 0 || userTypes.Contains(u.user_type)).ToList();
             var links = _db.User_Departments.ToList();
             var names = _db.Departments.ToDictionary(d => d.department_id, d => d.department_name);
             var places = _db.Locations.ToDictionary(l => l.location_id);
@@ -293,24 +287,10 @@ namespace WebApi.DataAccess.Data.Repository
                 return new PayrollUser
                 {
                     user = u,
-                    location = places.GetValueOrDefault(u.office_id),
-                    departmentIds = deps,
+                    location = int.TryParse(u.user_location, out int location) ? places.GetValueOrDefault(location) : null,
                     departments = string.Join(", ", deps.Select(d => names[d]))
                 };
-            }).Where(pu => (locations.Count == 0 || locations.Contains(pu.user.office_id))
-                && (departments.Count == 0 || pu.departmentIds.Any(departments.Contains))
-                && (userIds.Count == 0 || userIds.Contains(pu.user.user_id))
-                && (statuses.Count == 0 || statuses.Contains(pu.user.status))
-                && (userTypes.Count == 0 || userTypes.Contains(pu.user.user_type))).OrderBy(pu => pu.user.user_name).ToList();
-        }
-
-        private static bool Applies(int eventId, User user, List<int> departmentIds, List<Calendar_Event_Apply> applies, List<Calendar_Event_ByLocation> byLocation)
-        {
-            var rules = applies.Where(a => a.calendar_event_id == eventId).ToList();
-            var places = byLocation.Where(a => a.calendar_event_id == eventId).ToList();
-            return (rules.Count == 0 && places.Count == 0)
-                || rules.Any(a => (a.dept_id == null || departmentIds.Contains(a.dept_id.Value)) && (a.loc_id == null || a.loc_id == user.office_id) && (a.dept_id != null || a.loc_id != null))
-                || places.Any(a => a.location_id == user.office_id);
+            }).OrderBy(pu => pu.user.user_name).ToList();
         }
 
         private static bool IsScheduledDay(DateTime day, string week)
@@ -332,11 +312,6 @@ namespace WebApi.DataAccess.Data.Repository
                 days.Add(d);
             }
             return days;
-        }
-
-        private static List<int> Ids(string text)
-        {
-            return Words(text).Select(w => int.TryParse(w, out int id) ? id : (int?)null).Where(id => id != null).Select(id => id.Value).ToList();
         }
 
         private static List<string> Words(string text)

@@ -18,7 +18,7 @@ namespace WebApi.DataAccess.Data.Repository
             return new CalendarEvent_DTO { id = e.id, title = e.title, description = e.description, start_date = e.start_date, end_date = e.end_date, type = e.type, is_paid = e.is_paid };
         }
 
-        // Events in the range that apply to each user's departments or location.
+        // Events in the range that apply to each user (see Applies).
         public static Dictionary<int, List<Calendar_Event>> Holidays(ApplicationDbContext db, List<int> userIds, DateTime start, DateTime end)
         {
             var events = Events(db, start, end);
@@ -29,10 +29,20 @@ namespace WebApi.DataAccess.Data.Repository
             var departments = db.User_Departments.Where(d => userIds.Contains(d.uid)).ToList();
             return locations.ToDictionary(u => u.Key, u =>
             {
-                var deps = departments.Where(d => d.uid == u.Key).Select(d => (int?)d.depid).ToList();
-                return events.Where(e => apply.Any(a => a.calendar_event_id == e.id && (deps.Contains(a.dept_id) || (a.loc_id != null && a.loc_id.ToString() == u.Value)))
-                    || byLocation.Any(a => a.calendar_event_id == e.id && a.location_id.ToString() == u.Value)).ToList();
+                var deps = departments.Where(d => d.uid == u.Key).Select(d => d.depid).ToList();
+                return events.Where(e => Applies(e.id, deps, u.Value, apply, byLocation)).ToList();
             });
+        }
+
+        // An event's departments are the dept_id of its Calendar_Event_Apply rows, its locations the loc_id of those rows and the
+        // location_id of its Calendar_Event_ByLocation rows. It applies to a user when it has no departments or one of them is the
+        // user's, and no locations or one of them is the user's location. Get_Holidays.sql holds the same rule.
+        private static bool Applies(int eventId, List<int> userDepartments, string userLocation, List<Calendar_Event_Apply> apply, List<Calendar_Event_ByLocation> byLocation)
+        {
+            var departments = apply.Where(a => a.calendar_event_id == eventId && a.dept_id != null).Select(a => a.dept_id.Value).ToList();
+            var locations = apply.Where(a => a.calendar_event_id == eventId && a.loc_id != null).Select(a => a.loc_id.Value)
+                .Concat(byLocation.Where(a => a.calendar_event_id == eventId).Select(a => a.location_id)).Select(l => l.ToString()).ToList();
+            return (departments.Count == 0 || departments.Any(userDepartments.Contains)) && (locations.Count == 0 || locations.Contains(userLocation));
         }
     }
 }

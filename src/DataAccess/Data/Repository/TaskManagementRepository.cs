@@ -30,11 +30,13 @@ namespace WebApi.DataAccess.Data.Repository
     {
         private readonly ApplicationDbContext _db;
         private readonly ActiveUser _activeUser;
+        private readonly IWorkScheduleRepositry _workScheduleRepository;
 
-        public TaskManagementRepository(ApplicationDbContext db, ActiveUser activeUser)
+        public TaskManagementRepository(ApplicationDbContext db, ActiveUser activeUser, IWorkScheduleRepositry workScheduleRepository)
         {
             _db = db;
             _activeUser = activeUser;
+            _workScheduleRepository = workScheduleRepository;
         }
 
         public object GetProjectListing(int pageNo, int pageSize, string searchQuery, bool? viewArchived)
@@ -143,7 +145,8 @@ namespace WebApi.DataAccess.Data.Repository
             int weekMin = days.Where(a => a.date >= weekStart).Sum(a => a.total_worked_min) + todayMin;
             int monthMin = days.Where(a => a.date >= monthStart).Sum(a => a.total_worked_min) + todayMin;
 
-            double daily = schedule?.schedule_daily_limit ?? 0, weekly = schedule?.schedule_weekly_limit ?? 0, monthly = schedule?.schedule_monthly_limit ?? 0;
+            var limits = _workScheduleRepository.GetUserLimits(userId, today);
+            double daily = limits.daily, weekly = limits.weekly, monthly = limits.monthly;
             bool inHours = !TimeSpan.TryParse(schedule?.schedule_start_time, out TimeSpan start) || !TimeSpan.TryParse(schedule?.schedule_end_time, out TimeSpan end)
                 || (now.TimeOfDay >= start && now.TimeOfDay <= end);
             return new

@@ -16,10 +16,11 @@ namespace WebApi.DataAccess.Data.Repository
             _activeUser = activeUser;
         }
 
-        // The user's schedule limits in hours; the location's when the user has no schedule.
+        // The user's schedule limits in hours from the newest schedule row; the location's when the user has no schedule.
+        // CheckCurrentDayAttendance.sql picks the daily limit the same way.
         public UserLimit GetUserLimits(int userId, DateTime date)
         {
-            var limit = _db.Schedules.Where(s => s.user_id == userId)
+            var limit = _db.Schedules.Where(s => s.user_id == userId).OrderByDescending(s => s.schedule_id)
                 .Select(s => new UserLimit { daily = s.schedule_daily_limit, weekly = s.schedule_weekly_limit, monthly = s.schedule_monthly_limit }).FirstOrDefault();
             if (limit != null)
             {
