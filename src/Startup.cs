@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Security.Claims;
 using System.Text;
@@ -95,7 +94,6 @@ namespace WebApi
 
         public void Configure(IApplicationBuilder app, IWebHostEnvironment env)
         {
-            Directory.CreateDirectory(env.WebRootPath ?? Path.Combine(env.ContentRootPath, "wwwroot"));
             DatabaseSetup.Run(app.ApplicationServices);
             app.ConfigureExceptionHandler(env, true);
             app.UseRouting();

@@ -6,6 +6,5 @@ namespace WebApi.Helpers
         public string JwtIssuer { get; set; }
         public string JwtExpireDays { get; set; }
         public string MasterKey { get; set; }
-        public string PasswordSalt { get; set; }
     }
 }

@@ -31,9 +31,9 @@ namespace WebApi.Helpers
                 task_id = task_id,
                 project_id = project_id,
                 date_start = date_start,
-                date_end = is_running ? null : date_end,
+                date_end = date_end,
                 checkin_start = new DateTimeOffset(date_start).ToUnixTimeSeconds(),
-                checkin_end = is_running ? 0 : new DateTimeOffset(date_end).ToUnixTimeSeconds(),
+                checkin_end = new DateTimeOffset(date_end).ToUnixTimeSeconds(),
                 is_break = is_break,
                 notes = notes,
                 is_manual = is_manual,
@@ -51,7 +51,7 @@ namespace WebApi.Helpers
                 };
                 _context.Attendance.Add(attendance);
             }
-            if (is_break == 0 && !is_running)
+            if (is_break == 0)
             {
                 attendance.total_worked_min += (int)(date_end - date_start).TotalMinutes;
             }

@@ -1,4 +1,3 @@
-using System;
 using WebApi.DataAccess.Data;
 using WebApi.Models.DataModels.Logging;
 using WebApi.Models.DataModels.UserModels;
@@ -23,7 +22,7 @@ namespace WebApi.Helpers
 
         public void addLog(string controller, string action, string type, int entity_id, string notes)
         {
-            _context.Logs.Add(new Logs { controller = controller, action = action, type = type, entity_id = entity_id, notes = notes, user_id = _activeUser.UserId, created_date = DateTime.Now });
+            _context.Logs.Add(new Logs { controller = controller, action = action, type = type, entity_id = entity_id, notes = notes, user_id = _activeUser.UserId });
             _context.SaveChanges();
         }
     }

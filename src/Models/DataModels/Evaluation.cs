@@ -41,4 +41,33 @@ namespace WebApi.Models.DataModels
         public string modified_by_name { get; set; }
         public DateTime? modified_date { get; set; }
     }
+
+    public class EvaluationReportRow
+    {
+        public int id { get; set; }
+        public int user_id { get; set; }
+        public string user_name { get; set; }
+        public string role { get; set; }
+        public string user_photo { get; set; }
+        public DateTime evaluation_date { get; set; }
+        public string evaluation_type { get; set; }
+        public string status { get; set; }
+        public DateTime? user_doj { get; set; }
+        public string pending_at { get; set; }
+        public string approved_by { get; set; }
+        public object template_questions { get; set; }
+        public int total_records { get; set; }
+    }
+
+    public class EvaluationDueRow
+    {
+        public int user_id { get; set; }
+        public long? user_doj { get; set; }
+        public DateTime? evaluation_date { get; set; }
+        public string eva_type { get; set; }
+        public int user_probation { get; set; }
+        public string recurrent_eve { get; set; }
+        public bool in_probation { get; set; }
+        public bool eva_after_probation { get; set; }
+    }
 }

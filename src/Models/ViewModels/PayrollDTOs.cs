@@ -47,7 +47,6 @@ namespace WebApi.Models.ViewModels
 
     public class Get_Payroll_History
     {
-        public int id { get; set; }
         public int user_id { get; set; }
         public string user_name { get; set; }
         public string user_position { get; set; }

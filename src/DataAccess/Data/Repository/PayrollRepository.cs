@@ -175,7 +175,6 @@ namespace WebApi.DataAccess.Data.Repository
                 .Where(l => types.Count == 0 || types.Contains(l.payroll_type))
                 .Select(l => new Get_Payroll_History
                 {
-                    id = l.id,
                     user_id = l.user_id,
                     user_name = users[l.user_id].user.user_name,
                     user_position = l.user_position,

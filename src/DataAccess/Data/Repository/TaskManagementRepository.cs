@@ -6,26 +6,6 @@ using WebApi.Models.DataModels.UserModels;
 
 namespace WebApi.DataAccess.Data.Repository
 {
-    public class TaskBarSummary
-    {
-        public int checkin_id { get; set; }
-        public long checkin_start { get; set; }
-        public long checkin_end { get; set; }
-        public DateTime date_start { get; set; }
-        public bool break_bit { get; set; }
-        public int total_worked_time { get; set; }
-        public int total_break_time { get; set; }
-        public long active_task_time { get; set; }
-        public int total_checkins { get; set; }
-        public int task_id { get; set; }
-        public string task_name { get; set; }
-        public int? project_id { get; set; }
-        public string project_name { get; set; }
-        public DateTime? reminder_time_start { get; set; }
-        public int reminder_interval { get; set; }
-        public DateTime current_server_time { get; set; }
-    }
-
     public class TaskManagementRepository : ITaskManagementRepository
     {
         private readonly ApplicationDbContext _db;
