@@ -29,18 +29,18 @@ namespace WebApi.DataAccess.Data.Repository
         public List<Get_Payroll_Listing_Temp> GetPayroll(int userId, string _location, string _departments, string _users, string payroll_period, string _payroll_types, string _user_status, string _date_from, string _date_to, string _user_type)
         {
             DateTime from = DateTime.Parse(_date_from).Date, to = DateTime.Parse(_date_to).Date;
-            var periods = new List<(DateTime start, DateTime end)>();
-            for (var m = new DateTime(from.Year, from.Month, 1); m <= to; m = m.AddMonths(1))
+            var periods = new List<PayPeriod>();
+            for (var monthStart = new DateTime(from.Year, from.Month, 1); monthStart <= to; monthStart = monthStart.AddMonths(1))
             {
-                var last = m.AddMonths(1).AddDays(-1);
+                var monthEnd = monthStart.AddMonths(1).AddDays(-1);
                 if (payroll_period == "Twice A Month")
                 {
-                    periods.Add((m, m.AddDays(14)));
-                    periods.Add((m.AddDays(15), last));
+                    periods.Add(new PayPeriod { start = monthStart, end = monthStart.AddDays(14) });
+                    periods.Add(new PayPeriod { start = monthStart.AddDays(15), end = monthEnd });
                 }
                 else
                 {
-                    periods.Add((m, last));
+                    periods.Add(new PayPeriod { start = monthStart, end = monthEnd });
                 }
             }
             periods = periods.Where(p => p.end >= from && p.start <= to).ToList();
@@ -52,74 +52,74 @@ namespace WebApi.DataAccess.Data.Repository
             }
 
             var ids = users.Select(u => u.user.user_id).ToList();
-            DateTime rs = periods[0].start.AddMonths(-2), re = periods[^1].end;
-            var attendance = _db.Attendance.Where(a => ids.Contains(a.user_id) && a.date >= rs && a.date <= re).ToList();
-            var overTime = _db.Over_Time_Requests.Where(o => ids.Contains(o.user_id) && o.status == "Approved" && o.date >= rs && o.date <= re).ToList();
-            var timeOff = _db.Time_Off_Requests.Where(t => ids.Contains(t.user_id) && t.status == "Approved" && t.date_from <= re && t.date_to >= rs)
+            DateTime rangeStart = periods.First().start.AddMonths(-2), rangeEnd = periods.Last().end;
+            var attendance = _db.Attendance.Where(a => ids.Contains(a.user_id) && a.date >= rangeStart && a.date <= rangeEnd).ToList();
+            var overTime = _db.Over_Time_Requests.Where(o => ids.Contains(o.user_id) && o.status == "Approved" && o.date >= rangeStart && o.date <= rangeEnd).ToList();
+            var timeOff = _db.Time_Off_Requests.Where(t => ids.Contains(t.user_id) && t.status == "Approved" && t.date_from <= rangeEnd && t.date_to >= rangeStart)
                 .Select(t => new { t.user_id, t.time_off_type_id, t.date_from, t.date_to, t.hours }).ToList();
-            var offTypes = _db.Time_Off_Types.ToDictionary(t => t.id, t => (t.name ?? "").ToLower());
-            var events = RepositoryScope.Holidays(_db, ids, rs, re);
-            var drafts = _db.Payroll_Draft.Where(d => ids.Contains(d.user_id) && d.start_date >= rs).ToList();
-            var reminders = _db.Payroll_Reminders.Where(r => ids.Contains(r.user_id) && r.date >= rs).ToList();
-            var locks = _db.Payroll_Lock.Where(l => ids.Contains(l.user_id) && !l.is_voided && l.date_to < re).ToList();
+            var timeOffTypes = _db.Time_Off_Types.ToDictionary(t => t.id, t => (t.name ?? "").ToLower());
+            var events = RepositoryScope.Holidays(_db, ids, rangeStart, rangeEnd);
+            var drafts = _db.Payroll_Draft.Where(d => ids.Contains(d.user_id) && d.start_date >= rangeStart).ToList();
+            var reminders = _db.Payroll_Reminders.Where(r => ids.Contains(r.user_id) && r.date >= rangeStart).ToList();
+            var locks = _db.Payroll_Lock.Where(l => ids.Contains(l.user_id) && !l.is_voided && l.date_to < rangeEnd).ToList();
             var pending = _db.Flex_Time_Requests.Where(r => r.status == "Pending" && ids.Contains(r.user_id)).Select(r => new { r.user_id, r.date }).ToList()
                 .Concat(_db.Over_Time_Requests.Where(r => r.status == "Pending" && ids.Contains(r.user_id)).Select(r => new { r.user_id, r.date }).ToList())
                 .Concat(_db.Time_Off_Requests.Where(r => r.status == "Pending" && ids.Contains(r.user_id)).Select(r => new { r.user_id, date = r.date_from }).ToList())
                 .Concat(_db.Edit_Time_Requests.Where(r => r.status == "Pending" && ids.Contains(r.user_id)).Select(r => new { r.user_id, r.date }).ToList())
                 .Concat(_db.Late_Time_Requests.Where(r => r.status == "Pending" && ids.Contains(r.user_id)).Select(r => new { r.user_id, r.date }).ToList()).ToList();
 
-            foreach (var pu in users)
+            foreach (var payrollUser in users)
             {
-                var u = pu.user;
-                bool isFixed = pu.type == "Fixed Rate";
-                double daily = _workScheduleRepository.GetUserLimits(u.user_id, from).daily;
-                string week = pu.location?.payroll_weekly_schedule;
-                var worked = attendance.Where(a => a.user_id == u.user_id).GroupBy(a => a.date.Date).ToDictionary(g => g.Key, g => g.Sum(a => a.total_worked_min) / 60.0);
-                var myEvents = events[u.user_id].Where(e => (e.type ?? "").ToLower().Contains("holiday")).ToList();
-                var myOff = timeOff.Where(t => t.user_id == u.user_id).ToList();
-                var myOT = overTime.Where(o => o.user_id == u.user_id).ToList();
-                bool IsHoliday(DateTime d) => myEvents.Any(e => e.start_date.Date <= d && e.end_date.Date >= d);
-                bool IsWorkday(DateTime d) => IsScheduledDay(d, week) && !IsHoliday(d);
-                double Regular(DateTime a, DateTime b, bool workdays) => Days(a, b).Where(d => !workdays || IsWorkday(d))
-                    .Sum(d => Math.Min(worked.GetValueOrDefault(d), daily));
+                var user = payrollUser.user;
+                bool isFixed = payrollUser.type == "Fixed Rate";
+                double dailyLimit = _workScheduleRepository.GetUserLimits(user.user_id, from).daily;
+                string weeklySchedule = payrollUser.location?.payroll_weekly_schedule;
+                var workedHours = attendance.Where(a => a.user_id == user.user_id).GroupBy(a => a.date.Date).ToDictionary(g => g.Key, g => g.Sum(a => a.total_worked_min) / 60.0);
+                var holidays = events[user.user_id].Where(e => (e.type ?? "").ToLower().Contains("holiday")).ToList();
+                var userTimeOff = timeOff.Where(t => t.user_id == user.user_id).ToList();
+                var userOverTime = overTime.Where(o => o.user_id == user.user_id).ToList();
+                bool IsHoliday(DateTime day) => holidays.Any(e => e.start_date.Date <= day && e.end_date.Date >= day);
+                bool IsWorkday(DateTime day) => IsScheduledDay(day, weeklySchedule) && !IsHoliday(day);
+                double Regular(DateTime start, DateTime end, bool workdaysOnly) => Days(start, end).Where(day => !workdaysOnly || IsWorkday(day))
+                    .Sum(day => Math.Min(workedHours.GetValueOrDefault(day), dailyLimit));
 
-                foreach (var (ps, pe) in periods)
+                foreach (var period in periods)
                 {
-                    var days = Days(ps, pe);
+                    var days = Days(period.start, period.end);
                     var row = new Get_Payroll_Listing_Temp
                     {
-                        user_id = u.user_id,
-                        user_name = u.user_name,
-                        user_position = u.user_position,
-                        user_category = u.user_category,
-                        user_type = u.user_type,
-                        department_names = pu.departments,
-                        periodStartDate = ps,
-                        periodEndDate = pe,
+                        user_id = user.user_id,
+                        user_name = user.user_name,
+                        user_position = user.user_position,
+                        user_category = user.user_category,
+                        user_type = user.user_type,
+                        department_names = payrollUser.departments,
+                        periodStartDate = period.start,
+                        periodEndDate = period.end,
                         payroll_period = payroll_period,
-                        payroll_type = pu.type,
-                        payroll_currency = pu.payroll?.payroll_currency ?? pu.location?.payroll_currency,
-                        regular_payrate = isFixed ? pu.payroll?.total_salary ?? 0 : pu.payroll?.payroll_rate ?? 0,
-                        monthly_salary = pu.payroll?.total_salary ?? 0,
-                        allowance = (pu.payroll?.payroll_allownce ?? 0) / (payroll_period == "Twice A Month" ? 2.0 : 1.0),
-                        payperiod_working_hours = days.Count(d => IsScheduledDay(d, week)) * daily,
-                        total_working_hours = Regular(ps, pe, isFixed),
-                        fixed_user_regular_overtime = isFixed ? Regular(ps, pe, false) - Regular(ps, pe, true) : 0,
-                        payperiod_overtime_hours = myOT.Where(o => o.date.Date >= ps && o.date.Date <= pe).Sum(o => o.minutes) / 60.0,
-                        last_week_overtime_hours = myOT.Where(o => o.date.Date >= ps.AddDays(-7) && o.date.Date < ps).Sum(o => o.minutes) / 60.0,
-                        holiday_hrs = days.Count(d => IsScheduledDay(d, week) && myEvents.Any(e => e.is_paid && e.start_date.Date <= d && e.end_date.Date >= d)) * daily,
-                        pending_requests_count = pending.Count(r => r.user_id == u.user_id && r.date.Date >= ps && r.date.Date <= pe),
-                        reminder_notes = string.Join("; ", reminders.Where(r => r.user_id == u.user_id && r.date.Date >= ps && r.date.Date <= pe).Select(r => r.notes))
+                        payroll_type = payrollUser.type,
+                        payroll_currency = payrollUser.payroll?.payroll_currency ?? payrollUser.location?.payroll_currency,
+                        regular_payrate = isFixed ? payrollUser.payroll?.total_salary ?? 0 : payrollUser.payroll?.payroll_rate ?? 0,
+                        monthly_salary = payrollUser.payroll?.total_salary ?? 0,
+                        allowance = (payrollUser.payroll?.payroll_allownce ?? 0) / (payroll_period == "Twice A Month" ? 2.0 : 1.0),
+                        payperiod_working_hours = days.Count(day => IsScheduledDay(day, weeklySchedule)) * dailyLimit,
+                        total_working_hours = Regular(period.start, period.end, isFixed),
+                        fixed_user_regular_overtime = isFixed ? Regular(period.start, period.end, false) - Regular(period.start, period.end, true) : 0,
+                        payperiod_overtime_hours = userOverTime.Where(o => o.date.Date >= period.start && o.date.Date <= period.end).Sum(o => o.minutes) / 60.0,
+                        last_week_overtime_hours = userOverTime.Where(o => o.date.Date >= period.start.AddDays(-7) && o.date.Date < period.start).Sum(o => o.minutes) / 60.0,
+                        holiday_hrs = days.Count(day => IsScheduledDay(day, weeklySchedule) && holidays.Any(e => e.is_paid && e.start_date.Date <= day && e.end_date.Date >= day)) * dailyLimit,
+                        pending_requests_count = pending.Count(r => r.user_id == user.user_id && r.date.Date >= period.start && r.date.Date <= period.end),
+                        reminder_notes = string.Join("; ", reminders.Where(r => r.user_id == user.user_id && r.date.Date >= period.start && r.date.Date <= period.end).Select(r => r.notes))
                     };
-                    row.overtime_payrate = row.regular_payrate * (pu.location?.overtime_payrate > 0 ? pu.location.overtime_payrate : 1);
+                    row.overtime_payrate = row.regular_payrate * (payrollUser.location?.overtime_payrate > 0 ? payrollUser.location.overtime_payrate : 1);
 
-                    var myLocks = locks.Where(l => l.user_id == u.user_id && l.date_to.Date < ps).ToList();
-                    if (myLocks.Count > 0)
+                    var userLocks = locks.Where(l => l.user_id == user.user_id && l.date_to.Date < period.start).ToList();
+                    if (userLocks.Count > 0)
                     {
-                        var lastLockTime = myLocks.Max(l => l.created_date);
-                        row.previous_payroll_overtime_hours = myOT.Where(o => o.date.Date < ps && (o.modified_date ?? o.created_date) > lastLockTime
-                            && myLocks.Any(l => o.date.Date >= l.date_from.Date && o.date.Date <= l.date_to.Date)).Sum(o => o.minutes) / 60.0;
-                        var previous = myLocks.FirstOrDefault(l => l.date_to.Date == ps.AddDays(-1));
+                        var lastLockTime = userLocks.Max(l => l.created_date);
+                        row.previous_payroll_overtime_hours = userOverTime.Where(o => o.date.Date < period.start && (o.modified_date ?? o.created_date) > lastLockTime
+                            && userLocks.Any(l => o.date.Date >= l.date_from.Date && o.date.Date <= l.date_to.Date)).Sum(o => o.minutes) / 60.0;
+                        var previous = userLocks.FirstOrDefault(l => l.date_to.Date == period.start.AddDays(-1));
                         if (previous != null)
                         {
                             row.previous_payroll_standby_hours = Math.Max(0, Regular(previous.date_from.Date, previous.date_to.Date, previous.payroll_type == "Fixed Rate") - previous.regular_hours);
@@ -127,30 +127,57 @@ namespace WebApi.DataAccess.Data.Repository
                     }
 
                     var leaveDays = new HashSet<DateTime>();
-                    foreach (var t in myOff)
+                    foreach (var request in userTimeOff)
                     {
-                        var span = Days(t.date_from.Date, t.date_to.Date);
-                        var inPeriod = span.Where(d => d >= ps && d <= pe).ToList();
-                        leaveDays.UnionWith(inPeriod);
-                        double hours = span.Count == 0 ? 0 : t.hours * inPeriod.Count / span.Count;
-                        string name = offTypes.GetValueOrDefault(t.time_off_type_id, "");
-                        if (name.Contains("unpaid")) row.unpaid_leaves_hrs += hours;
-                        else if (name.Contains("pvt") || name.Contains("vacation")) row.pvt_leaves_hrs += hours;
-                        else if (name.Contains("pst") || name.Contains("sick")) row.pst_leaves_hrs += hours;
-                        else if (name.Contains("maternity")) row.maternity_leaves_hrs += hours;
-                        else if (name.Contains("paternity")) row.paternity_leaves_hrs += hours;
-                        else if (name.Contains("marriage")) row.marriage_leaves_hrs += hours;
-                        else if (name.Contains("exempt")) row.exempt_leaves_hrs += hours;
+                        var requestDays = Days(request.date_from.Date, request.date_to.Date);
+                        var daysInPeriod = requestDays.Where(day => day >= period.start && day <= period.end).ToList();
+                        leaveDays.UnionWith(daysInPeriod);
+                        double hours = requestDays.Count == 0 ? 0 : request.hours * daysInPeriod.Count / requestDays.Count;
+                        string typeName = timeOffTypes.GetValueOrDefault(request.time_off_type_id, "");
+                        if (typeName.Contains("unpaid"))
+                        {
+                            row.unpaid_leaves_hrs += hours;
+                        }
+                        else if (typeName.Contains("pvt") || typeName.Contains("vacation"))
+                        {
+                            row.pvt_leaves_hrs += hours;
+                        }
+                        else if (typeName.Contains("pst") || typeName.Contains("sick"))
+                        {
+                            row.pst_leaves_hrs += hours;
+                        }
+                        else if (typeName.Contains("maternity"))
+                        {
+                            row.maternity_leaves_hrs += hours;
+                        }
+                        else if (typeName.Contains("paternity"))
+                        {
+                            row.paternity_leaves_hrs += hours;
+                        }
+                        else if (typeName.Contains("marriage"))
+                        {
+                            row.marriage_leaves_hrs += hours;
+                        }
+                        else if (typeName.Contains("exempt"))
+                        {
+                            row.exempt_leaves_hrs += hours;
+                        }
                     }
 
-                    foreach (var d in days.Where(d => d < DateTime.Today && IsWorkday(d) && !leaveDays.Contains(d)))
+                    foreach (var day in days.Where(day => day < DateTime.Today && IsWorkday(day) && !leaveDays.Contains(day)))
                     {
-                        double hours = worked.GetValueOrDefault(d);
-                        if (hours == 0) row.absent_hrs += daily;
-                        else if (hours < daily) row.partial_hrs += daily - hours;
+                        double hours = workedHours.GetValueOrDefault(day);
+                        if (hours == 0)
+                        {
+                            row.absent_hrs += dailyLimit;
+                        }
+                        else if (hours < dailyLimit)
+                        {
+                            row.partial_hrs += dailyLimit - hours;
+                        }
                     }
 
-                    var draft = drafts.LastOrDefault(x => x.user_id == u.user_id && x.start_date.Date == ps && x.end_date.Date == pe);
+                    var draft = drafts.LastOrDefault(x => x.user_id == user.user_id && x.start_date.Date == period.start && x.end_date.Date == period.end);
                     if (draft != null)
                     {
                         row.bonus_adj = draft.bonus_adjust;
@@ -229,23 +256,29 @@ namespace WebApi.DataAccess.Data.Repository
             var users = FilterUsers(_location, _departments, _users, _user_status, null);
             var ids = users.Select(u => u.user.user_id).ToList();
             var payrolls = _db.Payroll.Where(p => ids.Contains(p.user_id)).ToList();
-            return users.Select(pu =>
+            return users.Select(payrollUser =>
             {
-                var p = payrolls.LastOrDefault(x => x.user_id == pu.user.user_id);
+                var payroll = payrolls.LastOrDefault(x => x.user_id == payrollUser.user.user_id);
                 return new User_PayRoll_Data
                 {
-                    user_id = pu.user.user_id,
-                    user_name = pu.user.user_name,
-                    company_id = p?.company_id ?? pu.user.company_key,
-                    payroll_period = p?.payroll_period ?? pu.location?.payroll_period,
-                    payroll_type = p?.payroll_type ?? pu.location?.payroll_type,
-                    payroll_currency = p?.payroll_currency ?? pu.location?.payroll_currency,
-                    total_salary = Convert.ToString(p?.total_salary ?? 0),
-                    payroll_rate = p?.payroll_rate ?? 0,
-                    payroll_allownce = Convert.ToString(p?.payroll_allownce ?? 0),
-                    payroll_status = p?.payroll_status
+                    user_id = payrollUser.user.user_id,
+                    user_name = payrollUser.user.user_name,
+                    company_id = payroll?.company_id ?? payrollUser.user.company_key,
+                    payroll_period = payroll?.payroll_period ?? payrollUser.location?.payroll_period,
+                    payroll_type = payroll?.payroll_type ?? payrollUser.location?.payroll_type,
+                    payroll_currency = payroll?.payroll_currency ?? payrollUser.location?.payroll_currency,
+                    total_salary = Convert.ToString(payroll?.total_salary ?? 0),
+                    payroll_rate = payroll?.payroll_rate ?? 0,
+                    payroll_allownce = Convert.ToString(payroll?.payroll_allownce ?? 0),
+                    payroll_status = payroll?.payroll_status
                 };
             }).ToList();
+        }
+
+        private class PayPeriod
+        {
+            public DateTime start;
+            public DateTime end;
         }
 
         private class PayrollUser
@@ -263,13 +296,13 @@ namespace WebApi.DataAccess.Data.Repository
             var ids = users.Select(u => u.user.user_id).ToList();
             var payrolls = _db.Payroll.Where(p => ids.Contains(p.user_id)).ToList();
             var types = Words(_payroll_types);
-            foreach (var pu in users)
+            foreach (var payrollUser in users)
             {
-                pu.payroll = payrolls.LastOrDefault(p => p.user_id == pu.user.user_id);
-                pu.type = pu.payroll?.payroll_type ?? pu.location?.payroll_type;
+                payrollUser.payroll = payrolls.LastOrDefault(p => p.user_id == payrollUser.user.user_id);
+                payrollUser.type = payrollUser.payroll?.payroll_type ?? payrollUser.location?.payroll_type;
             }
-            return users.Where(pu => (pu.payroll?.payroll_period ?? pu.location?.payroll_period) == payroll_period
-                && (types.Count == 0 || types.Contains(pu.type))).ToList();
+            return users.Where(payrollUser => (payrollUser.payroll?.payroll_period ?? payrollUser.location?.payroll_period) == payroll_period
+                && (types.Count == 0 || types.Contains(payrollUser.type))).ToList();
         }
 
         private List<PayrollUser> FilterUsers(string _location, string _departments, string _users, string _user_status, string _user_type)
@@ -277,19 +310,19 @@ namespace WebApi.DataAccess.Data.Repository
             var userTypes = Words(_user_type);
             var users = _db.Users.Where(u => u.company_key == _activeUser.company_key).Filter(_db, _location, _departments, _users, _user_status)
                 .Where(u => userTypes.Count == 0 || userTypes.Contains(u.user_type)).ToList();
-            var links = _db.User_Departments.ToList();
-            var names = _db.Departments.ToDictionary(d => d.department_id, d => d.department_name);
-            var places = _db.Locations.ToDictionary(l => l.location_id);
-            return users.Select(u =>
+            var userDepartments = _db.User_Departments.ToList();
+            var departmentNames = _db.Departments.ToDictionary(d => d.department_id, d => d.department_name);
+            var locations = _db.Locations.ToDictionary(l => l.location_id);
+            return users.Select(user =>
             {
-                var deps = links.Where(l => l.uid == u.user_id).Select(l => l.depid).Append(u.department_id).Where(names.ContainsKey).Distinct().ToList();
+                var departmentIds = userDepartments.Where(d => d.uid == user.user_id).Select(d => d.depid).Append(user.department_id).Where(departmentNames.ContainsKey).Distinct().ToList();
                 return new PayrollUser
                 {
-                    user = u,
-                    location = int.TryParse(u.user_location, out int location) ? places.GetValueOrDefault(location) : null,
-                    departments = string.Join(", ", deps.Select(d => names[d]))
+                    user = user,
+                    location = int.TryParse(user.user_location, out int locationId) ? locations.GetValueOrDefault(locationId) : null,
+                    departments = string.Join(", ", departmentIds.Select(d => departmentNames[d]))
                 };
-            }).OrderBy(pu => pu.user.user_name).ToList();
+            }).OrderBy(payrollUser => payrollUser.user.user_name).ToList();
         }
 
         private static bool IsScheduledDay(DateTime day, string week)
