@@ -9,7 +9,6 @@ namespace WebApi.Tests
     [Collection("api")]
     public class AccountTests
     {
-        private const string AdminHash = "$2a$11$b.gmcC3O5VtpYzjbafqE/.knVNmFvswC.bmcgXX6QCXG7lXQBTAUu";
         private readonly ApiFixture _api;
 
         public AccountTests(ApiFixture api)
@@ -17,12 +16,10 @@ namespace WebApi.Tests
             _api = api;
         }
 
-        // A user of the given company and role whose password is Admin@123 (or the md5 hash given).
-        private async Task<int> AddUser(string name, int company = 1, int role = 2, string password = AdminHash, string algo = "bcrypt", bool locked = false)
+        // A user named name, of the given company and role, whose password is Admin@123 (or the md5 hash given).
+        private Task<int> AddUser(string name, int company = 1, int role = 2, string password = ApiFixture.AdminHash, string algo = "bcrypt", bool locked = false)
         {
-            await _api.Sql("INSERT INTO Users (user_name, user_email, user_password, current_password_algo, rand_id, status, company_key, role_id, user_location, is_locked) VALUES (@n, CONCAT(@n, '@example.com'), @p, @a, UUID(), 1, @c, @r, '1', @l)",
-                ("@n", name), ("@p", password), ("@a", algo), ("@c", company), ("@r", role), ("@l", locked));
-            return Convert.ToInt32(await _api.Sql("SELECT user_id FROM Users WHERE user_name = @n", ("@n", name)));
+            return _api.AddUser(name + "@example.com", role, null, ("user_name", name), ("company_key", company), ("user_password", password), ("current_password_algo", algo), ("is_locked", locked));
         }
 
         private static async Task<JToken> Json(HttpResponseMessage response)

@@ -14,6 +14,7 @@ namespace WebApi.Tests
     {
         public const string AdminEmail = "admin@example.com";
         public const string AdminPassword = "Admin@123";
+        public const string AdminHash = "$2a$11$b.gmcC3O5VtpYzjbafqE/.knVNmFvswC.bmcgXX6QCXG7lXQBTAUu";
         public static readonly string Database = Environment.GetEnvironmentVariable("TEST_DB") ?? "webapi_test";
         public static readonly string ConnectionString = $"Server=127.0.0.1;Port=3306;Database={Database};User=webapi;Password=webapi;AllowUserVariables=True;TreatTinyAsBoolean=True";
         public static readonly string SrcDir = FindSrc();
@@ -84,6 +85,25 @@ namespace WebApi.Tests
                 }
                 return await cmd.ExecuteScalarAsync();
             }
+        }
+
+        // Adds an active user of company 1 at location 1 who signs in by email with Admin@123, in the department when one
+        // is given; the user's name is the email. Columns given by name override these.
+        public async Task<int> AddUser(string email, int role, int? department = null, params (string column, object value)[] columns)
+        {
+            var values = new Dictionary<string, object> { ["user_name"] = email, ["user_email"] = email, ["user_password"] = AdminHash, ["current_password_algo"] = "bcrypt",
+                ["rand_id"] = email, ["status"] = 1, ["company_key"] = 1, ["role_id"] = role, ["user_location"] = "1" };
+            foreach (var (column, value) in columns)
+            {
+                values[column] = value;
+            }
+            int id = Convert.ToInt32(await Sql($"INSERT INTO Users ({string.Join(", ", values.Keys)}) VALUES ({string.Join(", ", values.Keys.Select(k => "@" + k))}); SELECT LAST_INSERT_ID()",
+                values.Select(v => ("@" + v.Key, v.Value)).ToArray()));
+            if (department != null)
+            {
+                await Sql("INSERT INTO User_Departments (uid, depid) VALUES (@u, @d)", ("@u", id), ("@d", department));
+            }
+            return id;
         }
     }
 

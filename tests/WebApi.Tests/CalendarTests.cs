@@ -10,7 +10,7 @@ namespace WebApi.Tests
         public static async Task<int> Insert(ApiFixture api, string sql, params (string, object)[] ps)
         {
             _ = api.Services;
-            return Convert.ToInt32(await api.Sql("SET SESSION sql_mode = ''; " + sql + "; SELECT LAST_INSERT_ID()", ps));
+            return Convert.ToInt32(await api.Sql(sql + "; SELECT LAST_INSERT_ID()", ps));
         }
 
         public static async Task<(int loc, int dep)> Place(ApiFixture api, double pst = 0, double pvt = 0)
@@ -25,12 +25,9 @@ namespace WebApi.Tests
         public static async Task<(int id, string email)> User(ApiFixture api, int loc, int dep, string access = "Self", DateTime? dob = null)
         {
             string email = Guid.NewGuid() + "@example.com";
-            int id = await Insert(api, "INSERT INTO Roles (name) VALUES (@e); SET @r = LAST_INSERT_ID(); " +
-                "INSERT INTO Role_Permissions (role_id, module_id, permission_id, `read`, access_level, tenant_id) SELECT @r, module_id, id, 1, @a, 1 FROM Permissions; " +
-                "INSERT INTO Users (user_name, user_email, user_password, current_password_algo, status, company_key, role_id, user_location, user_dob) " +
-                "SELECT @e, @e, user_password, 'bcrypt', 1, 1, @r, @l, @d FROM Users WHERE user_id = 1", ("@e", email), ("@a", access), ("@l", loc), ("@d", dob));
-            await Insert(api, "INSERT INTO User_Departments (uid, depid) VALUES (@u, @d)", ("@u", id), ("@d", dep));
-            return (id, email);
+            int role = await Insert(api, "INSERT INTO Roles (name) VALUES (@e)", ("@e", email));
+            await api.Sql("INSERT INTO Role_Permissions (role_id, module_id, permission_id, `read`, access_level, tenant_id) SELECT @r, module_id, id, 1, @a, 1 FROM Permissions", ("@r", role), ("@a", access));
+            return (await api.AddUser(email, role, dep, ("user_location", loc.ToString()), ("user_dob", dob)), email);
         }
     }
 

@@ -8,7 +8,6 @@ namespace WebApi.Tests
     [Collection("api")]
     public class EvaluationTests
     {
-        private const string Hash = "$2a$11$b.gmcC3O5VtpYzjbafqE/.knVNmFvswC.bmcgXX6QCXG7lXQBTAUu";
         private readonly ApiFixture _api;
 
         public EvaluationTests(ApiFixture api)
@@ -17,15 +16,13 @@ namespace WebApi.Tests
             _api.CreateClient();
         }
 
-        private async Task<int> Scalar(string sql, params (string, object)[] p) => Convert.ToInt32(await _api.Sql("SET SESSION sql_mode=''; " + sql + "; SELECT LAST_INSERT_ID();", p));
+        private async Task<int> Scalar(string sql, params (string, object)[] p) => Convert.ToInt32(await _api.Sql(sql + "; SELECT LAST_INSERT_ID();", p));
 
         private async Task<(int id, string email)> NewUser(int role, int? flow, int dojDaysAgo, string recurrent = null, int probation = 0, bool afterProbation = false, int status = 1)
         {
             var email = $"ev{Guid.NewGuid():N}@eval.test";
-            var id = await Scalar("INSERT INTO Users (user_name,user_email,user_password,current_password_algo,status,company_key,role_id,office_id,department_id,user_department,user_location,user_type,user_doj,recurrent_eve,user_probation,eva_after_probation,evaluation_workflow_id) "
-                + "VALUES (@e,@e,@h,'bcrypt',@s,1,@r,1,1,'1','1','Exempt',DATE_SUB(CURDATE(), INTERVAL @d DAY),@rec,@p,@a,@f)",
-                ("@e", email), ("@h", Hash), ("@s", status), ("@r", role), ("@d", dojDaysAgo), ("@rec", recurrent), ("@p", probation), ("@a", afterProbation), ("@f", flow));
-            await _api.Sql("INSERT INTO User_Departments (uid, depid) VALUES (@u, 1)", ("@u", id));
+            var id = await _api.AddUser(email, role, 1, ("status", status), ("user_doj", DateTime.Today.AddDays(-dojDaysAgo)),
+                ("recurrent_eve", recurrent), ("user_probation", probation), ("eva_after_probation", afterProbation), ("evaluation_workflow_id", flow));
             return (id, email);
         }
 

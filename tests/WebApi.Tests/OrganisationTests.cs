@@ -10,7 +10,6 @@ namespace WebApi.Tests
     public class OrganisationTests
     {
         private const string Png = "iVBORw0KGgoAAAANSUhEUgAAAAIAAAACCAIAAAD91JpzAAAAEElEQVR4nGP4z8AARAwQCgAf7gP9i18U1AAAAABJRU5ErkJggg==";
-        private const string Lax = "SET sql_mode = ''; ";
         private const string Dp = "api/v1/Department/", Lc = "api/v1/Location/", Ms = "api/v1/Miscellaneous/";
         private readonly ApiFixture _api;
         private readonly string n = Guid.NewGuid().ToString("N")[..8];
@@ -30,10 +29,8 @@ namespace WebApi.Tests
 
         private async Task<int> NewUser(string name, int role, int dep, int location = 1)
         {
-            int id = await Int(Lax + @"INSERT INTO Users (user_name, user_email, user_password, current_password_algo, rand_id, status, company_key, role_id, user_department, user_location)
-                SELECT @n, CONCAT(@n, '@example.com'), user_password, 'bcrypt', rand_id, 1, 1, @r, @d, @l FROM Users WHERE user_id = 1; SELECT LAST_INSERT_ID()",
-                ("@n", name), ("@r", role), ("@d", dep.ToString()), ("@l", location.ToString()));
-            await Sql(Lax + "INSERT INTO User_Departments (uid, depid) VALUES (@u, @d); INSERT INTO Schedules (user_id, company_id, schedule_type, schedule_daily_limit) VALUES (@u, 1, 'Flexible', 6)", ("@u", id), ("@d", dep));
+            int id = await _api.AddUser(name + "@example.com", role, dep, ("user_department", dep.ToString()), ("user_location", location.ToString()));
+            await Sql("INSERT INTO Schedules (user_id, company_id, schedule_type, schedule_daily_limit) VALUES (@u, 1, 'Flexible', 6)", ("@u", id));
             return id;
         }
 
@@ -66,8 +63,8 @@ namespace WebApi.Tests
         {
             var admin = await _api.SignIn();
             int own = await NewDep(admin, "O" + n), granted = await NewDep(admin, "G" + n);
-            int role = await Int(Lax + "INSERT INTO Roles (name, tenant_id) VALUES (@n, 1); SELECT LAST_INSERT_ID()", ("@n", n));
-            await Sql(Lax + @"INSERT INTO Role_Permissions (role_id, module_id, permission_id, `read`, access_level, tenant_id) SELECT @r, module_id, id, 1, 'Custom', 1 FROM Permissions;
+            int role = await Int("INSERT INTO Roles (name, tenant_id) VALUES (@n, 1); SELECT LAST_INSERT_ID()", ("@n", n));
+            await Sql(@"INSERT INTO Role_Permissions (role_id, module_id, permission_id, `read`, access_level, tenant_id) SELECT @r, module_id, id, 1, 'Custom', 1 FROM Permissions;
                 INSERT INTO Role_Custom_Permissions (role_id, permission_id, entity_id) VALUES (@r, 6, @g), (@r, 2, @g), (1, 6, @o), (@r, 5, @o);", ("@r", role), ("@g", granted), ("@o", own));
             int self = await NewUser("z" + n, role, own), seen = await NewUser("g" + n, 2, granted), manager = await NewUser("h" + n, 1, own);
             var c = await _api.SignIn($"z{n}@example.com");
@@ -140,7 +137,7 @@ namespace WebApi.Tests
             var filters = await Get(c, Ms + $"QuickFilters?feature={n}");
             Assert.Equal(new[] { "n2", "n3", "n4", "n5", "n6" }, filters.Select(f => (string)f["name"]));
             Assert.Equal("{\"i\":6}", await c.GetStringAsync($"api/v1/Filters?filterId={filters.Last()["id"]}"));
-            int id = await Int(Lax + "INSERT INTO Quick_Filters (user_id, name) VALUES (@u, 'x'); SELECT LAST_INSERT_ID()", ("@u", other));
+            int id = await Int("INSERT INTO Quick_Filters (user_id, name) VALUES (@u, 'x'); SELECT LAST_INSERT_ID()", ("@u", other));
             Assert.Equal(HttpStatusCode.NotFound, (await c.GetAsync($"api/v1/Filters?filterId={id}")).StatusCode);
         }
 
@@ -148,8 +145,8 @@ namespace WebApi.Tests
         public async Task Time_off_policies_fall_back_department_location_company()
         {
             var admin = await _api.SignIn();
-            int type = await Int(Lax + "INSERT INTO Time_Off_Types (name) VALUES (@n); SELECT LAST_INSERT_ID()", ("@n", n));
-            int loc = await Int(Lax + "INSERT INTO Locations (location_name, company_key) VALUES (@n, 1); SELECT LAST_INSERT_ID()", ("@n", n));
+            int type = await Int("INSERT INTO Time_Off_Types (name) VALUES (@n); SELECT LAST_INSERT_ID()", ("@n", n));
+            int loc = await Int("INSERT INTO Locations (location_name, company_key) VALUES (@n, 1); SELECT LAST_INSERT_ID()", ("@n", n));
             int dep = await NewDep(admin, "P" + n);
             await NewUser("p" + n, 2, dep, loc);
             const string P = "api/v1/Policies/TimeOffPolicy/";

@@ -28,7 +28,7 @@ namespace WebApi.Tests
 
         private async Task<int> Sql(string sql, params (string, object)[] p)
         {
-            return Convert.ToInt32(await _api.Sql("SET SESSION sql_mode = 'NO_ENGINE_SUBSTITUTION'; " + sql, p) ?? 0);
+            return Convert.ToInt32(await _api.Sql(sql, p) ?? 0);
         }
 
         private async Task<(int loc, int dep)> Place()
@@ -40,9 +40,8 @@ namespace WebApi.Tests
 
         private async Task<int> Person((int loc, int dep) at, string name, string category, string period, string type, double salary, double rate, int allowance)
         {
-            int id = await Sql("INSERT INTO Users (user_name, user_email, status, company_key, role_id, user_location, department_id, user_category) VALUES (@n, @e, 1, 1, 2, @l, @d, @c); SELECT LAST_INSERT_ID();",
-                ("@n", name + " " + _tag), ("@e", name + _tag + "@example.com"), ("@l", at.loc), ("@d", at.dep), ("@c", category));
-            await Sql("INSERT INTO User_Departments (uid, depid) VALUES (@u, @d); INSERT INTO Schedules (user_id, schedule_daily_limit) VALUES (@u, 8); INSERT INTO Payroll (user_id, company_id, payroll_period, payroll_type, payroll_currency, total_salary, payroll_rate, payroll_allownce, payroll_status) VALUES (@u, 1, @p, @t, 'USD', @s, @r, @a, 'Active');",
+            int id = await _api.AddUser(name + _tag + "@example.com", 2, at.dep, ("user_name", name + " " + _tag), ("user_location", at.loc.ToString()), ("department_id", at.dep), ("user_category", category));
+            await Sql("INSERT INTO Schedules (user_id, schedule_daily_limit) VALUES (@u, 8); INSERT INTO Payroll (user_id, company_id, payroll_period, payroll_type, payroll_currency, total_salary, payroll_rate, payroll_allownce, payroll_status) VALUES (@u, 1, @p, @t, 'USD', @s, @r, @a, 'Active');",
                 ("@u", id), ("@d", at.dep), ("@p", period), ("@t", type), ("@s", salary), ("@r", rate), ("@a", allowance));
             return id;
         }

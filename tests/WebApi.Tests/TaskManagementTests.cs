@@ -25,10 +25,7 @@ namespace WebApi.Tests
         private async Task<(HttpClient client, int id)> NewUser(int roleId)
         {
             string email = Unique("tm").Replace(" ", "") + "@example.com";
-            int id = Convert.ToInt32(await _api.Sql("SET SESSION sql_mode = 'NO_ENGINE_SUBSTITUTION'; " +
-                "INSERT INTO Users (user_name, user_email, user_password, current_password_algo, rand_id, status, company_key, role_id, office_id, department_id, user_department, user_location, user_type) " +
-                "SELECT @e, @e, user_password, current_password_algo, rand_id, status, company_key, @r, office_id, department_id, user_department, user_location, user_type FROM Users WHERE user_id = 1; SELECT LAST_INSERT_ID()",
-                ("@e", email), ("@r", roleId)));
+            int id = await _api.AddUser(email, roleId);
             return (await _api.SignIn(email), id);
         }
 

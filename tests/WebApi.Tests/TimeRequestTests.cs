@@ -22,7 +22,7 @@ namespace WebApi.Tests
 
         private static DateTime Day() => _day = _day.AddDays(1);
 
-        private Task<object> Q(string sql, params (string, object)[] p) => _api.Sql("SET SESSION sql_mode=''; " + sql, p);
+        private Task<object> Q(string sql, params (string, object)[] p) => _api.Sql(sql, p);
 
         private Task Ctx() => _setup ??= Create(_api);
 
@@ -39,8 +39,8 @@ namespace WebApi.Tests
             }
             async Task<int> User(string name, int role)
             {
-                var id = Convert.ToInt32(await t.Q("INSERT INTO Users (user_name, user_email, user_password, current_password_algo, rand_id, status, company_key, role_id, user_location) SELECT @n, @e, user_password, 'bcrypt', @n, 1, 1, @r, '1' FROM Users WHERE user_id = 1; SELECT LAST_INSERT_ID();", ("@n", name + tag), ("@e", name + tag + "@example.com"), ("@r", role)));
-                await t.Q("INSERT INTO User_Departments (uid, depid) VALUES (@u, 1); INSERT INTO Schedules (user_id, company_id, schedule_start_time, schedule_daily_limit, schedule_min_hrs) VALUES (@u, 1, '09:00', 8, '04:00:00')", ("@u", id));
+                var id = await api.AddUser(name + tag + "@example.com", role, 1);
+                await t.Q("INSERT INTO Schedules (user_id, company_id, schedule_start_time, schedule_daily_limit, schedule_min_hrs) VALUES (@u, 1, '09:00', 8, '04:00:00')", ("@u", id));
                 return id;
             }
             int emp = await Role(1000, "Self"), lead = await Role(1001, "All"), head = await Role(1002, "All");
