@@ -1,6 +1,6 @@
 CREATE OR REPLACE PROCEDURE Get_Holidays(IN userId INT, IN tenantId INT, IN dateFrom DATETIME, IN dateTo DATETIME)
 BEGIN
-    -- The rule of RepositoryScope.Applies: no departments or one of the user's, and no locations or the user's location.
+    -- The rule of RepositoryScope.Holidays: no departments or one of the user's, and no locations or the user's location.
     SELECT e.id, e.title, e.description, e.start_date, e.end_date, e.type, e.is_paid
     FROM Calendar_Events e
     JOIN Users u ON u.user_id = userId AND u.company_key = tenantId
