@@ -120,6 +120,15 @@ namespace WebApi.DataAccess.Data
             }
         }
 
+        // The active user's role row for a permission (its read, create, update and delete flags and access level); null when the role has none.
+        public Role_Permission ActiveUserPermission(int permissionId)
+        {
+            return (from u in Users
+                    join r in Role_Permissions on u.role_id equals r.role_id
+                    where u.user_id == _activeUser.UserId && r.permission_id == permissionId
+                    select r).FirstOrDefault();
+        }
+
         public override int SaveChanges()
         {
             Stamp();
