@@ -101,11 +101,16 @@ namespace WebApi.Tests
         }
 
         [Fact]
-        public async Task Users_are_listed_without_passwords()
+        public async Task Users_of_the_company_are_listed_without_passwords_to_those_with_rights()
         {
+            await AddUser("elsewhere", company: 8);
+            await AddUser("listless");
             var users = await Json(await (await _api.SignIn()).GetAsync("api/v1/AccountManagement"));
             Assert.Contains(users, u => (string)u["user_email"] == ApiFixture.AdminEmail);
+            Assert.DoesNotContain(users, u => (string)u["user_email"] == "elsewhere@example.com");
             Assert.All(users, u => Assert.Equal(JTokenType.Null, u["user_password"].Type));
+            var refused = await (await _api.SignIn("listless", "Admin@123")).GetAsync("api/v1/AccountManagement");
+            Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
         }
 
         [Fact]

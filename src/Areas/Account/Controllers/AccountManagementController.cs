@@ -442,7 +442,12 @@ namespace WebApi.Areas.Account.Controllers
         [HttpGet]
         public IActionResult GetAllUsers()
         {
-            var res = _context.Users.AsNoTracking().ToList();
+            var permission = _context.ActiveUserPermission(2);
+            if (permission == null || !permission.read || permission.access_level != "All")
+            {
+                return StatusCode(StatusCodes.Status403Forbidden, new { message = "Access denied" });
+            }
+            var res = _context.Users.Where(u => u.company_key == _activeUser.company_key).AsNoTracking().ToList();
             foreach (var u in res)
             {
                 u.user_password = null;
