@@ -14,6 +14,7 @@ using Microsoft.AspNetCore.SignalR;
 using Coravel.Mailer.Mail;
 using Coravel.Mailer.Mail.Interfaces;
 using WebApi.Helpers;
+using WebApi.Helpers.Helper;
 using System.Drawing;
 using System.IO;
 using Microsoft.Extensions.Configuration;
@@ -186,13 +187,13 @@ namespace WebApi.Areas
         }
 
         [HttpPost("UpdateUserPassword")]
-        public async Task<IActionResult> UpdateUserPassword(string oldPassword, string newPassword)
+        public async Task<IActionResult> UpdateUserPassword([FromForm] string oldPassword, [FromForm] string newPassword)
         {
             try
             {
                 var userDetails = _context.Users.Where(u => u.user_id == _activeUser.UserId).FirstOrDefault();
 
-                if (userDetails.current_password_algo == "bcrypt" && !BCrypt.Net.BCrypt.Verify(oldPassword, userDetails.user_password))
+                if (userDetails.current_password_algo == "md5" ? utils.MD5(oldPassword) != userDetails.user_password : !BCrypt.Net.BCrypt.Verify(oldPassword, userDetails.user_password))
                 {
                     return BadRequest("Old Password Invalid");
                 }

@@ -22,6 +22,11 @@ namespace WebApi.Tests
             return _api.AddUser(name + "@example.com", role, null, ("user_name", name), ("company_key", company), ("user_password", password), ("current_password_algo", algo), ("is_locked", locked));
         }
 
+        private static FormUrlEncodedContent Form(params (string name, string value)[] fields)
+        {
+            return new FormUrlEncodedContent(fields.Select(f => new KeyValuePair<string, string>(f.name, f.value)));
+        }
+
         private static async Task<JToken> Json(HttpResponseMessage response)
         {
             Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
@@ -90,13 +95,13 @@ namespace WebApi.Tests
             Assert.Contains("To: forgetful@example.com", log);
             Assert.Contains(code, log);
 
-            await Json(await client.PostAsync($"api/v1/AccountManagement/CreatePassword?code={code}&password=Fresh@123", null));
+            await Json(await client.PostAsync("api/v1/AccountManagement/CreatePassword", Form(("code", code), ("password", "Fresh@123"))));
             await _api.SignIn("forgetful", "Fresh@123");
-            var again = await client.PostAsync($"api/v1/AccountManagement/CreatePassword?code={code}&password=Other@123", null);
+            var again = await client.PostAsync("api/v1/AccountManagement/CreatePassword", Form(("code", code), ("password", "Other@123")));
             Assert.Equal(HttpStatusCode.BadRequest, again.StatusCode);
 
             await _api.Sql("INSERT INTO Save_Codes (email, code, created_date) VALUES ('forgetful@example.com', 'STALECODE1', NOW() - INTERVAL 2 DAY)");
-            var stale = await client.PostAsync("api/v1/AccountManagement/CreatePassword?code=STALECODE1&password=Other@123", null);
+            var stale = await client.PostAsync("api/v1/AccountManagement/CreatePassword", Form(("code", "STALECODE1"), ("password", "Other@123")));
             Assert.Equal("Code is Expired", await stale.Content.ReadAsStringAsync());
         }
 
@@ -177,10 +182,15 @@ namespace WebApi.Tests
             var fallback = await client.GetByteArrayAsync("api/v1/UserProfile/GetUserImage/missing.png");
             Assert.Equal(File.ReadAllBytes(Path.Combine(ApiFixture.SrcDir, "data/users/UserDefaultImage/default.png")), fallback);
 
-            var wrong = await client.PostAsync("api/v1/UserProfile/UpdateUserPassword?oldPassword=nope&newPassword=Next@123", null);
+            var wrong = await client.PostAsync("api/v1/UserProfile/UpdateUserPassword", Form(("oldPassword", "nope"), ("newPassword", "Next@123")));
             Assert.Equal(HttpStatusCode.BadRequest, wrong.StatusCode);
-            await Json(await client.PostAsync("api/v1/UserProfile/UpdateUserPassword?oldPassword=Admin@123&newPassword=Next@123", null));
+            await Json(await client.PostAsync("api/v1/UserProfile/UpdateUserPassword", Form(("oldPassword", "Admin@123"), ("newPassword", "Next@123"))));
             await _api.SignIn("profiled", "Next@123");
+
+            await _api.Sql("UPDATE Users SET user_password = '0192023a7bbd73250516f069df18b500', current_password_algo = 'md5' WHERE user_name = 'profiled'");
+            wrong = await client.PostAsync("api/v1/UserProfile/UpdateUserPassword", Form(("oldPassword", "nope"), ("newPassword", "Last@123")));
+            Assert.Equal(HttpStatusCode.BadRequest, wrong.StatusCode);
+            await Json(await client.PostAsync("api/v1/UserProfile/UpdateUserPassword", Form(("oldPassword", "admin123"), ("newPassword", "Last@123"))));
         }
 
         [Fact]

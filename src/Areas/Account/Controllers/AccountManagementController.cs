@@ -332,7 +332,7 @@ namespace WebApi.Areas.Account.Controllers
 
         [AllowAnonymous]
         [HttpPost("CreatePassword")]
-        public async Task<IActionResult> CreatePassword(string code, string password)
+        public async Task<IActionResult> CreatePassword([FromForm] string code, [FromForm] string password)
         {
             var rec = _context.Save_Codes.Where(c => c.code == code).FirstOrDefault();
             if (rec == null)
