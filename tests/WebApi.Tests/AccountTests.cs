@@ -52,6 +52,8 @@ namespace WebApi.Tests
         {
             await AddUser("md5user", password: "0192023a7bbd73250516f069df18b500", algo: "md5");
             await _api.SignIn("md5user", "admin123");
+            Assert.Equal("bcrypt", await _api.Sql("SELECT current_password_algo FROM Users WHERE user_name = 'md5user'"));
+            await _api.SignIn("md5user", "admin123");
 
             var client = _api.CreateClient();
             var wrong = await client.PostAsJsonAsync("api/v1/AccountManagement/authenticate", new { username = "md5user", password = "nope" });

@@ -105,7 +105,8 @@ namespace WebApi.Areas.Account.Controllers
                         _context.SaveChanges();
                         return Unauthorized(new { message = "Invalid email/password" });
                     }
-
+                    user.user_password = BCrypt.Net.BCrypt.HashPassword(model.password);
+                    user.current_password_algo = "bcrypt";
                 }
                 else
                 {
@@ -214,7 +215,8 @@ namespace WebApi.Areas.Account.Controllers
                         _context.SaveChanges();
                         return Unauthorized(new { message = "Invalid impersonated email/password" });
                     }
-
+                    user.user_password = BCrypt.Net.BCrypt.HashPassword(model.impersonated_password);
+                    user.current_password_algo = "bcrypt";
                 }
                 else
                 {
