@@ -78,12 +78,14 @@ namespace WebApi.Tests
         }
 
         [Fact]
-        public async Task Impersonate_signs_in_as_the_other_user()
+        public async Task Impersonate_signs_in_as_the_other_user_and_logs_the_signed_in_one()
         {
             int id = await AddUser("impersonated");
-            var client = await _api.SignIn();
+            int me = await AddUser("impersonator", role: 1);
+            var client = await _api.SignIn("impersonator", "Admin@123");
             var response = await client.PostAsJsonAsync("api/v1/AccountManagement/impersonate", new { impersonated_username = "impersonated", impersonated_password = "Admin@123", user_id = 1, user_email = ApiFixture.AdminEmail, companY_key = 1 });
             Assert.Equal(id, (int)(await Json(response))["user_id"]);
+            Assert.Equal(2L, await _api.Sql("SELECT COUNT(*) FROM LoginLogs WHERE user_id = @u AND login_attempt_value = 'impersonator@example.com' AND result = 'Success'", ("@u", me)));
         }
 
         [Fact]

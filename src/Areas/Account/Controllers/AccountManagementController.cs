@@ -189,9 +189,9 @@ namespace WebApi.Areas.Account.Controllers
                 return BadRequest(new { message = "User Account Locked" });
             else
             {
-                imp_log.user_id = model.user_id;
-                imp_log.login_attempt_value = model.user_email;
-                imp_log.companY_key = model.companY_key;
+                imp_log.user_id = _activeUser.UserId;
+                imp_log.login_attempt_value = _context.Users.Where(u => u.user_id == _activeUser.UserId).Select(u => u.user_email).FirstOrDefault();
+                imp_log.companY_key = _activeUser.company_key;
                 imp_log.login_date_time = DateTime.Now;
 
                 user_log.user_id = user.user_id;
