@@ -127,6 +127,7 @@ namespace WebApi.Tests
         {
             await _api.Sql("INSERT INTO Roles (name, precedence, tenant_id) VALUES ('T7 Owner', 1, 7)");
             int owner = Convert.ToInt32(await _api.Sql("SELECT id FROM Roles WHERE name = 'T7 Owner'"));
+            await _api.Sql("INSERT INTO Role_Permissions (role_id, module_id, permission_id, `delete`, access_level, tenant_id) VALUES (@r, 2, 3, 1, 'All', 7)", ("@r", owner));
             await AddUser("t7owner", company: 7, role: owner);
             var client = await _api.SignIn("t7owner", "Admin@123");
 
@@ -148,6 +149,10 @@ namespace WebApi.Tests
             Assert.Equal(1, (int)custom.Single()["entity_id"]);
 
             int staff = await AddUser("t7staff", company: 7, role: added);
+            var refused = await (await _api.SignIn("t7staff", "Admin@123")).PostAsync($"api/v1/Role/delete/{added}/{owner}", null);
+            Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync($"api/v1/Role/delete/{added}/1", null)).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync($"api/v1/Role/delete/9999/{owner}", null)).StatusCode);
             await Json(await client.PostAsync($"api/v1/Role/delete/{added}/{owner}", null));
             Assert.Equal(owner, Convert.ToInt32(await _api.Sql("SELECT role_id FROM Users WHERE user_id = @u", ("@u", staff))));
             Assert.Single(await Json(await client.GetAsync("api/v1/Role")));

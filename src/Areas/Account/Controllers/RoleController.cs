@@ -220,11 +220,20 @@ namespace WebApi.Areas.Account.Controllers
         }
 
         [HttpPost("delete/{existingRoleID}/{newRoleID}")]
-        public void DeleteRole(int existingRoleID, int newRoleID)
+        public IActionResult DeleteRole(int existingRoleID, int newRoleID)
         {
+            var permission = _context.ActiveUserPermission(3);
+            if (permission == null || !permission.delete)
+            {
+                return Forbid();
+            }
             try
             {
                 var role = _context.Roles.FirstOrDefault(r => r.id == existingRoleID);
+                if (role == null || !_context.Roles.Any(r => r.id == newRoleID))
+                {
+                    return NotFound();
+                }
                 role.is_deleted = true;
                 _context.Entry(role).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
 
@@ -239,7 +248,9 @@ namespace WebApi.Areas.Account.Controllers
             }
             catch (Exception)
             {
+                return BadRequest();
             }
+            return Ok();
         }
         #endregion
     }
