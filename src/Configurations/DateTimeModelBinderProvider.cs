@@ -31,6 +31,7 @@ namespace WebApi.Configurations
 
             public UtcAwareDateTimeModelBinder()
             {
+                _supportedStyles = DateTimeStyles.AdjustToUniversal;
             }
 
             public Task BindModelAsync(ModelBindingContext bindingContext)
