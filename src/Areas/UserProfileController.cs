@@ -58,7 +58,7 @@ namespace WebApi.Areas
                 UserProfile up = new UserProfile();
                 up.user_name = user.user_name;
                 up.departments = string.Join(", ", departments.Select(row => row.dep_name.ToString()).ToArray());
-                up.location = location.location_name;
+                up.location = location?.location_name;
                 up.user_id = user.user_id;
                 up.personal_full_name = user.personal_full_name;
                 up.user_position = user.user_position;

@@ -203,6 +203,20 @@ namespace WebApi.Tests
         }
 
         [Fact]
+        public async Task Me_and_profile_load_for_a_user_without_a_schedule_or_a_known_location()
+        {
+            await AddUser("unplaced");
+            await _api.Sql("UPDATE Users SET user_location = '99' WHERE user_name = 'unplaced'");
+            var client = await _api.SignIn("unplaced", "Admin@123");
+            var me = await Json(await client.GetAsync("api/v1/Me"));
+            Assert.Equal("unplaced@example.com", (string)me["user_email"]);
+            Assert.Equal("", (string)me["user_location"]);
+            Assert.Equal(JTokenType.Null, me["daily_limit"].Type);
+            var profile = await Json(await client.GetAsync("api/v1/UserProfile/GetUserProfileData"));
+            Assert.Equal("unplaced", (string)profile["user_name"]);
+        }
+
+        [Fact]
         public async Task Unhandled_error_answers_500_with_error_details_and_is_logged()
         {
             await AddUser("nocompany", company: 404);
