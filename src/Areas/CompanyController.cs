@@ -31,6 +31,10 @@ namespace WebApi.Areas
         public async Task<IActionResult> GetCompaniesDetails()
         {
             var company = await _context.Companies.Where(c => c.company_id == _activeUser.company_key).FirstOrDefaultAsync();
+            if (company == null)
+            {
+                return NotFound();
+            }
             var timezones = _context.Timezones.OrderBy(t => t.timezone_name).ToList();
             var pathSetting = new ConfigurationBuilder().AddJsonFile("appsettings.json").Build().GetSection("FilesDir");
             var pathSet = pathSetting["CompanyDataDir"];

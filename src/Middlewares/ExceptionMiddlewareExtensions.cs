@@ -39,6 +39,7 @@ namespace WebApi.Middlewares
 
                     if (contextFeature != null)
                     {
+                        errorObj.Error = env.IsDevelopment() ? errorObj.Error : null;
                         await context.Response.WriteAsync(errorObj.ToString());
                     }
                 });

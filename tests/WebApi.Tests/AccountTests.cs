@@ -1,6 +1,7 @@
 using System.IdentityModel.Tokens.Jwt;
 using System.Net;
 using System.Net.Http.Json;
+using Microsoft.AspNetCore.Hosting;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -217,16 +218,25 @@ namespace WebApi.Tests
         }
 
         [Fact]
-        public async Task Unhandled_error_answers_500_with_error_details_and_is_logged()
+        public async Task Unhandled_error_answers_500_with_error_details_in_development_only_and_is_logged()
         {
-            await AddUser("nocompany", company: 404);
-            var response = await (await _api.SignIn("nocompany", "Admin@123")).GetAsync("api/v1/Company/GetCompaniesDetails");
+            await _api.Sql("INSERT INTO Companies (company_id, company_name, video_thumbnail_path) VALUES (404, 'Lost Thumbnail', 'missing.png')");
+            await AddUser("nothumbnail", company: 404);
+            var client = await _api.SignIn("nothumbnail", "Admin@123");
+            var response = await client.GetAsync("api/v1/Company/GetCompaniesDetails");
             Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
             var error = JObject.Parse(await response.Content.ReadAsStringAsync());
             Assert.Equal("Internal Server Error.", (string)error["Message"]);
-            Assert.Contains("NullReferenceException", (string)error["Error"]);
+            Assert.Contains("GetCompaniesDetails", (string)error["Error"]);
             string log = Path.Combine(ApiFixture.SrcDir, "wwwroot/ExceptionDetailsFile", "ErrorLog_" + DateTime.Today.ToString("dd-MM-yy") + ".txt");
             Assert.Contains("GetCompaniesDetails", File.ReadAllText(log));
+
+            using var production = _api.WithWebHostBuilder(b => b.UseEnvironment("Production"));
+            var productionClient = production.CreateClient();
+            productionClient.DefaultRequestHeaders.Authorization = client.DefaultRequestHeaders.Authorization;
+            error = JObject.Parse(await (await productionClient.GetAsync("api/v1/Company/GetCompaniesDetails")).Content.ReadAsStringAsync());
+            Assert.Equal("Internal Server Error.", (string)error["Message"]);
+            Assert.Equal(JTokenType.Null, error["Error"].Type);
         }
     }
 }
