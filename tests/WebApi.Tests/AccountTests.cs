@@ -1,6 +1,7 @@
 using System.IdentityModel.Tokens.Jwt;
 using System.Net;
 using System.Net.Http.Json;
+using Microsoft.AspNetCore.Hosting;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -20,6 +21,11 @@ namespace WebApi.Tests
         private Task<int> AddUser(string name, int company = 1, int role = 2, string password = ApiFixture.AdminHash, string algo = "bcrypt", bool locked = false)
         {
             return _api.AddUser(name + "@example.com", role, null, ("user_name", name), ("company_key", company), ("user_password", password), ("current_password_algo", algo), ("is_locked", locked));
+        }
+
+        private static FormUrlEncodedContent Form(params (string name, string value)[] fields)
+        {
+            return new FormUrlEncodedContent(fields.Select(f => new KeyValuePair<string, string>(f.name, f.value)));
         }
 
         private static async Task<JToken> Json(HttpResponseMessage response)
@@ -47,6 +53,8 @@ namespace WebApi.Tests
         {
             await AddUser("md5user", password: "0192023a7bbd73250516f069df18b500", algo: "md5");
             await _api.SignIn("md5user", "admin123");
+            Assert.Equal("bcrypt", await _api.Sql("SELECT current_password_algo FROM Users WHERE user_name = 'md5user'"));
+            await _api.SignIn("md5user", "admin123");
 
             var client = _api.CreateClient();
             var wrong = await client.PostAsJsonAsync("api/v1/AccountManagement/authenticate", new { username = "md5user", password = "nope" });
@@ -71,12 +79,14 @@ namespace WebApi.Tests
         }
 
         [Fact]
-        public async Task Impersonate_signs_in_as_the_other_user()
+        public async Task Impersonate_signs_in_as_the_other_user_and_logs_the_signed_in_one()
         {
             int id = await AddUser("impersonated");
-            var client = await _api.SignIn();
+            int me = await AddUser("impersonator", role: 1);
+            var client = await _api.SignIn("impersonator", "Admin@123");
             var response = await client.PostAsJsonAsync("api/v1/AccountManagement/impersonate", new { impersonated_username = "impersonated", impersonated_password = "Admin@123", user_id = 1, user_email = ApiFixture.AdminEmail, companY_key = 1 });
             Assert.Equal(id, (int)(await Json(response))["user_id"]);
+            Assert.Equal(2L, await _api.Sql("SELECT COUNT(*) FROM LoginLogs WHERE user_id = @u AND login_attempt_value = 'impersonator@example.com' AND result = 'Success'", ("@u", me)));
         }
 
         [Fact]
@@ -90,22 +100,27 @@ namespace WebApi.Tests
             Assert.Contains("To: forgetful@example.com", log);
             Assert.Contains(code, log);
 
-            await Json(await client.PostAsync($"api/v1/AccountManagement/CreatePassword?code={code}&password=Fresh@123", null));
+            await Json(await client.PostAsync("api/v1/AccountManagement/CreatePassword", Form(("code", code), ("password", "Fresh@123"))));
             await _api.SignIn("forgetful", "Fresh@123");
-            var again = await client.PostAsync($"api/v1/AccountManagement/CreatePassword?code={code}&password=Other@123", null);
+            var again = await client.PostAsync("api/v1/AccountManagement/CreatePassword", Form(("code", code), ("password", "Other@123")));
             Assert.Equal(HttpStatusCode.BadRequest, again.StatusCode);
 
             await _api.Sql("INSERT INTO Save_Codes (email, code, created_date) VALUES ('forgetful@example.com', 'STALECODE1', NOW() - INTERVAL 2 DAY)");
-            var stale = await client.PostAsync("api/v1/AccountManagement/CreatePassword?code=STALECODE1&password=Other@123", null);
+            var stale = await client.PostAsync("api/v1/AccountManagement/CreatePassword", Form(("code", "STALECODE1"), ("password", "Other@123")));
             Assert.Equal("Code is Expired", await stale.Content.ReadAsStringAsync());
         }
 
         [Fact]
-        public async Task Users_are_listed_without_passwords()
+        public async Task Users_of_the_company_are_listed_without_passwords_to_those_with_rights()
         {
+            await AddUser("elsewhere", company: 8);
+            await AddUser("listless");
             var users = await Json(await (await _api.SignIn()).GetAsync("api/v1/AccountManagement"));
             Assert.Contains(users, u => (string)u["user_email"] == ApiFixture.AdminEmail);
+            Assert.DoesNotContain(users, u => (string)u["user_email"] == "elsewhere@example.com");
             Assert.All(users, u => Assert.Equal(JTokenType.Null, u["user_password"].Type));
+            var refused = await (await _api.SignIn("listless", "Admin@123")).GetAsync("api/v1/AccountManagement");
+            Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
         }
 
         [Fact]
@@ -113,6 +128,7 @@ namespace WebApi.Tests
         {
             await _api.Sql("INSERT INTO Roles (name, precedence, tenant_id) VALUES ('T7 Owner', 1, 7)");
             int owner = Convert.ToInt32(await _api.Sql("SELECT id FROM Roles WHERE name = 'T7 Owner'"));
+            await _api.Sql("INSERT INTO Role_Permissions (role_id, module_id, permission_id, `delete`, access_level, tenant_id) VALUES (@r, 2, 3, 1, 'All', 7)", ("@r", owner));
             await AddUser("t7owner", company: 7, role: owner);
             var client = await _api.SignIn("t7owner", "Admin@123");
 
@@ -134,6 +150,10 @@ namespace WebApi.Tests
             Assert.Equal(1, (int)custom.Single()["entity_id"]);
 
             int staff = await AddUser("t7staff", company: 7, role: added);
+            var refused = await (await _api.SignIn("t7staff", "Admin@123")).PostAsync($"api/v1/Role/delete/{added}/{owner}", null);
+            Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync($"api/v1/Role/delete/{added}/1", null)).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync($"api/v1/Role/delete/9999/{owner}", null)).StatusCode);
             await Json(await client.PostAsync($"api/v1/Role/delete/{added}/{owner}", null));
             Assert.Equal(owner, Convert.ToInt32(await _api.Sql("SELECT role_id FROM Users WHERE user_id = @u", ("@u", staff))));
             Assert.Single(await Json(await client.GetAsync("api/v1/Role")));
@@ -172,23 +192,51 @@ namespace WebApi.Tests
             var fallback = await client.GetByteArrayAsync("api/v1/UserProfile/GetUserImage/missing.png");
             Assert.Equal(File.ReadAllBytes(Path.Combine(ApiFixture.SrcDir, "data/users/UserDefaultImage/default.png")), fallback);
 
-            var wrong = await client.PostAsync("api/v1/UserProfile/UpdateUserPassword?oldPassword=nope&newPassword=Next@123", null);
+            var wrong = await client.PostAsync("api/v1/UserProfile/UpdateUserPassword", Form(("oldPassword", "nope"), ("newPassword", "Next@123")));
             Assert.Equal(HttpStatusCode.BadRequest, wrong.StatusCode);
-            await Json(await client.PostAsync("api/v1/UserProfile/UpdateUserPassword?oldPassword=Admin@123&newPassword=Next@123", null));
+            await Json(await client.PostAsync("api/v1/UserProfile/UpdateUserPassword", Form(("oldPassword", "Admin@123"), ("newPassword", "Next@123"))));
             await _api.SignIn("profiled", "Next@123");
+
+            await _api.Sql("UPDATE Users SET user_password = '0192023a7bbd73250516f069df18b500', current_password_algo = 'md5' WHERE user_name = 'profiled'");
+            wrong = await client.PostAsync("api/v1/UserProfile/UpdateUserPassword", Form(("oldPassword", "nope"), ("newPassword", "Last@123")));
+            Assert.Equal(HttpStatusCode.BadRequest, wrong.StatusCode);
+            await Json(await client.PostAsync("api/v1/UserProfile/UpdateUserPassword", Form(("oldPassword", "admin123"), ("newPassword", "Last@123"))));
         }
 
         [Fact]
-        public async Task Unhandled_error_answers_500_with_error_details_and_is_logged()
+        public async Task Me_and_profile_load_for_a_user_without_a_schedule_or_a_known_location()
         {
-            await AddUser("nocompany", company: 404);
-            var response = await (await _api.SignIn("nocompany", "Admin@123")).GetAsync("api/v1/Company/GetCompaniesDetails");
+            await AddUser("unplaced");
+            await _api.Sql("UPDATE Users SET user_location = '99' WHERE user_name = 'unplaced'");
+            var client = await _api.SignIn("unplaced", "Admin@123");
+            var me = await Json(await client.GetAsync("api/v1/Me"));
+            Assert.Equal("unplaced@example.com", (string)me["user_email"]);
+            Assert.Equal("", (string)me["user_location"]);
+            Assert.Equal(JTokenType.Null, me["daily_limit"].Type);
+            var profile = await Json(await client.GetAsync("api/v1/UserProfile/GetUserProfileData"));
+            Assert.Equal("unplaced", (string)profile["user_name"]);
+        }
+
+        [Fact]
+        public async Task Unhandled_error_answers_500_with_error_details_in_development_only_and_is_logged()
+        {
+            await _api.Sql("INSERT INTO Companies (company_id, company_name, video_thumbnail_path) VALUES (404, 'Lost Thumbnail', 'missing.png')");
+            await AddUser("nothumbnail", company: 404);
+            var client = await _api.SignIn("nothumbnail", "Admin@123");
+            var response = await client.GetAsync("api/v1/Company/GetCompaniesDetails");
             Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
             var error = JObject.Parse(await response.Content.ReadAsStringAsync());
             Assert.Equal("Internal Server Error.", (string)error["Message"]);
-            Assert.Contains("NullReferenceException", (string)error["Error"]);
+            Assert.Contains("GetCompaniesDetails", (string)error["Error"]);
             string log = Path.Combine(ApiFixture.SrcDir, "wwwroot/ExceptionDetailsFile", "ErrorLog_" + DateTime.Today.ToString("dd-MM-yy") + ".txt");
             Assert.Contains("GetCompaniesDetails", File.ReadAllText(log));
+
+            using var production = _api.WithWebHostBuilder(b => b.UseEnvironment("Production"));
+            var productionClient = production.CreateClient();
+            productionClient.DefaultRequestHeaders.Authorization = client.DefaultRequestHeaders.Authorization;
+            error = JObject.Parse(await (await productionClient.GetAsync("api/v1/Company/GetCompaniesDetails")).Content.ReadAsStringAsync());
+            Assert.Equal("Internal Server Error.", (string)error["Message"]);
+            Assert.Equal(JTokenType.Null, error["Error"].Type);
         }
     }
 }

@@ -105,7 +105,8 @@ namespace WebApi.Areas.Account.Controllers
                         _context.SaveChanges();
                         return Unauthorized(new { message = "Invalid email/password" });
                     }
-
+                    user.user_password = BCrypt.Net.BCrypt.HashPassword(model.password);
+                    user.current_password_algo = "bcrypt";
                 }
                 else
                 {
@@ -188,9 +189,9 @@ namespace WebApi.Areas.Account.Controllers
                 return BadRequest(new { message = "User Account Locked" });
             else
             {
-                imp_log.user_id = model.user_id;
-                imp_log.login_attempt_value = model.user_email;
-                imp_log.companY_key = model.companY_key;
+                imp_log.user_id = _activeUser.UserId;
+                imp_log.login_attempt_value = _context.Users.Where(u => u.user_id == _activeUser.UserId).Select(u => u.user_email).FirstOrDefault();
+                imp_log.companY_key = _activeUser.company_key;
                 imp_log.login_date_time = DateTime.Now;
 
                 user_log.user_id = user.user_id;
@@ -214,7 +215,8 @@ namespace WebApi.Areas.Account.Controllers
                         _context.SaveChanges();
                         return Unauthorized(new { message = "Invalid impersonated email/password" });
                     }
-
+                    user.user_password = BCrypt.Net.BCrypt.HashPassword(model.impersonated_password);
+                    user.current_password_algo = "bcrypt";
                 }
                 else
                 {
@@ -332,7 +334,7 @@ namespace WebApi.Areas.Account.Controllers
 
         [AllowAnonymous]
         [HttpPost("CreatePassword")]
-        public async Task<IActionResult> CreatePassword(string code, string password)
+        public async Task<IActionResult> CreatePassword([FromForm] string code, [FromForm] string password)
         {
             var rec = _context.Save_Codes.Where(c => c.code == code).FirstOrDefault();
             if (rec == null)
@@ -442,7 +444,12 @@ namespace WebApi.Areas.Account.Controllers
         [HttpGet]
         public IActionResult GetAllUsers()
         {
-            var res = _context.Users.AsNoTracking().ToList();
+            var permission = _context.ActiveUserPermission(2);
+            if (permission == null || !permission.read || permission.access_level != "All")
+            {
+                return StatusCode(StatusCodes.Status403Forbidden, new { message = "Access denied" });
+            }
+            var res = _context.Users.Where(u => u.company_key == _activeUser.company_key).AsNoTracking().ToList();
             foreach (var u in res)
             {
                 u.user_password = null;
