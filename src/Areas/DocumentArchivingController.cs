@@ -66,6 +66,7 @@ namespace WebApi.Areas
         [HttpGet("GetFolders")]
         public async Task<IActionResult> GetFolders(int user_id)
         {
+            if (!MayReadUser(user_id)) return StatusCode(403, "ACCESS DENIED");
             var result = await _context.Document_Archiving_Folders.Where(doc => doc.user_id == user_id && doc.is_deleted == false).Select(item => new Document_Archiving_Folders_GetFolder
             {
                 id = item.id,
@@ -180,6 +181,7 @@ namespace WebApi.Areas
         [HttpGet("GetFiles")]
         public async Task<ActionResult> GetFiles(int user_id, int document_type_id)
         {
+            if (!MayReadUser(user_id)) return StatusCode(403, "ACCESS DENIED");
 
             var result = await _context.Document_Archiving_Files
                                             .Join(_context.Document_Types,
@@ -306,6 +308,7 @@ namespace WebApi.Areas
         [HttpGet("GetFileByName/{user_id}/{imgName}")]
         public async Task<IActionResult> GetFileByName(int user_id, string imgName)
         {
+            if (!MayReadUser(user_id)) return StatusCode(403, "ACCESS DENIED");
             var configuration = new ConfigurationBuilder()
         .AddJsonFile("appsettings.json")
         .Build();
@@ -388,6 +391,13 @@ namespace WebApi.Areas
         {
             string root = Path.GetFullPath(folderPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
             return Path.GetFullPath(path).StartsWith(root, StringComparison.Ordinal);
+        }
+
+        private bool MayReadUser(int user_id)
+        {
+            var permission = _context.ActiveUserPermission(2);
+            return user_id == _activeUser.UserId || (permission != null && permission.read && permission.access_level != "Self"
+                && _context.Users.Any(u => u.user_id == user_id && u.company_key == _activeUser.company_key));
         }
 
 

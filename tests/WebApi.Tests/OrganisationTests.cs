@@ -223,5 +223,31 @@ namespace WebApi.Tests
             await c.DeleteAsync(D + $"DeleteFile?id={file["file_id"]}");
             Assert.Empty(await Get(c, D + $"GetFiles?user_id={user}"));
         }
+
+        [Fact]
+        public async Task Document_archiving_filters_types_moves_across_categories_and_keeps_others_out()
+        {
+            var c = await _api.SignIn();
+            int user = await NewUser("e" + n, 2, 1);
+            const string D = "api/v1/DocumentArchiving/";
+            foreach (var category in new[] { "Workforce", "Personal" })
+            {
+                await c.PostAsJsonAsync(D + "CreateFolder", new { user_id = user, folder_name = category[0] + n, folder_category = category });
+                await c.PostAsJsonAsync(D + "CreateType", new { Type_name = category[0] + n });
+            }
+            var folders = (await Get(c, D + $"GetFolders?user_id={user}")).Select(f => (int)f["id"]).ToList();
+            var types = (await Get(c, D + "GetTypes")).Where(t => ((string)t["type_name"]).EndsWith(n)).Select(t => (int)t["id"]).ToList();
+            foreach (var type in types)
+            {
+                await c.PostAsJsonAsync(D + "CreateFile", new { user_id = user, document_name = "Doc", document_type_id = type, document_folder_id = folders[0], folder = new { content = Png, ext = "png" } });
+            }
+
+            var self = await _api.SignIn("e" + n + "@example.com");
+            Assert.Equal(2, (await Get(self, D + $"GetFiles?user_id={user}")).Count());
+            foreach (var url in new[] { "GetFolders?user_id=1", "GetFiles?user_id=1", "GetFileByName/1/x.png" })
+            {
+                Assert.Equal(HttpStatusCode.Forbidden, (await self.GetAsync(D + url)).StatusCode);
+            }
+        }
     }
 }
