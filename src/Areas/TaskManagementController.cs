@@ -370,6 +370,10 @@ namespace WebApi.Areas
                 // the catch turns it into the generic error message.
                 if (projectId > 0 && name.Length > 3)
                 {
+                    // The project must be an active one of the caller's company.
+                    if (!_context.Projects.Any(p => p.project_id == projectId && p.company_id == _activeUser.company_key && p.project_status == "active"))
+                        return new JsonResult(new { status = 404, message = "Project Not Found" }) { StatusCode = 404 };
+
                     // The duplicate check ignores case and covers only the caller's non-deleted
                     // tasks in the same project. "Design" and "design" collide, but the same name
                     // in another project does not.

@@ -88,6 +88,17 @@ namespace WebApi.Tests
         }
 
         [Fact]
+        public async Task Another_companys_projects_take_no_tasks_and_clash_with_no_titles()
+        {
+            var admin = await _api.SignIn();
+            string a = Unique("Foreign"), b = Unique("Foreign");
+            int foreign = Convert.ToInt32(await _api.Sql("INSERT INTO Projects (project_title, project_status, company_id, is_deleted) VALUES (@a, 'active', 2, 0), (@b, 'active', 2, 0); SELECT LAST_INSERT_ID()", ("@a", a), ("@b", b)));
+            var (client, uid) = await NewUser(1);
+
+            Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync($"api/v1/TaskManagement/CreateTask?projectId={foreign}&name=Foreign task", null)).StatusCode);
+        }
+
+        [Fact]
         public async Task Tasks_are_created_listed_pinned_renamed_archived_and_deleted()
         {
             var admin = await _api.SignIn();
