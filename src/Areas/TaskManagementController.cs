@@ -67,12 +67,13 @@ namespace WebApi.Areas
         {
             // Joins the caller's non-deleted tasks to projects on a composite key: the task's text
             // project_id against the project id as text, plus the constants "active" and false
-            // against the project's status and is_deleted. Only live projects in which the user
-            // has tasks survive.
+            // against the project's status and is_deleted. Only live projects of the caller's
+            // company in which the user has tasks survive.
             var projects = (from t in _context.Tasks.Where(s => s.user_id == _activeUser.UserId.ToString() && s.is_deleted == false)
                             join p in _context.Projects
                                 on new { project_id = t.project_id, status = "active", is_deleted = false }
                                 equals new { project_id = p.project_id.ToString(), status = p.project_status, is_deleted = p.is_deleted }
+                            where p.company_id == _activeUser.company_key
                             select new
                             {
                                 // Each task-project pair is reduced to id and name, so the
