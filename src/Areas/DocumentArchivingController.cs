@@ -55,7 +55,7 @@ namespace WebApi.Areas
             }
             catch(System.Exception Ex)
             {
-                return new JsonResult(new {result = Ex.ToString()});
+                return StatusCode(500, new {result = "USERS COULD NOT BE LISTED"});
 
             }
         }
