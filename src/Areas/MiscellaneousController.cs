@@ -185,7 +185,7 @@ namespace WebApi.Areas
 				return File(Content, "application/excel", fileName + ".xlsx");
 			}
 			catch (Exception ex) { }
-			return Ok();
+			return BadRequest();
 		}
 
 		public static byte[] Write(dynamic list, bool xlsxExtension, string sheetName = "ExportData")
@@ -207,7 +207,7 @@ namespace WebApi.Areas
 			{
 				headers = list["headers"][0];
 			}
-			dynamic data = list["data"][0];
+			dynamic data = list["data"];
 			XSSFWorkbook workbook = new XSSFWorkbook();
 			int maxLimit = 15000;
 			int totalrecords = Convert.ToInt32(data.Count);
@@ -270,25 +270,30 @@ namespace WebApi.Areas
 					rowIndex++;
 				}
 				int iteratecolumns = 0;
-				cellPosition = 0;
-				headerRow = sheet1.CreateRow(rowIndex);
-				foreach (var d in data)
+				int lastrecord = Math.Min(totalrecords, (c + 1) * maxLimit) - 1;
+				for (int r = c * maxLimit; r <= lastrecord; r++)
 				{
-					iteratecolumns = cellPosition;
-					int colspan = 1;
-					if (colspans.Count > 0)
+					cellPosition = 0;
+					headerRow = sheet1.CreateRow(rowIndex);
+					foreach (var d in data[r])
 					{
-						colspan = colspans.Where(x => x.Item1 == d.Key).Select(x => x.Item2).FirstOrDefault();
+						iteratecolumns = cellPosition;
+						int colspan = 1;
+						if (colspans.Count > 0)
+						{
+							colspan = colspans.Where(x => x.Item1 == d.Key).Select(x => x.Item2).FirstOrDefault();
+						}
+						if (colspan > 1)
+						{
+							CellRangeAddress cra = new CellRangeAddress(rowIndex, rowIndex, cellPosition, cellPosition + colspan - 1);
+							sheet1.AddMergedRegion(cra);
+						}
+						NPOI.SS.UserModel.ICell dataCell = headerRow.CreateCell(cellPosition);
+						dataCell.SetCellValue(Convert.ToString(d.Value));
+						if (r == lastrecord) sheet1.AutoSizeColumn(iteratecolumns);
+						cellPosition = cellPosition + colspan;
 					}
-					if (colspan > 1)
-					{
-						CellRangeAddress cra = new CellRangeAddress(rowIndex, rowIndex, cellPosition, cellPosition + colspan - 1);
-						sheet1.AddMergedRegion(cra);
-					}
-					NPOI.SS.UserModel.ICell dataCell = headerRow.CreateCell(cellPosition);
-					dataCell.SetCellValue(Convert.ToString(d.Value));
-					sheet1.AutoSizeColumn(iteratecolumns);
-					cellPosition = cellPosition + colspan;
+					rowIndex++;
 				}
 
 			}

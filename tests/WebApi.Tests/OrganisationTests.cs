@@ -142,6 +142,17 @@ namespace WebApi.Tests
         }
 
         [Fact]
+        public async Task Export_writes_every_data_row_and_refuses_a_report_it_cannot_write()
+        {
+            var c = await _api.SignIn();
+            var data = new[] { new { name = "Al" }, new { name = "Bo" }, new { name = "Cy" } };
+            var response = await c.PostAsJsonAsync(Ms + "ExportDatatoExcel", new { headers = new[] { new[] { new { title = "Name", colspan = 1, key = "name" } } }, data });
+            var sheet = new XSSFWorkbook(await response.Content.ReadAsStreamAsync()).GetSheetAt(0);
+            Assert.Equal(new[] { "Name", "Al", "Bo", "Cy" }, Enumerable.Range(0, 4).Select(r => sheet.GetRow(r)?.GetCell(0).StringCellValue));
+            Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync(Ms + "ExportDatatoExcel", new { headers = Array.Empty<object>(), data })).StatusCode);
+        }
+
+        [Fact]
         public async Task Time_off_policies_fall_back_department_location_company()
         {
             var admin = await _api.SignIn();
