@@ -197,7 +197,7 @@ namespace WebApi.Areas
                                                       document_date = files.document_date,
                                                       document_folder_id = files.document_folder_id,
                                                       user_id = files.user_id
-                                                  }).Where(u => u.user_id == user_id).ToListAsync();
+                                                  }).Where(u => u.user_id == user_id && (document_type_id == 0 || u.document_type_id == document_type_id)).ToListAsync();
 
             return Ok(result);
 
