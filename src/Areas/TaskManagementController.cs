@@ -468,8 +468,9 @@ namespace WebApi.Areas
                                                       }).FirstOrDefault();
                     if (UserRole == null || UserRole.create == false) return new JsonResult(new { status = 404, message = "You are not allowed to create project" });
 
-                    // Titles are matched ignoring case, and any existing match rejects the create.
-                    var project = _context.Projects.Where(e => e.project_title.ToLower() == name.ToLower()).FirstOrDefault();
+                    // Titles are matched ignoring case, and any existing match in the caller's
+                    // company rejects the create.
+                    var project = _context.Projects.Where(e => e.project_title.ToLower() == name.ToLower() && e.company_id == _activeUser.company_key).FirstOrDefault();
 
                     if (project == null)
                     {

@@ -98,6 +98,8 @@ namespace WebApi.Tests
             Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync($"api/v1/TaskManagement/CreateTask?projectId={foreign}&name=Foreign task", null)).StatusCode);
             await _api.Sql("INSERT INTO Tasks (task_name, user_id, project_id, company_id, status, is_pinned, is_deleted) VALUES ('Old task', @u, @p, '1', '1', 0, 0)", ("@u", uid.ToString()), ("@p", foreign.ToString()));
             Assert.Empty(await Call(client, "Projects", "GET"));
+
+            Assert.Null(await Call(admin, $"CreateProject?name={a}"));
         }
 
         [Fact]
