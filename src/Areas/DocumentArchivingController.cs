@@ -137,7 +137,7 @@ namespace WebApi.Areas
                 .GetSection("FilesDir")["DocumentArchivingDir"];
 
             string deletedFolderPath = filepath + "/" + folderToBeDeleted.user_id.ToString() + "/" + folderToBeDeleted.folder_category + "/" + folderToBeDeleted.folder_name;
-            string destinationFolderPath = filepath + "/" + folderToBeDeleted.user_id.ToString() + "/" + folderToBeDeleted.folder_category + "/" + destinationFolder.folder_name;
+            string destinationFolderPath = filepath + "/" + folderToBeDeleted.user_id.ToString() + "/" + destinationFolder.folder_category + "/" + destinationFolder.folder_name;
 
             string userFolderPath = filepath + "/" + folderToBeDeleted.user_id.ToString();
             if (!IsInsideFolder(userFolderPath, deletedFolderPath) || !IsInsideFolder(userFolderPath, destinationFolderPath))

@@ -260,6 +260,11 @@ namespace WebApi.Tests
             {
                 Assert.Equal(HttpStatusCode.Forbidden, (await self.GetAsync(D + url)).StatusCode);
             }
+
+            string root = Path.Combine(ApiFixture.SrcDir, "data/documents", user.ToString());
+            File.WriteAllText(Path.Combine(root, "Workforce", "W" + n, "note.txt"), "x");
+            Assert.True((await c.DeleteAsync(D + $"DeleteFolder?id={folders[0]}&alternativeFolderId={folders[1]}")).IsSuccessStatusCode);
+            Assert.True(File.Exists(Path.Combine(root, "Personal", "P" + n, "note.txt")));
         }
     }
 }
