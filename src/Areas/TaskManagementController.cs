@@ -525,9 +525,9 @@ namespace WebApi.Areas
                                                         }).FirstOrDefault();
                     if (UserRole == null || UserRole.update == false) return new JsonResult(new { status = 404, message = "You are not allowed to update project" });
 
-                    // A clash is another non-deleted project with the same title, ignoring case;
-                    // the project being renamed is excluded.
-                    var project = _context.Projects.Where(e => e.project_title.ToLower() == name.ToLower() && e.project_id != projectId && e.is_deleted == false)
+                    // A clash is another non-deleted project of the caller's company with the same
+                    // title, ignoring case; the project being renamed is excluded.
+                    var project = _context.Projects.Where(e => e.project_title.ToLower() == name.ToLower() && e.project_id != projectId && e.is_deleted == false && e.company_id == _activeUser.company_key)
                                                          .FirstOrDefault();
 
                     if (project == null)

@@ -100,6 +100,8 @@ namespace WebApi.Tests
             Assert.Empty(await Call(client, "Projects", "GET"));
 
             Assert.Null(await Call(admin, $"CreateProject?name={a}"));
+            int own = await Id("SELECT project_id FROM Projects WHERE project_title = @n AND company_id = 1", a);
+            Assert.Null(await Call(admin, $"UpdateProject?projectId={own}&name={b}"));
         }
 
         [Fact]
