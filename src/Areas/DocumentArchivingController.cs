@@ -280,7 +280,7 @@ namespace WebApi.Areas
             var result = await _context.Document_Archiving_Files.Where(file => file.id == file_id).FirstOrDefaultAsync();
             if (result == null)
             {
-                return Ok("NO SUCH FILE EXSISTS");
+                return NotFound("NO SUCH FILE EXSISTS");
             }
             result.document_name = model.document_name;
             result.document_type_id = model.document_type_id;

@@ -253,6 +253,7 @@ namespace WebApi.Tests
                 await c.PostAsJsonAsync(D + "CreateFile", new { user_id = user, document_name = "Doc", document_type_id = type, document_folder_id = folders[0], folder = new { content = Png, ext = "png" } });
             }
             Assert.Equal(types[1], (int)(await Get(c, D + $"GetFiles?user_id={user}&document_type_id={types[1]}")).Single()["document_type_id"]);
+            Assert.Equal(HttpStatusCode.NotFound, (await c.PutAsJsonAsync(D + "UpdateFile?file_id=0", new { document_name = "x", document_type_id = types[0] })).StatusCode);
 
             var self = await _api.SignIn("e" + n + "@example.com");
             Assert.Equal(2, (await Get(self, D + $"GetFiles?user_id={user}")).Count());
