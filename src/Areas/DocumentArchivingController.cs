@@ -55,7 +55,7 @@ namespace WebApi.Areas
             }
             catch(System.Exception Ex)
             {
-                return new JsonResult(new {result = Ex.ToString()});
+                return StatusCode(500, new {result = "USERS COULD NOT BE LISTED"});
 
             }
         }
@@ -66,6 +66,7 @@ namespace WebApi.Areas
         [HttpGet("GetFolders")]
         public async Task<IActionResult> GetFolders(int user_id)
         {
+            if (!MayReadUser(user_id)) return StatusCode(403, "ACCESS DENIED");
             var result = await _context.Document_Archiving_Folders.Where(doc => doc.user_id == user_id && doc.is_deleted == false).Select(item => new Document_Archiving_Folders_GetFolder
             {
                 id = item.id,
@@ -136,7 +137,7 @@ namespace WebApi.Areas
                 .GetSection("FilesDir")["DocumentArchivingDir"];
 
             string deletedFolderPath = filepath + "/" + folderToBeDeleted.user_id.ToString() + "/" + folderToBeDeleted.folder_category + "/" + folderToBeDeleted.folder_name;
-            string destinationFolderPath = filepath + "/" + folderToBeDeleted.user_id.ToString() + "/" + folderToBeDeleted.folder_category + "/" + destinationFolder.folder_name;
+            string destinationFolderPath = filepath + "/" + folderToBeDeleted.user_id.ToString() + "/" + destinationFolder.folder_category + "/" + destinationFolder.folder_name;
 
             string userFolderPath = filepath + "/" + folderToBeDeleted.user_id.ToString();
             if (!IsInsideFolder(userFolderPath, deletedFolderPath) || !IsInsideFolder(userFolderPath, destinationFolderPath))
@@ -180,6 +181,7 @@ namespace WebApi.Areas
         [HttpGet("GetFiles")]
         public async Task<ActionResult> GetFiles(int user_id, int document_type_id)
         {
+            if (!MayReadUser(user_id)) return StatusCode(403, "ACCESS DENIED");
 
             var result = await _context.Document_Archiving_Files
                                             .Join(_context.Document_Types,
@@ -195,7 +197,7 @@ namespace WebApi.Areas
                                                       document_date = files.document_date,
                                                       document_folder_id = files.document_folder_id,
                                                       user_id = files.user_id
-                                                  }).Where(u => u.user_id == user_id).ToListAsync();
+                                                  }).Where(u => u.user_id == user_id && (document_type_id == 0 || u.document_type_id == document_type_id)).ToListAsync();
 
             return Ok(result);
 
@@ -278,7 +280,7 @@ namespace WebApi.Areas
             var result = await _context.Document_Archiving_Files.Where(file => file.id == file_id).FirstOrDefaultAsync();
             if (result == null)
             {
-                return Ok("NO SUCH FILE EXSISTS");
+                return NotFound("NO SUCH FILE EXSISTS");
             }
             result.document_name = model.document_name;
             result.document_type_id = model.document_type_id;
@@ -306,6 +308,7 @@ namespace WebApi.Areas
         [HttpGet("GetFileByName/{user_id}/{imgName}")]
         public async Task<IActionResult> GetFileByName(int user_id, string imgName)
         {
+            if (!MayReadUser(user_id)) return StatusCode(403, "ACCESS DENIED");
             var configuration = new ConfigurationBuilder()
         .AddJsonFile("appsettings.json")
         .Build();
@@ -388,6 +391,13 @@ namespace WebApi.Areas
         {
             string root = Path.GetFullPath(folderPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
             return Path.GetFullPath(path).StartsWith(root, StringComparison.Ordinal);
+        }
+
+        private bool MayReadUser(int user_id)
+        {
+            var permission = _context.ActiveUserPermission(2);
+            return user_id == _activeUser.UserId || (permission != null && permission.read && permission.access_level != "Self"
+                && _context.Users.Any(u => u.user_id == user_id && u.company_key == _activeUser.company_key));
         }
 
 

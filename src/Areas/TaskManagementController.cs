@@ -67,12 +67,13 @@ namespace WebApi.Areas
         {
             // Joins the caller's non-deleted tasks to projects on a composite key: the task's text
             // project_id against the project id as text, plus the constants "active" and false
-            // against the project's status and is_deleted. Only live projects in which the user
-            // has tasks survive.
+            // against the project's status and is_deleted. Only live projects of the caller's
+            // company in which the user has tasks survive.
             var projects = (from t in _context.Tasks.Where(s => s.user_id == _activeUser.UserId.ToString() && s.is_deleted == false)
                             join p in _context.Projects
                                 on new { project_id = t.project_id, status = "active", is_deleted = false }
                                 equals new { project_id = p.project_id.ToString(), status = p.project_status, is_deleted = p.is_deleted }
+                            where p.company_id == _activeUser.company_key
                             select new
                             {
                                 // Each task-project pair is reduced to id and name, so the
@@ -370,6 +371,10 @@ namespace WebApi.Areas
                 // the catch turns it into the generic error message.
                 if (projectId > 0 && name.Length > 3)
                 {
+                    // The project must be an active one of the caller's company.
+                    if (!_context.Projects.Any(p => p.project_id == projectId && p.company_id == _activeUser.company_key && p.project_status == "active"))
+                        return new JsonResult(new { status = 404, message = "Project Not Found" }) { StatusCode = 404 };
+
                     // The duplicate check ignores case and covers only the caller's non-deleted
                     // tasks in the same project. "Design" and "design" collide, but the same name
                     // in another project does not.
@@ -463,8 +468,9 @@ namespace WebApi.Areas
                                                       }).FirstOrDefault();
                     if (UserRole == null || UserRole.create == false) return new JsonResult(new { status = 404, message = "You are not allowed to create project" });
 
-                    // Titles are matched ignoring case, and any existing match rejects the create.
-                    var project = _context.Projects.Where(e => e.project_title.ToLower() == name.ToLower()).FirstOrDefault();
+                    // Titles are matched ignoring case, and any existing match in the caller's
+                    // company rejects the create.
+                    var project = _context.Projects.Where(e => e.project_title.ToLower() == name.ToLower() && e.company_id == _activeUser.company_key).FirstOrDefault();
 
                     if (project == null)
                     {
@@ -519,9 +525,9 @@ namespace WebApi.Areas
                                                         }).FirstOrDefault();
                     if (UserRole == null || UserRole.update == false) return new JsonResult(new { status = 404, message = "You are not allowed to update project" });
 
-                    // A clash is another non-deleted project with the same title, ignoring case;
-                    // the project being renamed is excluded.
-                    var project = _context.Projects.Where(e => e.project_title.ToLower() == name.ToLower() && e.project_id != projectId && e.is_deleted == false)
+                    // A clash is another non-deleted project of the caller's company with the same
+                    // title, ignoring case; the project being renamed is excluded.
+                    var project = _context.Projects.Where(e => e.project_title.ToLower() == name.ToLower() && e.project_id != projectId && e.is_deleted == false && e.company_id == _activeUser.company_key)
                                                          .FirstOrDefault();
 
                     if (project == null)

@@ -142,6 +142,17 @@ namespace WebApi.Tests
         }
 
         [Fact]
+        public async Task Export_writes_every_data_row_and_refuses_a_report_it_cannot_write()
+        {
+            var c = await _api.SignIn();
+            var data = new[] { new { name = "Al" }, new { name = "Bo" }, new { name = "Cy" } };
+            var response = await c.PostAsJsonAsync(Ms + "ExportDatatoExcel", new { headers = new[] { new[] { new { title = "Name", colspan = 1, key = "name" } } }, data });
+            var sheet = new XSSFWorkbook(await response.Content.ReadAsStreamAsync()).GetSheetAt(0);
+            Assert.Equal(new[] { "Name", "Al", "Bo", "Cy" }, Enumerable.Range(0, 4).Select(r => sheet.GetRow(r)?.GetCell(0).StringCellValue));
+            Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync(Ms + "ExportDatatoExcel", new { headers = Array.Empty<object>(), data })).StatusCode);
+        }
+
+        [Fact]
         public async Task Time_off_policies_fall_back_department_location_company()
         {
             var admin = await _api.SignIn();
@@ -222,6 +233,39 @@ namespace WebApi.Tests
             Assert.Equal(folders[0], (int)(await Get(c, D + $"GetFiles?user_id={user}")).Single()["document_folder_id"]);
             await c.DeleteAsync(D + $"DeleteFile?id={file["file_id"]}");
             Assert.Empty(await Get(c, D + $"GetFiles?user_id={user}"));
+        }
+
+        [Fact]
+        public async Task Document_archiving_filters_types_moves_across_categories_and_keeps_others_out()
+        {
+            var c = await _api.SignIn();
+            int user = await NewUser("e" + n, 2, 1);
+            const string D = "api/v1/DocumentArchiving/";
+            foreach (var category in new[] { "Workforce", "Personal" })
+            {
+                await c.PostAsJsonAsync(D + "CreateFolder", new { user_id = user, folder_name = category[0] + n, folder_category = category });
+                await c.PostAsJsonAsync(D + "CreateType", new { Type_name = category[0] + n });
+            }
+            var folders = (await Get(c, D + $"GetFolders?user_id={user}")).Select(f => (int)f["id"]).ToList();
+            var types = (await Get(c, D + "GetTypes")).Where(t => ((string)t["type_name"]).EndsWith(n)).Select(t => (int)t["id"]).ToList();
+            foreach (var type in types)
+            {
+                await c.PostAsJsonAsync(D + "CreateFile", new { user_id = user, document_name = "Doc", document_type_id = type, document_folder_id = folders[0], folder = new { content = Png, ext = "png" } });
+            }
+            Assert.Equal(types[1], (int)(await Get(c, D + $"GetFiles?user_id={user}&document_type_id={types[1]}")).Single()["document_type_id"]);
+            Assert.Equal(HttpStatusCode.NotFound, (await c.PutAsJsonAsync(D + "UpdateFile?file_id=0", new { document_name = "x", document_type_id = types[0] })).StatusCode);
+
+            var self = await _api.SignIn("e" + n + "@example.com");
+            Assert.Equal(2, (await Get(self, D + $"GetFiles?user_id={user}")).Count());
+            foreach (var url in new[] { "GetFolders?user_id=1", "GetFiles?user_id=1", "GetFileByName/1/x.png" })
+            {
+                Assert.Equal(HttpStatusCode.Forbidden, (await self.GetAsync(D + url)).StatusCode);
+            }
+
+            string root = Path.Combine(ApiFixture.SrcDir, "data/documents", user.ToString());
+            File.WriteAllText(Path.Combine(root, "Workforce", "W" + n, "note.txt"), "x");
+            Assert.True((await c.DeleteAsync(D + $"DeleteFolder?id={folders[0]}&alternativeFolderId={folders[1]}")).IsSuccessStatusCode);
+            Assert.True(File.Exists(Path.Combine(root, "Personal", "P" + n, "note.txt")));
         }
     }
 }
