@@ -24,7 +24,7 @@ using WebApi.Models.ViewModels.TimeRequest;
 namespace WebApi.Areas
 {
     [Route("api/[controller]")]
-    [AllowAnonymous]
+    [Authorize]
     public class JobController : ControllerBase
     {
         private readonly IMapper _mapper;
@@ -54,6 +54,11 @@ namespace WebApi.Areas
         [HttpGet("SaveEvaluationRequests")]
         public async Task<IActionResult> SaveEvaluationRequests()
         {
+            var permission = _context.ActiveUserPermission(47);
+            if (permission == null || !permission.create)
+            {
+                return new JsonResult(new { message = "You don't have permission to generate evaluations" }) { StatusCode = 403 };
+            }
             try
             {
                 var users = _evaluationRepository.GetUsersToGenerateEvaluations();

@@ -59,11 +59,13 @@ namespace WebApi.Tests
             var notDue = await NewUser(2, flow, 30, "Quarterly");
             var probation = await NewUser(2, flow, 100, "", 90, true);
             var inactive = await NewUser(2, flow, 400, "Yearly", status: 0);
-            var anonymous = _api.CreateClient();
+            var admin = await _api.SignIn();
+            Assert.Equal(HttpStatusCode.Unauthorized, (await _api.CreateClient().GetAsync("api/Job/SaveEvaluationRequests")).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await (await _api.SignIn(due.email, ApiFixture.AdminPassword)).GetAsync("api/Job/SaveEvaluationRequests")).StatusCode);
 
             for (int i = 0; i < 2; i++)
             {
-                var response = await anonymous.GetAsync("api/Job/SaveEvaluationRequests");
+                var response = await admin.GetAsync("api/Job/SaveEvaluationRequests");
                 Assert.Equal(HttpStatusCode.OK, response.StatusCode);
                 Assert.Equal("Done", (string)JObject.Parse(await response.Content.ReadAsStringAsync())["message"]);
             }
