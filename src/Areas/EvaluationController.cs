@@ -649,9 +649,15 @@ namespace WebApi.Areas
                         });
 
                         result.status = "Pending"; ;
-                        result.pending_at = FirstRequestSendToId;
+                        result.pending_at = result.approval_flow_type == ApprovalFlowType.AllAtOnce ? null : FirstRequestSendToId;
                         _context.SaveChanges();
 
+                    }
+                    else
+                    {
+                        _context.Evaluation_Requests.Remove(objEvaluation);
+                        _context.SaveChanges();
+                        return BadRequest(new { error = "no approval workflow for this user." });
                     }
 
                 }

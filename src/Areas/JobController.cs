@@ -177,7 +177,7 @@ namespace WebApi.Areas
                             }
                             else if (evaDate >= probationDays && item.eva_after_probation == true)
                             {
-                                probationDays--;
+                                probationDays = (int)confirmationDays - 1;
                                 newDate = doj.Value.AddDays(probationDays);
                                 is_eval = true;
                                 is_probation = true;
@@ -282,7 +282,12 @@ namespace WebApi.Areas
                                     });
 
                                     evaluation.status = "Pending";
-                                    evaluation.pending_at = FirstRequestSendToId;
+                                    evaluation.pending_at = evaluation.approval_flow_type == ApprovalFlowType.AllAtOnce ? null : FirstRequestSendToId;
+                                    _context.SaveChanges();
+                                }
+                                else
+                                {
+                                    _context.Evaluation_Requests.Remove(evaluationModel);
                                     _context.SaveChanges();
                                 }
                             }
@@ -293,6 +298,7 @@ namespace WebApi.Areas
             }
             catch (Exception ex)
             {
+                return new JsonResult(new { message = "Failed" }) { StatusCode = 500 };
             }
 
             return new JsonResult(new { message = "Done" });
@@ -399,7 +405,7 @@ namespace WebApi.Areas
                         }
                         else if (wfs.access_level == "Custom")
                         {
-                            var user_location_parsed = int.Parse(suggestedUserPermissions.user_location);
+                            int.TryParse(suggestedUserPermissions.user_location, out var user_location_parsed);
                             var suggestedCustom = e.Where(x => user_departments.Contains(x.role_custom_permission_entity) || (x.role_custom_permission_entity == user_location_parsed)).Any();
                             if (suggestedCustom)
                             {

@@ -27,7 +27,7 @@ namespace WebApi.Tests
         }
 
         // Two approver roles above the User role, one user each, and a chronological Role flow through them.
-        private async Task<(int flow, (int id, string email) manager, (int id, string email) director)> Chain()
+        private async Task<(int flow, (int id, string email) manager, (int id, string email) director)> Chain(string flowType = "ChronologicalOrder")
         {
             var roles = new List<int>();
             foreach (var precedence in new[] { 5, 6 })
@@ -41,7 +41,7 @@ namespace WebApi.Tests
             {
                 name = "Eval chain " + Guid.NewGuid().ToString("N")[..6],
                 type = "Role",
-                flow_type = "ChronologicalOrder",
+                flow_type = flowType,
                 template_type = "Evaluation",
                 is_self = false,
                 steps = new[] { new { role_id = roles[0], sort_id = 1 }, new { role_id = roles[1], sort_id = 2 } }
@@ -59,6 +59,9 @@ namespace WebApi.Tests
             var notDue = await NewUser(2, flow, 30, "Quarterly");
             var probation = await NewUser(2, flow, 100, "", 90, true);
             var inactive = await NewUser(2, flow, 400, "Yearly", status: 0);
+            var noFlow = await NewUser(2, null, 150, "Quarterly");
+            var probationDefault = await NewUser(2, flow, 100, "", 0, true);
+            var allAtOnce = await NewUser(2, (await Chain("AllAtOnce")).flow, 150, "Quarterly");
             var admin = await _api.SignIn();
             Assert.Equal(HttpStatusCode.Unauthorized, (await _api.CreateClient().GetAsync("api/Job/SaveEvaluationRequests")).StatusCode);
             Assert.Equal(HttpStatusCode.Forbidden, (await (await _api.SignIn(due.email, ApiFixture.AdminPassword)).GetAsync("api/Job/SaveEvaluationRequests")).StatusCode);
@@ -76,6 +79,17 @@ namespace WebApi.Tests
             Assert.Equal(0L, await Sql("SELECT COUNT(*) FROM Evaluation_Requests WHERE user_id = @id", notDue.id));
             Assert.Equal(0L, await Sql("SELECT COUNT(*) FROM Evaluation_Requests WHERE user_id = @id", inactive.id));
             Assert.Equal("Probation", await Sql("SELECT type FROM Evaluation_Requests WHERE user_id = @id AND is_probation = 1", probation.id));
+            Assert.Equal(1L, await Sql("SELECT COUNT(*) FROM Evaluation_Requests WHERE user_id = @id AND evaluation_date = DATE_SUB(DATE_ADD(DATE_SUB(CURDATE(), INTERVAL 100 DAY), INTERVAL 3 MONTH), INTERVAL 1 DAY)", probationDefault.id));
+            Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync($"api/v1/Evaluation/SaveCustomEvaluation?user_id={noFlow.id}&evaluation_date=2030-01-15", null)).StatusCode);
+            Assert.Equal(0L, await Sql("SELECT COUNT(*) FROM Evaluation_Requests WHERE user_id = @id", noFlow.id));
+            await admin.PostAsync($"api/v1/Evaluation/SaveCustomEvaluation?user_id={allAtOnce.id}&evaluation_date=2030-01-15", null);
+            Assert.Equal(2L, await Sql("SELECT COUNT(*) FROM Evaluation_Requests WHERE user_id = @id AND approval_flow_type = 'AllAtOnce' AND pending_at IS NULL", allAtOnce.id));
+
+            var broken = await NewUser(2, flow, 400, "Quarterly");
+            await _api.Sql("INSERT INTO Evaluation_Requests (user_id, evaluation_date, status, tenant_id) VALUES (@id, DATE_SUB(CURDATE(), INTERVAL 200 DAY), 'Pending', 1)", ("@id", broken.id));
+            var failed = await admin.GetAsync("api/Job/SaveEvaluationRequests");
+            await _api.Sql("UPDATE Evaluation_Requests SET type = 'Manual' WHERE user_id = @id", ("@id", broken.id));
+            Assert.Equal(HttpStatusCode.InternalServerError, failed.StatusCode);
         }
 
         [Fact]
