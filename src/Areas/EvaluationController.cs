@@ -70,7 +70,7 @@ namespace WebApi.Areas
         public IActionResult PendingAtManagementLevel(int pageNo = 1, int pageSize = 10, string searchQuery = null, DateTime? _date_from = null, DateTime? _date_to = null)
 
         {
-            var data = _evaluationRepository.ShowPendingEvaluationRequestToUpperLevelManagement(pageNo, pageSize, searchQuery, null, null);
+            var data = _evaluationRepository.ShowPendingEvaluationRequestToUpperLevelManagement(pageNo, pageSize, searchQuery, _date_from, _date_to);
 
             return new JsonResult(data);
         }
@@ -153,7 +153,6 @@ namespace WebApi.Areas
                             evaluationApprovalResult.user_id = _activeUser.UserId;
                             evaluationApprovalResult.result = value.result;
                             evaluationApprovalResult.evaluation_approval_id = approvalData.id;
-                            evaluationApprovalResult.user_id = nextUserRequest is not null ? nextUserRequest.user_id : 0;
                             evaluationApprovalResult.is_pending = nextUserRequest is not null ? true : false;
                             evaluationApprovalResult.status = nextUserRequest is null ? ApprovalStatus.Approved : ApprovalStatus.Pending;
                             _context.Evaluation_Approval_Results.Add(evaluationApprovalResult);
@@ -196,7 +195,7 @@ namespace WebApi.Areas
                 }
                 catch (Exception e)
                 {
-
+                    return StatusCode(500, new { error = "some error occured." });
                 }
             }
             else
@@ -462,7 +461,7 @@ namespace WebApi.Areas
             catch (Exception ex)
             { 
                 
-                return Ok(ex.ToString());
+                return StatusCode(500, new { error = "some error occured." });
             
             }
 
@@ -517,6 +516,7 @@ namespace WebApi.Areas
                 }
                 catch (Exception ex)
                 {
+                    return StatusCode(500, new { error = "some error occured." });
                 }
             }
             return Ok();
@@ -552,7 +552,7 @@ namespace WebApi.Areas
             }
             catch (Exception ex)
             {
-                return new JsonResult(new { error = ex.Message });
+                return StatusCode(500, new { error = "some error occured." });
 
             }
         }

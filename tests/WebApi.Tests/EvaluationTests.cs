@@ -108,7 +108,9 @@ namespace WebApi.Tests
                 var pending = JArray.Parse(await client.GetStringAsync("api/v1/Evaluation/EvaluationPendingAtManagement?pageSize=100"));
                 var row = pending.Single(p => (int)p["user_id"] == user.id);
                 Assert.Equal("Manual", (string)row["type"]);
+                Assert.DoesNotContain(JArray.Parse(await client.GetStringAsync("api/v1/Evaluation/EvaluationPendingAtManagement?pageSize=100&_date_from=2030-02-01")), p => (int)p["user_id"] == user.id);
                 Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("api/v1/Evaluation", new { id = (int)row["approval_id"], result = "ok" })).StatusCode);
+                Assert.Equal(approver.id, Convert.ToInt32(await Sql("SELECT user_id FROM Evaluation_Approval_Results WHERE evaluation_approval_id = @id", (int)row["approval_id"])));
                 Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsJsonAsync("api/v1/Evaluation", new { id = (int)row["approval_id"], result = "again" })).StatusCode);
                 if (approver == manager)
                 {
