@@ -256,7 +256,7 @@ namespace WebApi.Areas
       }
       catch (Exception ex)
       {
-        return Ok(ex.ToString());
+        return StatusCode(500, "Unable to load payroll");
       }
     }
 
@@ -361,7 +361,7 @@ namespace WebApi.Areas
       }
       catch (Exception ex)
       {
-        return Ok(ex.ToString());
+        return StatusCode(500, "Unable to load payroll");
       }
     }
 
@@ -430,7 +430,7 @@ namespace WebApi.Areas
       }
       catch (Exception ex)
       {
-        return Ok(ex.ToString());
+        return StatusCode(500, "Unable to mark payroll as paid");
       }
     }
 
@@ -508,8 +508,8 @@ namespace WebApi.Areas
       catch (Exception ex) {
         return new JsonResult(new
         {
-          Message = ex.ToString()
-        });
+          Message = "Unable to load payroll data"
+        }) { StatusCode = 500 };
       }
     }
 
@@ -551,6 +551,7 @@ namespace WebApi.Areas
           }
           if (item.update_current_record)
           {
+            prevPRecord ??= new Payroll { user_id = item.user_id, company_id = item.company_id };
             prevPRecord.payroll_period = item.payroll_period;
             prevPRecord.payroll_type = item.payroll_type;
             prevPRecord.payroll_currency = item.payroll_currency;
@@ -559,7 +560,7 @@ namespace WebApi.Areas
             prevPRecord.payroll_allownce = item.payroll_allownce != null && item.payroll_allownce != "" ? Convert.ToInt32(Convert.ToDouble(item.payroll_allownce)) : 0;
             prevPRecord.payroll_status = item.payroll_status;
             _context.Payroll.Update(prevPRecord);
-            _context.Entry(prevPRecord).State = EntityState.Modified;
+            _context.Entry(prevPRecord).State = prevPRecord.id == 0 ? EntityState.Added : EntityState.Modified;
           }
         }
         _context.SaveChanges();
@@ -610,12 +611,16 @@ namespace WebApi.Areas
 
 
             EmailResultEntity failedEmail = EmailUtility.SendEmail(emailNotification);
+            if (failedEmail.Code == 0)
+            {
+              return BadRequest("Unable to send payroll mail");
+            }
           }
         }
       }
       catch (Exception ex)
       {
-
+        return BadRequest("Unable to send payroll mail");
       }
       return Ok();
     }

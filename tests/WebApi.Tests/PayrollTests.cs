@@ -88,6 +88,12 @@ namespace WebApi.Tests
             (await client.PostAsJsonAsync("api/v1/Payroll/AddReminder", new { selectedUsers = new[] { fixedMonthly }, notes = "check bank " + _tag, date = "2019-07-20" })).EnsureSuccessStatusCode();
 
             var periods = await Get(client, $"?_date_from=2019-07-01&_date_to=2019-07-31&_location={at.loc}");
+            foreach (var path in new[] { "", "/history" })
+            {
+                var failed = await client.GetAsync($"api/v1/Payroll{path}?_date_from=2019-07-01");
+                Assert.Equal(HttpStatusCode.InternalServerError, failed.StatusCode);
+                Assert.DoesNotContain("Exception", await failed.Content.ReadAsStringAsync());
+            }
 
             Assert.Equal(new[] { "2019-07-01/2019-07-15", "2019-07-01/2019-07-31", "2019-07-16/2019-07-31" }, periods.Select(p => Day(p["periodStart"]) + "/" + Day(p["periodEnd"])).OrderBy(x => x));
             var f = Row(periods, "2019-07-01", fixedExempt);
@@ -143,12 +149,13 @@ namespace WebApi.Tests
             Assert.Equal(new[] { changed, kept }, list.Select(u => (int)u["user_id"]));
             Assert.Equal(("Hourly", 20.0, "100"), ((string)list[0]["payroll_type"], (double)list[0]["payroll_rate"], (string)list[0]["payroll_allownce"]));
 
-            var update = new[] { (kept, false), (changed, true) }.Select(x => new { user_id = x.Item1, company_id = 1, date = "2019-08-01", payroll_period = "Monthly", payroll_type = "Hourly", payroll_currency = "EUR", total_salary = "0", payroll_rate = 25, payroll_allownce = "150", payroll_status = "Active", notes = "raise", update_current_record = x.Item2 });
+            int unset = await _api.AddUser("Unset" + _tag + "@example.com", 2, at.dep, ("user_location", at.loc.ToString()));
+            var update = new[] { (kept, false), (changed, true), (unset, true) }.Select(x => new { user_id = x.Item1, company_id = 1, date = "2019-08-01", payroll_period = "Monthly", payroll_type = "Hourly", payroll_currency = "EUR", total_salary = "0", payroll_rate = 25, payroll_allownce = "150", payroll_status = "Active", notes = "raise", update_current_record = x.Item2 });
             var result = JObject.Parse(await (await client.PostAsJsonAsync("api/v1/Payroll/UpdateUsersPayroll", update)).Content.ReadAsStringAsync());
             Assert.True((bool)result["success"]);
             Assert.Equal(2, await Sql("SELECT COUNT(*) FROM Log_Payroll_Update WHERE user_id IN (@a, @b) AND new_payroll_currency = 'EUR' AND new_payroll_rate = 25 AND notes = 'raise'", ("@a", kept), ("@b", changed)));
             Assert.Equal(1, await Sql("SELECT COUNT(*) FROM Log_Payroll_Update WHERE user_id = @u AND old_payroll_period = 'Twice A Month' AND old_payroll_rate = 20", ("@u", changed)));
-            Assert.Equal(2, await Sql("SELECT COUNT(*) FROM Payroll WHERE (user_id = @a AND payroll_currency = 'USD' AND total_salary = 3000) OR (user_id = @b AND payroll_currency = 'EUR' AND payroll_rate = 25)", ("@a", kept), ("@b", changed)));
+            Assert.Equal(3, await Sql("SELECT COUNT(*) FROM Payroll WHERE (user_id = @a AND payroll_currency = 'USD' AND total_salary = 3000) OR (user_id IN (@b, @c) AND payroll_currency = 'EUR' AND payroll_rate = 25)", ("@a", kept), ("@b", changed), ("@c", unset)));
         }
 
         private class Inbox : MessageStore
@@ -169,6 +176,11 @@ namespace WebApi.Tests
             int user = await Person(at, "Mail", "Exempt", "Monthly", "Fixed Rate", 3000, 0, 0);
             using var key = RSA.Create(2048);
             using var certificate = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+            var client = await _api.SignIn();
+            var file = new byte[] { 80, 75, 3, 4, 1, 2, 3 };
+            var body = new[] { new { user_id = user, file_name = "July " + _tag, file = "data:" + Xlsx + ";base64," + Convert.ToBase64String(file) } };
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("api/v1/Payroll/SendPayrollOnMail", new[] { new { user_id = user, file_name = "July", file = "July.xlsx" } })).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("api/v1/Payroll/SendPayrollOnMail", body)).StatusCode);
             var inbox = new Inbox();
             var services = new SmtpServer.ComponentModel.ServiceProvider();
             services.Add(inbox);
@@ -180,9 +192,6 @@ namespace WebApi.Tests
             ServicePointManager.ServerCertificateValidationCallback = (s, cert, chain, errors) => cert?.GetCertHashString() == certificate.Thumbprint;
             try
             {
-                var client = await _api.SignIn();
-                var file = new byte[] { 80, 75, 3, 4, 1, 2, 3 };
-                var body = new[] { new { user_id = user, file_name = "July " + _tag, file = "data:" + Xlsx + ";base64," + Convert.ToBase64String(file) } };
                 Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("api/v1/Payroll/SendPayrollOnMail", body)).StatusCode);
 
                 var (message, secure, login) = await inbox.Received.Task.WaitAsync(TimeSpan.FromSeconds(30));
