@@ -174,6 +174,28 @@ namespace WebApi.Tests
             Assert.Equal(HttpStatusCode.NoContent, (await _r.PutAsJsonAsync($"api/v1/FlexTime?id={id}", body)).StatusCode);
             await Ok(_r.DeleteAsync($"api/v1/FlexTime?id={id}"));
             Assert.DoesNotContain((await Json(_r, "api/v1/FlexTime?status=Pending&pageSize=100"))["data"], d => (DateTime)d["date"] == day);
+            Assert.DoesNotContain("Already", await Text(Flex(_r, "LateStart", 30, day, Day(), "After")));
+        }
+
+        [Fact]
+        public async Task Others_requests_and_locked_days_are_refused()
+        {
+            await Ctx();
+            DateTime flex = Day(), ot = Day(), locked = Day();
+            await Flex(_r, "LateStart", 30, flex, Day(), "After");
+            await Ot(_r, ot, 1);
+            object f = await Rid("Flex", _req, flex), o = await Rid("Over", _req, ot);
+            var body = new { type = "EarlyLeave", minutes = 30, date = flex, MakeUpCompensations = new[] { new { minutes = 30, date = Day() } } };
+            Assert.Equal(HttpStatusCode.NotFound, (await _s.PutAsJsonAsync($"api/v1/FlexTime?id={f}", body)).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await _s.PutAsJsonAsync($"api/v1/OverTime?id={o}", new { date = ot, hours = ot })).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await _s.DeleteAsync($"api/v1/FlexTime?id={f}")).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await _s.DeleteAsync($"api/v1/OverTime?id={o}")).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await _s.PostAsJsonAsync("api/v1/FlexTime/ForceReject", new { id = f, reason = "x" })).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await _s.PostAsJsonAsync("api/v1/OverTime/ForceReject", new { id = o, reason = "x" })).StatusCode);
+            Assert.Equal($"{_req}0Pending {_req}0Pending", await Q("SELECT CONCAT(f.user_id, f.is_deleted, f.status, ' ', o.user_id, o.is_deleted, o.status) FROM Flex_Time_Requests f, Over_Time_Requests o WHERE f.id = @f AND o.id = @o", ("@f", f), ("@o", o)));
+
+            await Q("INSERT INTO Payroll_Lock (user_id, date_from, date_to) VALUES (@u, @d, @d)", ("@u", _req), ("@d", locked));
+            Assert.Equal(HttpStatusCode.BadRequest, (await Ot(_r, locked, 1)).StatusCode);
         }
 
         [Fact]

@@ -236,7 +236,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
             if (ModelState.IsValid)
             {
                 var result = _context.Flex_Time_Requests.Find(id);
-                if (result == null)
+                if (result == null || result.user_id != _activeUser.UserId)
                 {
                     return NotFound();
                 }
@@ -678,7 +678,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
         public IActionResult DeleteFlexTimeRequest(int id)
         {
             var result = _context.Flex_Time_Requests.Find(id);
-            if (result == null)
+            if (result == null || result.user_id != _activeUser.UserId)
             {
                 return NotFound();
             }
@@ -710,6 +710,10 @@ namespace WebApi.Areas.TimeManagement.Controllers
                 return NotFound();
             }
             var approvalRecord = _context.Flex_Time_Request_Approvals.Where(e => e.flex_time_request_id == model.id && e.user_id == _activeUser.UserId).FirstOrDefault();
+            if (approvalRecord == null)
+            {
+                return Forbid();
+            }
             if (approvalRecord == null)
             {
                 var flexTimeRequestApproval = new Flex_Time_Request_Approval()

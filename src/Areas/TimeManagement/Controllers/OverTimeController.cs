@@ -80,6 +80,8 @@ namespace WebApi.Areas.TimeManagement.Controllers
 		        //Check if schedule/Payroll was locked
 		        var PayrollLocked = _context.Payroll_Lock.Where(p => 
 			        p.user_id == _activeUser.UserId && p.is_voided == false && p.date_from <= model.date.Date && p.date_to >= model.date.Date).Any();
+		        if (PayrollLocked)
+			        return BadRequest("Can't placed request in a locked payroll period.");
 				
 				/* check holiday*/
 				var assigned_schedule_string_date = model.date.Date.ToString("yyyy-MM-dd");
@@ -200,7 +202,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
             if (ModelState.IsValid)
             {
                 var result = _context.Over_Time_Requests.Find(id);
-                if (result == null)
+                if (result == null || result.user_id != _activeUser.UserId)
                 {
                     return NotFound();
                 }
@@ -592,7 +594,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
         public IActionResult DeleteOverTimeRequest(int id)
         {
             var result = _context.Over_Time_Requests.Find(id);
-            if (result == null)
+            if (result == null || result.user_id != _activeUser.UserId)
             {
                 return NotFound();
             }
@@ -613,6 +615,10 @@ namespace WebApi.Areas.TimeManagement.Controllers
 
             // with the first actor start
             var rApprovals = _context.Over_Time_Request_Approvals.Where(e => e.over_time_request_id == model.id && e.user_id == _activeUser.UserId).FirstOrDefault();
+            if (rApprovals == null)
+            {
+                return Forbid();
+            }
             if (rApprovals == null)
             {
                 rApprovals = new Over_Time_Request_Approval
