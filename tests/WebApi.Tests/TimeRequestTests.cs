@@ -273,6 +273,7 @@ namespace WebApi.Tests
             var child = (int)JObject.Parse(await Create(top, "Client"))["id"];
             var grandchild = (int)JObject.Parse(await Create(child, "Onsite"))["id"];
             Assert.Equal("SOMETHING WENT WRONG", await Create(int.MaxValue, "Orphan"));
+            Assert.Equal(HttpStatusCode.BadRequest, (await _admin.PostAsync($"api/v1/EditTimeCategories/CreateEditTimeCategory?parentId={int.MaxValue}&categoryName=Orphan", null)).StatusCode);
             await Ok(Put(_admin, $"api/v1/EditTimeCategories/UpdateEditTimeCategory?id={child}&categoryName=Clients"));
             var list = await Json(_admin, "api/v1/EditTimeCategories/GetListOfCategories");
             Assert.Contains(list, c => (int)c["id"] == child && (int)c["parent_id"] == top && (string)c["name"] == "Clients");
@@ -280,6 +281,8 @@ namespace WebApi.Tests
             list = await Json(_admin, "api/v1/EditTimeCategories/GetListOfCategories");
             Assert.Contains(list, c => (int)c["id"] == top);
             Assert.DoesNotContain(list, c => (int)c["id"] == child || (int)c["id"] == grandchild);
+            Assert.Equal(HttpStatusCode.NotFound, (await _admin.DeleteAsync($"api/v1/EditTimeCategories/EditTimeDelete?id={child}")).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await Put(_admin, $"api/v1/EditTimeCategories/UpdateEditTimeCategory?id={child}&categoryName=Gone")).StatusCode);
         }
     }
 }

@@ -49,7 +49,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
                 return Ok(res);
             }
 
-            return Ok("SOMETHING WENT WRONG");
+            return BadRequest("SOMETHING WENT WRONG");
         }
 
         [HttpPut("UpdateEditTimeCategory")]
@@ -62,7 +62,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
                 return Ok(res);
             }
 
-            return Ok("SOMETHING WENT WRONG");
+            return BadRequest("SOMETHING WENT WRONG");
         }
 
         /// <summary>
@@ -79,7 +79,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
                 return Ok("CATEGORY DELETED SUCCESSFULLY");
             }
 
-            return Ok("SOMETHING WENT WRONG");
+            return NotFound("SOMETHING WENT WRONG");
         }
     }
 }
