@@ -170,6 +170,29 @@ namespace WebApi.Tests
         }
 
         [Fact]
+        public async Task Time_off_policies_need_rights_and_company_policies_are_the_unassigned()
+        {
+            var admin = await _api.SignIn();
+            int type = await Int("INSERT INTO Time_Off_Types (name) VALUES (@n); SELECT LAST_INSERT_ID()", ("@n", n));
+            int loc = await Int("INSERT INTO Locations (location_name, company_key) VALUES (@n, 1); SELECT LAST_INSERT_ID()", ("@n", n));
+            int other = await NewDep(admin, "R" + n);
+            await NewUser("q" + n, 2, await NewDep(admin, "Q" + n), loc);
+            const string P = "api/v1/Policies/TimeOffPolicy/";
+            await admin.PostAsJsonAsync(P + "CreatePolicy", new { policy = new { time_off_type_id = type, name = "Free" } });
+            await admin.PostAsJsonAsync(P + "CreatePolicy", new { policy = new { time_off_type_id = type, name = "Other" }, assigned_departments = other.ToString() });
+            int[] ids = (await Get(admin, P + $"GetPolicies?timeOffTypeId={type}")).Select(p => (int)p["policy"]["id"]).ToArray();
+
+            var c = await _api.SignIn($"q{n}@example.com");
+            var mine = (await Get(c, P + "GetUserPolicies")).Select(p => (int)p["id"]).ToList();
+            Assert.Contains(ids[0], mine);
+            Assert.DoesNotContain(ids[1], mine);
+            Assert.Equal(HttpStatusCode.Forbidden, (await c.PostAsJsonAsync(P + "CreatePolicy", new { policy = new { time_off_type_id = type, name = "Mine" } })).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await c.PutAsJsonAsync(P + "UpdatePolicy", new { policy = new { id = ids[1], time_off_type_id = type, name = "Mine" } })).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await c.DeleteAsync(P + $"DeletePolicy?id={ids[1]}")).StatusCode);
+            Assert.Equal(new[] { "Free", "Other" }, (await Get(admin, P + $"GetPolicies?timeOffTypeId={type}")).Select(p => (string)p["policy"]["name"]));
+        }
+
+        [Fact]
         public async Task Monitoring_and_schedule_settings_filter_update_log()
         {
             var c = await _api.SignIn();

@@ -126,13 +126,13 @@ namespace WebApi.Areas.Policies.Controllers
 
          //If it doesn't have location policies, fallback to all company policies
          var timeOffPolicyIds = new List<int>();
-         foreach (var p in locationPolicies)
+         foreach (var p in _context.Location_Policies.Where(l => l.policy_type == "Time Off").ToList())
          {
-            timeOffPolicyIds.Add(p.id);
+            timeOffPolicyIds.Add(p.policy_id);
          }
-         foreach (var p in departmentPolicies)
+         foreach (var p in _context.Department_Policies.Where(l => l.policy_type == "Time Off").ToList())
          {
-            timeOffPolicyIds.Add(p.id);
+            timeOffPolicyIds.Add(p.policy_id);
          }
 
          var allCompanyPolicies = (from tp in _context.Time_Off_Policies
@@ -159,6 +159,11 @@ namespace WebApi.Areas.Policies.Controllers
       [HttpPost, Route("CreatePolicy")]
       public async Task<IActionResult> CreatePolicy(Time_Off_Policy_DTO payload)
       {
+         var permission = _context.ActiveUserPermission(4);
+         if (permission == null || !permission.update)
+         {
+            return Forbid();
+         }
          _context.Time_Off_Policies.Add(payload.policy);
          _context.SaveChanges();
 
@@ -195,6 +200,11 @@ namespace WebApi.Areas.Policies.Controllers
       [HttpPut, Route("UpdatePolicy")]
       public async Task<IActionResult> UpdatePolicy(Time_Off_Policy_DTO payload)
       {
+         var permission = _context.ActiveUserPermission(4);
+         if (permission == null || !permission.update)
+         {
+            return Forbid();
+         }
          _context.Time_Off_Policies.Update(payload.policy);
          _context.SaveChanges();
 
@@ -248,6 +258,11 @@ namespace WebApi.Areas.Policies.Controllers
       [HttpDelete, Route("DeletePolicy")]
       public async Task<IActionResult> DeletePolicy(int id)
       {
+         var permission = _context.ActiveUserPermission(4);
+         if (permission == null || !permission.update)
+         {
+            return Forbid();
+         }
          var policy = _context.Time_Off_Policies.Find(id);
          if (policy != null)
          {
