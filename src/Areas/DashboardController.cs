@@ -141,6 +141,12 @@ namespace WebApi.Areas
             Param.Add("userId", userId);
             Param.Add("startDate", startDate);
             Param.Add("endDate", endTime);
+            DynamicParameters TeamParam = new DynamicParameters();
+            TeamParam.Add("userId", _activeUser.UserId);
+            if (userId != _activeUser.UserId && !_spCall.ReturnList<dynamic>(SPName.GetDashboardTeamMembers, TeamParam).Any(m => (int)m.user_id == userId))
+            {
+                return Forbid();
+            }
 
             try
             {

@@ -1,3 +1,4 @@
+using System.Net;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -41,11 +42,13 @@ namespace WebApi.Tests
             var (loc, dep) = await ScopeData.Place(_api);
             var user = await ScopeData.User(_api, loc, dep);
             var mate = await ScopeData.User(_api, loc, dep);
-            await ScopeData.User(_api, loc, await ScopeData.Department(_api, loc));
+            var stranger = await ScopeData.User(_api, loc, await ScopeData.Department(_api, loc));
             await ScopeData.Insert(_api, "INSERT INTO Over_Time_Requests (user_id, date, status) VALUES (@u, '2031-03-02', 'Pending')", ("@u", mate.id));
 
-            var team = JArray.Parse(await (await _api.SignIn(user.email)).GetStringAsync("api/v1/Dashboard/GetTeamMembers"));
+            var client = await _api.SignIn(user.email);
+            var team = JArray.Parse(await client.GetStringAsync("api/v1/Dashboard/GetTeamMembers"));
             Assert.Equal(mate.id, (int)team.Single()["user_id"]);
+            Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync($"api/v1/Dashboard/GetMemberDetails?startDate=2031-03-01&endTime=2031-03-31&userId={stranger.id}")).StatusCode);
 
             var member = JObject.Parse(await (await _api.SignIn()).GetStringAsync($"api/v1/Dashboard/GetMemberDetails?startDate=2031-03-01&endTime=2031-03-31&userId={mate.id}"));
             Assert.Equal(mate.email, (string)member["user_name"]);
