@@ -132,12 +132,12 @@ namespace WebApi.Areas
                 {
                     calendarEvent.CalendarEventByLocation.ForEach(e =>
                     {
-                        var create = new Calendar_Event_Apply()
+                        var create = new Calendar_Event_ByLocation()
                         {
                             calendar_event_id = calenderId,
-                            loc_id = e.location_id,
+                            location_id = e.location_id,
                         };
-                        _context.Calendar_Event_Apply.Add(create);
+                        _context.Calendar_Event_ByLocation.Add(create);
                     });
                 }
 
@@ -262,7 +262,7 @@ namespace WebApi.Areas
                            where d.uid == _activeUser.UserId
                            select d.depid;
 
-            var getSingleDep = get_dept.First();
+            var getSingleDep = get_dept.FirstOrDefault();
 
             if (get_actives != 0)
             {

@@ -61,7 +61,8 @@ namespace WebApi.Tests
             var user = await _api.SignIn((await ScopeData.User(_api, loc, dep)).email);
             string tag = Guid.NewGuid().ToString();
             await Post(admin, "dep" + tag, "2031-05-02", new[] { dep }, new int[0]);
-            await Post(admin, "loc" + tag, "2031-05-03", new int[0], new[] { loc });
+            int byLocation = await Post(admin, "loc" + tag, "2031-05-03", new int[0], new[] { loc });
+            Assert.Equal(1L, await _api.Sql("SELECT COUNT(*) FROM Calendar_Event_ByLocation WHERE calendar_event_id = @i AND location_id = @l", ("@i", byLocation), ("@l", loc)));
             await Post(admin, "both" + tag, "2031-05-04", new[] { otherDep }, new[] { loc });
             int id = await Post(admin, "other" + tag, "2031-05-05", new[] { otherDep }, new[] { other });
 
@@ -96,6 +97,9 @@ namespace WebApi.Tests
 
             var deps = JArray.Parse(await user.GetStringAsync("api/v1/Calendar/GetDepartments"));
             Assert.Equal(new[] { id, mate }, deps.Single()["users"].Select(u => (int)u["user_id"]).OrderBy(i => i));
+            string loner = Guid.NewGuid() + "@example.com";
+            await _api.AddUser(loner, 2);
+            Assert.Empty(JArray.Parse(await (await _api.SignIn(loner)).GetStringAsync("api/v1/Calendar/GetDepartments")));
 
             var days = JArray.Parse(await user.GetStringAsync($"api/v1/Calendar/GetUserData?startDate=2031-06-02&endDate=2031-06-05&departmentId={dep}&_users={id}")).Single()["days"];
             Assert.Equal(new[] { 400, 90, 0, 0 }, days.Select(d => (int)d["worked_min"]));
