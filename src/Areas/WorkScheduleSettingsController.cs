@@ -47,9 +47,9 @@ namespace WebApi.Areas
             }
             catch (System.Exception ex)
             {
-                return new JsonResult(new
+                return StatusCode(500, new
                 {
-                    message = ex.ToString()
+                    message = "SOMETHING WENT WRONG"
                 });
             }
         }
@@ -126,7 +126,7 @@ namespace WebApi.Areas
             }
             catch (System.Exception ex)
             {
-                return BadRequest(ex.ToString());
+                return BadRequest("SOMETHING WENT WRONG");
             }
         }
     }
