@@ -80,6 +80,12 @@ namespace WebApi.Tests
 
         private static async Task<string> Text(Task<HttpResponseMessage> r) => await (await r).Content.ReadAsStringAsync();
 
+        private static async Task<string> Refused(Task<HttpResponseMessage> r)
+        {
+            Assert.Equal(HttpStatusCode.BadRequest, (await r).StatusCode);
+            return await Text(r);
+        }
+
         private static async Task<JToken> Json(HttpClient c, string url) => JToken.Parse(await c.GetStringAsync(url));
 
         [Fact]
@@ -158,12 +164,14 @@ namespace WebApi.Tests
         public async Task FlexTime_refusals_put_and_delete()
         {
             await Ctx();
-            DateTime first = Day(), holiday = Day(), last = Day(), day = Day();
+            DateTime first = Day(), holiday = Day(), last = Day(), day = Day(), elsewhere = Day();
             await Q("INSERT INTO Calendar_Events (title, start_date, end_date) VALUES ('Flex holiday', @f, @l)", ("@f", first), ("@l", last));
-            Assert.Contains("holiday", await Text(Flex(_r, "LateStart", 30, holiday, Day(), "After")));
-            Assert.Contains("Not Equal", await Text(Flex(_r, "LateStart", 30, day, Day(), "After", 20)));
+            Assert.Contains("holiday", await Refused(Flex(_r, "LateStart", 30, holiday, Day(), "After")));
+            await Q("INSERT INTO Calendar_Events (title, start_date, end_date) VALUES ('Elsewhere', @d, @d); INSERT INTO Calendar_Event_ByLocation (calendar_event_id, location_id) VALUES (LAST_INSERT_ID(), 0)", ("@d", elsewhere));
+            Assert.DoesNotContain("holiday", await Text(Flex(_r, "LateStart", 30, elsewhere, Day(), "After")));
+            Assert.Contains("Not Equal", await Refused(Flex(_r, "LateStart", 30, day, Day(), "After", 20)));
             await Flex(_r, "LateStart", 30, day, Day(), "After");
-            Assert.Contains("Already", await Text(Flex(_r, "EarlyLeave", 30, day, Day(), "After")));
+            Assert.Contains("Already", await Refused(Flex(_r, "EarlyLeave", 30, day, Day(), "After")));
 
             var id = await Rid("Flex", _req, day);
             var body = new { type = "EarlyLeave", minutes = 300, date = day, MakeUpCompensations = new[] { new { minutes = 300, date = Day() } } };
@@ -221,7 +229,7 @@ namespace WebApi.Tests
             await Set(_req, down, 540);
             await Ok(Ot(_r, up, 2));
             await Ot(_r, down, 2);
-            Assert.Contains("Already", await Text(Ot(_r, up, 1)));
+            Assert.Contains("Already", await Refused(Ot(_r, up, 1)));
             var pending = (await Json(_l, "api/v1/OverTime/PendingAtManagement?_departments=1&_location=1&_users=" + _req))["data"];
             Assert.Contains(pending, p => (DateTime)p["date"] == up && (int)p["minutes"] == 120 && (int)p["user_id"] == _req);
             await Decide(_l, "Over", _lead, up, "Approved");

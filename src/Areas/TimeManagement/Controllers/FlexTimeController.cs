@@ -63,15 +63,15 @@ namespace WebApi.Areas.TimeManagement.Controllers
                 var isApproved = false;
                 var TotalMakeUpCompensationsTime = 0;
                 var sameDateRequestCount = _context.Flex_Time_Requests.Count(x=>x.user_id==_activeUser.UserId && x.date == Convert.ToDateTime(model.date.ToShortDateString()) && x.status != "Rejected");
-                var holidayCount = _context.Calendar_Events.Count(x => x.start_date.Date <= model.date.Date && x.end_date.Date >= model.date.Date);
+                var holidayCount = RepositoryScope.Holidays(_context, new List<int> { _activeUser.UserId }, model.date.Date, model.date.Date)[_activeUser.UserId].Count;
                 if (holidayCount > 0)
-                    return new JsonResult(new MessageResponse<string>("Can't Placed request on holiday."));
+                    return BadRequest(new MessageResponse<string>("Can't Placed request on holiday."));
                 if (sameDateRequestCount > 0)
-                    return new JsonResult(new MessageResponse<string>("Already Request Applied on Same Date."));
+                    return BadRequest(new MessageResponse<string>("Already Request Applied on Same Date."));
                 model.MakeUpCompensations.ForEach(e => TotalMakeUpCompensationsTime += e.minutes);
                 
                 if (TotalMakeUpCompensationsTime != model.minutes)
-                    return new JsonResult(new MessageResponse<string>("MakeUp Compensation Time Not Equal."));
+                    return BadRequest(new MessageResponse<string>("MakeUp Compensation Time Not Equal."));
                 
                 var obj = new Flex_Time_Request();
                 obj.user_id = _activeUser.UserId;

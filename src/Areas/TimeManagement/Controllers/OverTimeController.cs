@@ -105,7 +105,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
 
 				if (count > 0)
 	            {
-		            return new JsonResult(new
+		            return BadRequest(new
 		            {
 			            message = "Already Request Applied on Same Date."
 		            });
