@@ -80,6 +80,12 @@ namespace WebApi.Tests
 
         private static async Task<string> Text(Task<HttpResponseMessage> r) => await (await r).Content.ReadAsStringAsync();
 
+        private static async Task<string> Refused(Task<HttpResponseMessage> r)
+        {
+            Assert.Equal(HttpStatusCode.BadRequest, (await r).StatusCode);
+            return await Text(r);
+        }
+
         private static async Task<JToken> Json(HttpClient c, string url) => JToken.Parse(await c.GetStringAsync(url));
 
         [Fact]
@@ -158,12 +164,14 @@ namespace WebApi.Tests
         public async Task FlexTime_refusals_put_and_delete()
         {
             await Ctx();
-            DateTime first = Day(), holiday = Day(), last = Day(), day = Day();
+            DateTime first = Day(), holiday = Day(), last = Day(), day = Day(), elsewhere = Day();
             await Q("INSERT INTO Calendar_Events (title, start_date, end_date) VALUES ('Flex holiday', @f, @l)", ("@f", first), ("@l", last));
-            Assert.Contains("holiday", await Text(Flex(_r, "LateStart", 30, holiday, Day(), "After")));
-            Assert.Contains("Not Equal", await Text(Flex(_r, "LateStart", 30, day, Day(), "After", 20)));
+            Assert.Contains("holiday", await Refused(Flex(_r, "LateStart", 30, holiday, Day(), "After")));
+            await Q("INSERT INTO Calendar_Events (title, start_date, end_date) VALUES ('Elsewhere', @d, @d); INSERT INTO Calendar_Event_ByLocation (calendar_event_id, location_id) VALUES (LAST_INSERT_ID(), 0)", ("@d", elsewhere));
+            Assert.DoesNotContain("holiday", await Text(Flex(_r, "LateStart", 30, elsewhere, Day(), "After")));
+            Assert.Contains("Not Equal", await Refused(Flex(_r, "LateStart", 30, day, Day(), "After", 20)));
             await Flex(_r, "LateStart", 30, day, Day(), "After");
-            Assert.Contains("Already", await Text(Flex(_r, "EarlyLeave", 30, day, Day(), "After")));
+            Assert.Contains("Already", await Refused(Flex(_r, "EarlyLeave", 30, day, Day(), "After")));
 
             var id = await Rid("Flex", _req, day);
             var body = new { type = "EarlyLeave", minutes = 300, date = day, MakeUpCompensations = new[] { new { minutes = 300, date = Day() } } };
@@ -174,6 +182,28 @@ namespace WebApi.Tests
             Assert.Equal(HttpStatusCode.NoContent, (await _r.PutAsJsonAsync($"api/v1/FlexTime?id={id}", body)).StatusCode);
             await Ok(_r.DeleteAsync($"api/v1/FlexTime?id={id}"));
             Assert.DoesNotContain((await Json(_r, "api/v1/FlexTime?status=Pending&pageSize=100"))["data"], d => (DateTime)d["date"] == day);
+            Assert.DoesNotContain("Already", await Text(Flex(_r, "LateStart", 30, day, Day(), "After")));
+        }
+
+        [Fact]
+        public async Task Others_requests_and_locked_days_are_refused()
+        {
+            await Ctx();
+            DateTime flex = Day(), ot = Day(), locked = Day();
+            await Flex(_r, "LateStart", 30, flex, Day(), "After");
+            await Ot(_r, ot, 1);
+            object f = await Rid("Flex", _req, flex), o = await Rid("Over", _req, ot);
+            var body = new { type = "EarlyLeave", minutes = 30, date = flex, MakeUpCompensations = new[] { new { minutes = 30, date = Day() } } };
+            Assert.Equal(HttpStatusCode.NotFound, (await _s.PutAsJsonAsync($"api/v1/FlexTime?id={f}", body)).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await _s.PutAsJsonAsync($"api/v1/OverTime?id={o}", new { date = ot, hours = ot })).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await _s.DeleteAsync($"api/v1/FlexTime?id={f}")).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await _s.DeleteAsync($"api/v1/OverTime?id={o}")).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await _s.PostAsJsonAsync("api/v1/FlexTime/ForceReject", new { id = f, reason = "x" })).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await _s.PostAsJsonAsync("api/v1/OverTime/ForceReject", new { id = o, reason = "x" })).StatusCode);
+            Assert.Equal($"{_req}0Pending {_req}0Pending", await Q("SELECT CONCAT(f.user_id, f.is_deleted, f.status, ' ', o.user_id, o.is_deleted, o.status) FROM Flex_Time_Requests f, Over_Time_Requests o WHERE f.id = @f AND o.id = @o", ("@f", f), ("@o", o)));
+
+            await Q("INSERT INTO Payroll_Lock (user_id, date_from, date_to) VALUES (@u, @d, @d)", ("@u", _req), ("@d", locked));
+            Assert.Equal(HttpStatusCode.BadRequest, (await Ot(_r, locked, 1)).StatusCode);
         }
 
         [Fact]
@@ -199,7 +229,7 @@ namespace WebApi.Tests
             await Set(_req, down, 540);
             await Ok(Ot(_r, up, 2));
             await Ot(_r, down, 2);
-            Assert.Contains("Already", await Text(Ot(_r, up, 1)));
+            Assert.Contains("Already", await Refused(Ot(_r, up, 1)));
             var pending = (await Json(_l, "api/v1/OverTime/PendingAtManagement?_departments=1&_location=1&_users=" + _req))["data"];
             Assert.Contains(pending, p => (DateTime)p["date"] == up && (int)p["minutes"] == 120 && (int)p["user_id"] == _req);
             await Decide(_l, "Over", _lead, up, "Approved");
@@ -251,6 +281,7 @@ namespace WebApi.Tests
             var child = (int)JObject.Parse(await Create(top, "Client"))["id"];
             var grandchild = (int)JObject.Parse(await Create(child, "Onsite"))["id"];
             Assert.Equal("SOMETHING WENT WRONG", await Create(int.MaxValue, "Orphan"));
+            Assert.Equal(HttpStatusCode.BadRequest, (await _admin.PostAsync($"api/v1/EditTimeCategories/CreateEditTimeCategory?parentId={int.MaxValue}&categoryName=Orphan", null)).StatusCode);
             await Ok(Put(_admin, $"api/v1/EditTimeCategories/UpdateEditTimeCategory?id={child}&categoryName=Clients"));
             var list = await Json(_admin, "api/v1/EditTimeCategories/GetListOfCategories");
             Assert.Contains(list, c => (int)c["id"] == child && (int)c["parent_id"] == top && (string)c["name"] == "Clients");
@@ -258,6 +289,8 @@ namespace WebApi.Tests
             list = await Json(_admin, "api/v1/EditTimeCategories/GetListOfCategories");
             Assert.Contains(list, c => (int)c["id"] == top);
             Assert.DoesNotContain(list, c => (int)c["id"] == child || (int)c["id"] == grandchild);
+            Assert.Equal(HttpStatusCode.NotFound, (await _admin.DeleteAsync($"api/v1/EditTimeCategories/EditTimeDelete?id={child}")).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await Put(_admin, $"api/v1/EditTimeCategories/UpdateEditTimeCategory?id={child}&categoryName=Gone")).StatusCode);
         }
     }
 }
