@@ -201,6 +201,8 @@ namespace WebApi.Tests
             Assert.Equal(HttpStatusCode.Forbidden, (await _s.PostAsJsonAsync("api/v1/FlexTime/ForceReject", new { id = f, reason = "x" })).StatusCode);
             Assert.Equal(HttpStatusCode.Forbidden, (await _s.PostAsJsonAsync("api/v1/OverTime/ForceReject", new { id = o, reason = "x" })).StatusCode);
             Assert.Equal($"{_req}0Pending {_req}0Pending", await Q("SELECT CONCAT(f.user_id, f.is_deleted, f.status, ' ', o.user_id, o.is_deleted, o.status) FROM Flex_Time_Requests f, Over_Time_Requests o WHERE f.id = @f AND o.id = @o", ("@f", f), ("@o", o)));
+            await Ok(_admin.PostAsJsonAsync("api/v1/OverTime/ForceReject", new { id = o, reason = "x" }));
+            Assert.Equal("Rejected", await Q("SELECT status FROM Over_Time_Requests WHERE id = @o", ("@o", o)));
 
             await Q("INSERT INTO Payroll_Lock (user_id, date_from, date_to) VALUES (@u, @d, @d)", ("@u", _req), ("@d", locked));
             Assert.Equal(HttpStatusCode.BadRequest, (await Ot(_r, locked, 1)).StatusCode);

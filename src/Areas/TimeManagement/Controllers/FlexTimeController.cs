@@ -710,7 +710,10 @@ namespace WebApi.Areas.TimeManagement.Controllers
                 return NotFound();
             }
             var approvalRecord = _context.Flex_Time_Request_Approvals.Where(e => e.flex_time_request_id == model.id && e.user_id == _activeUser.UserId).FirstOrDefault();
-            if (approvalRecord == null)
+            // Who is not an approver of the request may force reject it only with the update right on its
+            // permission, and only a request of the same company.
+            var permission = _context.ActiveUserPermission((int)Permissions.FLEX_TIME_REQUEST);
+            if (approvalRecord == null && (permission == null || !permission.update || !_context.Users.Any(u => u.user_id == flexTimeRequest.user_id && u.company_key == _activeUser.company_key)))
             {
                 return Forbid();
             }

@@ -615,7 +615,10 @@ namespace WebApi.Areas.TimeManagement.Controllers
 
             // with the first actor start
             var rApprovals = _context.Over_Time_Request_Approvals.Where(e => e.over_time_request_id == model.id && e.user_id == _activeUser.UserId).FirstOrDefault();
-            if (rApprovals == null)
+            // Who is not an approver of the request may force reject it only with the update right on its
+            // permission, and only a request of the same company.
+            var permission = _context.ActiveUserPermission((int)Permissions.OVER_TIME_REQUEST);
+            if (rApprovals == null && (permission == null || !permission.update || !_context.Users.Any(u => u.user_id == result.user_id && u.company_key == _activeUser.company_key)))
             {
                 return Forbid();
             }
