@@ -77,7 +77,7 @@ namespace WebApi.Areas
         [HttpPost("CreateDepartment")]
         public async Task<IActionResult> CreateDepartment(string name)
         {
-            var ret = _context.Departments.Where(e => e.department_name.ToLower() == name.ToLower() && e.is_deleted == false).FirstOrDefault();
+            var ret = _context.Departments.Where(e => e.department_name.ToLower() == name.ToLower() && e.company_key == _activeUser.company_key && e.is_deleted == false).FirstOrDefault();
             if (ret != null)
             {
                 return new JsonResult(new
@@ -109,7 +109,7 @@ namespace WebApi.Areas
         [HttpPut("UpdateDepartment")]
         public async Task<IActionResult> UpdateDepartment(int depId, string name)
         {
-            var ret = _context.Departments.Where(e => e.department_name.ToLower() == name.ToLower() && e.department_id != depId && e.is_deleted == false).FirstOrDefault();
+            var ret = _context.Departments.Where(e => e.department_name.ToLower() == name.ToLower() && e.department_id != depId && e.company_key == _activeUser.company_key && e.is_deleted == false).FirstOrDefault();
             if (ret != null)
             {
                 return new JsonResult(new
@@ -119,7 +119,7 @@ namespace WebApi.Areas
                 });
             }
 
-            var dep = _context.Departments.Where(e => e.department_id == depId).FirstOrDefault();
+            var dep = _context.Departments.Where(e => e.department_id == depId && e.company_key == _activeUser.company_key).FirstOrDefault();
             if(dep== null)
             {
                 return new JsonResult(new
@@ -169,7 +169,7 @@ namespace WebApi.Areas
                 });
             }
 
-            var ret = _context.Departments.Where(e => e.department_id == depId && e.is_deleted == false).FirstOrDefault();
+            var ret = _context.Departments.Where(e => e.department_id == depId && e.company_key == _activeUser.company_key && e.is_deleted == false).FirstOrDefault();
 
             if (ret!=null)
             {
@@ -177,6 +177,10 @@ namespace WebApi.Areas
                 _context.Entry(ret).State = EntityState.Modified;
                 if (altDepId > 0)
                 {
+                    if (!_context.Departments.Any(e => e.department_id == altDepId && e.company_key == _activeUser.company_key))
+                    {
+                        return new JsonResult(new { status = 404, message = "Alternate Department Not Found" }) { StatusCode = 404 };
+                    }
                     var usrs = _context.User_Departments.Where(e => e.depid == depId).ToList();
                     foreach (var d in usrs)
                     {
@@ -292,7 +296,7 @@ namespace WebApi.Areas
 
         public async Task<IActionResult> CreateLocation([FromBody] CreateLocation_Dto model)
         {      
-            var chcklocation = await _context.Locations.Where(l => l.location_name == model.location_name && l.is_deleted == false).FirstOrDefaultAsync();
+            var chcklocation = await _context.Locations.Where(l => l.location_name == model.location_name && l.company_key == _activeUser.company_key && l.is_deleted == false).FirstOrDefaultAsync();
             if (chcklocation != null)
             {
                 return BadRequest("Location with such a name already exsists");

@@ -87,6 +87,7 @@ namespace WebApi.Tests
         {
             var c = await _api.SignIn();
             var photo = new { content = Png, ext = "image/png" };
+            await Sql("INSERT INTO Locations (location_name, company_key) VALUES (@n, 2)", ("@n", n));
             var body = new { location_name = n, payroll = new { payroll_period = "Monthly" }, schedule = new { schedule_daily_limit = 7 }, pvt = new { pvt_hrs = 80 }, photos = new[] { photo }, video_thumbnail = photo };
             int id = (int)(await Json(c.PostAsJsonAsync(Lc + "CreateLocation", body)))["id"];
             var details = await Get(c, Lc + $"GetLocationDetails?id={id}");
@@ -108,6 +109,12 @@ namespace WebApi.Tests
             await c.PostAsync(Lc + $"CreateDepartment?name=L{n}", null);
             int dep = await Int("SELECT department_id FROM Departments WHERE department_name = @n", ("@n", "L" + n));
             await c.PutAsync(Lc + $"UpdateDepartment?depId={dep}&name=R{n}", null);
+            int foreign = await Int("INSERT INTO Departments (department_name, company_key) VALUES (@n, 2); SELECT LAST_INSERT_ID()", ("@n", "K" + n));
+            Assert.Equal(200, (int)(await Json(c.PostAsync(Lc + $"CreateDepartment?name=K{n}", null)))["status"]);
+            await c.PutAsync(Lc + $"UpdateDepartment?depId={foreign}&name=Z{n}", null);
+            await c.DeleteAsync(Lc + $"DeleteDepartment?depId={foreign}&altDepId=1");
+            Assert.Equal("K" + n + "0", await Sql("SELECT CONCAT(department_name, is_deleted) FROM Departments WHERE department_id = @d", ("@d", foreign)));
+            Assert.Equal(HttpStatusCode.NotFound, (await c.DeleteAsync(Lc + $"DeleteDepartment?depId={dep}&altDepId={foreign}")).StatusCode);
             await c.DeleteAsync(Lc + $"DeleteDepartment?depId={dep}&altDepId=1");
             Assert.Equal("R" + n + "1", await Sql("SELECT CONCAT(department_name, is_deleted) FROM Departments WHERE department_id = @d", ("@d", dep)));
         }
