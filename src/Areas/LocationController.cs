@@ -358,7 +358,7 @@ namespace WebApi.Areas
             };
 
          
-
+            using var transaction = _context.Database.BeginTransaction();
             _context.Entry(location).State = Microsoft.EntityFrameworkCore.EntityState.Added;
           
             _context.SaveChanges();
@@ -438,6 +438,7 @@ namespace WebApi.Areas
             
             _context.Entry(location).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
             _context.SaveChanges();
+            transaction.Commit();
 
             return Ok(new
             {
@@ -515,31 +516,6 @@ namespace WebApi.Areas
             var savepath = _activeUser.company_key.ToString() + "/" + location.location_id.ToString() + "/";
             Directory.CreateDirectory(destpath);
 
-            if (location.photos_path != null)
-            {
-                var imagepathlist = location.photos_path.Split(",");
-                foreach (var locphoto in imagepathlist)
-                {
-                    var filePath = locpath + "/" + locphoto;
-                    if (System.IO.File.Exists(filePath))
-                    {
-                       
-                        System.IO.File.Delete(filePath);
-                    }
-                }
-            }
-
-            if (location.video_thumbnail_path != null)
-            {
-               
-                var filePath = locpath + "/" + location.video_thumbnail_path;
-                if (System.IO.File.Exists(filePath))
-                {
-                    System.IO.File.Delete(filePath);
-                }
-            }
-
-
             var locationphotos = "";
             var locationthumb = "";
 
@@ -588,6 +564,30 @@ namespace WebApi.Areas
             catch (Exception ex)
             {
                 return BadRequest(ex.ToString());
+            }
+
+            if (location.photos_path != null)
+            {
+                var imagepathlist = location.photos_path.Split(",");
+                foreach (var locphoto in imagepathlist)
+                {
+                    var filePath = locpath + "/" + locphoto;
+                    if (System.IO.File.Exists(filePath))
+                    {
+                       
+                        System.IO.File.Delete(filePath);
+                    }
+                }
+            }
+
+            if (location.video_thumbnail_path != null)
+            {
+               
+                var filePath = locpath + "/" + location.video_thumbnail_path;
+                if (System.IO.File.Exists(filePath))
+                {
+                    System.IO.File.Delete(filePath);
+                }
             }
 
             location.photos_path = locationphotos;

@@ -87,7 +87,9 @@ namespace WebApi.Tests
         {
             var c = await _api.SignIn();
             var photo = new { content = Png, ext = "image/png" };
+            var bad = new { content = "eA==", ext = "image/png" };
             await Sql("INSERT INTO Locations (location_name, company_key) VALUES (@n, 2)", ("@n", n));
+            Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync(Lc + "CreateLocation", new { location_name = n, photos = new[] { bad } })).StatusCode);
             var body = new { location_name = n, payroll = new { payroll_period = "Monthly" }, schedule = new { schedule_daily_limit = 7 }, pvt = new { pvt_hrs = 80 }, photos = new[] { photo }, video_thumbnail = photo };
             int id = (int)(await Json(c.PostAsJsonAsync(Lc + "CreateLocation", body)))["id"];
             var details = await Get(c, Lc + $"GetLocationDetails?id={id}");
@@ -97,6 +99,7 @@ namespace WebApi.Tests
 
             var update = new { location_name = n + "B", pst = new { pst_hrs = 9 }, photos = new[] { photo, photo } };
             await c.PutAsJsonAsync(Lc + $"UpdateLocation?locationId={id}", update);
+            await c.PutAsJsonAsync(Lc + $"UpdateLocation?locationId={id}", new { location_name = n, photos = new[] { bad } });
             details = await Get(c, Lc + $"GetLocationDetails?id={id}");
             Assert.Equal((2, "", 9.0), (details["images"].Count(), (string)details["thumbnail"], (double)details["record"]["pst_hrs"]));
 
