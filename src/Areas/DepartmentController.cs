@@ -42,7 +42,7 @@ namespace WebApi.Areas
             string _location = id.ToString();
             var UserRecord = _context.Users.Find(_activeUser.UserId);
 
-            var action = _context.Role_Permissions.Where(x => x.module_id == 6 && x.permission_id == 6 && x.role_id == UserRecord.role_id).FirstOrDefault().access_level;
+            var action = _context.Role_Permissions.Where(x => x.module_id == 6 && x.permission_id == 6 && x.role_id == UserRecord.role_id).FirstOrDefault()?.access_level ?? "";
 
 
 
@@ -50,7 +50,7 @@ namespace WebApi.Areas
             if (action.ToString().ToLower() == "all")
             {
                 var deps = _context.Departments.
-              Where(e => e.is_deleted == false).
+              Where(e => e.company_key == _activeUser.company_key && e.is_deleted == false).
               Select(
               e => new
               {
@@ -146,7 +146,7 @@ namespace WebApi.Areas
         [HttpPost("CreateDepartment")]
         public async Task<IActionResult> CreateDepartment(Department_Dto department)
         {
-            var alreadyexists = _context.Departments.Where(e => e.department_name.ToLower() == department.name.ToLower() && e.is_deleted==false).FirstOrDefault();
+            var alreadyexists = _context.Departments.Where(e => e.department_name.ToLower() == department.name.ToLower() && e.company_key == _activeUser.company_key && e.is_deleted==false).FirstOrDefault();
            
             if (alreadyexists != null)
             {
@@ -174,7 +174,7 @@ namespace WebApi.Areas
         public async Task<IActionResult> UpdateDepartment(Department_Dto department)
         {
 
-            var alreadyexists = _context.Departments.Where(e => e.department_name.ToLower() == department.name.ToLower() && e.department_id != department.department_id && e.is_deleted == false).FirstOrDefault();
+            var alreadyexists = _context.Departments.Where(e => e.department_name.ToLower() == department.name.ToLower() && e.department_id != department.department_id && e.company_key == _activeUser.company_key && e.is_deleted == false).FirstOrDefault();
             if (alreadyexists != null)
             {
             
@@ -220,6 +220,10 @@ namespace WebApi.Areas
                 _context.Entry(departmentEntity).State = EntityState.Modified;
                 if (altDepId > 0)
                 {
+                    if (!_context.Departments.Any(e => e.department_id == altDepId && e.company_key == _activeUser.company_key))
+                    {
+                        return new JsonResult(new { statusCode = 404, Message = "Alternate Department Not Found" }) { StatusCode = 404 };
+                    }
                     var users = _context.User_Departments.Where(e => e.depid == depId).ToList();
 
                     foreach (var user in users)

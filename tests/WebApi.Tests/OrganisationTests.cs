@@ -49,11 +49,20 @@ namespace WebApi.Tests
             await c.PutAsJsonAsync(Dp + "UpdateDepartment", new { department_id = dep, name = n + "X", location = "Head Office", manager = "Zed" });
             Assert.Equal($"old: '{n}', new: '{n}X'", await Sql("SELECT notes FROM Logs WHERE action = 'UpdateDepartment' AND entity_id = @d", ("@d", dep)));
             int user = await NewUser("u" + n, 2, dep);
+            int foreign = await Int("INSERT INTO Departments (department_name, company_key) VALUES (@f, 2), (@g, 2); SELECT LAST_INSERT_ID()", ("@f", "F" + n), ("@g", "G" + n));
+            Assert.Equal(200, (int)(await Json(c.PostAsJsonAsync(Dp + "CreateDepartment", new { name = "F" + n })))["statusCode"]);
+            int own = await Int("SELECT department_id FROM Departments WHERE department_name = @n AND company_key = 1", ("@n", "F" + n));
+            Assert.Equal(200, (int)(await Json(c.PutAsJsonAsync(Dp + "UpdateDepartment", new { department_id = own, name = "G" + n })))["statusCode"]);
+            Assert.DoesNotContain("F" + n, await c.GetStringAsync(Dp + "location/1"));
+            int bare = await Int("INSERT INTO Roles (name, tenant_id) VALUES (@n, 1); SELECT LAST_INSERT_ID()", ("@n", "B" + n));
+            await NewUser("b" + n, bare, alt);
+            Assert.Contains("A" + n, await (await _api.SignIn($"b{n}@example.com")).GetStringAsync(Dp + "location/1"));
 
             var list = await Get(c, Dp + $"DepartmentListing?pageNo=1&pageSize=5&searchQuery={n}X");
             Assert.Equal((1, "Zed", 1), ((int)list["total_records"], (string)list["data"][0]["manager"], (int)list["data"][0]["total_users"]));
             Assert.Contains("A" + n, await c.GetStringAsync(Dp + "all"));
 
+            Assert.Equal(HttpStatusCode.NotFound, (await c.DeleteAsync(Dp + $"DeleteDepartment?depId={dep}&altDepId={foreign}")).StatusCode);
             await c.DeleteAsync(Dp + $"DeleteDepartment?depId={dep}&altDepId={alt}");
             Assert.Equal(alt, await Int("SELECT depid FROM User_Departments WHERE uid = @u", ("@u", user)));
         }
