@@ -4,6 +4,7 @@ using System.Linq;
 using Microsoft.AspNetCore.Cors;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using System.IdentityModel.Tokens.Jwt;
 using System.Linq.Expressions;
@@ -76,6 +77,11 @@ namespace WebApi.Areas
 
             }
 
+            var permission = _context.ActiveUserPermission(2);
+            if (permission == null || !permission.update)
+            {
+                return BadRequest("You don't have permission to update");
+            }
 
             try
             {
@@ -83,8 +89,8 @@ namespace WebApi.Areas
                 
                     foreach (var updatedData in model)
                     {
-                        var updatedModel = _context.Users.Where(u => u.user_id == updatedData.user_id).FirstOrDefault();
-                        if (updatedModel != null)
+                        var updatedModel = _context.Users.Where(u => u.user_id == updatedData.user_id && u.company_key == _activeUser.company_key).FirstOrDefault();
+                        if (updatedModel != null && _context.Database.SqlQuery<bool>($"SELECT User_In_Scope({_activeUser.UserId}, 2, {updatedModel.user_id}) AS Value").First())
                         {
 
                             //Keep Logger

@@ -196,6 +196,15 @@ namespace WebApi.Tests
             string filter = $"?_users={user}&_location=1&_departments={dep}&_user_status=1";
             const string M = "api/v1/MonitoringSettings/", W = "api/v1/WorkScheduleSettings/";
             Assert.Equal(user, (int)(await Get(c, M + "GetUserMonitoringSettings" + filter)).Single()["user_id"]);
+            int role = await Int("INSERT INTO Roles (name, tenant_id) VALUES (@n, 1); SELECT LAST_INSERT_ID()", ("@n", "M" + n));
+            await Sql("INSERT INTO Role_Permissions (role_id, module_id, permission_id, `update`, access_level, tenant_id) VALUES (@r, 2, 2, 1, 'Department', 1)", ("@r", role));
+            await NewUser("r" + n, role, 1);
+            int foreign = await _api.AddUser($"f{n}@example.com", 1, null, ("company_key", 2));
+            foreach (var (who, id) in new[] { ("s", user), ("r", user), ("admin", foreign) })
+            {
+                var caller = who == "admin" ? c : await _api.SignIn($"{who}{n}@example.com");
+                Assert.Equal(HttpStatusCode.BadRequest, (await caller.PutAsJsonAsync(M + "UpdateUserMonitoringSettings", new[] { new { user_id = id, screen_shot_interval = 99 } })).StatusCode);
+            }
             await c.PutAsJsonAsync(M + "UpdateUserMonitoringSettings", new[] { new { user_id = user, screen_shot_interval = 10, allowed_ips = "10.0.0.1", notes = "n" } });
             var row = (await Get(c, M + "GetUserMonitoringSettings" + filter))[0];
             Assert.Equal((10, "10.0.0.1"), ((int)row["screen_shot_interval"], (string)row["allowed_ips"]));
