@@ -5,6 +5,7 @@ using WebApi.DataAccess.Data;
 using WebApi.DataAccess.Data.Repository;
 using WebApi.Models.ViewModels.ApprovalWorkFlow;
 using WebApi.Models.DataModels;
+using WebApi.Models.DataModels.UserModels;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -21,17 +22,19 @@ namespace WebApi.Areas
         
         private readonly ApplicationDbContext _context;
         private readonly ISP_Call _spCall;
-        public ApprovalFlowController(ApplicationDbContext context, ISP_Call spCall)
+        private readonly ActiveUser _activeUser;
+        public ApprovalFlowController(ApplicationDbContext context, ISP_Call spCall, ActiveUser activeUser)
         {
             _context = context;
             _spCall = spCall;
+            _activeUser = activeUser;
 
         }
         [HttpGet]
         public IActionResult GetApprovalFlow(int pageSize = 10, int pageNo = 1, string queryString=null)
         {
             int excludeRecords = (pageSize * (pageNo - 1));
-            var approval_flows = _context.Approval_Workflows.Select(s => new {id = s.id,
+            var approval_flows = _context.Approval_Workflows.Where(s => !s.is_archived).Select(s => new {id = s.id,
                     name = s.name , created_by = s.created_by,created_by_name = s.created_by_name,created_date = s.created_date, 
                     modified_by   = s.modified_by, modified_by_name = s.modified_by_name, modified_date = s.modified_date});
             if(queryString != null)
@@ -42,11 +45,11 @@ namespace WebApi.Areas
                 approval_flows = approval_flows.OrderBy(ss => ss.name).Skip(excludeRecords).Take(pageSize);
             }
             var all_roles = _context.Roles.Select(s => new { id = s.id, name = s.name });
-            var all_users = _context.Users.Where(u => u.status == 1).Select(s => new { id = s.user_id, name = s.user_name});
+            var all_users = _context.Users.Where(u => u.status == 1 && u.company_key == _activeUser.company_key).Select(s => new { id = s.user_id, name = s.user_name});
             if (pageNo == 1)
             {
                 all_users.ToList();
-                all_roles.OrderBy(r => r.name).ToList();
+                all_roles = all_roles.OrderBy(r => r.name);
 
             }
             else

@@ -86,9 +86,11 @@ namespace WebApi.Tests
         public async Task ApprovalFlow_jobs()
         {
             await Ctx();
+            int other = await _api.AddUser(Guid.NewGuid() + "@example.com", 1, null, ("company_key", 2));
             var list = await Json(_admin, "api/v1/ApprovalFlow?pageSize=100&queryString=Two step");
             Assert.Contains(list["flows"], f => (int)f["id"] == _flow);
             Assert.Contains(list["users"], u => (int)u["id"] == _req);
+            Assert.DoesNotContain(list["users"], u => (int)u["id"] == other);
             var created = JObject.Parse(await Text(_admin.PostAsJsonAsync("api/v1/ApprovalFlow", new { name = "U" + Guid.NewGuid(), type = "User", steps = new[] { new { user_id = _lead, sort_id = 1 } } })));
             int id = (int)created["id"];
             await Ok(_admin.PutAsJsonAsync("api/v1/ApprovalFlow", new { id, name = "Replaced", type = "User", steps = new[] { new { user_id = _head, sort_id = 1 }, new { user_id = _lead, sort_id = 2 } } }));
@@ -102,6 +104,7 @@ namespace WebApi.Tests
             var spare = (int)JObject.Parse(await Text(_admin.PostAsJsonAsync("api/v1/ApprovalFlow", new { name = "S" + Guid.NewGuid(), type = "Role", steps = new object[0] })))["id"];
             await Ok(_admin.PostAsJsonAsync("api/v1/ApprovalFlow/ArchiveApprovalFlow", new { approval_flow_id = id, alt_ids = new[] { new { user_id = _lead, alt_approval_flow_id = spare } } }));
             Assert.Equal(spare, await LeadFlow());
+            Assert.Empty((await Json(_admin, "api/v1/ApprovalFlow?queryString=Replaced"))["flows"]);
             var del = new HttpRequestMessage(HttpMethod.Delete, "api/v1/ApprovalFlow/DeleteApprovalFlow") { Content = JsonContent.Create(new { approval_flow_id = spare, alt_ids = new[] { new { user_id = _lead, alt_approval_flow_id = id } } }) };
             await Ok(_admin.SendAsync(del));
             Assert.Equal(id, await LeadFlow());
