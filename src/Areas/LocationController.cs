@@ -615,6 +615,10 @@ namespace WebApi.Areas
 
             if (altLocationId > 0)
             {
+                if (!_context.Locations.Any(l => l.location_id == altLocationId && l.company_key == _activeUser.company_key))
+                {
+                    return BadRequest("Location does not exsists");
+                }
                 var users = _context.Users.Where(u => u.user_location == locationId.ToString()).ToList();
                 if (users != null)
                 {

@@ -97,7 +97,7 @@ namespace WebApi.Tests
             var c = await _api.SignIn();
             var photo = new { content = Png, ext = "image/png" };
             var bad = new { content = "eA==", ext = "image/png" };
-            await Sql("INSERT INTO Locations (location_name, company_key) VALUES (@n, 2)", ("@n", n));
+            int other = await Int("INSERT INTO Locations (location_name, company_key) VALUES (@n, 2); SELECT LAST_INSERT_ID()", ("@n", n));
             Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync(Lc + "CreateLocation", new { location_name = n, photos = new[] { bad } })).StatusCode);
             var body = new { location_name = n, payroll = new { payroll_period = "Monthly" }, schedule = new { schedule_daily_limit = 7 }, pvt = new { pvt_hrs = 80 }, photos = new[] { photo }, video_thumbnail = photo };
             int id = (int)(await Json(c.PostAsJsonAsync(Lc + "CreateLocation", body)))["id"];
@@ -115,6 +115,7 @@ namespace WebApi.Tests
             int user = await NewUser("l" + n, 2, 1, id);
             Assert.Equal(1, (int)(await Get(c, Lc + $"LocationListing?searchQuery={n}B")).Single()["total_active_users"]);
             Assert.Equal(1, (int)(await Get(c, Lc + "GetListOfLocations")).Single(l => (int)l["id"] == id)["users"]);
+            Assert.Equal(HttpStatusCode.BadRequest, (await c.DeleteAsync(Lc + $"DeleteLocation?locationId={id}&altLocationId={other}")).StatusCode);
             await c.DeleteAsync(Lc + $"DeleteLocation?locationId={id}&altLocationId=1");
             Assert.Equal("1", await Sql("SELECT user_location FROM Users WHERE user_id = @u", ("@u", user)));
 
