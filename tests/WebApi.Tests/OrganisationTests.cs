@@ -49,11 +49,20 @@ namespace WebApi.Tests
             await c.PutAsJsonAsync(Dp + "UpdateDepartment", new { department_id = dep, name = n + "X", location = "Head Office", manager = "Zed" });
             Assert.Equal($"old: '{n}', new: '{n}X'", await Sql("SELECT notes FROM Logs WHERE action = 'UpdateDepartment' AND entity_id = @d", ("@d", dep)));
             int user = await NewUser("u" + n, 2, dep);
+            int foreign = await Int("INSERT INTO Departments (department_name, company_key) VALUES (@f, 2), (@g, 2); SELECT LAST_INSERT_ID()", ("@f", "F" + n), ("@g", "G" + n));
+            Assert.Equal(200, (int)(await Json(c.PostAsJsonAsync(Dp + "CreateDepartment", new { name = "F" + n })))["statusCode"]);
+            int own = await Int("SELECT department_id FROM Departments WHERE department_name = @n AND company_key = 1", ("@n", "F" + n));
+            Assert.Equal(200, (int)(await Json(c.PutAsJsonAsync(Dp + "UpdateDepartment", new { department_id = own, name = "G" + n })))["statusCode"]);
+            Assert.DoesNotContain("F" + n, await c.GetStringAsync(Dp + "location/1"));
+            int bare = await Int("INSERT INTO Roles (name, tenant_id) VALUES (@n, 1); SELECT LAST_INSERT_ID()", ("@n", "B" + n));
+            await NewUser("b" + n, bare, alt);
+            Assert.Contains("A" + n, await (await _api.SignIn($"b{n}@example.com")).GetStringAsync(Dp + "location/1"));
 
             var list = await Get(c, Dp + $"DepartmentListing?pageNo=1&pageSize=5&searchQuery={n}X");
             Assert.Equal((1, "Zed", 1), ((int)list["total_records"], (string)list["data"][0]["manager"], (int)list["data"][0]["total_users"]));
             Assert.Contains("A" + n, await c.GetStringAsync(Dp + "all"));
 
+            Assert.Equal(HttpStatusCode.NotFound, (await c.DeleteAsync(Dp + $"DeleteDepartment?depId={dep}&altDepId={foreign}")).StatusCode);
             await c.DeleteAsync(Dp + $"DeleteDepartment?depId={dep}&altDepId={alt}");
             Assert.Equal(alt, await Int("SELECT depid FROM User_Departments WHERE uid = @u", ("@u", user)));
         }
@@ -87,6 +96,9 @@ namespace WebApi.Tests
         {
             var c = await _api.SignIn();
             var photo = new { content = Png, ext = "image/png" };
+            var bad = new { content = "eA==", ext = "image/png" };
+            int other = await Int("INSERT INTO Locations (location_name, company_key) VALUES (@n, 2); SELECT LAST_INSERT_ID()", ("@n", n));
+            Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync(Lc + "CreateLocation", new { location_name = n, photos = new[] { bad } })).StatusCode);
             var body = new { location_name = n, payroll = new { payroll_period = "Monthly" }, schedule = new { schedule_daily_limit = 7 }, pvt = new { pvt_hrs = 80 }, photos = new[] { photo }, video_thumbnail = photo };
             int id = (int)(await Json(c.PostAsJsonAsync(Lc + "CreateLocation", body)))["id"];
             var details = await Get(c, Lc + $"GetLocationDetails?id={id}");
@@ -96,18 +108,26 @@ namespace WebApi.Tests
 
             var update = new { location_name = n + "B", pst = new { pst_hrs = 9 }, photos = new[] { photo, photo } };
             await c.PutAsJsonAsync(Lc + $"UpdateLocation?locationId={id}", update);
+            await c.PutAsJsonAsync(Lc + $"UpdateLocation?locationId={id}", new { location_name = n, photos = new[] { bad } });
             details = await Get(c, Lc + $"GetLocationDetails?id={id}");
             Assert.Equal((2, "", 9.0), (details["images"].Count(), (string)details["thumbnail"], (double)details["record"]["pst_hrs"]));
 
             int user = await NewUser("l" + n, 2, 1, id);
             Assert.Equal(1, (int)(await Get(c, Lc + $"LocationListing?searchQuery={n}B")).Single()["total_active_users"]);
             Assert.Equal(1, (int)(await Get(c, Lc + "GetListOfLocations")).Single(l => (int)l["id"] == id)["users"]);
+            Assert.Equal(HttpStatusCode.BadRequest, (await c.DeleteAsync(Lc + $"DeleteLocation?locationId={id}&altLocationId={other}")).StatusCode);
             await c.DeleteAsync(Lc + $"DeleteLocation?locationId={id}&altLocationId=1");
             Assert.Equal("1", await Sql("SELECT user_location FROM Users WHERE user_id = @u", ("@u", user)));
 
             await c.PostAsync(Lc + $"CreateDepartment?name=L{n}", null);
             int dep = await Int("SELECT department_id FROM Departments WHERE department_name = @n", ("@n", "L" + n));
             await c.PutAsync(Lc + $"UpdateDepartment?depId={dep}&name=R{n}", null);
+            int foreign = await Int("INSERT INTO Departments (department_name, company_key) VALUES (@n, 2); SELECT LAST_INSERT_ID()", ("@n", "K" + n));
+            Assert.Equal(200, (int)(await Json(c.PostAsync(Lc + $"CreateDepartment?name=K{n}", null)))["status"]);
+            await c.PutAsync(Lc + $"UpdateDepartment?depId={foreign}&name=Z{n}", null);
+            await c.DeleteAsync(Lc + $"DeleteDepartment?depId={foreign}&altDepId=1");
+            Assert.Equal("K" + n + "0", await Sql("SELECT CONCAT(department_name, is_deleted) FROM Departments WHERE department_id = @d", ("@d", foreign)));
+            Assert.Equal(HttpStatusCode.NotFound, (await c.DeleteAsync(Lc + $"DeleteDepartment?depId={dep}&altDepId={foreign}")).StatusCode);
             await c.DeleteAsync(Lc + $"DeleteDepartment?depId={dep}&altDepId=1");
             Assert.Equal("R" + n + "1", await Sql("SELECT CONCAT(department_name, is_deleted) FROM Departments WHERE department_id = @d", ("@d", dep)));
         }
@@ -211,6 +231,15 @@ namespace WebApi.Tests
             string filter = $"?_users={user}&_location=1&_departments={dep}&_user_status=1";
             const string M = "api/v1/MonitoringSettings/", W = "api/v1/WorkScheduleSettings/";
             Assert.Equal(user, (int)(await Get(c, M + "GetUserMonitoringSettings" + filter)).Single()["user_id"]);
+            int role = await Int("INSERT INTO Roles (name, tenant_id) VALUES (@n, 1); SELECT LAST_INSERT_ID()", ("@n", "M" + n));
+            await Sql("INSERT INTO Role_Permissions (role_id, module_id, permission_id, `update`, access_level, tenant_id) VALUES (@r, 2, 2, 1, 'Department', 1)", ("@r", role));
+            await NewUser("r" + n, role, 1);
+            int foreign = await _api.AddUser($"f{n}@example.com", 1, null, ("company_key", 2));
+            foreach (var (who, id) in new[] { ("s", user), ("r", user), ("admin", foreign) })
+            {
+                var caller = who == "admin" ? c : await _api.SignIn($"{who}{n}@example.com");
+                Assert.Equal(HttpStatusCode.BadRequest, (await caller.PutAsJsonAsync(M + "UpdateUserMonitoringSettings", new[] { new { user_id = id, screen_shot_interval = 99 } })).StatusCode);
+            }
             await c.PutAsJsonAsync(M + "UpdateUserMonitoringSettings", new[] { new { user_id = user, screen_shot_interval = 10, allowed_ips = "10.0.0.1", notes = "n" } });
             var row = (await Get(c, M + "GetUserMonitoringSettings" + filter))[0];
             Assert.Equal((10, "10.0.0.1"), ((int)row["screen_shot_interval"], (string)row["allowed_ips"]));
