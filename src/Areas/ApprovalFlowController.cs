@@ -258,7 +258,7 @@ namespace WebApi.Areas
         {
             try
             {
-                var usersWithThisApprovalFlow = _context.Users.Where(u => u.edit_time_request_workflow_id == request.approval_flow_id || u.flex_time_request_workflow_id == request.approval_flow_id || u.over_time_request_workflow_id == request.approval_flow_id || u.time_off_request_workflow_id == request.approval_flow_id || u.evaluation_workflow_id == request.approval_flow_id).Select(u => new { user_name = u.user_name, user_status = u.status, user_id = u.user_id }).ToList();
+                var usersWithThisApprovalFlow = _context.Users.Where(u => u.company_key == _activeUser.company_key && (u.edit_time_request_workflow_id == request.approval_flow_id || u.flex_time_request_workflow_id == request.approval_flow_id || u.over_time_request_workflow_id == request.approval_flow_id || u.time_off_request_workflow_id == request.approval_flow_id || u.evaluation_workflow_id == request.approval_flow_id)).Select(u => new { user_name = u.user_name, user_status = u.status, user_id = u.user_id }).ToList();
                 if (usersWithThisApprovalFlow == null)
                 {
                     return BadRequest();
@@ -284,7 +284,7 @@ namespace WebApi.Areas
         public async Task<IActionResult> Archive(AWF_RequiredDataSetArchive request)
         {
             //get all users with this approval flow and update to new approval flow
-            var usersWithThisApprovalFlow = _context.Users.Where(u => u.edit_time_request_workflow_id == request.approval_flow_id || u.flex_time_request_workflow_id == request.approval_flow_id || u.over_time_request_workflow_id == request.approval_flow_id || u.time_off_request_workflow_id == request.approval_flow_id || u.evaluation_workflow_id == request.approval_flow_id).ToList();
+            var usersWithThisApprovalFlow = _context.Users.Where(u => u.company_key == _activeUser.company_key && (u.edit_time_request_workflow_id == request.approval_flow_id || u.flex_time_request_workflow_id == request.approval_flow_id || u.over_time_request_workflow_id == request.approval_flow_id || u.time_off_request_workflow_id == request.approval_flow_id || u.evaluation_workflow_id == request.approval_flow_id)).ToList();
             foreach (var user in usersWithThisApprovalFlow)
             {
                 var altApprovalFlow = request.alt_ids.Where(u => u.user_id == user.user_id).FirstOrDefault();
@@ -337,7 +337,7 @@ namespace WebApi.Areas
         public async Task<IActionResult> Delete(AWF_RequiredDataSetDelete request)
         {
             //get all users with this approval flow and update to new approval flow
-            var usersWithThisApprovalFlow = _context.Users.Where(u => u.edit_time_request_workflow_id == request.approval_flow_id || u.flex_time_request_workflow_id == request.approval_flow_id || u.over_time_request_workflow_id == request.approval_flow_id || u.time_off_request_workflow_id == request.approval_flow_id || u.evaluation_workflow_id == request.approval_flow_id).ToList();
+            var usersWithThisApprovalFlow = _context.Users.Where(u => u.company_key == _activeUser.company_key && (u.edit_time_request_workflow_id == request.approval_flow_id || u.flex_time_request_workflow_id == request.approval_flow_id || u.over_time_request_workflow_id == request.approval_flow_id || u.time_off_request_workflow_id == request.approval_flow_id || u.evaluation_workflow_id == request.approval_flow_id)).ToList();
             foreach(var user in usersWithThisApprovalFlow)
             {
                 var altApprovalFlow = request.alt_ids.Where(u => u.user_id == user.user_id).FirstOrDefault();

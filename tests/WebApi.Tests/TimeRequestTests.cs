@@ -97,6 +97,13 @@ namespace WebApi.Tests
             Assert.Contains(list["flows"], f => (int)f["id"] == _flow);
             Assert.Contains(list["users"], u => (int)u["id"] == _req);
             Assert.DoesNotContain(list["users"], u => (int)u["id"] == other);
+            int foreign = Convert.ToInt32(await Q("INSERT INTO Approval_Workflows (name, tenant_id) VALUES ('F', 2); SELECT LAST_INSERT_ID()"));
+            await Q("UPDATE Users SET over_time_request_workflow_id = @f WHERE user_id = @u", ("@f", foreign), ("@u", other));
+            Assert.Empty(JArray.Parse(await Text(_admin.PostAsJsonAsync("api/v1/ApprovalFlow/GetAssignedUsers", new { approval_flow_id = foreign }))));
+            var alt = new[] { new { user_id = other, alt_approval_flow_id = _flow } };
+            Assert.Equal(HttpStatusCode.BadRequest, (await _admin.PostAsJsonAsync("api/v1/ApprovalFlow/ArchiveApprovalFlow", new { approval_flow_id = foreign, alt_ids = alt })).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await _admin.SendAsync(new HttpRequestMessage(HttpMethod.Delete, "api/v1/ApprovalFlow/DeleteApprovalFlow") { Content = JsonContent.Create(new { approval_flow_id = foreign, alt_ids = alt }) })).StatusCode);
+            Assert.Equal(foreign, await Q("SELECT over_time_request_workflow_id FROM Users WHERE user_id = @u", ("@u", other)));
             var created = JObject.Parse(await Text(_admin.PostAsJsonAsync("api/v1/ApprovalFlow", new { name = "U" + Guid.NewGuid(), type = "User", steps = new[] { new { user_id = _lead, sort_id = 1 } } })));
             int id = (int)created["id"];
             await Ok(_admin.PutAsJsonAsync("api/v1/ApprovalFlow", new { id, name = "Replaced", type = "User", steps = new[] { new { user_id = _head, sort_id = 1 }, new { user_id = _lead, sort_id = 2 } } }));
