@@ -128,9 +128,9 @@ namespace WebApi.Areas
                 var record = _departmentRepository.GetHierarchy(_activeUser.UserId, _user_status, pageNo, pageSize, _location, _departments, _users);
                 return new JsonResult(record);
             }
-            catch (Exception error)
+            catch (Exception)
             {
-                return new JsonResult(error.Message);
+                return new JsonResult(new { statusCode = 500, Message = "Hierarchy could not be loaded" }) { StatusCode = 500 };
             }
 
         }

@@ -89,6 +89,7 @@ namespace WebApi.Tests
             var page = await Get(c, Dp + "GetHierarchy?pageNo=2&pageSize=1");
             Assert.Equal((2, self), ((int)page["total_records"], (int)page["data"][0]["user_id"]));
             Assert.Equal(new[] { manager }, page["data"][0]["managers"].Select(m => (int)m["user_id"]));
+            Assert.Equal(HttpStatusCode.InternalServerError, (await c.GetAsync(Dp + "GetHierarchy?pageSize=-1")).StatusCode);
         }
 
         [Fact]
