@@ -196,7 +196,7 @@ namespace WebApi.Areas
         public IActionResult DeleteApprovalFlowTemplateAndUpdateForExistingUsers(int templateId, int alternateId)
         {
             var approvalFlow = _context.Approval_Workflows.Where(x=> x.id == templateId && x.is_deleted==false).FirstOrDefault();
-            if(approvalFlow == null)
+            if(approvalFlow == null || !_context.Approval_Workflows.IgnoreQueryFilters().Any(a => a.id == alternateId && a.tenant_id == _activeUser.company_key))
             {
                 return NotFound();
             }

@@ -120,6 +120,7 @@ namespace WebApi.Tests
             Assert.Empty((await Json(_admin, "api/v1/ApprovalFlow?queryString=Replaced"))["flows"]);
             var del = new HttpRequestMessage(HttpMethod.Delete, "api/v1/ApprovalFlow/DeleteApprovalFlow") { Content = JsonContent.Create(new { approval_flow_id = spare, alt_ids = new[] { new { user_id = _lead, alt_approval_flow_id = id } } }) };
             await Ok(_admin.SendAsync(del));
+            Assert.Equal(HttpStatusCode.NotFound, (await _admin.DeleteAsync($"api/v1/ApprovalFlow?templateId={id}&alternateId={foreign}")).StatusCode);
             Assert.Equal(id, await LeadFlow());
             await Ok(_admin.DeleteAsync($"api/v1/ApprovalFlow?templateId={id}&alternateId={spare}"));
             Assert.Equal(spare, await LeadFlow());
