@@ -292,6 +292,10 @@ namespace WebApi.Areas
                 if (altApprovalFlow != null)
                 {
 
+                    if (!_context.Approval_Workflows.IgnoreQueryFilters().Any(f => f.id == altApprovalFlow.alt_approval_flow_id && f.tenant_id == _activeUser.company_key))
+                    {
+                        return BadRequest("SUCH ALTERNATE FLOW DOES NOT EXIST");
+                    }
                     if (user.edit_time_request_workflow_id == request.approval_flow_id)
                     {
                         user.edit_time_request_workflow_id = altApprovalFlow.alt_approval_flow_id;
@@ -345,6 +349,10 @@ namespace WebApi.Areas
                 if(altApprovalFlow != null)
                 {
                     
+                    if (!_context.Approval_Workflows.IgnoreQueryFilters().Any(f => f.id == altApprovalFlow.alt_approval_flow_id && f.tenant_id == _activeUser.company_key))
+                    {
+                        return BadRequest("SUCH ALTERNATE FLOW DOES NOT EXIST");
+                    }
                     if(user.edit_time_request_workflow_id == request.approval_flow_id)
                     {
                         user.edit_time_request_workflow_id = altApprovalFlow.alt_approval_flow_id;

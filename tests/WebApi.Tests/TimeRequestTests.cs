@@ -115,6 +115,7 @@ namespace WebApi.Tests
             await Q("UPDATE Users SET over_time_request_workflow_id = @f WHERE user_id = @u", ("@f", id), ("@u", _lead));
             Assert.Equal(_lead, (int)JArray.Parse(await Text(_admin.PostAsJsonAsync("api/v1/ApprovalFlow/GetAssignedUsers", new { approval_flow_id = id }))).Single()["user_id"]);
             var spare = (int)JObject.Parse(await Text(_admin.PostAsJsonAsync("api/v1/ApprovalFlow", new { name = "S" + Guid.NewGuid(), type = "Role", steps = new object[0] })))["id"];
+            Assert.Equal(HttpStatusCode.BadRequest, (await _admin.PostAsJsonAsync("api/v1/ApprovalFlow/ArchiveApprovalFlow", new { approval_flow_id = id, alt_ids = new[] { new { user_id = _lead, alt_approval_flow_id = foreign } } })).StatusCode);
             await Ok(_admin.PostAsJsonAsync("api/v1/ApprovalFlow/ArchiveApprovalFlow", new { approval_flow_id = id, alt_ids = new[] { new { user_id = _lead, alt_approval_flow_id = spare } } }));
             Assert.Equal(spare, await LeadFlow());
             Assert.Empty((await Json(_admin, "api/v1/ApprovalFlow?queryString=Replaced"))["flows"]);
