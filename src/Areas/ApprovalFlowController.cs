@@ -196,7 +196,7 @@ namespace WebApi.Areas
         public IActionResult DeleteApprovalFlowTemplateAndUpdateForExistingUsers(int templateId, int alternateId)
         {
             var approvalFlow = _context.Approval_Workflows.Where(x=> x.id == templateId && x.is_deleted==false).FirstOrDefault();
-            if(approvalFlow == null)
+            if(approvalFlow == null || !_context.Approval_Workflows.IgnoreQueryFilters().Any(a => a.id == alternateId && a.tenant_id == _activeUser.company_key))
             {
                 return NotFound();
             }
@@ -258,7 +258,7 @@ namespace WebApi.Areas
         {
             try
             {
-                var usersWithThisApprovalFlow = _context.Users.Where(u => u.edit_time_request_workflow_id == request.approval_flow_id || u.flex_time_request_workflow_id == request.approval_flow_id || u.over_time_request_workflow_id == request.approval_flow_id || u.time_off_request_workflow_id == request.approval_flow_id || u.evaluation_workflow_id == request.approval_flow_id).Select(u => new { user_name = u.user_name, user_status = u.status, user_id = u.user_id }).ToList();
+                var usersWithThisApprovalFlow = _context.Users.Where(u => u.company_key == _activeUser.company_key && (u.edit_time_request_workflow_id == request.approval_flow_id || u.flex_time_request_workflow_id == request.approval_flow_id || u.over_time_request_workflow_id == request.approval_flow_id || u.time_off_request_workflow_id == request.approval_flow_id || u.evaluation_workflow_id == request.approval_flow_id)).Select(u => new { user_name = u.user_name, user_status = u.status, user_id = u.user_id }).ToList();
                 if (usersWithThisApprovalFlow == null)
                 {
                     return BadRequest();
@@ -284,7 +284,7 @@ namespace WebApi.Areas
         public async Task<IActionResult> Archive(AWF_RequiredDataSetArchive request)
         {
             //get all users with this approval flow and update to new approval flow
-            var usersWithThisApprovalFlow = _context.Users.Where(u => u.edit_time_request_workflow_id == request.approval_flow_id || u.flex_time_request_workflow_id == request.approval_flow_id || u.over_time_request_workflow_id == request.approval_flow_id || u.time_off_request_workflow_id == request.approval_flow_id || u.evaluation_workflow_id == request.approval_flow_id).ToList();
+            var usersWithThisApprovalFlow = _context.Users.Where(u => u.company_key == _activeUser.company_key && (u.edit_time_request_workflow_id == request.approval_flow_id || u.flex_time_request_workflow_id == request.approval_flow_id || u.over_time_request_workflow_id == request.approval_flow_id || u.time_off_request_workflow_id == request.approval_flow_id || u.evaluation_workflow_id == request.approval_flow_id)).ToList();
             foreach (var user in usersWithThisApprovalFlow)
             {
                 var altApprovalFlow = request.alt_ids.Where(u => u.user_id == user.user_id).FirstOrDefault();
@@ -292,6 +292,10 @@ namespace WebApi.Areas
                 if (altApprovalFlow != null)
                 {
 
+                    if (!_context.Approval_Workflows.IgnoreQueryFilters().Any(f => f.id == altApprovalFlow.alt_approval_flow_id && f.tenant_id == _activeUser.company_key))
+                    {
+                        return BadRequest("SUCH ALTERNATE FLOW DOES NOT EXIST");
+                    }
                     if (user.edit_time_request_workflow_id == request.approval_flow_id)
                     {
                         user.edit_time_request_workflow_id = altApprovalFlow.alt_approval_flow_id;
@@ -337,7 +341,7 @@ namespace WebApi.Areas
         public async Task<IActionResult> Delete(AWF_RequiredDataSetDelete request)
         {
             //get all users with this approval flow and update to new approval flow
-            var usersWithThisApprovalFlow = _context.Users.Where(u => u.edit_time_request_workflow_id == request.approval_flow_id || u.flex_time_request_workflow_id == request.approval_flow_id || u.over_time_request_workflow_id == request.approval_flow_id || u.time_off_request_workflow_id == request.approval_flow_id || u.evaluation_workflow_id == request.approval_flow_id).ToList();
+            var usersWithThisApprovalFlow = _context.Users.Where(u => u.company_key == _activeUser.company_key && (u.edit_time_request_workflow_id == request.approval_flow_id || u.flex_time_request_workflow_id == request.approval_flow_id || u.over_time_request_workflow_id == request.approval_flow_id || u.time_off_request_workflow_id == request.approval_flow_id || u.evaluation_workflow_id == request.approval_flow_id)).ToList();
             foreach(var user in usersWithThisApprovalFlow)
             {
                 var altApprovalFlow = request.alt_ids.Where(u => u.user_id == user.user_id).FirstOrDefault();
@@ -345,6 +349,10 @@ namespace WebApi.Areas
                 if(altApprovalFlow != null)
                 {
                     
+                    if (!_context.Approval_Workflows.IgnoreQueryFilters().Any(f => f.id == altApprovalFlow.alt_approval_flow_id && f.tenant_id == _activeUser.company_key))
+                    {
+                        return BadRequest("SUCH ALTERNATE FLOW DOES NOT EXIST");
+                    }
                     if(user.edit_time_request_workflow_id == request.approval_flow_id)
                     {
                         user.edit_time_request_workflow_id = altApprovalFlow.alt_approval_flow_id;
