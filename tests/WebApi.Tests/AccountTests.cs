@@ -128,11 +128,11 @@ namespace WebApi.Tests
         {
             await _api.Sql("INSERT INTO Roles (name, precedence, tenant_id) VALUES ('T7 Owner', 1, 7)");
             int owner = Convert.ToInt32(await _api.Sql("SELECT id FROM Roles WHERE name = 'T7 Owner'"));
-            await _api.Sql("INSERT INTO Role_Permissions (role_id, module_id, permission_id, `delete`, access_level, tenant_id) VALUES (@r, 2, 3, 1, 'All', 7)", ("@r", owner));
+            await _api.Sql("INSERT INTO Role_Permissions (role_id, module_id, permission_id, `create`, `update`, `delete`, access_level, tenant_id) VALUES (@r, 2, 3, 1, 1, 1, 'All', 7)", ("@r", owner));
             await AddUser("t7owner", company: 7, role: owner);
             var client = await _api.SignIn("t7owner", "Admin@123");
 
-            int added = (int)(await Json(await client.PostAsJsonAsync("api/v1/Role", new { name = "T7 Staff", precedence = 0 })))["id"];
+            int added = (int)(await Json(await client.PostAsJsonAsync("api/v1/Role", new { name = "T7 Staff", precedence = 0, tenant_id = 1 })))["id"];
             var roles = await Json(await client.GetAsync("api/v1/Role"));
             Assert.Equal(new[] { "T7 Owner", "T7 Staff" }, roles.Select(r => (string)r["name"]));
             Assert.Equal(16L, await _api.Sql("SELECT COUNT(*) FROM Role_Permissions WHERE role_id = @r AND access_level = 'Self'", ("@r", added)));
@@ -148,10 +148,14 @@ namespace WebApi.Tests
             await Json(await client.PutAsync("api/v1/Role", new StringContent(role.ToString(), System.Text.Encoding.UTF8, "application/json")));
             var custom = await Json(await client.GetAsync($"api/v1/Role/custom/{added}/6"));
             Assert.Equal(1, (int)custom.Single()["entity_id"]);
+            Assert.Empty(await Json(await (await _api.SignIn()).GetAsync($"api/v1/Role/custom/{added}/6")));
 
             int staff = await AddUser("t7staff", company: 7, role: added);
-            var refused = await (await _api.SignIn("t7staff", "Admin@123")).PostAsync($"api/v1/Role/delete/{added}/{owner}", null);
-            Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+            var staffClient = await _api.SignIn("t7staff", "Admin@123");
+            Assert.Equal(HttpStatusCode.Forbidden, (await staffClient.PostAsync($"api/v1/Role/delete/{added}/{owner}", null)).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await staffClient.PostAsJsonAsync("api/v1/Role", new { name = "T7 Boss", precedence = 0 })).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await staffClient.PutAsJsonAsync("api/v1/Role/Sort", new[] { new { id = added, precedence = 99 } })).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await staffClient.PutAsync("api/v1/Role", new StringContent(role.ToString(), System.Text.Encoding.UTF8, "application/json"))).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync($"api/v1/Role/delete/{added}/1", null)).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync($"api/v1/Role/delete/9999/{owner}", null)).StatusCode);
             await Json(await client.PostAsync($"api/v1/Role/delete/{added}/{owner}", null));

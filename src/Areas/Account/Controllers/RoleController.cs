@@ -52,6 +52,12 @@ namespace WebApi.Areas.Account.Controllers
         [HttpPost]
         public IActionResult AddRole([FromBody] Role role)
         {
+            var permission = _context.ActiveUserPermission(3);
+            if (permission == null || !permission.create)
+            {
+                return Forbid();
+            }
+            role.tenant_id = _activeUser.company_key;
             _context.Entry(role).State = Microsoft.EntityFrameworkCore.EntityState.Added;
             _context.SaveChanges();
 
@@ -91,6 +97,11 @@ namespace WebApi.Areas.Account.Controllers
         [HttpPut("Sort")]
         public IActionResult SortRole([FromBody] List<RoleDTO> roles)
         {
+            var permission = _context.ActiveUserPermission(3);
+            if (permission == null || !permission.update)
+            {
+                return Forbid();
+            }
             roles.ForEach(e =>
             {
                 Role role = _context.Roles.Find(e.id);
@@ -151,6 +162,11 @@ namespace WebApi.Areas.Account.Controllers
         [HttpPut]
         public IActionResult UpdateRole([FromBody] GetRolePermission permissions)
         {
+            var permission = _context.ActiveUserPermission(3);
+            if (permission == null || !permission.update)
+            {
+                return Forbid();
+            }
             var role_id = 0;
             role_id = permissions.id;
 
@@ -215,7 +231,7 @@ namespace WebApi.Areas.Account.Controllers
         [HttpGet("custom/{role_id}/{permission_id}")]
         public async Task<IActionResult> GetCustomPermissions([FromRoute] int role_id, [FromRoute] int permission_id)
         {
-            var permissions = await _context.Role_Custom_Permissions.Where(e => e.role_id == role_id && e.permission_id == permission_id).ToListAsync();
+            var permissions = await _context.Role_Custom_Permissions.Where(e => e.role_id == role_id && e.permission_id == permission_id && _context.Roles.Any(r => r.id == e.role_id)).ToListAsync();
             return Ok(permissions);
         }
 
