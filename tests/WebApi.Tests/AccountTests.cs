@@ -219,6 +219,11 @@ namespace WebApi.Tests
             Assert.Equal(JTokenType.Null, me["daily_limit"].Type);
             var profile = await Json(await client.GetAsync("api/v1/UserProfile/GetUserProfileData"));
             Assert.Equal("unplaced", (string)profile["user_name"]);
+
+            await AddUser("companyless", company: 77);
+            var failed = await (await _api.SignIn("companyless", "Admin@123")).GetAsync("api/v1/Me");
+            Assert.Equal(HttpStatusCode.InternalServerError, failed.StatusCode);
+            Assert.DoesNotContain("Object reference", await failed.Content.ReadAsStringAsync());
         }
 
         [Fact]

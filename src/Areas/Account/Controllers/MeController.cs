@@ -149,9 +149,9 @@ namespace WebApi.Areas.Account.Controllers
                 };
                 return new JsonResult(authResponse);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return new JsonResult(new { message = ex.Message });
+                return StatusCode(500, new { message = "Profile could not be loaded" });
             }
         }
     }
