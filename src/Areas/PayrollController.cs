@@ -489,7 +489,7 @@ namespace WebApi.Areas
         return new JsonResult(new
         {
           Message = "some error accured."
-        });
+        }) { StatusCode = 500 };
       }
 
       return Ok();
@@ -524,7 +524,11 @@ namespace WebApi.Areas
       {
         foreach (var item in model)
         {
-          var prevPRecord = _context.Payroll.Where(x =>x.user_id == item.user_id && x.company_id == item.company_id).FirstOrDefault();
+          if (!_context.Users.Any(u => u.user_id == item.user_id && u.company_key == _activeUser.company_key))
+          {
+            return new JsonResult(new { Success = false, Message = "User not found" }) { StatusCode = 404 };
+          }
+          var prevPRecord = _context.Payroll.Where(x =>x.user_id == item.user_id && x.company_id == _activeUser.company_key).FirstOrDefault();
 
           if (prevPRecord != null)
           {
@@ -551,7 +555,7 @@ namespace WebApi.Areas
           }
           if (item.update_current_record)
           {
-            prevPRecord ??= new Payroll { user_id = item.user_id, company_id = item.company_id };
+            prevPRecord ??= new Payroll { user_id = item.user_id, company_id = _activeUser.company_key };
             prevPRecord.payroll_period = item.payroll_period;
             prevPRecord.payroll_type = item.payroll_type;
             prevPRecord.payroll_currency = item.payroll_currency;
@@ -567,7 +571,7 @@ namespace WebApi.Areas
       }
       catch (Exception ex)
       {
-        return new JsonResult(new { Success = false, Message = ex.Message });
+        return new JsonResult(new { Success = false, Message = "Unable to update payroll" }) { StatusCode = 400 };
       }
       return new JsonResult(new { Success = true, Message = "Success" });
     }

@@ -156,6 +156,15 @@ namespace WebApi.Tests
             Assert.Equal(2, await Sql("SELECT COUNT(*) FROM Log_Payroll_Update WHERE user_id IN (@a, @b) AND new_payroll_currency = 'EUR' AND new_payroll_rate = 25 AND notes = 'raise'", ("@a", kept), ("@b", changed)));
             Assert.Equal(1, await Sql("SELECT COUNT(*) FROM Log_Payroll_Update WHERE user_id = @u AND old_payroll_period = 'Twice A Month' AND old_payroll_rate = 20", ("@u", changed)));
             Assert.Equal(3, await Sql("SELECT COUNT(*) FROM Payroll WHERE (user_id = @a AND payroll_currency = 'USD' AND total_salary = 3000) OR (user_id IN (@b, @c) AND payroll_currency = 'EUR' AND payroll_rate = 25)", ("@a", kept), ("@b", changed), ("@c", unset)));
+
+            int other = await _api.AddUser("Other" + _tag + "@example.com", 2, null, ("company_key", 2));
+            await Sql("INSERT INTO Payroll (user_id, company_id, payroll_rate) VALUES (@u, 2, 20)", ("@u", other));
+            foreach (var (user, salary, status) in new[] { (other, "0", HttpStatusCode.NotFound), (changed, "5,000x", HttpStatusCode.BadRequest) })
+            {
+                var refused = await client.PostAsJsonAsync("api/v1/Payroll/UpdateUsersPayroll", new[] { update.First() with { user_id = user, company_id = 2, total_salary = salary, update_current_record = true } });
+                Assert.Equal((status, false), (refused.StatusCode, (await refused.Content.ReadAsStringAsync()).Contains("format")));
+            }
+            Assert.Equal(1, await Sql("SELECT COUNT(*) FROM Payroll WHERE user_id = @u AND payroll_rate = 20", ("@u", other)));
         }
 
         private class Inbox : MessageStore
