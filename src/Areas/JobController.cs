@@ -203,7 +203,7 @@ namespace WebApi.Areas
                                     is_probation = is_probation,
                                     created_by = 528,
                                     created_by_name = "system",
-                                    tenant_id = 1,
+                                    tenant_id = _context.Users.Where(u => u.user_id == user_id).Select(u => u.company_key).FirstOrDefault(),
                                     created_date = DateTime.UtcNow,
                                 };
                                 _context.Evaluation_Requests.Add(evaluationModel);
@@ -233,7 +233,7 @@ namespace WebApi.Areas
                                             is_pending = true,
                                             created_by = 528,
                                             created_by_name = "system",
-                                            tenant_id = 1,
+                                            tenant_id = evaluationModel.tenant_id,
                                             created_date = DateTime.UtcNow,
                                         };
                                         _context.Evaluation_Request_Approvals.Add(requestApprovalSelfCheck);
@@ -250,7 +250,7 @@ namespace WebApi.Areas
                                             role_id = e.role,
                                             created_by = 528,
                                             created_by_name = "system",
-                                            tenant_id = 1,
+                                            tenant_id = evaluationModel.tenant_id,
                                             created_date = DateTime.UtcNow,
                                         };
                                         if (e.flow_type == ApprovalFlowType.ChronologicalOrder)

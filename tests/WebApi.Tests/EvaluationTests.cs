@@ -62,6 +62,10 @@ namespace WebApi.Tests
             var noFlow = await NewUser(2, null, 150, "Quarterly");
             var probationDefault = await NewUser(2, flow, 100, "", 0, true);
             var allAtOnce = await NewUser(2, (await Chain("AllAtOnce")).flow, 150, "Quarterly");
+            int approver2 = await _api.AddUser($"ev{Guid.NewGuid():N}@eval.test", 2, null, ("company_key", 2));
+            int flow2 = await Scalar("INSERT INTO Approval_Workflows (name, type, flow_type, template_type, tenant_id) VALUES ('Second company', 'User', 'ChronologicalOrder', 'Evaluation', 2)");
+            await _api.Sql("INSERT INTO Approval_Workflow_User_Steps (approval_workflow_id, user_id, sort_id) VALUES (@f, @u, 1)", ("@f", flow2), ("@u", approver2));
+            int second = await _api.AddUser($"ev{Guid.NewGuid():N}@eval.test", 2, null, ("company_key", 2), ("user_doj", DateTime.Today.AddDays(-150)), ("recurrent_eve", "Quarterly"), ("evaluation_workflow_id", flow2));
             var admin = await _api.SignIn();
             Assert.Equal(HttpStatusCode.Unauthorized, (await _api.CreateClient().GetAsync("api/Job/SaveEvaluationRequests")).StatusCode);
             Assert.Equal(HttpStatusCode.Forbidden, (await (await _api.SignIn(due.email, ApiFixture.AdminPassword)).GetAsync("api/Job/SaveEvaluationRequests")).StatusCode);
@@ -76,6 +80,7 @@ namespace WebApi.Tests
             Assert.Equal(1L, await Sql("SELECT COUNT(*) FROM Evaluation_Requests WHERE user_id = @id AND type = 'Quarterly' AND status = 'Pending' AND evaluation_date = DATE_ADD(DATE_SUB(CURDATE(), INTERVAL 150 DAY), INTERVAL 3 MONTH)", due.id));
             Assert.Equal("1,0", await Sql("SELECT GROUP_CONCAT(a.is_pending ORDER BY a.id) FROM Evaluation_Request_Approvals a JOIN Evaluation_Requests r ON r.id = a.evaluation_request_id WHERE r.user_id = @id", due.id));
             Assert.Equal(manager.id, Convert.ToInt32(await Sql("SELECT pending_at FROM Evaluation_Requests WHERE user_id = @id", due.id)));
+            Assert.Equal("2,2", await Sql("SELECT CONCAT(r.tenant_id, ',', a.tenant_id) FROM Evaluation_Requests r JOIN Evaluation_Request_Approvals a ON a.evaluation_request_id = r.id WHERE r.user_id = @id", second));
             Assert.Equal(0L, await Sql("SELECT COUNT(*) FROM Evaluation_Requests WHERE user_id = @id", notDue.id));
             Assert.Equal(0L, await Sql("SELECT COUNT(*) FROM Evaluation_Requests WHERE user_id = @id", inactive.id));
             Assert.Equal("Probation", await Sql("SELECT type FROM Evaluation_Requests WHERE user_id = @id AND is_probation = 1", probation.id));
