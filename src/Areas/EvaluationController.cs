@@ -247,7 +247,7 @@ namespace WebApi.Areas
             catch (System.Exception ex)
             {
             }
-            return new JsonResult("");
+            return StatusCode(500, new { error = "some error occured." });
 
         }
 
@@ -302,7 +302,7 @@ namespace WebApi.Areas
             catch (System.Exception ex)
             {
             }
-            return new JsonResult("");
+            return StatusCode(500, new { error = "some error occured." });
 
         }
 
@@ -663,12 +663,12 @@ namespace WebApi.Areas
                 }
                 else
                 {
-                    return new JsonResult(new { error = "please provide proper user_id and date." });
+                    return BadRequest(new { error = "please provide proper user_id and date." });
                 }
             }
             catch (Exception ex)
             {
-                return new JsonResult(new { error = "some error occured." });
+                return StatusCode(500, new { error = "some error occured." });
             }
             return Ok();
         }

@@ -105,7 +105,8 @@ namespace WebApi.Tests
             var admin = await _api.SignIn();
             var saved = await admin.PostAsync($"api/v1/Evaluation/SaveCustomEvaluation?user_id={user.id}&evaluation_date=2030-01-15", null);
             Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
-            Assert.Contains("error", await (await admin.PostAsync("api/v1/Evaluation/SaveCustomEvaluation?user_id=0&evaluation_date=2030-01-15", null)).Content.ReadAsStringAsync());
+            var zero = await admin.PostAsync("api/v1/Evaluation/SaveCustomEvaluation?user_id=0&evaluation_date=2030-01-15", null);
+            Assert.Equal((HttpStatusCode.BadRequest, true), (zero.StatusCode, (await zero.Content.ReadAsStringAsync()).Contains("error")));
 
             foreach (var approver in new[] { manager, director })
             {
@@ -147,6 +148,7 @@ namespace WebApi.Tests
             var questions = JArray.Parse(await admin.GetStringAsync($"api/v1/Evaluation/GetRequestQuestions?requestID={requestId}"));
             Assert.Equal("Quality", (string)questions.Single()["question"]);
             Assert.Equal(new[] { 3, 5 }, questions[0]["question_option"].Select(o => (int)o["points"]));
+            Assert.Equal(HttpStatusCode.InternalServerError, (await admin.GetAsync($"api/v1/Evaluation/GetRequestQuestions?requestID={int.MaxValue}")).StatusCode);
 
             var client = await _api.SignIn(manager.email, ApiFixture.AdminPassword);
             int approval = Convert.ToInt32(await Sql("SELECT id FROM Evaluation_Request_Approvals WHERE evaluation_request_id = @id AND is_pending = 1", requestId));
