@@ -80,6 +80,7 @@ namespace WebApi.Areas
         [HttpPost("CreateFolder")]
         public async Task<IActionResult> CreateFolder([FromBody] Document_Archiving_Folders_CreateDto model)
         {
+            if (!MayReadUser(model.user_id, true)) return StatusCode(403, "ACCESS DENIED");
             var user = _context.Users.Where(u => u.user_id == model.user_id).FirstOrDefault();
             if (user == null)
             {
@@ -126,10 +127,11 @@ namespace WebApi.Areas
         {
             var folderToBeDeleted = _context.Document_Archiving_Folders.Where(f => f.id == id).FirstOrDefault();
             var destinationFolder = _context.Document_Archiving_Folders.Where(f => f.id == alternativeFolderId).FirstOrDefault();
-            if (folderToBeDeleted == null || destinationFolder == null)
+            if (folderToBeDeleted == null || destinationFolder == null || destinationFolder.user_id != folderToBeDeleted.user_id)
             {
                 return NotFound();
             }
+            if (!MayReadUser(folderToBeDeleted.user_id, true)) return StatusCode(403, "ACCESS DENIED");
 
             var filepath = new ConfigurationBuilder()
                 .AddJsonFile("appsettings.json")
@@ -206,6 +208,7 @@ namespace WebApi.Areas
         [HttpPost("CreateFile")]
         public async Task<IActionResult> CreateFile([FromBody] Document_Archiving_Files_CreateDTO model)
         {
+            if (!MayReadUser(model.user_id, true)) return StatusCode(403, "ACCESS DENIED");
 
             var user = _context.Users.Where(u => u.user_id == model.user_id).FirstOrDefault();
             if (user == null)
@@ -214,7 +217,7 @@ namespace WebApi.Areas
             }
 
             var folder = _context.Document_Archiving_Folders.Where(folder => folder.id == model.document_folder_id).FirstOrDefault();
-            if (model.document_folder_id == 0 || folder == null)
+            if (model.document_folder_id == 0 || folder == null || folder.user_id != model.user_id)
             {
                 return NotFound("FOLDER NOT FOUND");
             }
@@ -282,6 +285,7 @@ namespace WebApi.Areas
             {
                 return NotFound("NO SUCH FILE EXSISTS");
             }
+            if (!MayReadUser(result.user_id, true)) return StatusCode(403, "ACCESS DENIED");
             result.document_name = model.document_name;
             result.document_type_id = model.document_type_id;
 
@@ -299,6 +303,7 @@ namespace WebApi.Areas
             {
                 return BadRequest("NO SUCH FILE EXSISTS");
             }
+            if (!MayReadUser(result.user_id, true)) return StatusCode(403, "ACCESS DENIED");
             result.is_deleted = true;
             await _context.SaveChangesAsync();
 
@@ -393,10 +398,10 @@ namespace WebApi.Areas
             return Path.GetFullPath(path).StartsWith(root, StringComparison.Ordinal);
         }
 
-        private bool MayReadUser(int user_id)
+        private bool MayReadUser(int user_id, bool update = false)
         {
             var permission = _context.ActiveUserPermission(2);
-            return user_id == _activeUser.UserId || (permission != null && permission.read && permission.access_level != "Self"
+            return user_id == _activeUser.UserId || (permission != null && (update ? permission.update : permission.read) && permission.access_level != "Self"
                 && _context.Users.Any(u => u.user_id == user_id && u.company_key == _activeUser.company_key));
         }
 

@@ -307,6 +307,21 @@ namespace WebApi.Tests
             Assert.Equal(types[1], (int)(await Get(c, D + $"GetFiles?user_id={user}&document_type_id={types[1]}")).Single()["document_type_id"]);
             Assert.Equal(HttpStatusCode.NotFound, (await c.PutAsJsonAsync(D + "UpdateFile?file_id=0", new { document_name = "x", document_type_id = types[0] })).StatusCode);
 
+            int other = await NewUser("f" + n, 2, 1), far = await _api.AddUser("g" + n + "@example.com", 1, null, ("company_key", 2));
+            int fileId = await Int("SELECT MIN(id) FROM Document_Archiving_Files WHERE user_id = @u", ("@u", user));
+            var o = await _api.SignIn("f" + n + "@example.com");
+            var doc = new { user_id = user, document_name = "X", document_type_id = types[0], document_folder_id = folders[0], folder = new { content = Png, ext = "png" } };
+            object Folder(int u) => new { user_id = u, folder_name = "X" + n, folder_category = "Workforce" };
+            foreach (var r in new[] { o.PostAsJsonAsync(D + "CreateFolder", Folder(user)), o.PostAsJsonAsync(D + "CreateFile", doc), c.PostAsJsonAsync(D + "CreateFolder", Folder(far)),
+                o.PutAsJsonAsync(D + $"UpdateFile?file_id={fileId}", doc), o.DeleteAsync(D + $"DeleteFile?id={fileId}"), o.DeleteAsync(D + $"DeleteFolder?id={folders[1]}&alternativeFolderId={folders[0]}") })
+            {
+                Assert.Equal(HttpStatusCode.Forbidden, (await r).StatusCode);
+            }
+            Assert.Equal(HttpStatusCode.NotFound, (await o.PostAsJsonAsync(D + "CreateFile", doc with { user_id = other })).StatusCode);
+            await o.PostAsJsonAsync(D + "CreateFolder", Folder(other));
+            int own = await Int("SELECT id FROM Document_Archiving_Folders WHERE user_id = @u", ("@u", other));
+            Assert.Equal(HttpStatusCode.NotFound, (await c.DeleteAsync(D + $"DeleteFolder?id={folders[1]}&alternativeFolderId={own}")).StatusCode);
+
             var self = await _api.SignIn("e" + n + "@example.com");
             Assert.Equal(2, (await Get(self, D + $"GetFiles?user_id={user}")).Count());
             foreach (var url in new[] { "GetFolders?user_id=1", "GetFiles?user_id=1", "GetFileByName/1/x.png" })
