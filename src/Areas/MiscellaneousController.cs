@@ -78,7 +78,7 @@ namespace WebApi.Areas
 			int rolePermissionId = 0, int tenantId = 0)
 		{
 			var UserRecord = _context.Users.Find(_activeUser.UserId);
-			var deptFromUsers = _context.Users.Where(x => x.user_location == id.ToString() && x.user_cd != "SA")
+			var deptFromUsers = _context.Users.Where(x => x.user_location == id.ToString() && x.company_key == _activeUser.company_key && x.user_cd != "SA")
 				.Select(x => x.user_department)
 				.Distinct().ToList().Select(x => new { id = Convert.ToInt32(x), name = "" });
 

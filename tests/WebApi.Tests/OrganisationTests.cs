@@ -141,6 +141,10 @@ namespace WebApi.Tests
             Assert.Equal(user, (int)(await Get(c, Ms + $"Users?rolePermissionId={rp}&searchQuery=m{n}&departmentIds={dep}")).Single()["user_id"]);
             Assert.Contains(await Get(c, Ms + $"Locations?rolePermissionId={rp}"), l => (int)l["location_id"] == 1);
             Assert.Contains(await Get(c, Ms + "Location/1/Departments"), d => (int)d["id"] == dep);
+            int loc = await Int("INSERT INTO Locations (location_name, company_key) VALUES ('F', 2); SELECT LAST_INSERT_ID()");
+            int fd = await Int("INSERT INTO Departments (department_name, company_key) VALUES ('F', 2); SELECT LAST_INSERT_ID()");
+            await _api.AddUser("f" + n + "@example.com", 1, null, ("company_key", 2), ("user_location", loc.ToString()), ("user_department", fd.ToString()));
+            Assert.Empty(await Get(c, Ms + $"Location/{loc}/Departments"));
 
             object H(string t, int colspan) => new { title = t, colspan, key = t.ToLower() };
             var export = new { headers = new[] { new[] { H("Group", 2) }, new[] { H("Name", 1), H("Hours", 1) } }, data = new[] { new { name = "Al", hours = 7.5 } } };
