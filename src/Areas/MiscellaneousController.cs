@@ -164,12 +164,12 @@ namespace WebApi.Areas
 				catch (Exception e)
 				{
 				}
-				return Ok("");
+				return StatusCode(500, "NOTIFICATIONS COULD NOT BE LOADED");
 			}
 			catch (Exception e)
 			{
 				
-				return Ok("");
+				return StatusCode(500, "NOTIFICATIONS COULD NOT BE LOADED");
 			}
 		}
 
