@@ -325,7 +325,7 @@ namespace WebApi.Areas
                 var bytes = System.IO.File.ReadAllBytes(path);
                 return File(bytes, "Image/jpeg");
             }
-            return Ok("");
+            return NotFound("NO SUCH FILE EXSISTS");
         }
 
         #endregion

@@ -276,6 +276,7 @@ namespace WebApi.Tests
             await c.PostAsJsonAsync(D + "CreateFile", new { user_id = user, document_name = "Offer", document_type_id = types[1], document_folder_id = folders[1], folder = new { content = Png, ext = "png" } });
             var file = (await Get(c, D + $"GetFiles?user_id={user}")).Single();
             Assert.Equal(Convert.FromBase64String(Png), await c.GetByteArrayAsync(D + $"GetFileByName/{user}/{file["file_name"]}"));
+            Assert.Equal(HttpStatusCode.NotFound, (await c.GetAsync(D + $"GetFileByName/{user}/none.png")).StatusCode);
             await c.PutAsJsonAsync(D + $"UpdateFile?file_id={file["file_id"]}", new { document_name = "Offer2", document_type_id = types[1] });
             await c.DeleteAsync(D + $"DeleteGroup?id={types[1]}&alternativeTypeId={types[0]}");
             file = (await Get(c, D + $"GetFiles?user_id={user}")).Single();
