@@ -61,7 +61,7 @@ namespace WebApi.Areas
 			}
 			else if (accessLevel.ToString().ToLower() == "all")
 			{
-				locations = _context.Locations.OrderBy(l => l.location_name).ToList();
+				locations = _context.Locations.Where(l => l.company_key == _activeUser.company_key).OrderBy(l => l.location_name).ToList();
 			}
 			else
 			{

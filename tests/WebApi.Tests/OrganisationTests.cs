@@ -145,6 +145,7 @@ namespace WebApi.Tests
             int fd = await Int("INSERT INTO Departments (department_name, company_key) VALUES ('F', 2); SELECT LAST_INSERT_ID()");
             await _api.AddUser("f" + n + "@example.com", 1, null, ("company_key", 2), ("user_location", loc.ToString()), ("user_department", fd.ToString()));
             Assert.Empty(await Get(c, Ms + $"Location/{loc}/Departments"));
+            Assert.DoesNotContain(await Get(c, Ms + $"Locations?rolePermissionId={rp}"), l => (int)l["location_id"] == loc);
 
             object H(string t, int colspan) => new { title = t, colspan, key = t.ToLower() };
             var export = new { headers = new[] { new[] { H("Group", 2) }, new[] { H("Name", 1), H("Hours", 1) } }, data = new[] { new { name = "Al", hours = 7.5 } } };
