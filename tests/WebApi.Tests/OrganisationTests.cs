@@ -142,6 +142,11 @@ namespace WebApi.Tests
             Assert.Equal(user, (int)(await Get(c, Ms + $"Users?rolePermissionId={rp}&searchQuery=m{n}&departmentIds={dep}")).Single()["user_id"]);
             Assert.Contains(await Get(c, Ms + $"Locations?rolePermissionId={rp}"), l => (int)l["location_id"] == 1);
             Assert.Contains(await Get(c, Ms + "Location/1/Departments"), d => (int)d["id"] == dep);
+            int loc = await Int("INSERT INTO Locations (location_name, company_key) VALUES ('F', 2); SELECT LAST_INSERT_ID()");
+            int fd = await Int("INSERT INTO Departments (department_name, company_key) VALUES ('F', 2); SELECT LAST_INSERT_ID()");
+            await _api.AddUser("f" + n + "@example.com", 1, null, ("company_key", 2), ("user_location", loc.ToString()), ("user_department", fd.ToString()));
+            Assert.Empty(await Get(c, Ms + $"Location/{loc}/Departments"));
+            Assert.DoesNotContain(await Get(c, Ms + $"Locations?rolePermissionId={rp}"), l => (int)l["location_id"] == loc);
 
             object H(string t, int colspan) => new { title = t, colspan, key = t.ToLower() };
             var export = new { headers = new[] { new[] { H("Group", 2) }, new[] { H("Name", 1), H("Hours", 1) } }, data = new[] { new { name = "Al", hours = 7.5 } } };
@@ -273,6 +278,7 @@ namespace WebApi.Tests
             await c.PostAsJsonAsync(D + "CreateFile", new { user_id = user, document_name = "Offer", document_type_id = types[1], document_folder_id = folders[1], folder = new { content = Png, ext = "png" } });
             var file = (await Get(c, D + $"GetFiles?user_id={user}")).Single();
             Assert.Equal(Convert.FromBase64String(Png), await c.GetByteArrayAsync(D + $"GetFileByName/{user}/{file["file_name"]}"));
+            Assert.Equal(HttpStatusCode.NotFound, (await c.GetAsync(D + $"GetFileByName/{user}/none.png")).StatusCode);
             await c.PutAsJsonAsync(D + $"UpdateFile?file_id={file["file_id"]}", new { document_name = "Offer2", document_type_id = types[1] });
             await c.DeleteAsync(D + $"DeleteGroup?id={types[1]}&alternativeTypeId={types[0]}");
             file = (await Get(c, D + $"GetFiles?user_id={user}")).Single();
@@ -307,6 +313,21 @@ namespace WebApi.Tests
             }
             Assert.Equal(types[1], (int)(await Get(c, D + $"GetFiles?user_id={user}&document_type_id={types[1]}")).Single()["document_type_id"]);
             Assert.Equal(HttpStatusCode.NotFound, (await c.PutAsJsonAsync(D + "UpdateFile?file_id=0", new { document_name = "x", document_type_id = types[0] })).StatusCode);
+
+            int other = await NewUser("f" + n, 2, 1), far = await _api.AddUser("g" + n + "@example.com", 1, null, ("company_key", 2));
+            int fileId = await Int("SELECT MIN(id) FROM Document_Archiving_Files WHERE user_id = @u", ("@u", user));
+            var o = await _api.SignIn("f" + n + "@example.com");
+            var doc = new { user_id = user, document_name = "X", document_type_id = types[0], document_folder_id = folders[0], folder = new { content = Png, ext = "png" } };
+            object Folder(int u) => new { user_id = u, folder_name = "X" + n, folder_category = "Workforce" };
+            foreach (var r in new[] { o.PostAsJsonAsync(D + "CreateFolder", Folder(user)), o.PostAsJsonAsync(D + "CreateFile", doc), c.PostAsJsonAsync(D + "CreateFolder", Folder(far)),
+                o.PutAsJsonAsync(D + $"UpdateFile?file_id={fileId}", doc), o.DeleteAsync(D + $"DeleteFile?id={fileId}"), o.DeleteAsync(D + $"DeleteFolder?id={folders[1]}&alternativeFolderId={folders[0]}") })
+            {
+                Assert.Equal(HttpStatusCode.Forbidden, (await r).StatusCode);
+            }
+            Assert.Equal(HttpStatusCode.NotFound, (await o.PostAsJsonAsync(D + "CreateFile", doc with { user_id = other })).StatusCode);
+            await o.PostAsJsonAsync(D + "CreateFolder", Folder(other));
+            int own = await Int("SELECT id FROM Document_Archiving_Folders WHERE user_id = @u", ("@u", other));
+            Assert.Equal(HttpStatusCode.NotFound, (await c.DeleteAsync(D + $"DeleteFolder?id={folders[1]}&alternativeFolderId={own}")).StatusCode);
 
             var self = await _api.SignIn("e" + n + "@example.com");
             Assert.Equal(2, (await Get(self, D + $"GetFiles?user_id={user}")).Count());
