@@ -212,6 +212,25 @@ namespace WebApi.Tests
         }
 
         [Fact]
+        public async Task Requests_of_a_user_without_schedule_use_the_location()
+        {
+            await Ctx();
+            var name = Guid.NewGuid() + "@example.com";
+            int u = await _api.AddUser(name, 2, 1, ("flex_time_request_workflow_id", _flow), ("over_time_request_workflow_id", _flow));
+            var c = await _api.SignIn(name);
+            DateTime flex = Day(), ot = Day();
+            await Flex(c, "ExtendedShift", 60, flex, Day(), "LateStart");
+            await Ot(c, ot, 1);
+            foreach (var (kind, day, action) in new[] { ("Flex", flex, "ApproveOrReject?id"), ("Over", ot, "BulkApproveOrReject?ids") })
+            {
+                await Decide(_l, kind, _lead, day, "Approved", action);
+                await Ok(Decide(_h, kind, _head, day, "Approved", action));
+                Assert.Equal("Approved", await Q($"SELECT status FROM {kind}_Time_Requests WHERE user_id = @u AND date = @d", ("@u", u), ("@d", day)));
+                Assert.Equal(1L, await Q("SELECT COUNT(*) FROM Checkins WHERE user_id = @u AND date_start = @d", ("@u", u), ("@d", day.AddHours(9))));
+            }
+        }
+
+        [Fact]
         public async Task No_flow_approves_at_once()
         {
             await Ctx();

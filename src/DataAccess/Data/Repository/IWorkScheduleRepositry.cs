@@ -8,6 +8,7 @@ namespace WebApi.DataAccess.Data.Repository
     public interface IWorkScheduleRepositry
     {
         UserLimit GetUserLimits(int userId, DateTime date);
+        string GetLocationStartTime(int userId);
         object GetUserWorkScheduleData(string _location, string _departments, string _users, string _user_status);
     }
 }

@@ -31,6 +31,13 @@ namespace WebApi.DataAccess.Data.Repository
                 .Select(l => new UserLimit { daily = l.schedule_daily_limit, weekly = l.schedule_weekly_limit, monthly = l.schedule_monthly_limit }).FirstOrDefault() ?? new UserLimit();
         }
 
+        // The schedule start time of the user's location, for a user with no schedule or none in it.
+        public string GetLocationStartTime(int userId)
+        {
+            var location = _db.Users.Where(u => u.user_id == userId).Select(u => u.user_location).FirstOrDefault();
+            return _db.Locations.Where(l => l.location_id.ToString() == location).Select(l => l.schedule_start_time).FirstOrDefault();
+        }
+
         public object GetUserWorkScheduleData(string _location, string _departments, string _users, string _user_status)
         {
             return UsersFilter.WorkScheduleData(_db, _activeUser.company_key, _location, _departments, _users, _user_status);
