@@ -218,7 +218,7 @@ namespace WebApi.Tests
             var name = Guid.NewGuid() + "@example.com";
             int u = await _api.AddUser(name, 2, 1, ("flex_time_request_workflow_id", _flow), ("over_time_request_workflow_id", _flow));
             var c = await _api.SignIn(name);
-            DateTime flex = Day(), ot = Day();
+            DateTime flex = Day(), ot = Day(), rejected = Day();
             await Flex(c, "ExtendedShift", 60, flex, Day(), "LateStart");
             await Ot(c, ot, 1);
             foreach (var (kind, day, action) in new[] { ("Flex", flex, "ApproveOrReject?id"), ("Over", ot, "BulkApproveOrReject?ids") })
@@ -228,6 +228,10 @@ namespace WebApi.Tests
                 Assert.Equal("Approved", await Q($"SELECT status FROM {kind}_Time_Requests WHERE user_id = @u AND date = @d", ("@u", u), ("@d", day)));
                 Assert.Equal(1L, await Q("SELECT COUNT(*) FROM Checkins WHERE user_id = @u AND date_start = @d", ("@u", u), ("@d", day.AddHours(9))));
             }
+            await Set(u, rejected, 500);
+            await Flex(c, "LateStart", 30, rejected, Day(), "After");
+            await Decide(_l, "Flex", _lead, rejected, "Rejected");
+            Assert.Equal(480, await Worked(u, rejected));
         }
 
         [Fact]

@@ -374,7 +374,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
                 return NoContent();
             }
             if(status == Helpers.ApprovalStatus.Rejected){
-                double? _shcedule_daily_limit = (from x in _context.Schedules where x.user_id == FlexTimeRequests.user_id select x.schedule_daily_limit).FirstOrDefault();
+                double? _shcedule_daily_limit = _workScheduleRepository.GetUserLimits(FlexTimeRequests.user_id, FlexTimeRequests.date.Date).daily;
                 var _attencdance =  _context.Attendance.Where(x => x.is_deleted!=true && x.user_id == FlexTimeRequests.user_id && x.date.Date == FlexTimeRequests.date.Date).FirstOrDefault();
                 if(_attencdance != null){
                     double total_minutes_conversion = Convert.ToDouble(_attencdance.total_worked_min) / 60;
@@ -555,7 +555,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
                         //██████████┤  This is Main Section    ├██████████
 						if (status == Helpers.ApprovalStatus.Rejected)
 						{
-							double? _shcedule_daily_limit = (from x in _context.Schedules where x.user_id == FlexTimeRequests.user_id select x.schedule_daily_limit).FirstOrDefault();
+							double? _shcedule_daily_limit = _workScheduleRepository.GetUserLimits(FlexTimeRequests.user_id, FlexTimeRequests.date.Date).daily;
 							var _attencdance = _context.Attendance.Where(x => x.is_deleted != true && x.user_id == FlexTimeRequests.user_id && x.date.Date == FlexTimeRequests.date.Date).FirstOrDefault();
 							if (_attencdance != null)
 							{
