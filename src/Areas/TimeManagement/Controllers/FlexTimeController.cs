@@ -428,7 +428,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
                     {
                        //CheckIn here
                        var _schedule = _context.Schedules.Where(x => x.user_id == FlexTimeRequests.user_id).FirstOrDefault();
-                       DateTime _schedule_start_time = DateTime.Parse(_schedule?.schedule_start_time ?? _workScheduleRepository.GetLocationStartTime(FlexTimeRequests.user_id) ?? "00:00");
+                       DateTime _schedule_start_time = DateTime.Parse(_schedule?.schedule_start_time ?? _workScheduleRepository.GetLocationStartTime(FlexTimeRequests.user_id));
                        TimeSpan ts = _schedule_start_time.TimeOfDay;
                        DateTime _date_time = FlexTimeRequests.date.Add(ts);
                        DateTime _date_time_checkout = _date_time.AddMinutes(FlexTimeRequests.minutes);
@@ -466,7 +466,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
 						    {
                                 var _schedule = _context.Schedules.Where(x => x.user_id == FlexTimeRequests.user_id).FirstOrDefault();
                                 //CheckIn here
-                                DateTime _schedule_start_time = DateTime.Parse(_schedule?.schedule_start_time ?? _workScheduleRepository.GetLocationStartTime(FlexTimeRequests.user_id) ?? "00:00");
+                                DateTime _schedule_start_time = DateTime.Parse(_schedule?.schedule_start_time ?? _workScheduleRepository.GetLocationStartTime(FlexTimeRequests.user_id));
                                 TimeSpan ts = _schedule_start_time.TimeOfDay;
                                 DateTime _date_time = makeup.date.Add(ts);
                                 DateTime _date_time_checkout = _date_time.AddMinutes(makeup.minutes);
@@ -611,7 +611,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
                                 {
                                     //CheckIn here
                                     var _schedule = _context.Schedules.Where(x => x.user_id == FlexTimeRequests.user_id).FirstOrDefault();
-                                    DateTime _schedule_start_time = DateTime.Parse(_schedule?.schedule_start_time ?? _workScheduleRepository.GetLocationStartTime(FlexTimeRequests.user_id) ?? "00:00");
+                                    DateTime _schedule_start_time = DateTime.Parse(_schedule?.schedule_start_time ?? _workScheduleRepository.GetLocationStartTime(FlexTimeRequests.user_id));
                                     TimeSpan ts = _schedule_start_time.TimeOfDay;
                                     DateTime _date_time = FlexTimeRequests.date.Add(ts);
                                     DateTime _date_time_checkout = _date_time.AddMinutes(FlexTimeRequests.minutes);
@@ -649,7 +649,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
                                         {
                                             var _schedule = _context.Schedules.Where(x => x.user_id == FlexTimeRequests.user_id).FirstOrDefault();
                                             //CheckIn here
-                                            DateTime _schedule_start_time = DateTime.Parse(_schedule?.schedule_start_time ?? _workScheduleRepository.GetLocationStartTime(FlexTimeRequests.user_id) ?? "00:00");
+                                            DateTime _schedule_start_time = DateTime.Parse(_schedule?.schedule_start_time ?? _workScheduleRepository.GetLocationStartTime(FlexTimeRequests.user_id));
                                             TimeSpan ts = _schedule_start_time.TimeOfDay;
                                             DateTime _date_time = makeup.date.Add(ts);
                                             DateTime _date_time_checkout = _date_time.AddMinutes(makeup.minutes);

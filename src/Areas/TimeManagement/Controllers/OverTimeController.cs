@@ -362,7 +362,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
                     {
                         //new or create checkin
                         var schedule = _context.Schedules.Where(x => x.user_id == OverTimeRequests.user_id).FirstOrDefault();
-                        DateTime scheduleTime = DateTime.Parse(schedule?.schedule_start_time ?? _workScheduleRepository.GetLocationStartTime(OverTimeRequests.user_id) ?? "00:00");
+                        DateTime scheduleTime = DateTime.Parse(schedule?.schedule_start_time ?? _workScheduleRepository.GetLocationStartTime(OverTimeRequests.user_id));
                         TimeSpan st = scheduleTime.TimeOfDay;
                         DateTime date_start = OverTimeRequests.date.Add(st);
                         DateTime date_end = date_start.AddMinutes(OverTimeRequests.minutes);
@@ -539,7 +539,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
                                     {
                                         //new or create checkin
                                         var schedule = _context.Schedules.Where(x => x.user_id == OverTimeRequests.user_id).FirstOrDefault();
-                                        DateTime scheduleTime = DateTime.Parse(schedule?.schedule_start_time ?? _workScheduleRepository.GetLocationStartTime(OverTimeRequests.user_id) ?? "00:00");
+                                        DateTime scheduleTime = DateTime.Parse(schedule?.schedule_start_time ?? _workScheduleRepository.GetLocationStartTime(OverTimeRequests.user_id));
                                         TimeSpan st = scheduleTime.TimeOfDay;
                                         DateTime date_start = OverTimeRequests.date.Add(st);
                                         DateTime date_end = date_start.AddMinutes(OverTimeRequests.minutes);

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using WebApi.Models.DataModels;
 using WebApi.Models.DataModels.UserModels;
 using WebApi.Models.ViewModels;
 
@@ -26,16 +27,20 @@ namespace WebApi.DataAccess.Data.Repository
             {
                 return limit;
             }
-            var location = _db.Users.Where(u => u.user_id == userId).Select(u => u.user_location).FirstOrDefault();
-            return _db.Locations.Where(l => l.location_id.ToString() == location)
+            return UserLocation(userId)
                 .Select(l => new UserLimit { daily = l.schedule_daily_limit, weekly = l.schedule_weekly_limit, monthly = l.schedule_monthly_limit }).FirstOrDefault() ?? new UserLimit();
         }
 
-        // The schedule start time of the user's location, for a user with no schedule or none in it.
+        // The schedule start time of the user's location, for a user with no schedule or none in it; midnight when the location has none.
         public string GetLocationStartTime(int userId)
         {
+            return UserLocation(userId).Select(l => l.schedule_start_time).FirstOrDefault() ?? "00:00";
+        }
+
+        private IQueryable<Location> UserLocation(int userId)
+        {
             var location = _db.Users.Where(u => u.user_id == userId).Select(u => u.user_location).FirstOrDefault();
-            return _db.Locations.Where(l => l.location_id.ToString() == location).Select(l => l.schedule_start_time).FirstOrDefault();
+            return _db.Locations.Where(l => l.location_id.ToString() == location);
         }
 
         public object GetUserWorkScheduleData(string _location, string _departments, string _users, string _user_status)
