@@ -62,7 +62,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
             {
                 var isApproved = false;
                 var TotalMakeUpCompensationsTime = 0;
-                var sameDateRequestCount = _context.Flex_Time_Requests.Count(x=>x.user_id==_activeUser.UserId && x.date == Convert.ToDateTime(model.date.ToShortDateString()) && x.status != "Rejected");
+                var sameDateRequestCount = _context.Flex_Time_Requests.Count(x=>x.user_id==_activeUser.UserId && x.date == Convert.ToDateTime(model.date.ToShortDateString()) && x.status != ApprovalStatus.Rejected);
                 var holidayCount = RepositoryScope.Holidays(_context, new List<int> { _activeUser.UserId }, model.date.Date, model.date.Date)[_activeUser.UserId].Count;
                 if (holidayCount > 0)
                     return BadRequest(new MessageResponse<string>("Can't Placed request on holiday."));
@@ -132,7 +132,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
                         _context.Flex_Time_Request_Approvals.Add(approval);
 					
                     });
-                    result2.status = "Pending";
+                    result2.status = ApprovalStatus.Pending;
                     _context.Entry(result2).State = EntityState.Modified;
                     _context.SaveChanges();
                     
@@ -141,7 +141,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
                 {
                     isApproved=true;
                     var result2 = _context.Flex_Time_Requests.Find(FlexTimeRequestId);
-                    result2.status = "Approved";
+                    result2.status = ApprovalStatus.Approved;
                     _context.SaveChanges();
                     if (result2.created_date.Date >= result2.date.Date)
                     {
