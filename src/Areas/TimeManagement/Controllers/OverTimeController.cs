@@ -411,16 +411,16 @@ namespace WebApi.Areas.TimeManagement.Controllers
         [HttpPut("BulkApproveOrReject")]
         public IActionResult PutBulkApproveOrReject(string ids, string status, string reason)
         {
-            string[] delIds = ids.Split(",");
+            string[] approvalIds = ids.Split(",");
             var sendNotification = false;
             int userId = _activeUser.UserId;
 
-            foreach (var delId in delIds)
+            foreach (var approvalId in approvalIds)
             {
                 sendNotification = false;
 
                 //check request
-                var OvertimeApproval = _context.Over_Time_Request_Approvals.Find(Convert.ToInt32(delId));
+                var OvertimeApproval = _context.Over_Time_Request_Approvals.Find(Convert.ToInt32(approvalId));
 
                 if (OvertimeApproval != null)
                 {
