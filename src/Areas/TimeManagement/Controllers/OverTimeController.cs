@@ -333,8 +333,8 @@ namespace WebApi.Areas.TimeManagement.Controllers
                 /* subtract overtime OverTimeRequests.date_start OverTimeRequests.user_id) */
                 UserLimit usr = _workScheduleRepository.GetUserLimits(OverTimeRequests.user_id, OverTimeRequests.date.Date);
                 double dmin = usr.daily;
-                var requestedOTMins = dmin * 60;
-                _overTimeRepository.SubtractOverTimefromAttandance(OverTimeRequests.date, OverTimeRequests.date, OverTimeRequests.user_id.ToString(), requestedOTMins);
+                var dailyLimitMins = dmin * 60;
+                _overTimeRepository.SubtractOverTimefromAttandance(OverTimeRequests.date, OverTimeRequests.date, OverTimeRequests.user_id.ToString(), dailyLimitMins);
             }
 
             if (!sendNotification && status == ApprovalStatus.Approved)
@@ -348,13 +348,13 @@ namespace WebApi.Areas.TimeManagement.Controllers
                     {
                         //yes update attendance
                         double dmin = _workScheduleRepository.GetUserLimits(OverTimeRequests.user_id, OverTimeRequests.date.Date).daily;
-                        var requestedOTMins = dmin * 60;
+                        var dailyLimitMins = dmin * 60;
 
                         double workedMins = checkAttendance.total_worked_min + OverTimeRequests.minutes;
 
-                        if (requestedOTMins > checkAttendance.total_worked_min)// full day or halfday
+                        if (dailyLimitMins > checkAttendance.total_worked_min)// full day or halfday
                         {
-                            workedMins = workedMins >= requestedOTMins ? requestedOTMins : workedMins;
+                            workedMins = workedMins >= dailyLimitMins ? dailyLimitMins : workedMins;
                             _overTimeRepository.AddTimeToAttendanceIfLess(OverTimeRequests.date, OverTimeRequests.date, OverTimeRequests.user_id.ToString(), workedMins / 60);
                         }
                     }
@@ -384,13 +384,13 @@ namespace WebApi.Areas.TimeManagement.Controllers
                             c.is_deleted == false && c.user_id == OverTimeRequests.user_id);
                         if (!hasCheckin)
 						{
-                            var requestedOTMins = dmin * 60;
+                            var dailyLimitMins = dmin * 60;
 
                             double workedMins = checkAttendance.total_worked_min + OverTimeRequests.minutes;
 
-                            if (requestedOTMins > checkAttendance.total_worked_min)// full day or halfday
+                            if (dailyLimitMins > checkAttendance.total_worked_min)// full day or halfday
                             {
-                                workedMins = workedMins >= requestedOTMins ? requestedOTMins : workedMins;
+                                workedMins = workedMins >= dailyLimitMins ? dailyLimitMins : workedMins;
                                 _overTimeRepository.AddTimeToAttendanceIfLess(OverTimeRequests.date, OverTimeRequests.date, OverTimeRequests.user_id.ToString(), workedMins / 60);
                             }
                         }
@@ -525,13 +525,13 @@ namespace WebApi.Areas.TimeManagement.Controllers
                                     {
                                         //yes update attendance
                                         double dmin = _workScheduleRepository.GetUserLimits(OverTimeRequests.user_id, OverTimeRequests.date.Date).daily;
-                                        var requestedOTMins = dmin * 60;
+                                        var dailyLimitMins = dmin * 60;
 
                                         double workedMins = checkAttendance.total_worked_min + OverTimeRequests.minutes;
 
-                                        if (requestedOTMins > checkAttendance.total_worked_min)// full day or halfday
+                                        if (dailyLimitMins > checkAttendance.total_worked_min)// full day or halfday
                                         {
-                                            workedMins = workedMins >= requestedOTMins ? requestedOTMins : workedMins;
+                                            workedMins = workedMins >= dailyLimitMins ? dailyLimitMins : workedMins;
                                             _overTimeRepository.AddTimeToAttendanceIfLess(OverTimeRequests.date, OverTimeRequests.date, OverTimeRequests.user_id.ToString(), workedMins / 60);
                                         }
                                     }
@@ -561,13 +561,13 @@ namespace WebApi.Areas.TimeManagement.Controllers
 				                            c.is_deleted == false && c.user_id == OverTimeRequests.user_id);
 										if (!hasCheckin)
 										{
-											var requestedOTMins = dmin * 60;
+											var dailyLimitMins = dmin * 60;
 
 											double workedMins = checkAttendance.total_worked_min + OverTimeRequests.minutes;
 
-											if (requestedOTMins > checkAttendance.total_worked_min)// full day or halfday
+											if (dailyLimitMins > checkAttendance.total_worked_min)// full day or halfday
 											{
-												workedMins = workedMins >= requestedOTMins ? requestedOTMins : workedMins;
+												workedMins = workedMins >= dailyLimitMins ? dailyLimitMins : workedMins;
 												_overTimeRepository.AddTimeToAttendanceIfLess(OverTimeRequests.date, OverTimeRequests.date, OverTimeRequests.user_id.ToString(), workedMins / 60);
 											}
 										}
@@ -655,8 +655,8 @@ namespace WebApi.Areas.TimeManagement.Controllers
             /* subtract overtime Overtime.date_start Overtime.user_id) */
             UserLimit usr = _workScheduleRepository.GetUserLimits(result.user_id,result.date.Date);
             double dmin = usr.daily;
-            var requestedOTMins = dmin * 60;   
-            _overTimeRepository.SubtractOverTimefromAttandance(result.date,result.date,result.user_id.ToString(),requestedOTMins);
+            var dailyLimitMins = dmin * 60;   
+            _overTimeRepository.SubtractOverTimefromAttandance(result.date,result.date,result.user_id.ToString(),dailyLimitMins);
 
             return Ok();
         }
