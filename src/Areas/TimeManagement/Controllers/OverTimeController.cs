@@ -330,7 +330,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
                 OverTimeRequests.pending_at = null;
                 _context.SaveChanges();
 
-                /* subtract overtime OverTimeRequests.date_start OverTimeRequests.user_id) */
+                /* subtract overtime on OverTimeRequests.date for OverTimeRequests.user_id */
                 UserLimit usr = _workScheduleRepository.GetUserLimits(OverTimeRequests.user_id, OverTimeRequests.date.Date);
                 double dmin = usr.daily;
                 var dailyLimitMins = dmin * 60;
@@ -652,7 +652,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
             _context.SaveChanges();
             // and end
 
-            /* subtract overtime Overtime.date_start Overtime.user_id) */
+            /* subtract overtime on result.date for result.user_id */
             UserLimit usr = _workScheduleRepository.GetUserLimits(result.user_id,result.date.Date);
             double dmin = usr.daily;
             var dailyLimitMins = dmin * 60;   

@@ -87,7 +87,7 @@ namespace WebApi.DataAccess.Data.Repository
             return new { total_records = total, data = page, makeups = makeups.Select(m => new { m.id, m.flex_time_request_id, m.minutes, m.date, m.compensations_type }) };
         }
 
-        // limit: hours, as most callers pass it.
+        // limit: hours, as every caller passes it.
         public void SubtractOverTimefromAttandance(DateTime dateFrom, DateTime dateTo, string userId, double limit)
         {
             TimeRequestQueries.Trim(_db, dateFrom, dateTo, userId, limit * 60);
