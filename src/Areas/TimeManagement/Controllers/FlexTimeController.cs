@@ -306,7 +306,6 @@ namespace WebApi.Areas.TimeManagement.Controllers
         public IActionResult PutApproveOrReject(int id,string status,string? reason)
         {
             var IsAlredyPlacedRequest = false;
-            var User_Id = _activeUser.UserId;
             var result = _context.Flex_Time_Request_Approvals.Find(id);
             if (result == null)
             {

@@ -84,7 +84,6 @@ namespace WebApi.Areas.TimeManagement.Controllers
 			        return BadRequest("Can't placed request in a locked payroll period.");
 				
 				/* check holiday*/
-				var assigned_schedule_string_date = model.date.Date.ToString("yyyy-MM-dd");
 				var count = _context.Over_Time_Requests.Where(o => o.user_id == _activeUser.UserId && o.date.Date == model.date.Date && o.is_deleted != true && o.status != ApprovalStatus.Rejected).Count();
 
 				var parameters = new DynamicParameters();
@@ -231,7 +230,6 @@ namespace WebApi.Areas.TimeManagement.Controllers
         public IActionResult PutApproveOrReject(int id, string status, string reason)
         {
             var sendNotification = false;
-            int userId = _activeUser.UserId;
 
             //check request
             var OvertimeApproval = _context.Over_Time_Request_Approvals.Find(id);
@@ -413,7 +411,6 @@ namespace WebApi.Areas.TimeManagement.Controllers
         {
             string[] approvalIds = ids.Split(",");
             var sendNotification = false;
-            int userId = _activeUser.UserId;
 
             foreach (var approvalId in approvalIds)
             {
