@@ -84,7 +84,6 @@ namespace WebApi.Areas.TimeManagement.Controllers
 			        return BadRequest("Can't placed request in a locked payroll period.");
 				
 				/* check holiday*/
-				var assigned_schedule_string_date = model.date.Date.ToString("yyyy-MM-dd");
 				var count = _context.Over_Time_Requests.Where(o => o.user_id == _activeUser.UserId && o.date.Date == model.date.Date && o.is_deleted != true && o.status != ApprovalStatus.Rejected).Count();
 
 				var parameters = new DynamicParameters();
@@ -231,7 +230,6 @@ namespace WebApi.Areas.TimeManagement.Controllers
         public IActionResult PutApproveOrReject(int id, string status, string reason)
         {
             var sendNotification = false;
-            int userId = _activeUser.UserId;
 
             //check request
             var OvertimeApproval = _context.Over_Time_Request_Approvals.Find(id);
@@ -330,11 +328,11 @@ namespace WebApi.Areas.TimeManagement.Controllers
                 OverTimeRequests.pending_at = null;
                 _context.SaveChanges();
 
-                /* subtract overtime OverTimeRequests.date_start OverTimeRequests.user_id) */
+                /* subtract overtime on OverTimeRequests.date for OverTimeRequests.user_id */
                 UserLimit usr = _workScheduleRepository.GetUserLimits(OverTimeRequests.user_id, OverTimeRequests.date.Date);
                 double dmin = usr.daily;
-                var requestedOTMins = dmin * 60;
-                _overTimeRepository.SubtractOverTimefromAttandance(OverTimeRequests.date, OverTimeRequests.date, OverTimeRequests.user_id.ToString(), requestedOTMins);
+                var dailyLimitMins = dmin * 60;
+                _overTimeRepository.SubtractOverTimefromAttandance(OverTimeRequests.date, OverTimeRequests.date, OverTimeRequests.user_id.ToString(), dailyLimitMins);
             }
 
             if (!sendNotification && status == ApprovalStatus.Approved)
@@ -348,13 +346,13 @@ namespace WebApi.Areas.TimeManagement.Controllers
                     {
                         //yes update attendance
                         double dmin = _workScheduleRepository.GetUserLimits(OverTimeRequests.user_id, OverTimeRequests.date.Date).daily;
-                        var requestedOTMins = dmin * 60;
+                        var dailyLimitMins = dmin * 60;
 
                         double workedMins = checkAttendance.total_worked_min + OverTimeRequests.minutes;
 
-                        if (requestedOTMins > checkAttendance.total_worked_min)// full day or halfday
+                        if (dailyLimitMins > checkAttendance.total_worked_min)// full day or halfday
                         {
-                            workedMins = workedMins >= requestedOTMins ? requestedOTMins : workedMins;
+                            workedMins = workedMins >= dailyLimitMins ? dailyLimitMins : workedMins;
                             _overTimeRepository.AddTimeToAttendanceIfLess(OverTimeRequests.date, OverTimeRequests.date, OverTimeRequests.user_id.ToString(), workedMins / 60);
                         }
                     }
@@ -384,13 +382,13 @@ namespace WebApi.Areas.TimeManagement.Controllers
                             c.is_deleted == false && c.user_id == OverTimeRequests.user_id);
                         if (!hasCheckin)
 						{
-                            var requestedOTMins = dmin * 60;
+                            var dailyLimitMins = dmin * 60;
 
                             double workedMins = checkAttendance.total_worked_min + OverTimeRequests.minutes;
 
-                            if (requestedOTMins > checkAttendance.total_worked_min)// full day or halfday
+                            if (dailyLimitMins > checkAttendance.total_worked_min)// full day or halfday
                             {
-                                workedMins = workedMins >= requestedOTMins ? requestedOTMins : workedMins;
+                                workedMins = workedMins >= dailyLimitMins ? dailyLimitMins : workedMins;
                                 _overTimeRepository.AddTimeToAttendanceIfLess(OverTimeRequests.date, OverTimeRequests.date, OverTimeRequests.user_id.ToString(), workedMins / 60);
                             }
                         }
@@ -411,16 +409,15 @@ namespace WebApi.Areas.TimeManagement.Controllers
         [HttpPut("BulkApproveOrReject")]
         public IActionResult PutBulkApproveOrReject(string ids, string status, string reason)
         {
-            string[] delIds = ids.Split(",");
+            string[] approvalIds = ids.Split(",");
             var sendNotification = false;
-            int userId = _activeUser.UserId;
 
-            foreach (var delId in delIds)
+            foreach (var approvalId in approvalIds)
             {
                 sendNotification = false;
 
                 //check request
-                var OvertimeApproval = _context.Over_Time_Request_Approvals.Find(Convert.ToInt32(delId));
+                var OvertimeApproval = _context.Over_Time_Request_Approvals.Find(Convert.ToInt32(approvalId));
 
                 if (OvertimeApproval != null)
                 {
@@ -525,13 +522,13 @@ namespace WebApi.Areas.TimeManagement.Controllers
                                     {
                                         //yes update attendance
                                         double dmin = _workScheduleRepository.GetUserLimits(OverTimeRequests.user_id, OverTimeRequests.date.Date).daily;
-                                        var requestedOTMins = dmin * 60;
+                                        var dailyLimitMins = dmin * 60;
 
                                         double workedMins = checkAttendance.total_worked_min + OverTimeRequests.minutes;
 
-                                        if (requestedOTMins > checkAttendance.total_worked_min)// full day or halfday
+                                        if (dailyLimitMins > checkAttendance.total_worked_min)// full day or halfday
                                         {
-                                            workedMins = workedMins >= requestedOTMins ? requestedOTMins : workedMins;
+                                            workedMins = workedMins >= dailyLimitMins ? dailyLimitMins : workedMins;
                                             _overTimeRepository.AddTimeToAttendanceIfLess(OverTimeRequests.date, OverTimeRequests.date, OverTimeRequests.user_id.ToString(), workedMins / 60);
                                         }
                                     }
@@ -561,13 +558,13 @@ namespace WebApi.Areas.TimeManagement.Controllers
 				                            c.is_deleted == false && c.user_id == OverTimeRequests.user_id);
 										if (!hasCheckin)
 										{
-											var requestedOTMins = dmin * 60;
+											var dailyLimitMins = dmin * 60;
 
 											double workedMins = checkAttendance.total_worked_min + OverTimeRequests.minutes;
 
-											if (requestedOTMins > checkAttendance.total_worked_min)// full day or halfday
+											if (dailyLimitMins > checkAttendance.total_worked_min)// full day or halfday
 											{
-												workedMins = workedMins >= requestedOTMins ? requestedOTMins : workedMins;
+												workedMins = workedMins >= dailyLimitMins ? dailyLimitMins : workedMins;
 												_overTimeRepository.AddTimeToAttendanceIfLess(OverTimeRequests.date, OverTimeRequests.date, OverTimeRequests.user_id.ToString(), workedMins / 60);
 											}
 										}
@@ -652,11 +649,11 @@ namespace WebApi.Areas.TimeManagement.Controllers
             _context.SaveChanges();
             // and end
 
-            /* subtract overtime Overtime.date_start Overtime.user_id) */
+            /* subtract overtime on result.date for result.user_id */
             UserLimit usr = _workScheduleRepository.GetUserLimits(result.user_id,result.date.Date);
             double dmin = usr.daily;
-            var requestedOTMins = dmin * 60;   
-            _overTimeRepository.SubtractOverTimefromAttandance(result.date,result.date,result.user_id.ToString(),requestedOTMins);
+            var dailyLimitMins = dmin * 60;   
+            _overTimeRepository.SubtractOverTimefromAttandance(result.date,result.date,result.user_id.ToString(),dailyLimitMins);
 
             return Ok();
         }
