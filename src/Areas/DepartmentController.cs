@@ -39,7 +39,6 @@ namespace WebApi.Areas
         [HttpGet("location/{id}")]
         public async Task<IActionResult> GetByLocation([FromRoute] int id)
         {
-            string _location = id.ToString();
             var UserRecord = _context.Users.Find(_activeUser.UserId);
 
             var action = _context.Role_Permissions.Where(x => x.module_id == 6 && x.permission_id == 6 && x.role_id == UserRecord.role_id).FirstOrDefault()?.access_level ?? "";
