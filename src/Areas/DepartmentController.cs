@@ -46,7 +46,7 @@ namespace WebApi.Areas
 
 
 
-            if (action.ToString().ToLower() == "all")
+            if (action.ToLower() == "all")
             {
                 var deps = _context.Departments.
               Where(e => e.company_key == _activeUser.company_key && e.is_deleted == false).
@@ -61,7 +61,7 @@ namespace WebApi.Areas
                 return Ok(deps);
             }
 
-            if (action.ToString().ToLower() == "locations")
+            if (action.ToLower() == "locations")
             {
                 var deps = _context.Departments.
               Where(x => (x.location == UserRecord.user_location && x.is_deleted == false)).
@@ -76,7 +76,7 @@ namespace WebApi.Areas
                 return Ok(deps);
             }
 
-            if (action.ToString().ToLower() == "custom")
+            if (action.ToLower() == "custom")
             {
                 var deps = _context.Departments.
                      Join(_context.Role_Custom_Permissions, etr => etr.department_id, ud => ud.entity_id, (etr, ud) => new { etr, ud })
