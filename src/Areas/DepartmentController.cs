@@ -41,12 +41,12 @@ namespace WebApi.Areas
         {
             var UserRecord = _context.Users.Find(_activeUser.UserId);
 
-            var action = _context.Role_Permissions.Where(x => x.module_id == 6 && x.permission_id == 6 && x.role_id == UserRecord.role_id).FirstOrDefault()?.access_level ?? "";
+            var accessLevel = _context.Role_Permissions.Where(x => x.module_id == 6 && x.permission_id == 6 && x.role_id == UserRecord.role_id).FirstOrDefault()?.access_level ?? "";
 
 
 
 
-            if (action.ToLower() == "all")
+            if (accessLevel.ToLower() == "all")
             {
                 var deps = _context.Departments.
               Where(e => e.company_key == _activeUser.company_key && e.is_deleted == false).
@@ -61,7 +61,7 @@ namespace WebApi.Areas
                 return Ok(deps);
             }
 
-            if (action.ToLower() == "locations")
+            if (accessLevel.ToLower() == "locations")
             {
                 var deps = _context.Departments.
               Where(x => (x.location == UserRecord.user_location && x.is_deleted == false)).
@@ -76,7 +76,7 @@ namespace WebApi.Areas
                 return Ok(deps);
             }
 
-            if (action.ToLower() == "custom")
+            if (accessLevel.ToLower() == "custom")
             {
                 var deps = _context.Departments.
                      Join(_context.Role_Custom_Permissions, etr => etr.department_id, ud => ud.entity_id, (etr, ud) => new { etr, ud })
@@ -199,14 +199,14 @@ namespace WebApi.Areas
         [HttpDelete("DeleteDepartment")]
         public async Task<IActionResult> DeleteDepartment(int depId = 0, int altDepId=0)
         {
-            var action = (from u in _context.Users
+            var permission = (from u in _context.Users
                           join r in _context.Role_Permissions
                           on new { u.role_id, permission_id = 10 } equals new { r.role_id, r.permission_id }
                           where u.user_id == _activeUser.UserId
                           select new { r.create, r.read, r.update, r.delete })
                           .FirstOrDefault();
 
-            if (action == null || !action.delete)
+            if (permission == null || !permission.delete)
             {
                 return new JsonResult(new { statusCode = 404, Message = "You don't have permission to delete" });
             }
