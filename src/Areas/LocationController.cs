@@ -146,7 +146,7 @@ namespace WebApi.Areas
 
         public async Task<IActionResult> DeleteDepartment(int depId=0,int altDepId=0)
         {
-            var role = _context.Users
+            var permission = _context.Users
                .Join(
                      _context.Role_Permissions,
                      u => new { roleid = u.role_id, permissionid = 10 },
@@ -160,7 +160,7 @@ namespace WebApi.Areas
                      delete = x.r.delete
                  }).FirstOrDefault();
 
-            if (role == null || role.delete == false)
+            if (permission == null || permission.delete == false)
             {
                 return new JsonResult(new
                 {
