@@ -359,7 +359,7 @@ namespace WebApi.Areas
 
          
             using var transaction = _context.Database.BeginTransaction();
-            _context.Entry(location).State = Microsoft.EntityFrameworkCore.EntityState.Added;
+            _context.Entry(location).State = EntityState.Added;
           
             _context.SaveChanges();
 
@@ -436,7 +436,7 @@ namespace WebApi.Areas
 
 
             
-            _context.Entry(location).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
+            _context.Entry(location).State = EntityState.Modified;
             _context.SaveChanges();
             transaction.Commit();
 
@@ -593,7 +593,7 @@ namespace WebApi.Areas
             location.photos_path = locationphotos;
             location.video_thumbnail_path = locationthumb;
           
-            _context.Entry(location).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
+            _context.Entry(location).State = EntityState.Modified;
             _context.SaveChanges();
 
 

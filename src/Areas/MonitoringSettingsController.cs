@@ -118,7 +118,7 @@ namespace WebApi.Areas
                             //add Log
                             
                             this._context.Log_User_Monitoring_Settings_Update.Add(LogObj);
-                            this._context.Entry(LogObj).State = Microsoft.EntityFrameworkCore.EntityState.Added;
+                            this._context.Entry(LogObj).State = EntityState.Added;
 
                     }
                     else
@@ -133,7 +133,7 @@ namespace WebApi.Areas
                     updatedModel.allowed_mac_addresses = updatedData.allowed_mac_addresses;
                     updatedModel.allowed_ips = updatedData.allowed_ips;
                     updatedModel.is_app_mandatory = updatedData.is_app_mandatory;
-                    this._context.Entry(updatedModel).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
+                    this._context.Entry(updatedModel).State = EntityState.Modified;
                     }
                    
             
