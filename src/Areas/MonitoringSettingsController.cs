@@ -43,19 +43,19 @@ namespace WebApi.Areas
         {
             try
             {
-                var _DynamicParameters = new DynamicParameters();
-                _DynamicParameters.Add("userId", _users);
-                _DynamicParameters.Add("AciveUserId", _activeUser.UserId);
-                _DynamicParameters.Add("departmentIds", _departments);
-                _DynamicParameters.Add("locationIds", _location);
-                _DynamicParameters.Add("userStatus", _user_status);
-                _DynamicParameters.Add("userStatus", _user_status);
-                _DynamicParameters.Add("tenantId", _activeUser.company_key);
+                var parameters = new DynamicParameters();
+                parameters.Add("userId", _users);
+                parameters.Add("AciveUserId", _activeUser.UserId);
+                parameters.Add("departmentIds", _departments);
+                parameters.Add("locationIds", _location);
+                parameters.Add("userStatus", _user_status);
+                parameters.Add("userStatus", _user_status);
+                parameters.Add("tenantId", _activeUser.company_key);
 
-                _DynamicParameters.Add("pageNo", 0);
-                _DynamicParameters.Add("pageSize", 1);
+                parameters.Add("pageNo", 0);
+                parameters.Add("pageSize", 1);
 
-                var output = _sp_Call.ReturnList<User_Montoring_Settings>(SPName.GetMonitoringSettingUsers, _DynamicParameters).ToList();
+                var output = _sp_Call.ReturnList<User_Montoring_Settings>(SPName.GetMonitoringSettingUsers, parameters).ToList();
                 if (output == null)
                 {
                     return NotFound();
