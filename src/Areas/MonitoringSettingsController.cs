@@ -49,7 +49,6 @@ namespace WebApi.Areas
                 parameters.Add("departmentIds", _departments);
                 parameters.Add("locationIds", _location);
                 parameters.Add("userStatus", _user_status);
-                parameters.Add("userStatus", _user_status);
                 parameters.Add("tenantId", _activeUser.company_key);
 
                 parameters.Add("pageNo", 0);
