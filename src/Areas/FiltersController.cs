@@ -60,8 +60,8 @@ namespace WebApi.Areas
             // saved, so the insert below brings the count back to five.
             if (quickFilters.Count() >= 5)
             {
-                var lastFilter = quickFilters.FirstOrDefault();
-                _context.Quick_Filters.Remove(lastFilter);
+                var firstFilter = quickFilters.FirstOrDefault();
+                _context.Quick_Filters.Remove(firstFilter);
                 _context.SaveChanges();
 
             }
