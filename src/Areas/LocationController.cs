@@ -146,7 +146,7 @@ namespace WebApi.Areas
 
         public async Task<IActionResult> DeleteDepartment(int depId=0,int altDepId=0)
         {
-            var role = _context.Users
+            var permission = _context.Users
                .Join(
                      _context.Role_Permissions,
                      u => new { roleid = u.role_id, permissionid = 10 },
@@ -160,7 +160,7 @@ namespace WebApi.Areas
                      delete = x.r.delete
                  }).FirstOrDefault();
 
-            if (role == null || role.delete == false)
+            if (permission == null || permission.delete == false)
             {
                 return new JsonResult(new
                 {
@@ -359,7 +359,7 @@ namespace WebApi.Areas
 
          
             using var transaction = _context.Database.BeginTransaction();
-            _context.Entry(location).State = Microsoft.EntityFrameworkCore.EntityState.Added;
+            _context.Entry(location).State = EntityState.Added;
           
             _context.SaveChanges();
 
@@ -436,7 +436,7 @@ namespace WebApi.Areas
 
 
             
-            _context.Entry(location).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
+            _context.Entry(location).State = EntityState.Modified;
             _context.SaveChanges();
             transaction.Commit();
 
@@ -593,7 +593,7 @@ namespace WebApi.Areas
             location.photos_path = locationphotos;
             location.video_thumbnail_path = locationthumb;
           
-            _context.Entry(location).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
+            _context.Entry(location).State = EntityState.Modified;
             _context.SaveChanges();
 
 

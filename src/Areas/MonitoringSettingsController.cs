@@ -43,19 +43,18 @@ namespace WebApi.Areas
         {
             try
             {
-                var _DynamicParameters = new DynamicParameters();
-                _DynamicParameters.Add("userId", _users);
-                _DynamicParameters.Add("AciveUserId", _activeUser.UserId);
-                _DynamicParameters.Add("departmentIds", _departments);
-                _DynamicParameters.Add("locationIds", _location);
-                _DynamicParameters.Add("userStatus", _user_status);
-                _DynamicParameters.Add("userStatus", _user_status);
-                _DynamicParameters.Add("tenantId", _activeUser.company_key);
+                var parameters = new DynamicParameters();
+                parameters.Add("userId", _users);
+                parameters.Add("AciveUserId", _activeUser.UserId);
+                parameters.Add("departmentIds", _departments);
+                parameters.Add("locationIds", _location);
+                parameters.Add("userStatus", _user_status);
+                parameters.Add("tenantId", _activeUser.company_key);
 
-                _DynamicParameters.Add("pageNo", 0);
-                _DynamicParameters.Add("pageSize", 1);
+                parameters.Add("pageNo", 0);
+                parameters.Add("pageSize", 1);
 
-                var output = _sp_Call.ReturnList<User_Montoring_Settings>(SPName.GetMonitoringSettingUsers, _DynamicParameters).ToList();
+                var output = _sp_Call.ReturnList<User_Montoring_Settings>(SPName.GetMonitoringSettingUsers, parameters).ToList();
                 if (output == null)
                 {
                     return NotFound();
@@ -118,7 +117,7 @@ namespace WebApi.Areas
                             //add Log
                             
                             this._context.Log_User_Monitoring_Settings_Update.Add(LogObj);
-                            this._context.Entry(LogObj).State = Microsoft.EntityFrameworkCore.EntityState.Added;
+                            this._context.Entry(LogObj).State = EntityState.Added;
 
                     }
                     else
@@ -133,7 +132,7 @@ namespace WebApi.Areas
                     updatedModel.allowed_mac_addresses = updatedData.allowed_mac_addresses;
                     updatedModel.allowed_ips = updatedData.allowed_ips;
                     updatedModel.is_app_mandatory = updatedData.is_app_mandatory;
-                    this._context.Entry(updatedModel).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
+                    this._context.Entry(updatedModel).State = EntityState.Modified;
                     }
                    
             
