@@ -3,7 +3,7 @@ using System.ComponentModel.DataAnnotations;
 
 namespace WebApi.Models.DataModels.TimeRequests
 {
-    // Request tables that only the stored procedures (dashboard counts, payroll leave hours) read.
+    // Request tables that no endpoint here writes: the dashboard and notification procedures and payroll read them, the calendar the time-off ones.
     public class Late_Time_Request
     {
         [Key]
