@@ -74,7 +74,7 @@ namespace WebApi.Areas.Account.Controllers
         public async Task<IActionResult> Authenticate([FromBody]AuthenticateModel model)
         {
             
-            WebApi.Models.DataModels.UserModels.User user;
+            User user;
 
             string encryptionKey = "";
             int encryptionKeyId = 0;
@@ -174,7 +174,7 @@ namespace WebApi.Areas.Account.Controllers
         [HttpPost("impersonate")]
         public async Task<IActionResult> Impersonate([FromBody]ImpersonationModel model)
         {
-            WebApi.Models.DataModels.UserModels.User user;
+            User user;
 
             string encryptionKey = "";
             int encryptionKeyId = 0;
@@ -376,7 +376,7 @@ namespace WebApi.Areas.Account.Controllers
 
         // helper methods
         [NonAction]
-        private async Task<object> GenerateJwtToken(WebApi.Models.DataModels.UserModels.User user, string encryptionKey,int encryptionKeyId)
+        private async Task<object> GenerateJwtToken(User user, string encryptionKey,int encryptionKeyId)
         {
             string timezone = (from c in _context.Companies
                                join t in _context.Timezones
