@@ -20,11 +20,10 @@ namespace WebApi.Common
 
                 using (StreamWriter w = File.AppendText(fileName))
                 {
-                    string err = errorMessage;
                     w.WriteLine("-----------Exception Details on  " + DateTime.Now.ToString() + "-----------------");
                     w.WriteLine("-------------------------------------------------------------------------------------");
                     w.WriteLine();
-                    w.WriteLine(err);
+                    w.WriteLine(errorMessage);
                     w.WriteLine("--------------------------------*End*------------------------------------------");
                     w.WriteLine();
                     w.Flush();
