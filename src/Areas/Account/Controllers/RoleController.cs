@@ -67,11 +67,11 @@ namespace WebApi.Areas.Account.Controllers
             return new JsonResult(role);
         }
 
-        private void AddPermissionsManual(int Id)
+        private void AddPermissionsManual(int precedence)
         {
             string roleStr = RoleDefaulPermission.user.AsString(EnumFormat.Description);
             // add normal user default permissions
-            var role = _context.Roles.Where(x => x.precedence == Id && x.tenant_id == _activeUser.company_key && x.is_deleted == false).FirstOrDefault();
+            var role = _context.Roles.Where(x => x.precedence == precedence && x.tenant_id == _activeUser.company_key && x.is_deleted == false).FirstOrDefault();
             var modules = _context.Modules.ToList();
             foreach (var module in modules)
             {
