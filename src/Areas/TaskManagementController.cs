@@ -31,8 +31,8 @@ namespace WebApi.Areas
 {
     /// <summary>
     /// Authorize applies to every action, so each request must be authenticated. Failures are
-    /// mostly reported as JSON bodies with a message or status field, while the HTTP status itself
-    /// stays 200.
+    /// mostly reported as JSON bodies with a message or status field under HTTP status 200; only
+    /// CreateTask answers a project that is not found with 404 as well.
     /// </summary>
     [ApiController]
     [Route("api/v1/[controller]")]
@@ -49,10 +49,6 @@ namespace WebApi.Areas
         private readonly ISP_Call _spCall;
         private ITaskManagementRepository _taskManagementRepository;
 
-        /// <summary>
-        /// All dependencies are supplied by the container and kept in fields for the controller's
-        /// lifetime.
-        /// </summary>
         public TaskManagementController(ApplicationDbContext context, ActiveUser activeUser, ISP_Call spCall, ITaskManagementRepository taskManagementRepository)
         {
             _context = context;
@@ -77,8 +73,7 @@ namespace WebApi.Areas
                             select new
                             {
                                 // Each task-project pair is reduced to id and name, so the
-                                // Distinct collapses a project reached through several tasks; for
-                                // example, three tasks in one project yield one entry.
+                                // Distinct collapses a project reached through several tasks.
                                 tasks = t,
                                 projects = p
                             }).AsQueryable().Select(s => new
@@ -105,8 +100,6 @@ namespace WebApi.Areas
         [HttpGet("ProjectListing")]
         public async Task<IActionResult> ProjectListing(int pageNo = 1, int pageSize = 10, string searchQuery = null, bool? viewArchived = false)
         {
-            // Paging, search and the archived flag pass through unchanged; the defaults are page
-            // 1, 10 rows, no search and viewArchived false.
             var projects = _taskManagementRepository.GetProjectListing(pageNo, pageSize, searchQuery, viewArchived);
             return new JsonResult(projects);
         }
@@ -130,7 +123,6 @@ namespace WebApi.Areas
             // so a caller cannot tell a refusal from an absent project.
             if (UserRole == null || UserRole.delete == false) return new JsonResult(new { status = 404, message = "Project Not Found" });
 
-            // The company_key filter keeps the lookup inside the caller's company.
             var project = _context.Projects.FirstOrDefault(e => e.project_id == projectId && e.company_id == _activeUser.company_key);
             if (project != null)
             {
@@ -166,8 +158,8 @@ namespace WebApi.Areas
             var project = _context.Projects.FirstOrDefault(e => e.project_id == projectId && e.company_id == _activeUser.company_key);
             if (project != null)
             {
-                // This is a soft delete: the row stays, and the is_deleted filters in the project
-                // queries here hide it from then on.
+                // This is a soft delete: the row stays, and the is_deleted filters in Projects and
+                // AllProjects hide it from then on.
                 project.is_deleted = true;
                 _context.Entry(project).State = EntityState.Modified;
                 _context.SaveChanges();
@@ -189,8 +181,6 @@ namespace WebApi.Areas
         [HttpGet("TasksListing")]
         public async Task<IActionResult> GetTasksListing(int pageNo = 1, int pageSize = 10, string searchQuery = null, int? projectId = -1, bool? viewArchived = false)
         {
-            // Passes true as the final repository flag; the other arguments and defaults match
-            // Tasks.
             var tasks = _taskManagementRepository.GetUserTasks(pageNo, pageSize, searchQuery, projectId, viewArchived, true);
             return new JsonResult(tasks);
         }
@@ -214,13 +204,10 @@ namespace WebApi.Areas
 
                 var res = _taskManagementRepository.GetTaskBarSummary(appData != "" ? true : false);
 
-                // A null summary is answered with an empty JSON object.
                 if (res == null) return new JsonResult(new { });
 
                 int user_id = _activeUser.UserId, total_worked_time = 0, total_break_time = 0;
 
-                // Both totals use integer division by 60, and anything below 60 becomes 0; for
-                // example, 150 becomes 2 and 59 becomes 0.
                 total_break_time = res.total_break_time < 60 ? 0 : res.total_break_time / 60;
                 total_worked_time = res.total_worked_time < 60 ? 0 : res.total_worked_time / 60;
 
@@ -267,9 +254,7 @@ namespace WebApi.Areas
                 }
 
                 // The reminder falls due reminder_interval minutes after reminder_time_start, and
-                // only a due time still ahead of current_server_time produces a countdown. For
-                // example, a start of 10:00, an interval of 30 and a server time of 10:20 give a
-                // due time of 10:30, about 600 seconds away.
+                // only a due time still ahead of current_server_time produces a countdown.
                 if (res.reminder_time_start != null)
                 {
                     DateTime reminder_time_start = Convert.ToDateTime(res.reminder_time_start);
@@ -351,7 +336,6 @@ namespace WebApi.Areas
                 // Ok.
                 if (task != null)
                 {
-                    // Toggle: true becomes false, and anything else becomes true.
                     task.is_pinned = task.is_pinned == true ? false : true;
                     _context.Entry(task).State = EntityState.Modified;
                     _context.SaveChanges();
@@ -367,8 +351,7 @@ namespace WebApi.Areas
         {
             try
             {
-                // A length above 3 means at least four characters. A null name throws here, and
-                // the catch turns it into the generic error message.
+                // A null name throws here, and the catch turns it into the generic error message.
                 if (projectId > 0 && name.Length > 3)
                 {
                     // The project must be an active one of the caller's company.
@@ -475,9 +458,6 @@ namespace WebApi.Areas
                     if (project == null)
                     {
 
-                        // New projects start active and undeleted in the caller's company, with
-                        // empty department, location and detail, and the creation time stored as a
-                        // string.
                         Project projectObj = new Project
                         {
                             project_title = name,
