@@ -76,7 +76,7 @@ namespace WebApi.Areas
                                 // Distinct collapses a project reached through several tasks.
                                 tasks = t,
                                 projects = p
-                            }).AsQueryable().Select(s => new
+                            }).Select(s => new
                             {
                                 id = s.projects.project_id,
                                 name = s.projects.project_title
@@ -202,7 +202,7 @@ namespace WebApi.Areas
                 }
                 catch (Exception) { }
 
-                var res = _taskManagementRepository.GetTaskBarSummary(appData != "" ? true : false);
+                var res = _taskManagementRepository.GetTaskBarSummary(appData != "");
 
                 if (res == null) return new JsonResult(new { });
 
