@@ -317,7 +317,7 @@ namespace WebApi.Areas
                 var response = _taskManagementRepository.GetLimitAndSchedule();
                 return new JsonResult(response);
             }
-            catch (Exception clockOutException) { return Ok(); }
+            catch (Exception) { return Ok(); }
         }
 
 
