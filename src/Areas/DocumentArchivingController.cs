@@ -66,7 +66,7 @@ namespace WebApi.Areas
         [HttpGet("GetFolders")]
         public async Task<IActionResult> GetFolders(int user_id)
         {
-            if (!MayReadUser(user_id)) return StatusCode(403, "ACCESS DENIED");
+            if (!MayAccessUser(user_id)) return StatusCode(403, "ACCESS DENIED");
             var result = await _context.Document_Archiving_Folders.Where(doc => doc.user_id == user_id && doc.is_deleted == false).Select(item => new Document_Archiving_Folders_GetFolder
             {
                 id = item.id,
@@ -80,7 +80,7 @@ namespace WebApi.Areas
         [HttpPost("CreateFolder")]
         public async Task<IActionResult> CreateFolder([FromBody] Document_Archiving_Folders_CreateDto model)
         {
-            if (!MayReadUser(model.user_id, true)) return StatusCode(403, "ACCESS DENIED");
+            if (!MayAccessUser(model.user_id, true)) return StatusCode(403, "ACCESS DENIED");
             var user = _context.Users.Where(u => u.user_id == model.user_id).FirstOrDefault();
             if (user == null)
             {
@@ -131,7 +131,7 @@ namespace WebApi.Areas
             {
                 return NotFound();
             }
-            if (!MayReadUser(folderToBeDeleted.user_id, true)) return StatusCode(403, "ACCESS DENIED");
+            if (!MayAccessUser(folderToBeDeleted.user_id, true)) return StatusCode(403, "ACCESS DENIED");
 
             var filepath = new ConfigurationBuilder()
                 .AddJsonFile("appsettings.json")
@@ -183,7 +183,7 @@ namespace WebApi.Areas
         [HttpGet("GetFiles")]
         public async Task<ActionResult> GetFiles(int user_id, int document_type_id)
         {
-            if (!MayReadUser(user_id)) return StatusCode(403, "ACCESS DENIED");
+            if (!MayAccessUser(user_id)) return StatusCode(403, "ACCESS DENIED");
 
             var result = await _context.Document_Archiving_Files
                                             .Join(_context.Document_Types,
@@ -208,7 +208,7 @@ namespace WebApi.Areas
         [HttpPost("CreateFile")]
         public async Task<IActionResult> CreateFile([FromBody] Document_Archiving_Files_CreateDTO model)
         {
-            if (!MayReadUser(model.user_id, true)) return StatusCode(403, "ACCESS DENIED");
+            if (!MayAccessUser(model.user_id, true)) return StatusCode(403, "ACCESS DENIED");
 
             var user = _context.Users.Where(u => u.user_id == model.user_id).FirstOrDefault();
             if (user == null)
@@ -285,7 +285,7 @@ namespace WebApi.Areas
             {
                 return NotFound("NO SUCH FILE EXSISTS");
             }
-            if (!MayReadUser(result.user_id, true)) return StatusCode(403, "ACCESS DENIED");
+            if (!MayAccessUser(result.user_id, true)) return StatusCode(403, "ACCESS DENIED");
             result.document_name = model.document_name;
             result.document_type_id = model.document_type_id;
 
@@ -303,7 +303,7 @@ namespace WebApi.Areas
             {
                 return BadRequest("NO SUCH FILE EXSISTS");
             }
-            if (!MayReadUser(result.user_id, true)) return StatusCode(403, "ACCESS DENIED");
+            if (!MayAccessUser(result.user_id, true)) return StatusCode(403, "ACCESS DENIED");
             result.is_deleted = true;
             await _context.SaveChangesAsync();
 
@@ -313,7 +313,7 @@ namespace WebApi.Areas
         [HttpGet("GetFileByName/{user_id}/{imgName}")]
         public async Task<IActionResult> GetFileByName(int user_id, string imgName)
         {
-            if (!MayReadUser(user_id)) return StatusCode(403, "ACCESS DENIED");
+            if (!MayAccessUser(user_id)) return StatusCode(403, "ACCESS DENIED");
             var configuration = new ConfigurationBuilder()
         .AddJsonFile("appsettings.json")
         .Build();
@@ -398,7 +398,7 @@ namespace WebApi.Areas
             return Path.GetFullPath(path).StartsWith(root, StringComparison.Ordinal);
         }
 
-        private bool MayReadUser(int user_id, bool update = false)
+        private bool MayAccessUser(int user_id, bool update = false)
         {
             var permission = _context.ActiveUserPermission(2);
             return user_id == _activeUser.UserId || (permission != null && (update ? permission.update : permission.read) && permission.access_level != "Self"
