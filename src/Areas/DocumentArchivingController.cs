@@ -160,7 +160,7 @@ namespace WebApi.Areas
                 }
                 catch (System.Exception error)
                 {
-                    return BadRequest(error.Message.ToString());
+                    return BadRequest(error.Message);
                 }
             }
             else
