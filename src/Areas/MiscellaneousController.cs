@@ -59,7 +59,7 @@ namespace WebApi.Areas
 					(loc, us) => new { loc, us }).Where(s => s.us.user_id == UserRecord.user_id).Select(s => s.loc)
 					.OrderBy(l => l.location_name).ToList();
 			}
-			else if (accessLevel.ToString().ToLower() == "all")
+			else if (accessLevel.ToLower() == "all")
 			{
 				locations = _context.Locations.Where(l => l.company_key == _activeUser.company_key).OrderBy(l => l.location_name).ToList();
 			}
