@@ -233,9 +233,7 @@ namespace WebApi.Areas
             {
                 item.is_deleted = true;
 
-                var entry = _context.Entry(item);
-
-                entry.State = Microsoft.EntityFrameworkCore.EntityState.Modified;
+                _context.Entry(item).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
             }
 
             var delete = _context.Calendar_Event_ByLocation.Where(s => s.calendar_event_id == id).ToList();
@@ -243,9 +241,7 @@ namespace WebApi.Areas
             {
                 item.is_deleted = true;
 
-                var entry = _context.Entry(item);
-
-                entry.State = Microsoft.EntityFrameworkCore.EntityState.Modified;
+                _context.Entry(item).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
             }
 
             _context.SaveChanges();
