@@ -43,11 +43,11 @@ namespace WebApi.Areas
             var events = new List<CalendarEvent_DTO>();
 
             int userrole = _context.Users.Where(x => x.user_id == _activeUser.UserId).Select(c => c.role_id).FirstOrDefault();
-            var getFirst = _context.Role_Permissions.Where(p => p.role_id == userrole
+            var accessLevel = _context.Role_Permissions.Where(p => p.role_id == userrole
                                                 && p.permission_id == 39 && p.module_id == 9)
                                                 .Select(s => s.access_level).FirstOrDefault();
 
-            if (getFirst == "All")
+            if (accessLevel == "All")
             {
                 events = _calendarRepository.Get(startDate, endDate);
             }
@@ -253,14 +253,14 @@ namespace WebApi.Areas
         [HttpGet("GetDepartments")]
         public IActionResult GetDepartments([FromQuery]string _location = "", [FromQuery]string _departments = "", [FromQuery]string _users = "", [FromQuery]string _user_status = "")
         {
-            var get_actives = _activeUser.UserId;
+            var activeUserId = _activeUser.UserId;
             var get_dept = from d in _context.User_Departments
                            where d.uid == _activeUser.UserId
                            select d.depid;
 
             var getSingleDep = get_dept.FirstOrDefault();
 
-            if (get_actives != 0)
+            if (activeUserId != 0)
             {
                 var departmentList = _calendarRepository.GetUserDataCalender(getSingleDep, _location, _departments, _users, _user_status);
 
@@ -275,7 +275,7 @@ namespace WebApi.Areas
             }
             else
             {
-                return Ok($"NO USER FOUND WITH ID {get_actives}");
+                return Ok($"NO USER FOUND WITH ID {activeUserId}");
             }
 
         }
