@@ -285,8 +285,6 @@ namespace WebApi.Areas
         [HttpGet("GetUserData")]
         public IActionResult GetUsersData(DateTime startDate, DateTime endDate, int departmentId, [FromQuery]string _location = "", [FromQuery]string _departments = "", [FromQuery]string _users = "", [FromQuery]string _user_status = "")
         {
-            var get_actives = _activeUser.UserId;
-
             var employeeLogSummary = _calendarRepository.GetADaySummary(startDate, endDate, departmentId, _location, _departments, _users, _user_status);
 
             if (employeeLogSummary != null)
