@@ -52,8 +52,8 @@ namespace WebApi.Areas {
                 } else {
                     date = n.date;
                 }
-                bool notificationList = _notificationRepository.AddUsersNotification(n.locations, n.departments, n.users, n.user_status, date, n.type, n.subject, n.description,true);
-                return new JsonResult(notificationList);
+                bool added = _notificationRepository.AddUsersNotification(n.locations, n.departments, n.users, n.user_status, date, n.type, n.subject, n.description,true);
+                return new JsonResult(added);
 
             } catch (Exception excp) {
                 return BadRequest(excp.Message);
