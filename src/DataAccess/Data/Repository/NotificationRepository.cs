@@ -48,12 +48,12 @@ namespace WebApi.DataAccess.Data.Repository
             };
         }
 
-        // One row per matched user; with flag false the rows are left for the caller's SaveChanges.
-        public bool AddUsersNotification(string locations, string departments, string users, string user_status, DateTime? date, string type, string subject, string description, bool flag)
+        // One row per matched user; with save false the rows are left for the caller's SaveChanges.
+        public bool AddUsersNotification(string locations, string departments, string users, string user_status, DateTime? date, string type, string subject, string description, bool save)
         {
             var userIds = _db.Users.Where(u => u.company_key == _activeUser.company_key).Filter(_db, locations, departments, users, user_status).Select(u => u.user_id).ToList();
             _db.User_Notifications.AddRange(userIds.Select(id => new User_Notification { user_id = id, type = type, subject = subject, description = description, date = date }));
-            if (flag)
+            if (save)
             {
                 _db.SaveChanges();
             }
