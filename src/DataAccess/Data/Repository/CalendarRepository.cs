@@ -23,12 +23,12 @@ namespace WebApi.DataAccess.Data.Repository
             return RepositoryScope.Events(_db, startDate, endDate).Select(RepositoryScope.ToDto).ToList();
         }
 
-        // Without filters the users of the given department; otherwise the users the filters match.
         private List<User> FilteredUsers(string _location, string _departments, string _users, string _user_status)
         {
             return _db.Users.Where(u => u.company_key == _activeUser.company_key).Filter(_db, _location, _departments, _users, _user_status).OrderBy(u => u.user_name).ToList();
         }
 
+        // Without a location, department or user filter the given department stands in for the department filter.
         private static string Departments(int departmentId, string _location, string _departments, string _users)
         {
             return string.IsNullOrWhiteSpace(_location) && string.IsNullOrWhiteSpace(_departments) && string.IsNullOrWhiteSpace(_users) ? departmentId.ToString() : _departments;
