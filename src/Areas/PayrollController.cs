@@ -437,7 +437,7 @@ namespace WebApi.Areas
     public static DateTime UnixTimestampToDateTime(int unixTime)
     {
       DateTime newDateTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-      long ticks = unixTime * 10000000L;
+      long ticks = unixTime * TimeSpan.TicksPerSecond;
       TimeSpan timeSpan = new TimeSpan(ticks);
       return newDateTime.Add(timeSpan);
     }
