@@ -1,9 +1,3 @@
-/*
- * Declares an authorized API controller routed at api/v1/ImmediateEvaluation that receives the EF
- * Core context, an AutoMapper mapper, the signed-in ActiveUser and the immediate-evaluation
- * repository through constructor injection and keeps them in fields. It defines no action methods,
- * so it exposes no endpoints.
- */
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using AutoMapper;
@@ -31,10 +25,6 @@ namespace WebApi.Areas
         private readonly ApplicationDbContext _context;
         private ActiveUser _activeUser;
         private IImmediateEvaluationRepository _evaluationRepository;
-        /// <summary>
-        /// The dependency injection container supplies all four dependencies for each request, and
-        /// the constructor only stores them without doing any other work.
-        /// </summary>
         public ImmediateEvaluationController(ApplicationDbContext context, IMapper mapper, ActiveUser activeUser, IImmediateEvaluationRepository evaluationRepository)
         {
             _context = context;
