@@ -87,7 +87,6 @@ namespace WebApi.Areas
                     if (value is not null && !value.id.Equals(0))
                     {
                         bool HasAnyPendingApprovals = false;
-                        int currentUserId = _activeUser.UserId;
 
                         var approvalData = _context.Evaluation_Request_Approvals.Find(value.id);
                         if (approvalData is null)
@@ -320,7 +319,6 @@ namespace WebApi.Areas
                 {
                   
                        bool HasAnyPendingApprovals = false;
-                        int currentUserId = _activeUser.UserId;
 
                         var approvalData = _context.Evaluation_Request_Approvals.Find(resultData.evaluation_approval_id);
                         if (approvalData is null)
