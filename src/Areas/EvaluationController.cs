@@ -583,17 +583,17 @@ namespace WebApi.Areas
 
 
 
-                    var d = await _approvalWorkFlowHelper.GenerateApprovalWorkFlow(user_id, Permissions.Evaluation);
-                    if (d is not null)
+                    var steps = await _approvalWorkFlowHelper.GenerateApprovalWorkFlow(user_id, Permissions.Evaluation);
+                    if (steps is not null)
                     {
-                        bool is_selfCheck = d.Select(x => x.is_self).FirstOrDefault();
+                        bool is_selfCheck = steps.Select(x => x.is_self).FirstOrDefault();
                         var result = _context.Evaluation_Requests.Find(evaluationID);
 
-                        FirstRequestSendToId = d.FirstOrDefault().user_id;
-                        FirstRequestSendToRoleId = d.FirstOrDefault().role;
-                        d = d.OrderBy(x => x.sort_id).ToList();
+                        FirstRequestSendToId = steps.FirstOrDefault().user_id;
+                        FirstRequestSendToRoleId = steps.FirstOrDefault().role;
+                        steps = steps.OrderBy(x => x.sort_id).ToList();
 
-                        SameRoleSendToId = d.Where(a => a.role == FirstRequestSendToRoleId && a.user_id != FirstRequestSendToId).Select(s => s.user_id).ToList();
+                        SameRoleSendToId = steps.Where(a => a.role == FirstRequestSendToRoleId && a.user_id != FirstRequestSendToId).Select(s => s.user_id).ToList();
 
                         // END
                         if (is_selfCheck)
@@ -608,7 +608,7 @@ namespace WebApi.Areas
                             _context.SaveChanges();
                         }
 
-                        d.ForEach(e =>
+                        steps.ForEach(e =>
                         {
                             var approvalData = new Evaluation_Request_Approvals();
 

@@ -212,16 +212,16 @@ namespace WebApi.Areas
                                 int FirstRequestSendToId = 0;
                                 int FirstRequestSendToRoleId = 0;
                                 List<int> SameRoleSendToId = new List<int>();
-                                var lp = await GenerateApprovalWorkFlowForJob(user_id, Permissions.EVALUATIONS);
-                                if (lp != null)
+                                var steps = await GenerateApprovalWorkFlowForJob(user_id, Permissions.EVALUATIONS);
+                                if (steps != null)
                                 {
 
-                                    bool is_selfCheck = lp.Select(x => x.is_self).FirstOrDefault();
+                                    bool is_selfCheck = steps.Select(x => x.is_self).FirstOrDefault();
                                     Evaluation_Requests evaluation = _context.Evaluation_Requests.Find(evaluationID);
-                                    FirstRequestSendToId = lp.FirstOrDefault().user_id;
-                                    FirstRequestSendToRoleId = lp.FirstOrDefault().role;
-                                    lp = lp.OrderBy(x => x.sort_id).ToList();
-                                    SameRoleSendToId = lp.Where(a => a.role == FirstRequestSendToRoleId && a.user_id != FirstRequestSendToId).Select(s => s.user_id).ToList();
+                                    FirstRequestSendToId = steps.FirstOrDefault().user_id;
+                                    FirstRequestSendToRoleId = steps.FirstOrDefault().role;
+                                    steps = steps.OrderBy(x => x.sort_id).ToList();
+                                    SameRoleSendToId = steps.Where(a => a.role == FirstRequestSendToRoleId && a.user_id != FirstRequestSendToId).Select(s => s.user_id).ToList();
 
                                     if (is_selfCheck)
                                     {
@@ -240,7 +240,7 @@ namespace WebApi.Areas
                                         _context.SaveChanges();
                                     }
 
-                                    lp.ForEach(e =>
+                                    steps.ForEach(e =>
                                     {
                                         var requestApproval = new Evaluation_Request_Approvals
                                         {
