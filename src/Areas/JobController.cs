@@ -360,14 +360,14 @@ namespace WebApi.Areas
                 {
                     throw new Exception("No Workflow Defined for given module");
                 }
-                var rawChecker = new DynamicParameters();
-                rawChecker.Add("permissionId", (int)permissions);
-                rawChecker.Add("precedence", suggestedUserPermissions.role_precedence);
-                rawChecker.Add("approval_workflow_id", approval_workflow_id);
+                var parameters = new DynamicParameters();
+                parameters.Add("permissionId", (int)permissions);
+                parameters.Add("precedence", suggestedUserPermissions.role_precedence);
+                parameters.Add("approval_workflow_id", approval_workflow_id);
                 var approval_type = _context.Approval_Workflows.Where(a => (a.id == approval_workflow_id)).IgnoreQueryFilters().Select(s => s.type).FirstOrDefault();
-                rawChecker.Add("approval_type", approval_type);
+                parameters.Add("approval_type", approval_type);
 
-                var wfsList = _spCall.ReturnList<ApprovalWorkFlowStepsDTO>(SPName.ApprovalWorkFlowSteps, rawChecker);
+                var wfsList = _spCall.ReturnList<ApprovalWorkFlowStepsDTO>(SPName.ApprovalWorkFlowSteps, parameters);
                 List<WorkflowStep> requestApprovals = new List<WorkflowStep>();
 
                 if (wfsList.Count() == 0)
