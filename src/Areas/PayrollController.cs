@@ -596,13 +596,13 @@ namespace WebApi.Areas
 
             var temp = data.Split(':')[1];
             string type = temp.Split(';')[0];
-            var txt = _context.Users.Where(x => x.user_id == item.user_id).Select(x => x.user_email).FirstOrDefault();
+            var userEmail = _context.Users.Where(x => x.user_id == item.user_id).Select(x => x.user_email).FirstOrDefault();
             var adminEmail = _context.Users.Where(x => x.user_id == _activeUser.UserId).Select(x => x.user_email).FirstOrDefault();
 
             MemoryStream memoryStream = new MemoryStream(bytes);
 
             emailNotification.Attachment = new List<MemoryStream>();
-            emailNotification.RecipientEmail = txt;
+            emailNotification.RecipientEmail = userEmail;
             emailNotification.SenderName = _activeUser.Username;
             emailNotification.SenderEmail = "softwaresupport@payroll-mail.example";
             emailNotification.subject = "Payroll " + item.file_name;
@@ -614,8 +614,8 @@ namespace WebApi.Areas
             emailNotification.CC = adminEmail;
 
 
-            EmailResultEntity failedEmail = EmailUtility.SendEmail(emailNotification);
-            if (failedEmail.Code == 0)
+            EmailResultEntity emailResult = EmailUtility.SendEmail(emailNotification);
+            if (emailResult.Code == 0)
             {
               return BadRequest("Unable to send payroll mail");
             }
@@ -641,16 +641,16 @@ namespace WebApi.Areas
 
       try
       {
-        List<PayrollLock> payrollPeriodDTO = _context.Payroll_Lock.Where(p => p.date_from.Date == model.periodStart.Date && p.date_to.Date == model.periodEnd.Date 
+        List<PayrollLock> payrollLocks = _context.Payroll_Lock.Where(p => p.date_from.Date == model.periodStart.Date && p.date_to.Date == model.periodEnd.Date 
         && p.is_voided == false && model.selectedUsers.Contains(p.user_id))
         .ToList();
 
-        if (payrollPeriodDTO == null || payrollPeriodDTO.Count() == 0)
+        if (payrollLocks == null || payrollLocks.Count() == 0)
         {
           return BadRequest("No record found");
         }
 
-        foreach (var item in payrollPeriodDTO)
+        foreach (var item in payrollLocks)
         {
           item.is_voided = true;
           item.void_reason = model.reason;
