@@ -46,7 +46,7 @@ namespace WebApi.Areas
       _mailer = mailer;
     }
 
-    private bool checkIsRestday(DateTime checkDate, string schedule)
+    private bool checkIsWorkday(DateTime checkDate, string schedule)
     {
       string dayOfWeek = checkDate.DayOfWeek.ToString();
 
