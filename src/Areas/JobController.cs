@@ -212,16 +212,16 @@ namespace WebApi.Areas
                                 int FirstRequestSendToId = 0;
                                 int FirstRequestSendToRoleId = 0;
                                 List<int> SameRoleSendToId = new List<int>();
-                                var lp = await GenerateApprovalWorkFlowForJob(user_id, Permissions.EVALUATIONS);
-                                if (lp != null)
+                                var steps = await GenerateApprovalWorkFlowForJob(user_id, Permissions.EVALUATIONS);
+                                if (steps != null)
                                 {
 
-                                    bool is_selfCheck = lp.Select(x => x.is_self).FirstOrDefault();
+                                    bool is_selfCheck = steps.Select(x => x.is_self).FirstOrDefault();
                                     Evaluation_Requests evaluation = _context.Evaluation_Requests.Find(evaluationID);
-                                    FirstRequestSendToId = lp.FirstOrDefault().user_id;
-                                    FirstRequestSendToRoleId = lp.FirstOrDefault().role;
-                                    lp = lp.OrderBy(x => x.sort_id).ToList();
-                                    SameRoleSendToId = lp.Where(a => a.role == FirstRequestSendToRoleId && a.user_id != FirstRequestSendToId).Select(s => s.user_id).ToList();
+                                    FirstRequestSendToId = steps.FirstOrDefault().user_id;
+                                    FirstRequestSendToRoleId = steps.FirstOrDefault().role;
+                                    steps = steps.OrderBy(x => x.sort_id).ToList();
+                                    SameRoleSendToId = steps.Where(a => a.role == FirstRequestSendToRoleId && a.user_id != FirstRequestSendToId).Select(s => s.user_id).ToList();
 
                                     if (is_selfCheck)
                                     {
@@ -240,7 +240,7 @@ namespace WebApi.Areas
                                         _context.SaveChanges();
                                     }
 
-                                    lp.ForEach(e =>
+                                    steps.ForEach(e =>
                                     {
                                         var requestApproval = new Evaluation_Request_Approvals
                                         {
@@ -307,7 +307,7 @@ namespace WebApi.Areas
         public static DateTime UnixTimestampToDateTime(double unixTime)
         {
             DateTime unixStart = new DateTime(1970, 1, 1, 0, 0, 0, 0, System.DateTimeKind.Utc);
-            long unixTimeStampInTicks = (long)(unixTime * 10000000);
+            long unixTimeStampInTicks = (long)(unixTime * TimeSpan.TicksPerSecond);
             return new DateTime(unixStart.Ticks + unixTimeStampInTicks, System.DateTimeKind.Utc);
         }
 
@@ -360,14 +360,14 @@ namespace WebApi.Areas
                 {
                     throw new Exception("No Workflow Defined for given module");
                 }
-                var rawChecker = new DynamicParameters();
-                rawChecker.Add("permissionId", (int)permissions);
-                rawChecker.Add("precedence", suggestedUserPermissions.role_precedence);
-                rawChecker.Add("approval_workflow_id", approval_workflow_id);
+                var parameters = new DynamicParameters();
+                parameters.Add("permissionId", (int)permissions);
+                parameters.Add("precedence", suggestedUserPermissions.role_precedence);
+                parameters.Add("approval_workflow_id", approval_workflow_id);
                 var approval_type = _context.Approval_Workflows.Where(a => (a.id == approval_workflow_id)).IgnoreQueryFilters().Select(s => s.type).FirstOrDefault();
-                rawChecker.Add("approval_type", approval_type);
+                parameters.Add("approval_type", approval_type);
 
-                var wfsList = _spCall.ReturnList<ApprovalWorkFlowStepsDTO>(SPName.ApprovalWorkFlowSteps, rawChecker);
+                var wfsList = _spCall.ReturnList<ApprovalWorkFlowStepsDTO>(SPName.ApprovalWorkFlowSteps, parameters);
                 List<WorkflowStep> requestApprovals = new List<WorkflowStep>();
 
                 if (wfsList.Count() == 0)
