@@ -583,7 +583,7 @@ namespace WebApi.Areas
 
 
 
-                    var steps = await _approvalWorkFlowHelper.GenerateApprovalWorkFlow(user_id, Permissions.Evaluation);
+                    var steps = await _approvalWorkFlowHelper.GenerateApprovalWorkFlow(user_id, Permissions.EVALUATIONS);
                     if (steps is not null)
                     {
                         bool is_selfCheck = steps.Select(x => x.is_self).FirstOrDefault();

@@ -33,11 +33,8 @@ namespace WebApi.Helpers
         EDIT_TIME_REQUEST = 12,
         TIME_OFF_REQUEST = 13,
         FLEX_TIME_REQUEST = 14,
-        Time_Flex = FLEX_TIME_REQUEST,
         OVER_TIME_REQUEST = 15,
-        ManageMyTimeOTRequests = OVER_TIME_REQUEST,
-        EVALUATIONS = 16,
-        Evaluation = EVALUATIONS
+        EVALUATIONS = 16
     }
 
     public class MessageResponse<T>

@@ -93,7 +93,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
                 var FirstRequestSendToId = 0;
                 var FirstRequestSendToRoleId = 0;
                 var SameRoleSendToId = new List<int>();
-                List<WorkflowStep> result = await _approvalWorkFlowHelper.GenerateApprovalWorkFlow(_activeUser.UserId, Permissions.Time_Flex);
+                List<WorkflowStep> result = await _approvalWorkFlowHelper.GenerateApprovalWorkFlow(_activeUser.UserId, Permissions.FLEX_TIME_REQUEST);
                 if (result != null)
                 {
                     var result2 = _context.Flex_Time_Requests.Find(FlexTimeRequestId);

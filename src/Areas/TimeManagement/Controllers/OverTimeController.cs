@@ -127,7 +127,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
 		            int FirstRequestSendToRoleId = 0;
 		            List<int> SameRoleSendToId = new List<int>();
 
-		            var steps = await _approvalWorkFlowHelper.GenerateApprovalWorkFlow(_activeUser.UserId, Permissions.ManageMyTimeOTRequests);
+		            var steps = await _approvalWorkFlowHelper.GenerateApprovalWorkFlow(_activeUser.UserId, Permissions.OVER_TIME_REQUEST);
 
 		            if (steps != null)
 		            {
