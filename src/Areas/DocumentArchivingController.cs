@@ -402,7 +402,7 @@ namespace WebApi.Areas
         {
             var permission = _context.ActiveUserPermission(2);
             return user_id == _activeUser.UserId || (permission != null && (update ? permission.update : permission.read) && permission.access_level != "Self"
-                && _context.Users.Any(u => u.user_id == user_id && u.company_key == _activeUser.company_key));
+                && _context.InActiveCompany(user_id));
         }
 
 

@@ -524,7 +524,7 @@ namespace WebApi.Areas
       {
         foreach (var item in model)
         {
-          if (!_context.Users.Any(u => u.user_id == item.user_id && u.company_key == _activeUser.company_key))
+          if (!_context.InActiveCompany(item.user_id))
           {
             return new JsonResult(new { Success = false, Message = "User not found" }) { StatusCode = 404 };
           }

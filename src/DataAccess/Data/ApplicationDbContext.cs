@@ -129,6 +129,19 @@ namespace WebApi.DataAccess.Data
                     select r).FirstOrDefault();
         }
 
+        // Whether the user is of the active user's company (Users has no tenant filter).
+        public bool InActiveCompany(int userId)
+        {
+            return Users.Any(u => u.user_id == userId && u.company_key == CompanyKey);
+        }
+
+        // Whether the active user may act on another user's request under a permission: the update right on it,
+        // and the user of the same company.
+        public bool ActiveUserMayUpdateFor(int permissionId, int userId)
+        {
+            return ActiveUserPermission(permissionId)?.update == true && InActiveCompany(userId);
+        }
+
         public override int SaveChanges()
         {
             Stamp();

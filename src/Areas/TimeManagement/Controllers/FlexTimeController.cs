@@ -711,8 +711,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
             var approvalRecord = _context.Flex_Time_Request_Approvals.Where(e => e.flex_time_request_id == model.id && e.user_id == _activeUser.UserId).FirstOrDefault();
             // Who is not an approver of the request may force reject it only with the update right on its
             // permission, and only a request of the same company.
-            var permission = _context.ActiveUserPermission((int)Permissions.FLEX_TIME_REQUEST);
-            if (approvalRecord == null && (permission == null || !permission.update || !_context.Users.Any(u => u.user_id == flexTimeRequest.user_id && u.company_key == _activeUser.company_key)))
+            if (approvalRecord == null && !_context.ActiveUserMayUpdateFor((int)Permissions.FLEX_TIME_REQUEST, flexTimeRequest.user_id))
             {
                 return Forbid();
             }

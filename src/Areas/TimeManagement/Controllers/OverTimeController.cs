@@ -614,8 +614,7 @@ namespace WebApi.Areas.TimeManagement.Controllers
             var rApprovals = _context.Over_Time_Request_Approvals.Where(e => e.over_time_request_id == model.id && e.user_id == _activeUser.UserId).FirstOrDefault();
             // Who is not an approver of the request may force reject it only with the update right on its
             // permission, and only a request of the same company.
-            var permission = _context.ActiveUserPermission((int)Permissions.OVER_TIME_REQUEST);
-            if (rApprovals == null && (permission == null || !permission.update || !_context.Users.Any(u => u.user_id == result.user_id && u.company_key == _activeUser.company_key)))
+            if (rApprovals == null && !_context.ActiveUserMayUpdateFor((int)Permissions.OVER_TIME_REQUEST, result.user_id))
             {
                 return Forbid();
             }
