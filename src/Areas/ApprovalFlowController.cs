@@ -196,7 +196,7 @@ namespace WebApi.Areas
         public IActionResult DeleteApprovalFlowTemplateAndUpdateForExistingUsers(int templateId, int alternateId)
         {
             var approvalFlow = _context.Approval_Workflows.Where(x=> x.id == templateId && x.is_deleted==false).FirstOrDefault();
-            if(approvalFlow == null || !_context.Approval_Workflows.IgnoreQueryFilters().Any(a => a.id == alternateId && a.tenant_id == _activeUser.company_key))
+            if(approvalFlow == null || !IsCompanyFlow(alternateId))
             {
                 return NotFound();
             }
@@ -292,7 +292,7 @@ namespace WebApi.Areas
                 if (altApprovalFlow != null)
                 {
 
-                    if (!_context.Approval_Workflows.IgnoreQueryFilters().Any(f => f.id == altApprovalFlow.alt_approval_flow_id && f.tenant_id == _activeUser.company_key))
+                    if (!IsCompanyFlow(altApprovalFlow.alt_approval_flow_id))
                     {
                         return BadRequest("SUCH ALTERNATE FLOW DOES NOT EXIST");
                     }
@@ -349,7 +349,7 @@ namespace WebApi.Areas
                 if(altApprovalFlow != null)
                 {
                     
-                    if (!_context.Approval_Workflows.IgnoreQueryFilters().Any(f => f.id == altApprovalFlow.alt_approval_flow_id && f.tenant_id == _activeUser.company_key))
+                    if (!IsCompanyFlow(altApprovalFlow.alt_approval_flow_id))
                     {
                         return BadRequest("SUCH ALTERNATE FLOW DOES NOT EXIST");
                     }
@@ -395,5 +395,11 @@ namespace WebApi.Areas
         }
 
 
+
+        // Whether the flow is one of the active company's, archived or deleted ones included.
+        private bool IsCompanyFlow(int id)
+        {
+            return _context.Approval_Workflows.IgnoreQueryFilters().Any(f => f.id == id && f.tenant_id == _activeUser.company_key);
+        }
     }
 }
