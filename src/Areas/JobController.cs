@@ -203,7 +203,7 @@ namespace WebApi.Areas
                                     is_probation = is_probation,
                                     created_by = 528,
                                     created_by_name = "system",
-                                    tenant_id = _context.Users.Where(u => u.user_id == user_id).Select(u => u.company_key).FirstOrDefault(),
+                                    tenant_id = item.company_key,
                                     created_date = DateTime.UtcNow,
                                 };
                                 _context.Evaluation_Requests.Add(evaluationModel);

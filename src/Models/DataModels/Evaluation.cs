@@ -62,6 +62,7 @@ namespace WebApi.Models.DataModels
     public class EvaluationDueRow
     {
         public int user_id { get; set; }
+        public int company_key { get; set; }
         public long? user_doj { get; set; }
         public DateTime? evaluation_date { get; set; }
         public string eva_type { get; set; }

@@ -183,6 +183,7 @@ namespace WebApi.DataAccess.Data.Repository
             return _db.Users.IgnoreQueryFilters().Where(u => u.status == 1 && u.user_doj != null).Select(u => new
             {
                 u.user_id,
+                u.company_key,
                 u.user_doj,
                 evaluation_date = requests.Where(r => r.user_id == u.user_id).OrderByDescending(r => r.evaluation_date).ThenByDescending(r => r.id).Select(r => (DateTime?)r.evaluation_date).FirstOrDefault(),
                 eva_type = requests.Where(r => r.user_id == u.user_id).OrderByDescending(r => r.evaluation_date).ThenByDescending(r => r.id).Select(r => r.type).FirstOrDefault(),
@@ -193,6 +194,7 @@ namespace WebApi.DataAccess.Data.Repository
             }).ToList().Select(u => new EvaluationDueRow
             {
                 user_id = u.user_id,
+                company_key = u.company_key,
                 user_doj = (long)(u.user_doj.Value - DateTime.UnixEpoch).TotalSeconds,
                 evaluation_date = u.evaluation_date,
                 eva_type = u.eva_type,
